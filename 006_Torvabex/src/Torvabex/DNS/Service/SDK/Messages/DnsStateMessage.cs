@@ -1,0 +1,62 @@
+using Torvabex.DNS.Service.SDK.Model;
+using LanraVik.One.MessageLib.Messaging;
+
+namespace Torvabex.DNS.Service.SDK.Messages
+{
+    /// <summary>
+    /// Reply to GetDnsStateMessage carrying a full state snapshot.
+    /// </summary>
+    public class DnsStateMessage : WSPayloadMessage<DnsServiceState>
+    {
+        static DnsStateMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_DNSSTATE, FromJSON<DnsStateMessage>);
+        }
+
+        public DnsStateMessage() : base(WSMessageType.M_DNSSTATE)
+        {
+
+        }
+
+        public DnsStateMessage(DnsServiceState payload) : base(WSMessageType.M_DNSSTATE, payload)
+        {
+
+        }
+    }
+
+    /// <summary>
+    /// Same payload as DnsStateMessage under a separate type, so state change notices stay distinct
+    /// from replies to a request.
+    /// </summary>
+    public class DnsStateChangedMessage : WSPayloadMessage<DnsServiceState>
+    {
+        static DnsStateChangedMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_DNSSTATE_CHANGED, FromJSON<DnsStateChangedMessage>);
+        }
+
+        public DnsStateChangedMessage() : base (WSMessageType.M_DNSSTATE_CHANGED)
+        {
+
+        }
+
+        public DnsStateChangedMessage(DnsServiceState payload) : base(WSMessageType.M_DNSSTATE_CHANGED, payload)
+        {
+
+        }
+    }
+
+    /// <summary>
+    /// Asks for the resolver switch state; carries no payload.
+    /// </summary>
+    public class GetDnsSwitchStateMessage : WSMessage
+    {
+        static GetDnsSwitchStateMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_GET_SWITCHSTATE, FromJSON<GetDnsSwitchStateMessage>);
+        }
+
+        public GetDnsSwitchStateMessage() : base(WSMessageType.M_GET_SWITCHSTATE)
+        { }
+    }
+}

@@ -1,0 +1,199 @@
+using Torvabex.DNS.Service.SDK.Model;
+using LanraVik.One.MessageLib.Messaging;
+
+namespace Torvabex.DNS.Service.SDK.Messages
+{
+    /// <summary>
+    /// Asks the service to refresh block lists from a settings URL or from supplied list infos.
+    /// </summary>
+    public class UpdateBlockListsMessage : WSPayloadMessage<UpdateBlockListMessagePayload>
+    {
+        static UpdateBlockListsMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_UPDATE_BLOCKLISTS, FromJSON<UpdateBlockListsMessage>);
+        }
+
+        /// <summary>
+        /// Leaves Payload unset; only the other constructors fill it.
+        /// </summary>
+        public UpdateBlockListsMessage() : base(WSMessageType.M_UPDATE_BLOCKLISTS)
+        {
+
+        }
+
+        public UpdateBlockListsMessage(UpdateBlockListMessagePayload payload) : base(WSMessageType.M_UPDATE_BLOCKLISTS, payload)
+        {
+
+        }
+
+        /// <summary>
+        /// Builds a payload whose OnlyIfChanged is false and BlockListInfos is null.
+        /// </summary>
+        public UpdateBlockListsMessage(string updateUrl) : base(WSMessageType.M_UPDATE_BLOCKLISTS)
+        {
+            this.Payload = new UpdateBlockListMessagePayload { SettingsURL = updateUrl };
+        }
+    }
+
+    /// <summary>
+    /// Switches a single block list, named by type, on or off.
+    /// </summary>
+    public class EnableBlockListMessage : WSPayloadMessage<EnableBlockListMessagePayload>
+    {
+        static EnableBlockListMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_ENABLE_BLOCKLIST, FromJSON<EnableBlockListMessage>);
+        }
+
+        public EnableBlockListMessage() : base(WSMessageType.M_ENABLE_BLOCKLIST)
+        {
+
+        }
+
+        public EnableBlockListMessage(EnableBlockListMessagePayload payload) : base(WSMessageType.M_ENABLE_BLOCKLIST, payload)
+        {
+
+        }
+
+        /// <summary>
+        /// The type string goes out as given, with no check against known list types.
+        /// </summary>
+        public EnableBlockListMessage(string blocklistType, bool enable) : base(WSMessageType.M_ENABLE_BLOCKLIST)
+        {
+            this.Payload = new EnableBlockListMessagePayload { BlockListType = blocklistType, Enable = enable };
+        }
+
+    }
+
+    /// <summary>
+    /// Re-enables every block list in one request, with no payload.
+    /// </summary>
+    public class EnableAllBlockListsMessage : WSMessage
+    {
+        static EnableAllBlockListsMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_ENABLE_ALLBLOCKLISTS, FromJSON<EnableAllBlockListsMessage>);
+        }
+
+        public EnableAllBlockListsMessage() : base(WSMessageType.M_ENABLE_ALLBLOCKLISTS)
+        {
+
+        }
+    }
+
+    /// <summary>
+    /// Asks for the block list state; the reply is BlockListStateMessage.
+    /// </summary>
+    public class GetBlockListStaeMessage : WSMessage
+    {
+        static GetBlockListStaeMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_GET_BLOCKLISTSTATE, FromJSON<GetBlockListStaeMessage>);
+        }
+
+        public GetBlockListStaeMessage() : base(WSMessageType.M_GET_BLOCKLISTSTATE)
+        {
+
+        }
+    }
+
+    /// <summary>
+    /// Reply carrying BlockListState; the parameterless constructor is what the factory uses when
+    /// reading JSON.
+    /// </summary>
+    public class BlockListStateMessage : WSPayloadMessage<BlockListState>
+    {
+        static BlockListStateMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_BLOCKLIST_STATE, FromJSON<BlockListStateMessage>);
+        }
+
+        public   BlockListStateMessage() : base(WSMessageType.M_BLOCKLIST_STATE)
+        {
+
+        }
+
+        public BlockListStateMessage(BlockListState payload) : base(WSMessageType.M_BLOCKLIST_STATE, payload)
+        {
+
+        }
+   }
+
+    public class ShowBlockListMessage : WSPayloadMessage<ShowBlockListMessagePayload>
+    {
+        static ShowBlockListMessage()
+        {
+            // Uses the generic AddFactory rather than passing the message type explicitly as the
+            // neighbouring classes do.
+            WSMessage.AddFactory<ShowBlockListMessage>();
+        }
+
+        public ShowBlockListMessage() : base(WSMessageType.M_SHOW_BLOCKLIST)
+        {
+
+        }
+
+        public ShowBlockListMessage(ShowBlockListMessagePayload payload) : base(WSMessageType.M_SHOW_BLOCKLIST, payload)
+        {
+
+        }
+
+        public ShowBlockListMessage(string blockListName) : base(WSMessageType.M_SHOW_BLOCKLIST)
+        {
+            this.Payload = new ShowBlockListMessagePayload (blockListName);
+        }
+    }
+
+    /// <summary>
+    /// Names one block list to show; the parameterless form fills a placeholder name, so a default
+    /// instance never has a null name.
+    /// </summary>
+    public class ShowBlockListMessagePayload
+    {
+        public ShowBlockListMessagePayload()
+        {
+            this.BlocklistName = "<blocklist name>";
+        }
+
+        public ShowBlockListMessagePayload(string blockListName)
+        {
+            this.BlocklistName = blockListName;
+        }
+
+        public string BlocklistName { get; set; }
+    }
+
+
+    /// <summary>
+    /// The parameterless form points SettingsURL at a default location; OnlyIfChanged defaults to
+    /// false and BlockListInfos to null.
+    /// </summary>
+    public class UpdateBlockListMessagePayload
+    {
+        public UpdateBlockListMessagePayload()
+        {
+            this.SettingsURL = "https://storage.example/blocklists/blockLists.json";
+        }
+
+        public string SettingsURL { get; set; }
+
+        public bool OnlyIfChanged { get; set; }
+
+        public List<BlockListInfo> BlockListInfos { get; set; }
+    }
+
+    /// <summary>
+    /// Defaults to the "malware" list with Enable false, so a default payload turns that list off.
+    /// </summary>
+    public class EnableBlockListMessagePayload
+    {
+        public EnableBlockListMessagePayload()
+        {
+            this.BlockListType = "malware";
+        }
+
+        public string BlockListType { get; set; }
+
+        public bool Enable { get; set; }
+    }
+}

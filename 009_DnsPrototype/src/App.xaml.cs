@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DnsPrototype
+{
+    public partial class App : Application
+    {
+    }
+}

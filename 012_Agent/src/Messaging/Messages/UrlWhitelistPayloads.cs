@@ -1,0 +1,68 @@
+using LanraVik.One.MessageLib.Messaging;
+
+namespace Agent.Messaging.Messages
+{
+    // add
+    public class AddUrlWhiteListMessage : WSPayloadMessage<UrlWhiteListMessagePayload>
+    {
+        /// <summary>
+        /// Registration happens in the static constructor, so the factory exists only after the
+        /// type has been touched at least once.
+        /// </summary>
+        static AddUrlWhiteListMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.AddWhiteListUrl, WSMessage.FromJSON<AddUrlWhiteListMessage>);
+        }
+
+        public AddUrlWhiteListMessage() : base(WSMessageType.AddWhiteListUrl) { }
+        public AddUrlWhiteListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.AddWhiteListUrl, payload) { }
+        /// <summary>
+        /// The deny list messages reuse this payload type too, so renaming or reshaping it affects
+        /// both lists.
+        /// </summary>
+        public AddUrlWhiteListMessage(string url) : base(WSMessageType.AddWhiteListUrl)
+        {
+            Payload = new UrlWhiteListMessagePayload { Url = url };
+        }
+    }
+
+    // remove
+    public class RemoveUrlWhiteListMessage : WSPayloadMessage<UrlWhiteListMessagePayload>
+    {
+        static RemoveUrlWhiteListMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.RemoveWhiteListUrl, WSMessage.FromJSON<RemoveUrlWhiteListMessage>);
+        }
+
+        public RemoveUrlWhiteListMessage() : base(WSMessageType.RemoveWhiteListUrl) { }
+        public RemoveUrlWhiteListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.RemoveWhiteListUrl, payload) { }
+
+        public RemoveUrlWhiteListMessage(string url)
+            : base(WSMessageType.RemoveWhiteListUrl)
+        {
+            Payload = new UrlWhiteListMessagePayload { Url = url };
+        }
+    }
+
+    // clear
+    public class ClearUrlWhitelistMessage : WSMessage
+    {
+        /// <summary>
+        /// No payload: the message type alone tells the handler which list to clear.
+        /// </summary>
+        static ClearUrlWhitelistMessage()
+        {
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.ClearWhiteListUrl, WSMessage.FromJSON<ClearUrlWhitelistMessage>);
+        }
+
+        public ClearUrlWhitelistMessage()
+            : base(WSMessageType.ClearWhiteListUrl)
+        { }
+    }
+
+    // url list message payload
+    public class UrlWhiteListMessagePayload
+    {
+        public string Url { get; set; }
+    }
+}

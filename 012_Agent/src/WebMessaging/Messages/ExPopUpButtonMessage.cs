@@ -1,0 +1,23 @@
+using Agent.AppEvents.EventData;
+using LanraVik.One.MessageLib.Messaging;
+
+namespace Agent.WebMessaging.Messages;
+
+/// <summary>
+/// Payload is the app event data for a button press, not ExPopUpButtonPressedPayload.
+/// </summary>
+public class ExPopUpButtonMessage : WSPayloadMessage<ExPopUpButtonActionEventData>
+{
+    static ExPopUpButtonMessage()
+    {
+        // Registers the type with the factory for ExPopUpButtonPressed.
+        AddFactory<ExPopUpButtonMessage>();
+    }
+
+    public ExPopUpButtonMessage() : base(WSMessageType.ExPopUpButtonPressed)
+    {
+    }
+    public ExPopUpButtonMessage(ExPopUpButtonActionEventData payload) : base(WSMessageType.ExPopUpButtonPressed, payload)
+    {
+    }
+}

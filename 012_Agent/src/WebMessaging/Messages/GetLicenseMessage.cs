@@ -1,0 +1,26 @@
+using LanraVik.One.MessageLib.Messaging;
+namespace Agent.WebMessaging.Messages;
+
+public class GetLicenseMessage : WSMessage
+{
+	/// <summary>
+	/// Registered with the factory by generic type, like the other messages in this file.
+	/// </summary>
+	static GetLicenseMessage() => AddFactory<GetLicenseMessage>();
+
+	public GetLicenseMessage() : base(WSMessageType.GetLicense)
+	{
+	}
+}
+
+/// <summary>
+/// Sits in this file but asks for the user account, not the license.
+/// </summary>
+public class GetUserAccountMessage : WSMessage
+{
+	static GetUserAccountMessage() => AddFactory<GetUserAccountMessage>();
+
+	public GetUserAccountMessage() : base(WSMessageType.GetUserAccount)
+	{
+	}
+}

@@ -1,0 +1,16 @@
+using LanraVik.One.MessageLib.Messaging;
+namespace Agent.WebMessaging.Messages;
+
+public class JitDriverEnableBlockedProcsMessage : WSMessage
+{
+	/// <summary>
+	/// Carries no payload; registered under JitDriverEnable, not a name matching the class.
+	/// </summary>
+	static JitDriverEnableBlockedProcsMessage() =>
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverEnable,
+			json => FromJSON<JitDriverEnableBlockedProcsMessage>(json));
+
+	public JitDriverEnableBlockedProcsMessage() : base(WSMessageType.JitDriverEnable)
+	{
+	}
+}

@@ -1,0 +1,16 @@
+using LanraVik.One.MessageLib.Messaging;
+namespace Agent.WebMessaging.Messages;
+
+public class JitDriverGetBlockedProcsMessage : WSMessage
+{
+	/// <summary>
+	/// No payload; the message type alone requests the blocked process list.
+	/// </summary>
+	static JitDriverGetBlockedProcsMessage() =>
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverGetBlockedProcs,
+			json => FromJSON<JitDriverGetBlockedProcsMessage>(json));
+
+	public JitDriverGetBlockedProcsMessage() : base(WSMessageType.JitDriverGetBlockedProcs)
+	{
+	}
+}

@@ -1,0 +1,23 @@
+using Agent.Services;
+using LanraVik.One.MessageLib.Messaging;
+
+namespace Agent.WebMessaging.Messages;
+
+/// <summary>
+/// Uses the same UserWindowSettings payload as SplashShownMessage.
+/// </summary>
+public class SplashClosedMessage : WSPayloadMessage<UserWindowSettings>
+{
+    static SplashClosedMessage()
+    {
+        // Registers the type with the factory for SplashClosed.
+        AddFactory<SplashClosedMessage>();
+    }
+
+    public SplashClosedMessage() : base(WSMessageType.SplashClosed)
+    {
+    }
+    public SplashClosedMessage(UserWindowSettings payload) : base(WSMessageType.SplashClosed, payload)
+    {
+    }
+}

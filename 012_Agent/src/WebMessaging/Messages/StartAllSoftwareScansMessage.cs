@@ -1,0 +1,18 @@
+using LanraVik.One.MessageLib.Messaging;
+
+namespace Agent.WebMessaging.Messages;
+
+/// <summary>
+/// Has no payload; the type alone starts every software scan.
+/// </summary>
+internal class StartAllSoftwareScansMessage : WSMessage
+{
+    static StartAllSoftwareScansMessage()
+    {
+        AddFactory<StartAllSoftwareScansMessage>();
+    }
+
+    public StartAllSoftwareScansMessage() : base(WSMessageType.StartAllSoftwareScans)
+    {
+    }
+}

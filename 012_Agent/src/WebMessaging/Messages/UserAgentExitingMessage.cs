@@ -1,0 +1,19 @@
+using LanraVik.One.MessageLib.Messaging;
+
+namespace Agent.WebMessaging.Messages;
+
+/// <summary>
+/// Has no payload; tells the other side the user agent is exiting.
+/// </summary>
+public class UserAgentExitingMessage : WSMessage
+{
+    static UserAgentExitingMessage()
+    {
+        AddFactory<UserAgentExitingMessage>();
+    }
+
+    public UserAgentExitingMessage() : base(WSMessageType.UserAgentExiting)
+    {
+    }
+
+}

@@ -1,0 +1,67 @@
+using System;
+using LanraVik.One.MessageLib.Messaging;
+using Elsavex.Front.SDK.Model;
+
+namespace Agent.WebMessaging.Messages;
+
+public class GetUserSettingsMessage : WSMessage
+{
+    static GetUserSettingsMessage()
+    {
+        AddFactory<GetUserSettingsMessage>();
+    }
+
+    public GetUserSettingsMessage() : base(WSMessageType.GetUserSettings)
+    {
+    }
+}
+
+/// <summary>
+/// Carries a full UserSettings object as the new values.
+/// </summary>
+public class UpdateUserSettingsMessage : WSPayloadMessage<UserSettings>
+{
+    static UpdateUserSettingsMessage()
+    {
+        AddFactory<UpdateUserSettingsMessage>();
+    }
+
+    public UpdateUserSettingsMessage() : base(WSMessageType.UpdateUserSettings)
+    {
+    }
+    public UpdateUserSettingsMessage(UserSettings payload) : base(WSMessageType.UpdateUserSettings, payload)
+    {
+    }
+}
+
+/// <summary>
+/// Asks for the user settings to be refreshed; the payload records why and when.
+/// </summary>
+public class RefreshUserSettingsMessage : WSPayloadMessage<RefreshUserSettingsPayload>
+{
+    static RefreshUserSettingsMessage()
+    {
+        AddFactory<RefreshUserSettingsMessage>();
+    }
+
+    public RefreshUserSettingsMessage() : base(WSMessageType.RefreshUserSettings)
+    {
+    }
+    public RefreshUserSettingsMessage(RefreshUserSettingsPayload payload) : base(WSMessageType.RefreshUserSettings, payload)
+    {
+    }
+}
+
+public class RefreshUserSettingsPayload
+{
+    public RefreshUserSettingsPayload()
+    {
+        // Default reason applies when the sender omits the field.
+        Reason = "TestHarness";
+        // Local time at construction; a deserialized payload overwrites it with the sent value.
+        TS = DateTime.Now;
+    }
+
+    public string Reason { get; set; }
+    public DateTime TS { get; set; }
+}

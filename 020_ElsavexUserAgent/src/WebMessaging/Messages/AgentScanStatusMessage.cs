@@ -1,0 +1,157 @@
+using Agent.State.Registry.Snapshots;
+using LanraVik.One.MessageLib.Messaging;
+
+namespace Elsavex.UserAgent.WebMessaging.Messages;
+
+/// <summary>
+/// The message classes in this file each bind one WSMessageType to a payload type; the static
+/// constructors register their factories so received messages can be created as the matching class.
+/// </summary>
+public class AgentScanStatusMessage : WSPayloadMessage<ElsavexStatusStateSnapshot>
+{
+    static AgentScanStatusMessage()
+    {
+        AddFactory<AgentScanStatusMessage>();
+    }
+
+    public AgentScanStatusMessage() : base(WSMessageType.AGENT_SCAN_STATUS)
+    {
+    }
+    public AgentScanStatusMessage(ElsavexStatusStateSnapshot payload) : base(WSMessageType.AGENT_SCAN_STATUS, payload)
+    {
+    }
+}
+
+/// <summary>
+/// Same payload type as InternetStatusChangedMessage; only the message type tells a status reply
+/// from a change notice.
+/// </summary>
+public class InternetStatusMessage : WSPayloadMessage<Torvabex.Client.Common.Network.AgentNetworkStatus>
+{
+    static InternetStatusMessage()
+    {
+        AddFactory<InternetStatusMessage>();
+    }
+
+    public InternetStatusMessage() : base(WSMessageType.UA_INTERNET_STATUS)
+    {
+    }
+    public InternetStatusMessage(Torvabex.Client.Common.Network.AgentNetworkStatus payload) : base(WSMessageType.UA_INTERNET_STATUS, payload)
+    {
+    }
+}
+
+public class InternetStatusChangedMessage : WSPayloadMessage<Torvabex.Client.Common.Network.AgentNetworkStatus>
+{
+    static InternetStatusChangedMessage()
+    {
+        AddFactory<InternetStatusChangedMessage>();
+    }
+
+    public InternetStatusChangedMessage() : base(WSMessageType.UA_INTERNET_STATUS_CHANGED)
+    {
+    }
+    public InternetStatusChangedMessage(Torvabex.Client.Common.Network.AgentNetworkStatus payload) : base(WSMessageType.UA_INTERNET_STATUS_CHANGED, payload)
+    {
+    }
+}
+
+/// <summary>
+/// Carries no payload; the message type alone is the request.
+/// </summary>
+public class UserAgentShutdownMessage : WSMessage
+{
+    static UserAgentShutdownMessage()
+    {
+        AddFactory<UserAgentShutdownMessage>();
+    }
+
+    public UserAgentShutdownMessage() : base(WSMessageType.UA_TERMINATE_USERAGENT)
+    {
+    }
+}
+
+public class UaShowBrowserMessage : WSPayloadMessage<Agent.WebMessaging.Messages.BrowserMessagePayload>
+{
+    static UaShowBrowserMessage()
+    {
+        AddFactory<UaShowBrowserMessage>();
+    }
+
+    public UaShowBrowserMessage() : base(WSMessageType.UA_SHOW_BROWSER)
+    {
+    }
+    public UaShowBrowserMessage(Agent.WebMessaging.Messages.BrowserMessagePayload payload) : base(WSMessageType.UA_SHOW_BROWSER, payload)
+    {
+    }
+}
+
+public class UaShowConsoleMessage : WSMessage
+{
+    static UaShowConsoleMessage()
+    {
+        AddFactory<UaShowConsoleMessage>();
+    }
+
+    public UaShowConsoleMessage() : base(WSMessageType.UA_SHOW_CONSOLE)
+    {
+    }
+}
+
+public class UaHideConsoleMessage : WSMessage
+{
+    static UaHideConsoleMessage()
+    {
+        AddFactory<UaHideConsoleMessage>();
+    }
+
+    public UaHideConsoleMessage() : base(WSMessageType.UA_HIDE_CONSOLE)
+    {
+    }
+}
+
+public class UaOpenRecycleBinMessage : WSMessage
+{
+    static UaOpenRecycleBinMessage()
+    {
+        AddFactory<UaOpenRecycleBinMessage>();
+    }
+
+    /// <summary>
+    /// The type name is spelled UA_OPEN_RECYCLLE; it must match the value used when subscribing, or
+    /// the handler never sees the message.
+    /// </summary>
+    public UaOpenRecycleBinMessage() : base(WSMessageType.UA_OPEN_RECYCLLE)
+    {
+    }
+}
+
+public class UaShowSplashMessage : WSPayloadMessage<Agent.Services.UserWindowSettings>
+{
+    static UaShowSplashMessage()
+    {
+        AddFactory<UaShowSplashMessage>();
+    }
+
+    public UaShowSplashMessage() : base(WSMessageType.UA_SHOW_SPLASH)
+    {
+    }
+    public UaShowSplashMessage(Agent.Services.UserWindowSettings payload) : base(WSMessageType.UA_SHOW_SPLASH, payload)
+    {
+    }
+}
+
+public class UaShowExPopUpMessage : WSPayloadMessage<Agent.WebMessaging.Messages.MessagePayloads.ExPopShowPayload>
+{
+    static UaShowExPopUpMessage()
+    {
+        AddFactory<UaShowExPopUpMessage>();
+    }
+
+    public UaShowExPopUpMessage() : base(WSMessageType.UA_SHOW_EX_POPUP)
+    {
+    }
+    public UaShowExPopUpMessage(Agent.WebMessaging.Messages.MessagePayloads.ExPopShowPayload payload) : base(WSMessageType.UA_SHOW_EX_POPUP, payload)
+    {
+    }
+}
