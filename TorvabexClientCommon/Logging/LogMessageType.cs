@@ -1,0 +1,58 @@
+namespace Torvabex.Client.Common.Logging
+{
+    /// <summary>
+    /// Severity or category of a log line. The tree uses several spellings of the same level, each its own member.
+    /// </summary>
+    public enum LogMessageType
+    {
+        None,
+        Trace,
+        Verbose,
+        Detail,
+        DETAILED,
+        Debug,
+        DEBUG,
+        Diagnostic,
+        Diagnostics,
+        Monitor,
+        Processing,
+        Status,
+        Info,
+        INFO,
+        Information,
+        Informational,
+        eInfo,
+        Notice,
+        Notification,
+        Started,
+        StateComplete,
+        Success,
+        SuccessAudit,
+        FixApplied,
+        MajorEvent,
+        Important,
+        CONFIG,
+        Csv,
+        QAFile,
+        ElsavexLogEntry,
+        Warning,
+        WARNING,
+        Warn,
+        WARN,
+        eWarning,
+        Alert,
+        Failure,
+        Error,
+        ERROR,
+        eError,
+        Exception,
+        EXCEPTION,
+        Severe,
+        Critical,
+        CRITICAL,
+        CriticalError,
+        Fatal,
+        FatalError,
+        Emergency
+    }
+}
