@@ -48,6 +48,7 @@ namespace Torvabex.Client.Cloud.DeceptorSettings
             }
         }
 
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<DsoDeceptor> Deceptors
         {
             get

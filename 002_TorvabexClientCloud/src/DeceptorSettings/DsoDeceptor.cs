@@ -15,8 +15,6 @@ namespace Torvabex.Client.Cloud.DeceptorSettings
 
         public DsoDeceptor() 
         { 
-            // This has no effect because the setter is empty; the id comes from the field
-            // initializer.
             this.DeceptorId = System.Guid.NewGuid().ToString();
             this.AppEsteemViolations = new List<string>();
             this.AppEsteemNonDeceptorViolations = new List<string>();
@@ -60,12 +58,9 @@ namespace Torvabex.Client.Cloud.DeceptorSettings
 
                 return this._deceptorId;
             }
-            // Because the value is discarded, an assigned or deserialized id never sticks. Every
-            // instance, including a JSON copy, keeps its own GUID.
             set
             {
-                // Intentionally blank.
-                //
+                this._deceptorId = value;
             }
         }
 
