@@ -33,7 +33,7 @@ namespace LanraVik.One.Messaging.IoTLib
                     startPos += tagName.Length;
 
                     // Get position of next ';'
-                    int endPos = connectionString.IndexOf(';', startPos);
+                    int endPos = (connectionString + ";").IndexOf(';', startPos);
 
                     // A tag that is the last entry and has no trailing ';' yields empty, not its
                     // value.

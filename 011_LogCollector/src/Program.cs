@@ -1,5 +1,6 @@
 using Torvabex.Client.Common;
 using Torvabex.Client.Common.Extensions;
+using Elsavex.Client.Common;
 using Elsavex.Client.Common.Diagnostics;
 using Elsavex.Client.Common.WindowsEventLogs;
 using Newtonsoft.Json;

@@ -75,7 +75,7 @@ public class WebSocketClient : IDisposable
             _socket = new(_logger);
             await _socket.ConnectAsync(new WSEndpoint()
             {
-                IsEncrypted = keyParams == null,
+                IsEncrypted = keyParams != null,
                 UriEndpoint = uri
             });
 

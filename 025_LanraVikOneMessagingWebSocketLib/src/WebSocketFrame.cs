@@ -274,14 +274,14 @@ public class WebSocketFrame
             {
                 if (IsMasked)
                 {
-                    for (int i = 0; i < PayloadData.Length; i++)
+                    for (int i = 0; i < ActualPayloadLength; i++)
                     {
                         stream.WriteByte((byte)(PayloadData[i] ^ MaskingKey[i % 4]));
                     }
                 }
                 else
                 {
-                    stream.Write(PayloadData, 0, PayloadData.Length);
+                    stream.Write(PayloadData, 0, ActualPayloadLength);
                 }
             }
             stream.Close();

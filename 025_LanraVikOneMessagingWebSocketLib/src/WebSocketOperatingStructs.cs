@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using WebSocketLib;
 
 namespace LanraVik.One.Messaging.WebSocketLib;
 

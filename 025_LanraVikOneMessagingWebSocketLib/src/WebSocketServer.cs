@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using Torvabex.Client.Common.WarningObservatory;
 
 namespace LanraVik.One.Messaging.WebSocketLib
 {

@@ -1,5 +1,4 @@
 using Torvabex.Client.Cloud.DeceptorSettings;
-using Torvabex.Client.Cloud.ScanTasks;
 using Torvabex.Client.Common;
 using Torvabex.Client.Common.Extensions;
 using Torvabex.Client.Common.Logging;
@@ -9,7 +8,6 @@ using Torvabex.Client.Scans.Model;
 using Torvabex.Client.Scans.Model.Deceptors;
 using Torvabex.Client.Scans.Software;
 
-using OperatingSystem = Torvabex.Client.Common.OperatingSystem;
 
 namespace Torvabex.Client.Scans.Deceptors {
   /// <summary>

@@ -1,4 +1,5 @@
 using Torvabex.Client.Common.Extensions;
+using Torvabex.Client.Scans.FileCleanUp.Directories;
 using Torvabex.Client.Scans.Helpers;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Torvabex.Client.Cloud.Azure.Documents;
 
 namespace Torvabex.Client.Scans.Model
 {

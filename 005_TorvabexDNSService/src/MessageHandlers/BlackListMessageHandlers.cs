@@ -20,9 +20,9 @@ namespace Torvabex.DNS.Service.MessageHandlers
     {
       // Add and Remove share one callback, which branches on MessageType to choose the flag passed
       // to UpdateDomainBlackList.
-      registrar.MessageSubscribe(WSMessageType.AddDomainWhiteList, OnAddRemoveDomainWhiteList);
-      registrar.MessageSubscribe(WSMessageType.RemoveDomainWhiteList, OnAddRemoveDomainWhiteList);
-      registrar.MessageSubscribe(WSMessageType.ClearDomainWhiteList, OnClearDomainWhiteList);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLACKLIST_ADD_DOMAIN, OnAddRemoveDomainWhiteList);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLACKLIST_REMOVE_DOMAIN, OnAddRemoveDomainWhiteList);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLACKLIST_CLEAR_DOMAINS, OnClearDomainWhiteList);
     }
     private MessageCallbackResult OnAddRemoveDomainWhiteList(WSMessage message, object? context)
     {
@@ -39,9 +39,9 @@ namespace Torvabex.DNS.Service.MessageHandlers
         {
           // True for Add and false for Remove; any other message type does nothing and sends no
           // response.
-          if (message.MessageType == WSMessageType.AddDomainWhiteList)
+          if (message.MessageType == WSMessageType.DNSSERVICE_BLACKLIST_ADD_DOMAIN)
             MessageEnvironment.DNS.Blocks?.UpdateDomainBlackList(payload.DomainName, true);
-          else if (message.MessageType == WSMessageType.RemoveDomainWhiteList)
+          else if (message.MessageType == WSMessageType.DNSSERVICE_BLACKLIST_REMOVE_DOMAIN)
             MessageEnvironment.DNS.Blocks?.UpdateDomainBlackList(payload.DomainName, false);
         }
       }

@@ -20,16 +20,16 @@ namespace Torvabex.DNS.Service.MessageHandlers
     }
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-      registrar.MessageSubscribe(WSMessageType.DnsBlockEnable, OnEnableBlocksMessage);
-      registrar.MessageSubscribe(WSMessageType.DnsBlockDisable, OnDisableBlocksMessage);
-      registrar.MessageSubscribe(WSMessageType.UpdateBlockList, OnUpdateBlockList);
-      registrar.MessageSubscribe(WSMessageType.EnableBlockList, OnEnableBlockListMessage);
-      registrar.MessageSubscribe(WSMessageType.EnableAllBlockLists, OnEnableAllBlockListMessage);
-      registrar.MessageSubscribe(WSMessageType.GetBlockListState, OnGetBlockListState);
-      registrar.MessageSubscribe(WSMessageType.ShowBlockList, OnShowBlocklistMessage);
-      registrar.MessageSubscribe(WSMessageType.QueryBlock, OnQueryBlockMessage);
-      registrar.MessageSubscribe(WSMessageType.GetLastBlockRecord, OnGetLiveBlockRecords);
-      registrar.MessageSubscribe(WSMessageType.ClearBlockHistory, OnClearBlockHistoryMessage);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_DNSBLOCKS_ENABLE, OnEnableBlocksMessage);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_DNSBLOCKS_DISABLE, OnDisableBlocksMessage);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLOCKLISTS_UPDATE, OnUpdateBlockList);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLOCKLIST_ENABLE, OnEnableBlockListMessage);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLOCKLISTS_ENABLE_ALL, OnEnableAllBlockListMessage);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLOCKLISTS_STATE_GET, OnGetBlockListState);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLOCKLIST_SHOW, OnShowBlocklistMessage);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_QUERY_DOMAIN_BLOCK, OnQueryBlockMessage);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_LIVE_BLOCK_RECORDS_GET, OnGetLiveBlockRecords);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_LIVE_BLOCK_HISTORY_CLEAR, OnClearBlockHistoryMessage);
     }
     private MessageCallbackResult OnEnableBlocksMessage(WSMessage message, object? context)
     {

@@ -24,14 +24,14 @@ namespace Torvabex.DNS.Service.MessageHandlers
 
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-      registrar.MessageSubscribe(WSMessageType.DnsServiceStart, OnDnsServiceStart);
-      registrar.MessageSubscribe(WSMessageType.DnsServiceStop, OnDnsServiceStop);
-      registrar.MessageSubscribe(WSMessageType.UpdateDnsSettings, OnUpdateDnsSettings);
-      registrar.MessageSubscribe(WSMessageType.GetDnsState, OnGetStateMessage);
-      registrar.MessageSubscribe(WSMessageType.GetDnsSwitchState, OnGetSwitchStateMessage);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_START, OnDnsServiceStart);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_STOP, OnDnsServiceStop);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SETTINGS_UPDATE, OnUpdateDnsSettings);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_STATE_GET, OnGetStateMessage);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SWITCH_STATE_GET, OnGetSwitchStateMessage);
       // Switch and Restore share one callback that branches on MessageType.
-      registrar.MessageSubscribe(WSMessageType.DnsSwitchLocal, OnSwitchLocalDNS);
-      registrar.MessageSubscribe(WSMessageType.DnsRestoreLocal, OnSwitchLocalDNS);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_LOCALDNS_SWITCH, OnSwitchLocalDNS);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_LOCALDNS_RESTORE, OnSwitchLocalDNS);
     }
     private MessageCallbackResult OnDnsServiceStart(WSMessage message, object? context)
     {
@@ -155,11 +155,11 @@ namespace Torvabex.DNS.Service.MessageHandlers
           // Stays null for any type other than Switch or Restore; the object initializer then
           // throws on operationResult.Result, and the catch turns that into an error reply.
           ServiceOperationResult? operationResult = null;
-          if (message.MessageType == WSMessageType.DnsSwitchLocal)
+          if (message.MessageType == WSMessageType.DNSSERVICE_LOCALDNS_SWITCH)
           {
             operationResult = MessageEnvironment.DNS.SwitchLocalDNS(payload.UpdateSettings);
           }
-          else if(message.MessageType == WSMessageType.DnsRestoreLocal)
+          else if(message.MessageType == WSMessageType.DNSSERVICE_LOCALDNS_RESTORE)
           {
             operationResult = MessageEnvironment.DNS.RestoreLocalDNS(payload.UpdateSettings);
           }

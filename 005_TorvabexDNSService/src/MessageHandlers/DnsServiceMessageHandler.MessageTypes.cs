@@ -25,7 +25,7 @@ namespace Torvabex.DNS.Service.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.GetMessageTypes, OnGetMessageTypes);
+            registrar.MessageSubscribe(WSMessageType.GET_MESSAGE_TYPES, OnGetMessageTypes);
         }
 
         private MessageCallbackResult OnGetMessageTypes(WSMessage message, object caller)

@@ -20,11 +20,11 @@ namespace Torvabex.DNS.Service.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.AddDomainToWhiteList, OnAddRemoveDomainWhiteList);
-            registrar.MessageSubscribe(WSMessageType.RemoveDomainFromWhiteList, OnAddRemoveDomainWhiteList);
-            registrar.MessageSubscribe(WSMessageType.ClearDomainWhiteList, OnClearDomainWhiteList);
-            registrar.MessageSubscribe(WSMessageType.SetUrlGate, OnSetUrlGate);
-            registrar.MessageSubscribe(WSMessageType.GetUrlGate, OnGetUrlGate);
+            registrar.MessageSubscribe(WSMessageType.DNSSERVICE_WHITELIST_ADD_DOMAIN, OnAddRemoveDomainWhiteList);
+            registrar.MessageSubscribe(WSMessageType.DNSSERVICE_WHITELIST_REMOVE_DOMAIN, OnAddRemoveDomainWhiteList);
+            registrar.MessageSubscribe(WSMessageType.DNSSERVICE_WHITELIST_CLEAR_DOMAINS, OnClearDomainWhiteList);
+            registrar.MessageSubscribe(WSMessageType.DNSSERVICE_URLGATE_SET_ALLOWED, OnSetUrlGate);
+            registrar.MessageSubscribe(WSMessageType.DNSSERVICE_URLGATE_GET, OnGetUrlGate);
 
            
         }
@@ -47,13 +47,13 @@ namespace Torvabex.DNS.Service.MessageHandlers
                     return Continue(responseMessage);
                 }
                 Logger.LogInfo(this, $"{message.MessageType} message received.");
-                if (message.MessageType == WSMessageType.AddDomainToWhiteList)
+                if (message.MessageType == WSMessageType.DNSSERVICE_WHITELIST_ADD_DOMAIN)
                 {
                     // When Blocks is null the update is skipped, but the request still returns as
                     // a success.
                     MessageEnvironment.DNS.Blocks?.UpdateDomainWhiteList(payload.DomainName, true);
                 }
-                else if (message.MessageType == WSMessageType.RemoveDomainFromWhiteList)
+                else if (message.MessageType == WSMessageType.DNSSERVICE_WHITELIST_REMOVE_DOMAIN)
                 {
                     MessageEnvironment.DNS.Blocks?.UpdateDomainWhiteList(payload.DomainName, false);
                 }

@@ -13,9 +13,9 @@ namespace Torvabex.DNS.Service.MessageHandlers
     {
       // Add and Clear both reply with the full current trace list, so the client never needs a
       // separate Get after changing it.
-      registrar.MessageSubscribe(WSMessageType.DomainTraceAdd, OnDomainTraceAdd);
-      registrar.MessageSubscribe(WSMessageType.DomainTraceClear, OnDomainTraceClear);
-      registrar.MessageSubscribe(WSMessageType.DomainTraceGet, OnDomainTraceGet);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_DOMAIN_TRACE_ADD, OnDomainTraceAdd);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_DOMAIN_TRACE_CLEAR, OnDomainTraceClear);
+      registrar.MessageSubscribe(WSMessageType.DNSSERVICE_DOMAIN_TRACE_GET, OnDomainTraceGet);
     }
     private MessageCallbackResult OnDomainTraceAdd(WSMessage message, object? arg2)
     { 

@@ -116,7 +116,7 @@ namespace Torvabex.DNS.Service.TestClient.VM
                 await _dnsClient.Connect();
 
                 //get the service message types
-                _dnsClient.SendMessage(new WSMessage(WSMessageType.GetMessageTypes));
+                _dnsClient.SendMessage(new WSMessage(WSMessageType.GET_MESSAGE_TYPES));
                 NotifyPropertyChanged(nameof(ServiceUrl));
             }
             catch (Exception ex)
@@ -202,7 +202,7 @@ namespace Torvabex.DNS.Service.TestClient.VM
             {
                 // The message-type reply rebuilds the combo list instead of being logged, and may
                 // arrive off the UI thread.
-                if (e.Message?.MessageType == WSMessageType.MessageTypes)
+                if (e.Message?.MessageType == WSMessageType.GET_MESSAGE_TYPES_RESPONSE)
                 {
                     var messageTypeInfo = e.Message!.Payload.ToObject<List<WsMessageInfo>>();
 
@@ -219,7 +219,7 @@ namespace Torvabex.DNS.Service.TestClient.VM
                     }
                     return;
                 }
-                else if(IgnoreHeartbeats && e.Message?.MessageType == WSMessageType.Heartbeat)
+                else if(IgnoreHeartbeats && e.Message?.MessageType == WSMessageType.HEARTBEAT)
                 {
                     return;
                 }

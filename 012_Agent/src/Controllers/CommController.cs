@@ -538,7 +538,7 @@ public class CommController : IWSMessageObserver
             CheckLicense();
 
             // Notify our WebSocket listeners about the update.
-            var message = new WSPayloadMessage<UserLicense>(WSMessageType.USER_LICENSE_UPDATED);
+            var message = new WSPayloadMessage<UserLicense>(WSMessageType.ELSAVEX_LICENSE_UPDATED);
             message.Payload = _userLicense;
             SendToClients(message);
         }
@@ -557,7 +557,7 @@ public class CommController : IWSMessageObserver
             _userAccount = appEvent.GetEventData<UserAccount>();
 
             // Notify our WebSocket listeners about the update.
-            var message = new WSPayloadMessage<UserAccount>(WSMessageType.USER_ACCOUNT_UPDATED);
+            var message = new WSPayloadMessage<UserAccount>(WSMessageType.ELSAVEX_USERACCOUNT_UPDATED);
             message.Payload = _userAccount;
             SendToClients(message);
         }

@@ -82,7 +82,7 @@ namespace Agent.UserAgent
                 listener.MessageHandlers.MessageSubscribe(WSMessageType.USER_AGENT_LOGON, OnUserAgentLogon);
                 listener.MessageHandlers.MessageSubscribe(WSMessageType.USER_AGENT_LOGOUT, OnUserAgentLogout);
                 listener.MessageHandlers.MessageSubscribe(WSMessageType.USER_AGENT_EXITING, OnUserAgentExiting);
-                listener.MessageHandlers.MessageSubscribe(WSMessageType.DNS_CHANGED_EXTERNALLY, OnDnsChangedExternally);
+                listener.MessageHandlers.MessageSubscribe(WSMessageType.DNSSERVICE_DNS_CHANGED_EXTERNALLY, OnDnsChangedExternally);
                 listener.OnSocketDisconnect += Listener_OnSocketDisconnect;
             }
         }
@@ -92,7 +92,7 @@ namespace Agent.UserAgent
             listener?.MessageHandlers?.MessageUnsubscribe(WSMessageType.USER_AGENT_LOGON, OnUserAgentLogon);
             listener?.MessageHandlers?.MessageUnsubscribe(WSMessageType.USER_AGENT_LOGOUT, OnUserAgentLogout);
             listener?.MessageHandlers?.MessageUnsubscribe(WSMessageType.USER_AGENT_EXITING, OnUserAgentExiting);
-            listener?.MessageHandlers?.MessageUnsubscribe(WSMessageType.DNS_CHANGED_EXTERNALLY, OnDnsChangedExternally);
+            listener?.MessageHandlers?.MessageUnsubscribe(WSMessageType.DNSSERVICE_DNS_CHANGED_EXTERNALLY, OnDnsChangedExternally);
             if (listener != null)
             {
                 listener.OnSocketDisconnect -= Listener_OnSocketDisconnect;
@@ -470,7 +470,7 @@ namespace Agent.UserAgent
         {
             try
             {
-                await SendMessageAsync(new WSPayloadMessage<ExPopShowPayload>(WSMessageType.USER_AGENT_SHOW_EXPOPUP, payload));
+                await SendMessageAsync(new WSPayloadMessage<ExPopShowPayload>(WSMessageType.USER_AGENT_EXPOPUP_SHOW, payload));
             }
             catch (Exception ex)
             {

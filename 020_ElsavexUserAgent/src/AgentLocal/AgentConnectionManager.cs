@@ -113,8 +113,8 @@ namespace Elsavex.UserAgent.AgentLocal
                     Assembly.GetExecutingAssembly().Location));
                 
                 //retrieve feature flags and set domains
-                SendMessage(new WSMessage(WSMessageType.FeatureFlagsRequest));
-                SendMessage(new WSMessage(WSMessageType.AppIdListRequest));
+                SendMessage(new WSMessage(WSMessageType.ELSAVEX_FEATURE_FLAGS_GET));
+                SendMessage(new WSMessage(WSMessageType.ELSAVEX_APP_ID_LIST_GET));
 
                 return true;
             }

@@ -110,7 +110,7 @@ namespace Elsavex.UserAgent.Controllers
             try
             {
                 // Tell UserAgent that the application is exiting.
-                _agent.SendMessage(new WSMessage(WSMessageType.UserAgentClosingConnection));
+                _agent.SendMessage(new WSMessage(WSMessageType.USER_AGENT_EXITING));
 
                 // Close down the connection (does not stop WebSocketLib)
                 _agent?.Disconnect();
@@ -649,7 +649,7 @@ namespace Elsavex.UserAgent.Controllers
                 }
 
                 // Tell the Agent that the User Agent is going away
-                _agent.SendMessage(new WSMessage(WSMessageType.UserAgentClosingConnection));
+                _agent.SendMessage(new WSMessage(WSMessageType.USER_AGENT_EXITING));
 
                 // Tell the Agent that we're shutting down
                 _agent.SendMessage(new ShutdownAgentMessage());

@@ -16,10 +16,10 @@ internal class LicenseMessageHandler : UserAgentMessageHandler
     }
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-        registrar.MessageSubscribe(WSMessageType.LicenseUpdated, OnLicenseUpdatedMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_LICENSE_UPDATED, OnLicenseUpdatedMessage);
         // A cleared licence shares the updated handler; with no payload it is treated as
         // unlicensed.
-        registrar.MessageSubscribe(WSMessageType.LicenseCleared, OnLicenseUpdatedMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_LICENSE_CLEARED, OnLicenseUpdatedMessage);
     }
 
     private MessageCallbackResult OnLicenseUpdatedMessage(WSMessage message, object context)

@@ -23,19 +23,19 @@ internal class OperationsMessageHandler : UserAgentMessageHandler
     {
         // Pause and resume each have one handler, as do show and hide console, that branches on
         // the message type.
-        registrar.MessageSubscribe(WSMessageType.AgentExitMessage, OnShutdownMessage);
+        registrar.MessageSubscribe(WSMessageType.USER_AGENT_SHUTDOWN, OnShutdownMessage);
 
-        registrar.MessageSubscribe(WSMessageType.AgentPauseComplete, OnAgentPauseResumed);
-        registrar.MessageSubscribe(WSMessageType.AgentPause, OnAgentPauseResumed);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_AGENT_RESUMED, OnAgentPauseResumed);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_AGENT_PAUSED, OnAgentPauseResumed);
 
-        registrar.MessageSubscribe(WSMessageType.ConsoleShow, OnShowHideConsole);
-        registrar.MessageSubscribe(WSMessageType.ConsoleHide, OnShowHideConsole);
-        registrar.MessageSubscribe(WSMessageType.ConsoleMessage, OnConsoleMessage);
+        registrar.MessageSubscribe(WSMessageType.USER_AGENT_CONSOLE_SHOW, OnShowHideConsole);
+        registrar.MessageSubscribe(WSMessageType.USER_AGENT_CONSOLE_HIDE, OnShowHideConsole);
+        registrar.MessageSubscribe(WSMessageType.USER_AGENT_CONSOLE_MESSAGE, OnConsoleMessage);
 
-        registrar.MessageSubscribe(WSMessageType.ScanStatus, OnAgentScanStatus);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_SCAN_STATUS, OnAgentScanStatus);
 
-        registrar.MessageSubscribe(WSMessageType.InternetStatusChanged, OnInternetStatusChanged);
-        registrar.MessageSubscribe(WSMessageType.InternetStatus, OnInternetStatus);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_INTERNET_STATUS_CHANGED, OnInternetStatusChanged);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_INTERNET_STATUS, OnInternetStatus);
     }
 
     /// <summary>
@@ -81,9 +81,9 @@ internal class OperationsMessageHandler : UserAgentMessageHandler
             LogMessageReceived(message);
 
             // the Type is theactual payload, not the message itself
-            if (message.MessageType == WSMessageType.ConsoleShow)
+            if (message.MessageType == WSMessageType.USER_AGENT_CONSOLE_SHOW)
                 App.ShowConsole();
-            else if (message.MessageType == WSMessageType.ConsoleHide)
+            else if (message.MessageType == WSMessageType.USER_AGENT_CONSOLE_HIDE)
                 App.HideConsole();
 
         }
@@ -102,9 +102,9 @@ internal class OperationsMessageHandler : UserAgentMessageHandler
 
             // Pause complete means the agent is running again, so Pause is offered; AgentPause
             // means it stopped, so Resume is offered.
-            if (message.MessageType == WSMessageType.AgentPauseComplete)
+            if (message.MessageType == WSMessageType.ELSAVEX_AGENT_RESUMED)
                 MessageEnvironment.UxController.MakePauseAvailable();
-            if(message.MessageType == WSMessageType.AgentPause)
+            if(message.MessageType == WSMessageType.ELSAVEX_AGENT_PAUSED)
                 MessageEnvironment.UxController.MakeResumeAvailable();
         }
         catch (Exception ex)

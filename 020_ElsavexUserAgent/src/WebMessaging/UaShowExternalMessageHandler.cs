@@ -25,11 +25,11 @@ internal class UaShowExternalMessageHandler : UserAgentMessageHandler
     {
         // Each message type maps to one callback here; a type left out of this list reaches none
         // of these handlers.
-        registrar.MessageSubscribe(WSMessageType.UA_SHOW_BROWSER, OnShowBrowserMessage);
-        registrar.MessageSubscribe(WSMessageType.UA_OPEN_RECYCLLE, OnUaOpenRecycleBin);
-        registrar.MessageSubscribe(WSMessageType.UA_SHOW_SPLASH, OnShowSplash);
-        registrar.MessageSubscribe(WSMessageType.UA_SHOW_EX_POPUP, OnShowExPopUp);
-        registrar.MessageSubscribe(WSMessageType.DNS_PROC_COMPLETED_EXTERNALLY, OnDnsChangedExternally);
+        registrar.MessageSubscribe(WSMessageType.USER_AGENT_SHOW_BROWSER, OnShowBrowserMessage);
+        registrar.MessageSubscribe(WSMessageType.USER_AGENT_OPEN_RECYCLE_BIN, OnUaOpenRecycleBin);
+        registrar.MessageSubscribe(WSMessageType.USER_AGENT_SHOW_SPLASH, OnShowSplash);
+        registrar.MessageSubscribe(WSMessageType.USER_AGENT_EXPOPUP_SHOW, OnShowExPopUp);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_DNS_CHANGED_EXTERNALLY, OnDnsChangedExternally);
     }
     
     private MessageCallbackResult OnShowBrowserMessage(WSMessage message, object? context)

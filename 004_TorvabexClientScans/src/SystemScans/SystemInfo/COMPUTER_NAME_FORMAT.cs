@@ -3,7 +3,6 @@ using Torvabex.Client.Common;
 using System.Management;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using Torvabex.Client.Cloud.Azure.Documents;
 using Torvabex.Client.Scans.Model;
 
 namespace Torvabex.Client.Scans.SystemScans.SystemInfo

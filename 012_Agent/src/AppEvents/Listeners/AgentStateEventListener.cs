@@ -52,7 +52,7 @@ namespace Agent.AppEvents.Listeners
                 // Exceptions from sending are caught and logged, so they never propagate back into
                 // the event distributor.
                 CommController.SendToClients(
-                    new WSPayloadMessage<AgentPausedEventData>(WSMessageType.AgentPaused, evt));
+                    new WSPayloadMessage<AgentPausedEventData>(WSMessageType.ELSAVEX_AGENT_PAUSED, evt));
             }
             catch (Exception ex)
             {
@@ -76,7 +76,7 @@ namespace Agent.AppEvents.Listeners
                     LogNullEventData("AgentStateEventListener", appEvent);
                 }
                 CommController.SendToClients(
-                    new WSPayloadMessage<AgentResumedEventData>(WSMessageType.AgentPauseResumed, evt));
+                    new WSPayloadMessage<AgentResumedEventData>(WSMessageType.ELSAVEX_AGENT_RESUMED, evt));
             }
             catch (Exception ex)
             {
@@ -102,7 +102,7 @@ namespace Agent.AppEvents.Listeners
                 }
 
                 CommController.SendToClients(
-                    new WSPayloadMessage<LiveBlockReport>(WSMessageType.DnsBlockCountsUpdated, evt));
+                    new WSPayloadMessage<LiveBlockReport>(WSMessageType.ELSAVEX_LIVE_BLOCKS, evt));
             }
             catch (Exception ex)
             {

@@ -40,7 +40,7 @@ namespace Agent.AppEvents.Listeners
                 var eventData = appEvent.GetEventData<AgentNetworkStatus>();
 
                 //using the message type of VpnConnected, but both types of events are the same in terms of data.
-                CommController.SendToClients(new WSPayloadMessage<AgentNetworkStatus>(WSMessageType.VpnConnected,
+                CommController.SendToClients(new WSPayloadMessage<AgentNetworkStatus>(WSMessageType.ELSAVEX_INTERNET_STATUS_CHANGED,
                     eventData));
                 
                 if (eventData == null)

@@ -47,7 +47,7 @@ namespace Agent.AppEvents.Listeners
                     }
 
                     CommController.SendToClients(
-                        new WSPayloadMessage<BlockedProcessRecord>(WSMessageType.BlockedProcessDetected,
+                        new WSPayloadMessage<BlockedProcessRecord>(WSMessageType.ELSAVEX_BLOCKED_PROC_HISTORY_UPDATED,
                             blockData));
                 }
                 catch (Exception ex)
@@ -95,7 +95,7 @@ namespace Agent.AppEvents.Listeners
                 }
 
                 CommController.SendToClients(
-                    new WSPayloadMessage<DeceptorScanResults>(WSMessageType.DeceptorScanResults, eventData));
+                    new WSPayloadMessage<DeceptorScanResults>(WSMessageType.ELSAVEX_DECEPTOR_DETECTED, eventData));
             }
             catch (Exception ex)
             {

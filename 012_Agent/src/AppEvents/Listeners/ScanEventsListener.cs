@@ -74,7 +74,7 @@ namespace Agent.AppEvents.Listeners
                     {
                         // Because this is called on an unknown thread, we capture and deal with any exceptions
                         CommController.SendToClients(
-                            new WSPayloadMessage<DeceptorScanInfo>(WSMessageType.DeceptorScanStarting, eventData));
+                            new WSPayloadMessage<DeceptorScanInfo>(WSMessageType.ELSAVEX_DECEPTOR_SCAN_STARTED, eventData));
                     }
                     catch (Exception ex)
                     {
@@ -150,7 +150,7 @@ namespace Agent.AppEvents.Listeners
                         LogMessage(LogMessageType.Debug, "ScanEventListener - Deceptor scan has been uploaded.");
 
                        CommController.SendToClients(
-                            new WSPayloadMessage<ScanSummary<DeceptorScanInfo>>(WSMessageType.DeceptorScanCompleted,
+                            new WSPayloadMessage<ScanSummary<DeceptorScanInfo>>(WSMessageType.ELSAVEX_DECEPTOR_SCAN_COMPLETE,
                                 scanDoc.ScanSummary
                             ));
                    }
@@ -187,7 +187,7 @@ namespace Agent.AppEvents.Listeners
                 }
 
                 CommController.SendToClients(
-                    new WSPayloadMessage<SystemInfoScan>(WSMessageType.SysInfoScanUpdated, scanData));
+                    new WSPayloadMessage<SystemInfoScan>(WSMessageType.ELSAVEX_SYSTEM_INFO_SCAN, scanData));
             }
             catch (Exception ex)
             {
@@ -203,7 +203,7 @@ namespace Agent.AppEvents.Listeners
 
                 // The whole event object is sent as the payload, not an extracted data type.
                 CommController.SendToClients(
-                        new WSPayloadMessage<IAppEvent>(WSMessageType.FileScanCleanUpStarted,
+                        new WSPayloadMessage<IAppEvent>(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_STARTED,
                             appEvent
                         ));
             }
@@ -250,7 +250,7 @@ namespace Agent.AppEvents.Listeners
                 // The clients are notified right away, without waiting for the Front upload
                 // started above.
                 CommController.SendToClients(
-                        new WSPayloadMessage<ScanCompleteEventData<ScanSummary<IFileCleanUpScanSummary>, IFileCleanUpScanDocument>>(WSMessageType.FileScanCleanUpComplete, eventData)
+                        new WSPayloadMessage<ScanCompleteEventData<ScanSummary<IFileCleanUpScanSummary>, IFileCleanUpScanDocument>>(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_COMPLETE, eventData)
                         );
             }
             catch (Exception ex)
@@ -268,7 +268,7 @@ namespace Agent.AppEvents.Listeners
                 var eventData = appEvent.GetEventData<FileScanCleanUpParams>();
 
                 CommController.SendToClients(
-                        new WSPayloadMessage<FileScanCleanUpParams>(WSMessageType.DeleteFileCleanUpFilesStarting, eventData)
+                        new WSPayloadMessage<FileScanCleanUpParams>(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE_STARTED, eventData)
                         );
             }
             catch (Exception ex)
@@ -283,7 +283,7 @@ namespace Agent.AppEvents.Listeners
                 var eventData = appEvent.GetEventData<FileCleanUpRemovalResults>();
 
                 CommController.SendToClients(
-                        new WSPayloadMessage<FileCleanUpRemovalResults>(WSMessageType.DeleteFileCleanUpFilesComplete, eventData)
+                        new WSPayloadMessage<FileCleanUpRemovalResults>(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE_COMPLETED, eventData)
                         );
             }
             catch (Exception ex)

@@ -78,7 +78,7 @@ namespace Agent.AppEvents.Listeners
         {
             try
             {
-                CommController.SendToClients(new WSPayloadMessage<ElsavexStatusStateSnapshot>(WSMessageType.ElsavexStatusState, 
+                CommController.SendToClients(new WSPayloadMessage<ElsavexStatusStateSnapshot>(WSMessageType.ELSAVEX_SCAN_STATUS, 
                     ElsavexAgentRegState.Current.GetSnapshot()));
             }
             catch (Exception ex)

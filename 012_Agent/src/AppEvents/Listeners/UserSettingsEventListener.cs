@@ -46,7 +46,7 @@ namespace Agent.AppEvents.Listeners
                 SendDomainBlacklists(eventData);
 
                 CommController.SendToClients(
-                        new WSPayloadMessage<UserSettings>(WSMessageType.UserSettings,
+                        new WSPayloadMessage<UserSettings>(WSMessageType.ELSAVEX_USER_SETTINGS,
                             eventData.SettingsContainer.CurrentSettings));
 
             }

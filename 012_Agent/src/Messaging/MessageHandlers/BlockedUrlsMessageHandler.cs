@@ -26,15 +26,15 @@ namespace Agent.Messaging.MessageHandlers
         /// </summary>
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.CheckURL, OnIstItBlockedMessage);
-            registrar.MessageSubscribe(WSMessageType.GetBlockLists, OnGetBlocklists);
-            registrar.MessageSubscribe(WSMessageType.ShowBlockLists, OnShowBlocklists);
-            registrar.MessageSubscribe(WSMessageType.AddWhiteListUrl, OnUrlUpdateMessage);
-            registrar.MessageSubscribe(WSMessageType.RemoveWhiteListUrl, OnUrlUpdateMessage);
-            registrar.MessageSubscribe(WSMessageType.ClearWhiteListUrl, OnUrlClearMessage);
-            registrar.MessageSubscribe(WSMessageType.AddBlackListUrl, OnUrlUpdateMessage);
-            registrar.MessageSubscribe(WSMessageType.RemoveBlackListUrl, OnUrlUpdateMessage);
-            registrar.MessageSubscribe(WSMessageType.ClearBlackListUrl, OnUrlClearMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_IS_URL_BLOCKED, OnIstItBlockedMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_URL_BLOCKLISTS_GET, OnGetBlocklists);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_URL_BLOCKLISTS_SHOW, OnShowBlocklists);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_WHITELIST_ADD_URL, OnUrlUpdateMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_WHITELIST_REMOVE_URL, OnUrlUpdateMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_WHITELIST_CLEAR_URLS, OnUrlClearMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_BLACKLIST_ADD_URL, OnUrlUpdateMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_BLACKLIST_REMOVE_URL, OnUrlUpdateMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_BLACKLIST_CLEAR_URLS, OnUrlClearMessage);
         }
 
         private MessageCallbackResult OnIstItBlockedMessage(WSMessage message, object context)
@@ -58,7 +58,7 @@ namespace Agent.Messaging.MessageHandlers
                     // it is not blocked.
                     if (isit.IsItBlocked || isit.Reason == "WhitelistedUrl")
                     {
-                        response = new WSPayloadMessage<Agent.BlockedURLs.IsItBlockedResult>(WSMessageType.CheckURLResponse, isit);
+                        response = new WSPayloadMessage<Agent.BlockedURLs.IsItBlockedResult>(WSMessageType.ELSAVEX_IS_URL_BLOCKED_RESPONSE, isit);
                     }
                     else
                     {
@@ -105,7 +105,7 @@ namespace Agent.Messaging.MessageHandlers
 
                                 // Reusing the saved token lets the client match this late reply to
                                 // its original request.
-                                var response = new WSPayloadMessage<Agent.BlockedURLs.IsItBlockedResult>(WSMessageType.CheckURLResponse, isit)
+                                var response = new WSPayloadMessage<Agent.BlockedURLs.IsItBlockedResult>(WSMessageType.ELSAVEX_IS_URL_BLOCKED_RESPONSE, isit)
                                 {
                                     // immediately respond if necessary, includeing original message token
                                     MessageToken = savedToken
@@ -139,7 +139,7 @@ namespace Agent.Messaging.MessageHandlers
             {
                 LogMessageReceived(nameof(BlockedUrlsMessageHandler), message);
                 // The whole collection is returned in one reply.
-                response = new WSPayloadMessage<Agent.BlockedURLs.BlockedUrlsCollection>(WSMessageType.GetBlockListsResponse, BlockedUrls.GetBlockLists());
+                response = new WSPayloadMessage<Agent.BlockedURLs.BlockedUrlsCollection>(WSMessageType.ELSAVEX_URL_BLOCKLISTS, BlockedUrls.GetBlockLists());
             }
             catch (Exception ex)
             {
@@ -187,16 +187,16 @@ namespace Agent.Messaging.MessageHandlers
                     // Other message types fall through silently and get no reply.
                     switch (message.MessageType)
                     {
-                        case WSMessageType.AddWhiteListUrl:
+                        case WSMessageType.ELSAVEX_WHITELIST_ADD_URL:
                             BlockedUrls.AddToWhitelist(payload.Url);
                             break;
-                        case WSMessageType.RemoveWhiteListUrl:
+                        case WSMessageType.ELSAVEX_WHITELIST_REMOVE_URL:
                             BlockedUrls.RemoveFromWhitelist(payload.Url);
                             break;
-                        case WSMessageType.AddBlackListUrl:
+                        case WSMessageType.ELSAVEX_BLACKLIST_ADD_URL:
                             BlockedUrls.AddToBlacklist(payload.Url);
                             break;
-                        case WSMessageType.RemoveBlackListUrl:
+                        case WSMessageType.ELSAVEX_BLACKLIST_REMOVE_URL:
                             BlockedUrls.RemoveFromBlacklist(payload.Url);
                             break;
                     }
@@ -223,10 +223,10 @@ namespace Agent.Messaging.MessageHandlers
                 // Unknown types are ignored with no reply.
                 switch (message.MessageType)
                 {
-                    case WSMessageType.ClearWhiteListUrl:
+                    case WSMessageType.ELSAVEX_WHITELIST_CLEAR_URLS:
                         BlockedUrls.ClearWhitelist();
                         break;
-                    case WSMessageType.ClearBlackListUrl:
+                    case WSMessageType.ELSAVEX_BLACKLIST_CLEAR_URLS:
                         BlockedUrls.ClearBlacklist();
                         break;
                 }

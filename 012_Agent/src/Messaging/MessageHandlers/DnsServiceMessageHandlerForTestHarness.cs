@@ -17,45 +17,45 @@ internal class DnsServiceMessageHandlerForTestHarness : ElsavexAgentMessageHandl
 
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-        registrar.MessageSubscribe(WSMessageType.BlockRecordSearchRequest, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_FlushDnsRecords, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_SearchRecordTable, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_GetRecordTableData, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_GetLocalSearchJobReport, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_ActivateLocalRecordTableSearch, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_PublishRecordTableCriteria, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_ApplyRecordTableFilter, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_InitializeSearchEngine, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_RequestReimportCache, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_RequestPauseLocalSearchEngine, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_RequestResumeLocalSearchEngine, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_RequestStopLocalSearchEngine, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_RequestSearchEngineState, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_RequestAppTimeEvents, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_GetAppInspectionList, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_GetAppInspectionReport, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_GetAppInspectionListReport, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_GetAppInspectionCompleteReport, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_IsolateApplication, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_GetAppTimeRecords, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_ActivateCategoryStatistcisTask, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_GetCategoryStatisticsReport, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_RequestAgentLogging, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_RequestLocalSearchJobCancel, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.Agent_RequestLocalSearchJobStatus, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_GetRecordTableInfo, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_ClearRecordTable, ForwardDnsServiceMessage);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_ExportRecordTable, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLOCK_RECORD_SEARCH, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_DNS_RECORDS_FLUSH, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RECORD_TABLE_SEARCH, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RECORD_TABLE_DATA_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_LOCAL_SEARCH_JOB_REPORT_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_LOCAL_RECORD_TABLE_SEARCH_ACTIVATE, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RECORD_TABLE_CRITERIA_PUBLISH, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RECORD_TABLE_FILTER_APPLY, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_INITIALIZE, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_CACHE_REIMPORT, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_PAUSE, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RESUME, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_STOP, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_STATE_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_APP_TIME_EVENTS_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_APP_INSPECTION_LIST_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_APP_INSPECTION_REPORT_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_APP_INSPECTION_LIST_REPORT_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_APP_INSPECTION_COMPLETE_REPORT_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_APPLICATION_ISOLATE, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_APP_TIME_RECORDS_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_CATEGORY_STATISTICS_TASK_ACTIVATE, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_CATEGORY_STATISTICS_REPORT_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_AGENT_LOGGING_REQUEST, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_LOCAL_SEARCH_JOB_CANCEL, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_LOCAL_SEARCH_JOB_STATUS_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RECORD_TABLE_INFO_GET, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RECORD_TABLE_CLEAR, ForwardDnsServiceMessage);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RECORD_TABLE_EXPORT, ForwardDnsServiceMessage);
 
-        registrar.MessageSubscribe(WSMessageType.BlockRecordSearchReport, ForwardDnsServiceResponse);
-        registrar.MessageSubscribe(WSMessageType.ModelReady, ForwardDnsServiceResponse);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_RecordTableSearchComplete, ForwardDnsServiceResponse);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_RecordTableData, ForwardDnsServiceResponse);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_LocalSearchJobReport, ForwardDnsServiceResponse);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_LocalSearchEngineComplete, ForwardDnsServiceResponse);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_NotCurrentlyReady, ForwardDnsServiceResponse);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_AppInspectionList, ForwardDnsServiceResponse);
-        registrar.MessageSubscribe(WSMessageType.SearchEngineService_AppInspectionReport, ForwardDnsServiceResponse);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_BLOCK_RECORD_SEARCH_REPORT, ForwardDnsServiceResponse);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_MODEL_READY, ForwardDnsServiceResponse);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RECORD_TABLE_SEARCH_COMPLETE, ForwardDnsServiceResponse);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_RECORD_TABLE_DATA, ForwardDnsServiceResponse);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_LOCAL_SEARCH_JOB_REPORT, ForwardDnsServiceResponse);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_LOCAL_SEARCH_COMPLETE, ForwardDnsServiceResponse);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_SEARCH_ENGINE_NOT_READY, ForwardDnsServiceResponse);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_APP_INSPECTION_LIST, ForwardDnsServiceResponse);
+        registrar.MessageSubscribe(WSMessageType.DNSSERVICE_APP_INSPECTION_REPORT, ForwardDnsServiceResponse);
     }
 
     private MessageCallbackResult ForwardDnsServiceMessage(WSMessage message, object caller)

@@ -23,16 +23,16 @@ internal class ElsavexOperationsMessageHandler : ElsavexAgentMessageHandler
 
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-        registrar.MessageSubscribe(WSMessageType.GetAgentState, OnGetAgentState);
-        registrar.MessageSubscribe(WSMessageType.AgentLogMsg, OnLogMessage);
-        registrar.MessageSubscribe(WSMessageType.AgentFireExternalEvent, OnFireExternalEventMessage);
-        registrar.MessageSubscribe(WSMessageType.AgentUpdateLiveBlocks, OnUpdateLiveBlocks);
-        registrar.MessageSubscribe(WSMessageType.AgentGetLiveBlocks, OnGetLiveBlocks);
-        registrar.MessageSubscribe(WSMessageType.AgentPause, OnAgentPauseMessage);
-        registrar.MessageSubscribe(WSMessageType.AgentResume, OnAgentResumeMessage);
-        registrar.MessageSubscribe(WSMessageType.AgentShutdown, OnAgentShutdown);
-        registrar.MessageSubscribe(WSMessageType.AgentConsoleOpen, OnAgentConsoleMessage);
-        registrar.MessageSubscribe(WSMessageType.AgentConsoleClose, OnAgentConsoleMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_AGENT_STATE_GET, OnGetAgentState);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_LOG_MESSAGE, OnLogMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_FIRE_EXTERNAL_EVENT, OnFireExternalEventMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_LIVE_BLOCKS_UPDATE, OnUpdateLiveBlocks);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_LIVE_BLOCKS_GET, OnGetLiveBlocks);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_AGENT_PAUSE, OnAgentPauseMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_AGENT_RESUME, OnAgentResumeMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_AGENT_SHUTDOWN, OnAgentShutdown);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_AGENT_CONSOLE_SHOW, OnAgentConsoleMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_AGENT_CONSOLE_HIDE, OnAgentConsoleMessage);
     }
 
     private MessageCallbackResult OnLogMessage(WSMessage message, object? context)
@@ -107,7 +107,7 @@ internal class ElsavexOperationsMessageHandler : ElsavexAgentMessageHandler
                 WSMessage.CreateTokenString(), ws =>
                 {
                     var liveBlocksList = ws.GetPayload<LiveBlockReport>();
-                    var msg = new WSPayloadMessage<LiveBlockReport>(WSMessageType.AgentLiveBlocks, liveBlocksList);
+                    var msg = new WSPayloadMessage<LiveBlockReport>(WSMessageType.ELSAVEX_LIVE_BLOCKS, liveBlocksList);
                     msg.MessageToken = tempToken;
                     Comm.SendToClients(msg);
                 }, true);
@@ -126,7 +126,7 @@ internal class ElsavexOperationsMessageHandler : ElsavexAgentMessageHandler
         try
         {
             LogMessageReceived(message);
-            error = new WSPayloadMessage<AgentStateManager>(WSMessageType.AgentState, MessageEnvironment.StateManager);
+            error = new WSPayloadMessage<AgentStateManager>(WSMessageType.ELSAVEX_AGENT_STATE, MessageEnvironment.StateManager);
         }
         catch (Exception e)
         {
@@ -205,15 +205,15 @@ internal class ElsavexOperationsMessageHandler : ElsavexAgentMessageHandler
         {
             LogMessageReceived(message);
 
-            if (message.MessageType == WSMessageType.AgentConsoleOpen)
+            if (message.MessageType == WSMessageType.ELSAVEX_AGENT_CONSOLE_SHOW)
                 Task.Run(async () =>
                 {
-                    await Comm.UserAgentProxy.SendMessageAsync(new WSMessage(WSMessageType.StartConsole), true);
+                    await Comm.UserAgentProxy.SendMessageAsync(new WSMessage(WSMessageType.USER_AGENT_CONSOLE_SHOW), true);
                 });
-            else if (message.MessageType == WSMessageType.AgentConsoleClose)
+            else if (message.MessageType == WSMessageType.ELSAVEX_AGENT_CONSOLE_HIDE)
                 Task.Run(async () =>
                 {
-                    await Comm.UserAgentProxy.SendMessageAsync(new WSMessage(WSMessageType.StopConsole), true);
+                    await Comm.UserAgentProxy.SendMessageAsync(new WSMessage(WSMessageType.USER_AGENT_CONSOLE_HIDE), true);
                 });
         }
         catch (Exception e)

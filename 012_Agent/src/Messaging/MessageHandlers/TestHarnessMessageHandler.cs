@@ -35,7 +35,7 @@ namespace Agent.Messaging.MessageHandlers
             // have subscribed.
             _registrar = registrar;
 
-            registrar.MessageSubscribe(WSMessageType.GetMessageTypes, OnGetMessageTypes);
+            registrar.MessageSubscribe(WSMessageType.GET_MESSAGE_TYPES, OnGetMessageTypes);
         }
 
         #region Command Message Handling

@@ -11,16 +11,16 @@ namespace Agent.Messaging.Messages
         /// </summary>
         static AddUrlBlackListMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.AddBlackListUrl, WSMessage.FromJSON<AddUrlBlackListMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_BLACKLIST_ADD_URL, WSMessage.FromJSON<AddUrlBlackListMessage>);
         }
 
-        public AddUrlBlackListMessage() : base(WSMessageType.AddBlackListUrl) { }
-        public AddUrlBlackListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.AddBlackListUrl, payload) { }
+        public AddUrlBlackListMessage() : base(WSMessageType.ELSAVEX_BLACKLIST_ADD_URL) { }
+        public AddUrlBlackListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.ELSAVEX_BLACKLIST_ADD_URL, payload) { }
         /// <summary>
         /// Convenience constructor that wraps a single address in the shared payload type used by
         /// all allow and deny list messages.
         /// </summary>
-        public AddUrlBlackListMessage(string url) : base(WSMessageType.AddBlackListUrl)
+        public AddUrlBlackListMessage(string url) : base(WSMessageType.ELSAVEX_BLACKLIST_ADD_URL)
         {
             Payload = new UrlWhiteListMessagePayload { Url = url };
         }
@@ -35,14 +35,14 @@ namespace Agent.Messaging.Messages
         /// </summary>
         static RemoveUrlBlackListMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.RemoveBlackListUrl, WSMessage.FromJSON<RemoveUrlBlackListMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_BLACKLIST_REMOVE_URL, WSMessage.FromJSON<RemoveUrlBlackListMessage>);
         }
 
-        public RemoveUrlBlackListMessage() : base(WSMessageType.RemoveBlackListUrl) { }
-        public RemoveUrlBlackListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.RemoveBlackListUrl, payload) { }
+        public RemoveUrlBlackListMessage() : base(WSMessageType.ELSAVEX_BLACKLIST_REMOVE_URL) { }
+        public RemoveUrlBlackListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.ELSAVEX_BLACKLIST_REMOVE_URL, payload) { }
 
         public RemoveUrlBlackListMessage(string url)
-            : base(WSMessageType.RemoveBlackListUrl)
+            : base(WSMessageType.ELSAVEX_BLACKLIST_REMOVE_URL)
         {
             Payload = new UrlWhiteListMessagePayload { Url = url };
         }
@@ -57,11 +57,11 @@ namespace Agent.Messaging.Messages
         /// </summary>
         static ClearUrlBlacklistMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.ClearBlackListUrl, WSMessage.FromJSON<ClearUrlBlacklistMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_BLACKLIST_CLEAR_URLS, WSMessage.FromJSON<ClearUrlBlacklistMessage>);
         }
 
         public ClearUrlBlacklistMessage()
-            : base(WSMessageType.ClearBlackListUrl)
+            : base(WSMessageType.ELSAVEX_BLACKLIST_CLEAR_URLS)
         { }
     }
 

@@ -12,7 +12,7 @@ namespace Agent.Messaging.Messages
             AddFactory<GetBlocklistsMessage>();
         }
 
-        public GetBlocklistsMessage() : base(WSMessageType.GetBlocklists) { }
+        public GetBlocklistsMessage() : base(WSMessageType.ELSAVEX_URL_BLOCKLISTS_GET) { }
     }
 
     public class ShowBlocklistsMessage : WSMessage
@@ -22,6 +22,6 @@ namespace Agent.Messaging.Messages
             AddFactory<ShowBlocklistsMessage>();
         }
 
-        public ShowBlocklistsMessage() : base(WSMessageType.ShowBlocklists) { }
+        public ShowBlocklistsMessage() : base(WSMessageType.ELSAVEX_URL_BLOCKLISTS_SHOW) { }
     }
 }

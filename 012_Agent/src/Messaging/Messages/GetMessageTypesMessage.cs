@@ -12,10 +12,10 @@ namespace Agent.Messaging.Messages
         /// </summary>
         static GetMessageTypesMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetMessageTypesMessage, FromJSON<GetMessageTypesMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.GET_MESSAGE_TYPES, FromJSON<GetMessageTypesMessage>);
         }
 
-        public GetMessageTypesMessage() : base(WSMessageType.GetMessageTypesMessage)
+        public GetMessageTypesMessage() : base(WSMessageType.GET_MESSAGE_TYPES)
         {
         }
 
@@ -25,17 +25,17 @@ namespace Agent.Messaging.Messages
     {
         static GetMessageTypesResponse()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetMessageTypesResponse, FromJSON<GetMessageTypesResponse>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.GET_MESSAGE_TYPES_RESPONSE, FromJSON<GetMessageTypesResponse>);
         }
 
-        public GetMessageTypesResponse() : base(WSMessageType.GetMessageTypesResponse)
+        public GetMessageTypesResponse() : base(WSMessageType.GET_MESSAGE_TYPES_RESPONSE)
         {
         }
 
         /// <summary>
         /// Answers GetMessageTypesMessage with the list of known message types.
         /// </summary>
-        public GetMessageTypesResponse(List<WsMessageInfo> payload) : base(WSMessageType.GetMessageTypesResponse, payload)
+        public GetMessageTypesResponse(List<WsMessageInfo> payload) : base(WSMessageType.GET_MESSAGE_TYPES_RESPONSE, payload)
         {
         }
     }

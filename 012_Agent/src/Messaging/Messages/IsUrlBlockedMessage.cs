@@ -13,11 +13,11 @@ namespace Agent.Messaging.Messages
             WSMessage.AddFactory<IsUrlBlockedMessage>();
         }
 
-        public IsUrlBlockedMessage() : base(WSMessageType.IsUrlBlocked)
+        public IsUrlBlockedMessage() : base(WSMessageType.ELSAVEX_IS_URL_BLOCKED)
         {
         }
 
-        public IsUrlBlockedMessage(IsUrlBlockedPayloadMessage payload) : base(WSMessageType.IsUrlBlocked, payload)
+        public IsUrlBlockedMessage(IsUrlBlockedPayloadMessage payload) : base(WSMessageType.ELSAVEX_IS_URL_BLOCKED, payload)
         {
         }
     }

@@ -11,16 +11,16 @@ namespace Agent.Messaging.Messages
         /// </summary>
         static AddUrlWhiteListMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.AddWhiteListUrl, WSMessage.FromJSON<AddUrlWhiteListMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_WHITELIST_ADD_URL, WSMessage.FromJSON<AddUrlWhiteListMessage>);
         }
 
-        public AddUrlWhiteListMessage() : base(WSMessageType.AddWhiteListUrl) { }
-        public AddUrlWhiteListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.AddWhiteListUrl, payload) { }
+        public AddUrlWhiteListMessage() : base(WSMessageType.ELSAVEX_WHITELIST_ADD_URL) { }
+        public AddUrlWhiteListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.ELSAVEX_WHITELIST_ADD_URL, payload) { }
         /// <summary>
         /// The deny list messages reuse this payload type too, so renaming or reshaping it affects
         /// both lists.
         /// </summary>
-        public AddUrlWhiteListMessage(string url) : base(WSMessageType.AddWhiteListUrl)
+        public AddUrlWhiteListMessage(string url) : base(WSMessageType.ELSAVEX_WHITELIST_ADD_URL)
         {
             Payload = new UrlWhiteListMessagePayload { Url = url };
         }
@@ -31,14 +31,14 @@ namespace Agent.Messaging.Messages
     {
         static RemoveUrlWhiteListMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.RemoveWhiteListUrl, WSMessage.FromJSON<RemoveUrlWhiteListMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_WHITELIST_REMOVE_URL, WSMessage.FromJSON<RemoveUrlWhiteListMessage>);
         }
 
-        public RemoveUrlWhiteListMessage() : base(WSMessageType.RemoveWhiteListUrl) { }
-        public RemoveUrlWhiteListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.RemoveWhiteListUrl, payload) { }
+        public RemoveUrlWhiteListMessage() : base(WSMessageType.ELSAVEX_WHITELIST_REMOVE_URL) { }
+        public RemoveUrlWhiteListMessage(UrlWhiteListMessagePayload payload) : base(WSMessageType.ELSAVEX_WHITELIST_REMOVE_URL, payload) { }
 
         public RemoveUrlWhiteListMessage(string url)
-            : base(WSMessageType.RemoveWhiteListUrl)
+            : base(WSMessageType.ELSAVEX_WHITELIST_REMOVE_URL)
         {
             Payload = new UrlWhiteListMessagePayload { Url = url };
         }
@@ -52,11 +52,11 @@ namespace Agent.Messaging.Messages
         /// </summary>
         static ClearUrlWhitelistMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.ClearWhiteListUrl, WSMessage.FromJSON<ClearUrlWhitelistMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_WHITELIST_CLEAR_URLS, WSMessage.FromJSON<ClearUrlWhitelistMessage>);
         }
 
         public ClearUrlWhitelistMessage()
-            : base(WSMessageType.ClearWhiteListUrl)
+            : base(WSMessageType.ELSAVEX_WHITELIST_CLEAR_URLS)
         { }
     }
 

@@ -22,9 +22,9 @@ internal class AppSettingsMessageHandler : ElsavexAgentMessageHandler
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
         // Each message type is routed to its own callback; all three reply through Continue.
-        registrar.MessageSubscribe(WSMessageType.GetAppSettings, OnGetAppSettings);
-        registrar.MessageSubscribe(WSMessageType.RefreshAppSettings, OnRefreshAppSettings);
-        registrar.MessageSubscribe(WSMessageType.ShowAppSettings, OnShowAppSettings);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_APP_SETTINGS_GET, OnGetAppSettings);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_APP_SETTINGS_REFRESH, OnRefreshAppSettings);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_APP_SETTINGS_SHOW, OnShowAppSettings);
     }
 
     private MessageCallbackResult OnGetAppSettings(WSMessage message, object? context)
@@ -35,7 +35,7 @@ internal class AppSettingsMessageHandler : ElsavexAgentMessageHandler
             LogMessageReceived(nameof(AppSettingsMessageHandler), message);
             // If AppController is null the payload is null, and the reply still goes out, not an
             // error.
-            returnMessage = new WSPayloadMessage<ApplicationSettings>(WSMessageType.AppSettings, 
+            returnMessage = new WSPayloadMessage<ApplicationSettings>(WSMessageType.ELSAVEX_APP_SETTINGS, 
                 AppController?.AppSettings.CurrentSettings);
         } catch (Exception e)
         {

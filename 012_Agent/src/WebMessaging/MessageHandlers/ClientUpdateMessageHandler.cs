@@ -16,8 +16,8 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.ClientUpdate_GetUpdateScanRecord, OnClientUpdate);
-            registrar.MessageSubscribe(WSMessageType.ClientUpdate_DoRemoteUnistall, OnDoRemoteUninstall);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_CHECK_FOR_UPDATE, OnClientUpdate);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DO_REMOTE_UNINSTALL, OnDoRemoteUninstall);
         }
 
         private MessageCallbackResult OnDoRemoteUninstall(WSMessage message, object caller)
@@ -59,7 +59,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 AppController?.ClientUpdateManager?.CheckForUpdate(payload.ForceUpdate);
 
                 messageResponse = new WSPayloadMessage<ClientUpdateData>(
-                    WSMessageType.ClientUpdate_GetUpdateScanRecord,
+                    WSMessageType.ELSAVEX_CLIENT_UPDATE_DATA,
                     AppController?.ClientUpdateManager?.UpdateData
                 );
             }

@@ -23,23 +23,23 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_GetBlockedProcHistory_Request, OnGetBlockedProcHistory);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_GetBlockedProcRecord_Request, OnGetBlockedProcRecord);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_ClearBlockedProcHistory, OnClearBlockedProcHistory);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_GetDeceptorScan, OnGetDeceptorScan);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_StartGlobalDeceptorScan, OnStartDeceptorScan);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_AddDeceptorTarget, OnAddDeceptorTarget);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_ClearAddedDeceptorTargets, OnClearAddedDeceptors);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_ClearDeceptorScan, OnClearDeceptorScan);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_FindDeceptorInfo, OnFindDeceptorMessage);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_GetFoundDeceptors, OnGetFoundDeceptorsMessage);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_AddLocalDsoDeceptor, OnAddLocalDsoDeceptor);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_ClearLocalDSOs, OnClearLocalDsoDeceptors);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_ResetAll, OnDeceptorResetAll);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_ShowDeceptorSettings, OnShowDeceptorSettings);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_UpdateDeceptorSettings, OnUpdateDeceptorSettings);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_ShowPublicDeceptorSettings, OnShowPublicDeceptorSettings);
-            registrar.MessageSubscribe(WSMessageType.DeceptorDetector_GetViolationsForDeceptorTarget, OnGetDeceptorTargetViolations);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_BLOCKED_PROC_HISTORY_GET, OnGetBlockedProcHistory);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_BLOCKED_PROC_RECORD_GET, OnGetBlockedProcRecord);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_BLOCKED_PROC_HISTORY_CLEAR, OnClearBlockedProcHistory);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_SCAN_GET, OnGetDeceptorScan);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_SCAN_START, OnStartDeceptorScan);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_TARGET_ADD, OnAddDeceptorTarget);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_TARGETS_ADDED_CLEAR, OnClearAddedDeceptors);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_SCAN_CLEAR, OnClearDeceptorScan);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_FIND_DECEPTOR, OnFindDeceptorMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTORS_FOUND_GET, OnGetFoundDeceptorsMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_LOCAL_DSO_DECEPTOR_ADD, OnAddLocalDsoDeceptor);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_LOCAL_DSO_DECEPTORS_CLEAR, OnClearLocalDsoDeceptors);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_DETECTOR_RESET_ALL, OnDeceptorResetAll);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_SETTINGS_SHOW, OnShowDeceptorSettings);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_SETTINGS_UPDATE, OnUpdateDeceptorSettings);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_PUBLIC_SETTINGS_SHOW, OnShowPublicDeceptorSettings);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_TARGET_VIOLATIONS_GET, OnGetDeceptorTargetViolations);
         }
 
         private MessageCallbackResult OnGetBlockedProcHistory(WSMessage message, object caller)
@@ -51,7 +51,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 var blockedProcesses = DeceptorDetector?.BlockedProcesses.GetBlockedProcHistory();
 
                 messageResponse = new WSPayloadMessage<Dictionary<string, List<BlockedProcessRecord>>>(
-                    WSMessageType.DeceptorDetector_GetBlockedProcHistory_Results,
+                    WSMessageType.ELSAVEX_BLOCKED_PROC_HISTORY,
                     blockedProcesses ?? new()
                 );
             }
@@ -78,7 +78,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 var recordHistory = DeceptorDetector?.BlockedProcesses?.GetBlockedProcessRecord(Guid.Parse(payload));
 
                 messageResponse = new WSPayloadMessage<BlockedProcessRecordHistory>(
-                    WSMessageType.DeceptorDetector_GetBlockedProcRecord_Results,
+                    WSMessageType.ELSAVEX_BLOCKED_PROC_RECORD,
                     recordHistory
                 );
             }
@@ -98,7 +98,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 DeceptorDetector?.BlockedProcesses.ClearBlockedProcHistory();
 
                 messageResponse = new WSPayloadMessage<JitDriverBlockedProcsPayload>(
-                    WSMessageType.JitDriverWebsocket_Success,
+                    WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                     new JitDriverBlockedProcsPayload("BlockedProcessHistory has been cleared.", message, DeceptorDetector)
                 );
             }
@@ -120,7 +120,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 var scan = DeceptorDetector?.GetDeceptorScan();
 
                 messageResponse = new WSPayloadMessage<DeceptorScan>(
-                    WSMessageType.DeceptorDetector_GetDeceptorScan_Results,
+                    WSMessageType.ELSAVEX_DECEPTOR_SCAN,
                     scan
                 );
             }
@@ -140,7 +140,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 DeceptorDetector?.StartGlobalDeceptorScan();
 
                 messageResponse = new WSPayloadMessage<JitDriverBlockedProcsPayload>(
-                    WSMessageType.JitDriverWebsocket_Success,
+                    WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                     new JitDriverBlockedProcsPayload("A global DeceptorScan has been started", message, DeceptorDetector)
                 );
             }
@@ -170,7 +170,7 @@ namespace Agent.WebMessaging.MessageHandlers
                     "Deceptor has been added." : "Deceptor was not added, and may already exist in the deceptpor scan)";
 
                 messageResponse = new WSPayloadMessage<JitDriverBlockedProcsPayload>(
-                    WSMessageType.JitDriverWebsocket_Success,
+                    WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                     new JitDriverBlockedProcsPayload(responseText, message, DeceptorDetector)
                 );
             }
@@ -192,7 +192,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 var responseText = "Added DeceptorTargets have been cleared.";
 
                 messageResponse = new WSPayloadMessage<JitDriverBlockedProcsPayload>(
-                    WSMessageType.JitDriverWebsocket_Success,
+                    WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                     new JitDriverBlockedProcsPayload(responseText, message, DeceptorDetector)
                 );
             }
@@ -214,7 +214,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 var responseText = "DeceptorScan results have been cleared.";
 
                 messageResponse = new WSPayloadMessage<JitDriverBlockedProcsPayload>(
-                    WSMessageType.JitDriverWebsocket_Success,
+                    WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                     new JitDriverBlockedProcsPayload(responseText, message, DeceptorDetector)
                 );
             }
@@ -246,7 +246,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 var results = DeceptorDetector!.FindDeceptor(findPayload.LocalFilePathName);
 
                 messageResponse = new WSPayloadMessage<FindDeceptorResults>(
-                    WSMessageType.DeceptorDetector_FindDeceptorInfo_Results,
+                    WSMessageType.ELSAVEX_FIND_DECEPTOR_RESULTS,
                     results
                 );
 
@@ -272,7 +272,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 LogMessageReceived(message);
 
                 messageResponse = new WSPayloadMessage<FoundDeceptors>(
-                    WSMessageType.DeceptorDetector_GetFoundDeceptors_Results,
+                    WSMessageType.ELSAVEX_DECEPTORS_FOUND,
                     DeceptorDetector?.GetFoundDeceptors()
                 );
             }
@@ -301,7 +301,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 var responseText = "Local DsoDeceptor has been added.";
 
                 messageResponse = new WSPayloadMessage<JitDriverBlockedProcsPayload>(
-                    WSMessageType.JitDriverWebsocket_Success,
+                    WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                     new JitDriverBlockedProcsPayload(responseText, message, DeceptorDetector)
                 );
             }
@@ -323,7 +323,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 string responseText = "Local DsoDeceptors have been cleared.";
 
                 messageResponse = new WSPayloadMessage<JitDriverBlockedProcsPayload>(
-                    WSMessageType.JitDriverWebsocket_Success,
+                    WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                     new JitDriverBlockedProcsPayload(responseText, message, DeceptorDetector)
                 );
             }
@@ -345,7 +345,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 string responseText = "All DeceptorDetector settings and scan results have been cleared.";
 
                 messageResponse = new WSPayloadMessage<JitDriverBlockedProcsPayload>(
-                    WSMessageType.JitDriverWebsocket_Success,
+                    WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                     new JitDriverBlockedProcsPayload(responseText, message, DeceptorDetector)
                 );
             }
@@ -479,7 +479,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 else
                 {
                     messageResponse = new WSPayloadMessage<DeceptorTargetViolations>(
-                        WSMessageType.DeceptorDetector_GetViolationsForDeceptorTarget_Results,
+                        WSMessageType.ELSAVEX_DECEPTOR_TARGET_VIOLATIONS,
                         violations
                     );
                 }

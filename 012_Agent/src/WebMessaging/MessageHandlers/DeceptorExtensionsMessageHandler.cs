@@ -26,10 +26,10 @@ internal class DeceptorExtensionsMessageHandler : ElsavexAgentMessageHandler
     }
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-        registrar.MessageSubscribe(WSMessageType.GET_DECEPTOR_EXTENSIONS, OnGetDeceptorExtensions);
-        registrar.MessageSubscribe(WSMessageType.UPDATE_DECEPTOR_EXTENSIONS, OnUpdateDeceptorExtensions);
-        registrar.MessageSubscribe(WSMessageType.ADD_LOCAL_DECEPTOR_EXTENSION, OnAddLocalDeceptorExtension);
-        registrar.MessageSubscribe(WSMessageType.CLEAR_LOCAL_DECEPTOR_EXTENSIONS, OnClearLocalDeceptorExtensions);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS_GET, OnGetDeceptorExtensions);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS_UPDATE, OnUpdateDeceptorExtensions);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS_LOCAL_ADD, OnAddLocalDeceptorExtension);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS_LOCAL_CLEAR, OnClearLocalDeceptorExtensions);
 
     }
     MessageCallbackResult OnGetDeceptorExtensions(WSMessage message, object? context)
@@ -41,7 +41,7 @@ internal class DeceptorExtensionsMessageHandler : ElsavexAgentMessageHandler
             LogMessageReceived("DeceptorDetectorMessageHandler", message);
             // If DeceptorDetector is null the payload is null and a SEND_DECEPTOR_EXTENSIONS
             // message still goes back, just without a list.
-            response = new WSPayloadMessage<List<DeceptorExtensionScanItem>>(WSMessageType.SEND_DECEPTOR_EXTENSIONS, DeceptorDetector?.DeceptorExtensions.BrowserExtensions);
+            response = new WSPayloadMessage<List<DeceptorExtensionScanItem>>(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS, DeceptorDetector?.DeceptorExtensions.BrowserExtensions);
         }
         catch (Exception e)
         {

@@ -18,7 +18,7 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.DNS_SERVICE_STATE_GET, OnDnsServiceStateGet);
+            registrar.MessageSubscribe(WSMessageType.DNSSERVICE_STATE, OnDnsServiceStateGet);
         }
         MessageCallbackResult OnDnsServiceStateGet(WSMessage message, object? context)
         {

@@ -18,8 +18,8 @@ internal class ElsavexExtensionsMessageHandler : ElsavexAgentMessageHandler
 
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-        registrar.MessageSubscribe(WSMessageType.GetElsavexExtensionInstallStatus, OnGetExtensionInstallStatus);
-        registrar.MessageSubscribe(WSMessageType.InstallElsavexExtensions, OnInstallElsavexExtensions);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_EXTENSIONS_INSTALL_STATUS_GET, OnGetExtensionInstallStatus);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_EXTENSIONS_INSTALL, OnInstallElsavexExtensions);
     }
 
     private MessageCallbackResult OnGetExtensionInstallStatus(WSMessage message, object arg2)
@@ -30,7 +30,7 @@ internal class ElsavexExtensionsMessageHandler : ElsavexAgentMessageHandler
             LogMessageReceived(message);
 
             response = new WSPayloadMessage<ElsavexExtensionInstallInfo>(
-                WSMessageType.ElsavexExtensionInstallStatus,
+                WSMessageType.ELSAVEX_EXTENSIONS_INSTALL_STATUS,
                 AppController.ElsavexExtensionManager.GetElsavexExtensionInstallInfo());
         }
         catch (Exception e)
@@ -66,7 +66,7 @@ internal class ElsavexExtensionsMessageHandler : ElsavexAgentMessageHandler
                 }
 
                 response = new WSPayloadMessage<ElsavexExtensionInstallInfo>(
-                    WSMessageType.ElsavexExtensionInstallStatus,
+                    WSMessageType.ELSAVEX_EXTENSIONS_INSTALL_STATUS,
                     AppController.ElsavexExtensionManager.GetElsavexExtensionInstallInfo());
 
             }

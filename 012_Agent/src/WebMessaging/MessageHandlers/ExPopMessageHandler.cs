@@ -32,7 +32,7 @@ namespace Agent.WebMessaging.MessageHandlers
         {
             registrar.MessageSubscribe(WSMessageType.ELSAVEX_EXPOPUP_SHOW, OnShowExPopUp);
 
-            registrar.MessageSubscribe(WSMessageType.POPUP_BUTTON_EVENT, OnExPopUpButtonEvent);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_EXPOPUP_BUTTON_PRESSED, OnExPopUpButtonEvent);
 
             registrar.MessageSubscribe(WSMessageType.ELSAVEX_EXPOPUP_CLOSED, OnExPopUpClosedEvent);
 
@@ -136,7 +136,7 @@ namespace Agent.WebMessaging.MessageHandlers
 
                     // Errors show up as ERROR responses rather than exceptions, so they are looked
                     // for and logged here.
-                    if(responses.Any(r => r?.MessageType == WSMessageType.ERROR))
+                    if(responses.Any(r => r?.MessageType == WSMessageType.WEB_SOCKET_ERROR))
                     {
                         Logger.LogError(this, $"{nameof(ExPopMessageHandler)}::{nameof(OnWSMessageContext)} - Processing the WS message context resulted in some errors. Context: {payload.ContextData}");
                     }

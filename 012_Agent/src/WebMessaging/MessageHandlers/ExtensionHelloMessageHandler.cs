@@ -21,9 +21,9 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.EXTENSION_HELLO_REQUEST, OnExtensionHelloMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_EXTENSION_HELLO, OnExtensionHelloMessage);
             // Both messages share one handler; only the message type tells hello from gone.
-            registrar.MessageSubscribe(WSMessageType.EXTENSION_GONE_REQUEST, OnExtensionHelloMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_EXTENSION_GOODBYE, OnExtensionHelloMessage);
         }
 
         MessageCallbackResult OnExtensionHelloMessage(WSMessage message, object? caller)
@@ -44,7 +44,7 @@ namespace Agent.WebMessaging.MessageHandlers
                     Logger.LogInfo(this, $"{message.MessageType} payload: {JsonConvert.SerializeObject(payload, Formatting.Indented)}");
                     // A hello marks the extension installed; a gone message marks it not installed
                     // but still overwrites the stored details.
-                    SetExtensionReg(message.MessageType == WSMessageType.EXTENSION_HELLO_REQUEST, payload);
+                    SetExtensionReg(message.MessageType == WSMessageType.ELSAVEX_EXTENSION_HELLO, payload);
                 }
             }
             catch (Exception e)

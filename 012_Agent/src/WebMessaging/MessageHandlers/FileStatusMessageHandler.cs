@@ -18,7 +18,7 @@ internal class FileStatusMessageHandler : ElsavexAgentMessageHandler
     }
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-        registrar.MessageSubscribe(WSMessageType.GET_FILE_STATUS, OnGetFileStatus);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_FILE_STATUS_GET, OnGetFileStatus);
     }
     MessageCallbackResult OnGetFileStatus(WSMessage message, object? arg2)
     {

@@ -22,21 +22,21 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
 
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-        registrar.MessageSubscribe(WSMessageType.EnableJitDriverBlockedProcs, OnJitDriverEnableBlockedProcs);
-        registrar.MessageSubscribe(WSMessageType.DisableJitDriverBlockedProcs, OnJitDriverEnableBlockedProcs);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_ENABLE_BLOCKED_PROCS, OnJitDriverEnableBlockedProcs);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_DISABLE_BLOCKED_PROCS, OnJitDriverEnableBlockedProcs);
 
-        registrar.MessageSubscribe(WSMessageType.GetJitDriverState, OnJitDriverGetDriverState);
-        registrar.MessageSubscribe(WSMessageType.GetJitDriverBlockedProcs, OnJitDriverGetBlockedProcs);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_GET_DRIVER_STATE, OnJitDriverGetDriverState);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_GET_BLOCKED_PROCS, OnJitDriverGetBlockedProcs);
 
-        registrar.MessageSubscribe(WSMessageType.AddJitDriverBlockedProc, OnJitDriverBlockedProcMessage);
-        registrar.MessageSubscribe(WSMessageType.AddJitDriverAllowedProc, OnJitDriverBlockedProcMessage);
-        registrar.MessageSubscribe(WSMessageType.AddJitDriverBlockedCert, OnJitDriverBlockedProcMessage);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_ADD_BLOCKED_PROC, OnJitDriverBlockedProcMessage);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_ADD_ALLOWED_PROC, OnJitDriverBlockedProcMessage);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_BLOCK_PROC_CERT, OnJitDriverBlockedProcMessage);
 
-        registrar.MessageSubscribe(WSMessageType.RemoveJitDriverAllowedProc, OnJitDriverRemoveBlockedProc);
-        registrar.MessageSubscribe(WSMessageType.RemoveJitDriverBlockedProc, OnJitDriverRemoveBlockedProc);
-        registrar.MessageSubscribe(WSMessageType.RemoveJitDriverBlockedCert, OnJitDriverRemoveBlockedProc);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_REMOVE_ALLOWED_PROC, OnJitDriverRemoveBlockedProc);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_REMOVE_BLOCKED_PROC, OnJitDriverRemoveBlockedProc);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_REMOVE_BLOCKED_PROC_CERT, OnJitDriverRemoveBlockedProc);
 
-        registrar.MessageSubscribe(WSMessageType.ClearJitBlockedProcs, OnClearBlockedProcsMessage);
+        registrar.MessageSubscribe(WSMessageType.JIT_DRIVER_CLEAR_BLOCKED_PROCS, OnClearBlockedProcsMessage);
     }
 
     private MessageCallbackResult OnJitDriverEnableBlockedProcs(WSMessage message, object caller)
@@ -49,12 +49,12 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
             string responseMsg = "";
             switch (message.MessageType)
             {
-                case WSMessageType.EnableJitDriverBlockedProcs:
+                case WSMessageType.JIT_DRIVER_ENABLE_BLOCKED_PROCS:
                     DeceptorDetector?.BlockedProcesses.EnableBlockedProcs(true);
                     responseMsg = "Blocked Processes have been enabled.";
                     break;
 
-                case WSMessageType.DisableJitDriverBlockedProcs:
+                case WSMessageType.JIT_DRIVER_DISABLE_BLOCKED_PROCS:
                     DeceptorDetector?.BlockedProcesses.DisableBlockedProcs(false);
                     responseMsg = "Blocked Processes have been disabled.";
                     break;
@@ -67,7 +67,7 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
                 ServiceState = JitDriverServiceConrol.GetServiceStatus().ToString(),
             };
 
-            response = new WSPayloadMessage<object>(WSMessageType.JitDriverInfo, info);
+            response = new WSPayloadMessage<object>(WSMessageType.JIT_DRIVER_STATE, info);
         }
         catch (Exception e)
         {
@@ -90,7 +90,7 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
                 ServiceState = JitDriverServiceConrol.GetServiceStatus().ToString(),
             };
 
-            response = new WSPayloadMessage<object>(WSMessageType.JitDriverInfo, info);
+            response = new WSPayloadMessage<object>(WSMessageType.JIT_DRIVER_STATE, info);
         }
         catch (Exception e)
         {
@@ -106,7 +106,7 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
         try
         {
             LogMessageReceived(message);
-            response = new WSPayloadMessage<JitDriverBlockedProcsPayload>(WSMessageType.JitDriverBlockedProcsInfo,
+            response = new WSPayloadMessage<JitDriverBlockedProcsPayload>(WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                 new JitDriverBlockedProcsPayload(string.Empty, message, DeceptorDetector));
         }
         catch (Exception e)
@@ -134,20 +134,20 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
                 string responseMsg = null;
                 switch (message.MessageType)
                 {
-                    case WSMessageType.AddJitDriverBlockedProc:
+                    case WSMessageType.JIT_DRIVER_ADD_BLOCKED_PROC:
                         {
                             DeceptorDetector?.BlockedProcesses?.BlockProcess(payload.FilePathName, payload.Tag);
                             responseMsg = "The process at '" + payload.FilePathName + "' is now blocked.";
                             break;
                         }
 
-                    case WSMessageType.AddJitDriverAllowedProc:
+                    case WSMessageType.JIT_DRIVER_ADD_ALLOWED_PROC:
                         {
                             DeceptorDetector?.BlockedProcesses?.AllowProcess(payload.FilePathName, payload.Tag);
                             responseMsg = "The process at '" + payload.FilePathName + "' is now white listed.";
                             break;
                         }
-                    case WSMessageType.AddJitDriverBlockedCert:
+                    case WSMessageType.JIT_DRIVER_BLOCK_PROC_CERT:
                         {
                             var thumbprint = DeceptorDetector?.BlockedProcesses?.BlockProcessCert(payload.FilePathName, payload.Tag);
                             responseMsg = $"The certificate for process '{payload.FilePathName}' is now blocked. Certificate thumbprint: '{thumbprint}'";
@@ -156,7 +156,7 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
                 }
 
                 response =
-                    new WSPayloadMessage<JitDriverBlockedProcsPayload>(WSMessageType.JitDriverBlockedProcsInfo, new(responseMsg, message, DeceptorDetector));
+                    new WSPayloadMessage<JitDriverBlockedProcsPayload>(WSMessageType.JIT_DRIVER_BLOCKED_PROCS, new(responseMsg, message, DeceptorDetector));
             }
         }
         catch (Exception e)
@@ -184,7 +184,7 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
                 string responseMsg = null;
                 switch (message.MessageType)
                 {
-                    case WSMessageType.RemoveJitDriverAllowedProc:
+                    case WSMessageType.JIT_DRIVER_REMOVE_ALLOWED_PROC:
                         {
                             var removed = DeceptorDetector.BlockedProcesses.RemoveAllowedProcess(payload);
 
@@ -199,7 +199,7 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
                             break;
                         }
 
-                    case WSMessageType.RemoveJitDriverBlockedProc:
+                    case WSMessageType.JIT_DRIVER_REMOVE_BLOCKED_PROC:
                         {
                             var removed = DeceptorDetector.BlockedProcesses.RemoveBlockedProcess(payload);
 
@@ -214,7 +214,7 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
                             break;
                         }
 
-                    case WSMessageType.RemoveJitDriverBlockedCert:
+                    case WSMessageType.JIT_DRIVER_REMOVE_BLOCKED_PROC_CERT:
                         {
                             var removed = DeceptorDetector.BlockedProcesses.RemoveBlockedProcessCert(payload);
 
@@ -232,7 +232,7 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
                 }
 
                 response =
-                    new WSPayloadMessage<JitDriverBlockedProcsPayload>(WSMessageType.JitDriverBlockedProcsInfo, new(responseMsg, message, DeceptorDetector));
+                    new WSPayloadMessage<JitDriverBlockedProcsPayload>(WSMessageType.JIT_DRIVER_BLOCKED_PROCS, new(responseMsg, message, DeceptorDetector));
             }
         }
         catch (Exception e)
@@ -260,7 +260,7 @@ internal class JitDriverMessageHandler : ElsavexAgentMessageHandler
                 DeceptorDetector.BlockedProcesses?.ClearAddedBlockedProcs(payload.ClearBlockedProcs,
                     payload.ClearAllowedProcs, payload.ClearBlockedCerts);
 
-                response = new WSPayloadMessage<JitDriverBlockedProcsPayload>(WSMessageType.JitDriverBlockedProcsInfo,
+                response = new WSPayloadMessage<JitDriverBlockedProcsPayload>(WSMessageType.JIT_DRIVER_BLOCKED_PROCS,
                     new(string.Empty, message, DeceptorDetector));
             }
         }

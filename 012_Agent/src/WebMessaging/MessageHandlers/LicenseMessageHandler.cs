@@ -19,13 +19,13 @@ internal class LicenseMessageHandler : ElsavexAgentMessageHandler
 
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-        registrar.MessageSubscribe(WSMessageType.GetLicenseMessage, OnGetLicenseMessage);
-        registrar.MessageSubscribe(WSMessageType.CheckLicense, OnCheckLicenseMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_LICENSE_GET, OnGetLicenseMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_LICENSE_CHECK, OnCheckLicenseMessage);
 
-        registrar.MessageSubscribe(WSMessageType.SetDebugLicense, OnSetDebugLicenseMessage);
-        registrar.MessageSubscribe(WSMessageType.ClearDebugLicense, OnClearDebugLicenseMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_LICENSE_DEBUG_SET, OnSetDebugLicenseMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_LICENSE_DEBUG_CLEAR, OnClearDebugLicenseMessage);
 
-        registrar.MessageSubscribe(WSMessageType.GetUserAccount, OnGetUserAccountMessage);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_USERACCOUNT_GET, OnGetUserAccountMessage);
     }
     private MessageCallbackResult OnGetLicenseMessage(WSMessage message, object context)
     {
@@ -34,7 +34,7 @@ internal class LicenseMessageHandler : ElsavexAgentMessageHandler
         {
             LogMessageReceived(nameof(LicenseMessageHandler), message);
 
-            response = new WSPayloadMessage<UserLicense>(WSMessageType.LicenseInfo,
+            response = new WSPayloadMessage<UserLicense>(WSMessageType.ELSAVEX_LICENSE,
                 AppController.LicenseManager?.CurrentLicense);
         }
         catch (Exception e)
@@ -50,7 +50,7 @@ internal class LicenseMessageHandler : ElsavexAgentMessageHandler
         {
             LogMessageReceived(nameof(LicenseMessageHandler), message);
 
-            response = new WSPayloadMessage<UserAccount>(WSMessageType.UserAccountInfo,
+            response = new WSPayloadMessage<UserAccount>(WSMessageType.ELSAVEX_USERACCOUNT,
                 AppController.LicenseManager?.CurrentUserAccount);
         }
         catch (Exception e)

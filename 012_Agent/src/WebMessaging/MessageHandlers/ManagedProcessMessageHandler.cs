@@ -20,11 +20,11 @@ internal class ManagedProcessMessageHandler : ElsavexAgentMessageHandler
 
     protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
     {
-        registrar.MessageSubscribe(WSMessageType.GetManagedProcesses, OnGetManagedProcesses);
-        registrar.MessageSubscribe(WSMessageType.KillManagedProcess, OnKillManagedProcesses);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_MANAGED_PROCESSES_GET, OnGetManagedProcesses);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_MANAGED_PROCESS_KILL, OnKillManagedProcesses);
 
-        registrar.MessageSubscribe(WSMessageType.KillRemoteControlSoftware, OnKillRemoteControlSoftware);
-        registrar.MessageSubscribe(WSMessageType.GetRemoteControlSoftware, OnGetRemoteControlSoftware);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_REMOTE_CONTROL_SOFTWARE_KILL, OnKillRemoteControlSoftware);
+        registrar.MessageSubscribe(WSMessageType.ELSAVEX_REMOTE_CONTROL_SOFTWARE_GET, OnGetRemoteControlSoftware);
     }
 
     private MessageCallbackResult OnGetRemoteControlSoftware(WSMessage message, object context)
@@ -33,7 +33,7 @@ internal class ManagedProcessMessageHandler : ElsavexAgentMessageHandler
         try
         {
             LogMessageReceived(message);
-            response = new WSPayloadMessage<ManagedProcessState>(WSMessageType.RemoteControlSoftwareInfo,
+            response = new WSPayloadMessage<ManagedProcessState>(WSMessageType.ELSAVEX_REMOTE_CONTROL_SOFTWARE,
                 AppController.ManagedProcesses?.GetManagedProcessType(AOSoftwareTypeFlag.RemoteControl));
         }
         catch (Exception e)
@@ -139,7 +139,7 @@ internal class ManagedProcessMessageHandler : ElsavexAgentMessageHandler
         try
         {
             LogMessageReceived(message);
-            response = new WSPayloadMessage<ManagedProcessState>(WSMessageType.ManagedProcessesInfo,
+            response = new WSPayloadMessage<ManagedProcessState>(WSMessageType.ELSAVEX_MANAGED_PROCESSES,
                 AppController.ManagedProcesses?.GetManagedProcesses());
         }
         catch (Exception e)

@@ -17,7 +17,7 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(LanraVik.One.MessageLib.Messaging.IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(LanraVik.One.MessageLib.Messaging.WSMessageType.GetInternetStatus, OnGetInternetStatus);
+            registrar.MessageSubscribe(LanraVik.One.MessageLib.Messaging.WSMessageType.ELSAVEX_INTERNET_STATUS_GET, OnGetInternetStatus);
         }
 
         public LanraVik.One.MessageLib.Messaging.MessageCallbackResult OnGetInternetStatus(LanraVik.One.MessageLib.Messaging.WSMessage? message, object? context)
@@ -30,7 +30,7 @@ namespace Agent.WebMessaging.MessageHandlers
 
                 // If the controller or its network monitor is null, the reply still goes out,
                 // carrying a null status.
-                res = new LanraVik.One.MessageLib.Messaging.WSPayloadMessage<Torvabex.Client.Common.Network.AgentNetworkStatus?>(LanraVik.One.MessageLib.Messaging.WSMessageType.NetInternetStatus, AppController?.NetworkMonitor?.AgentNetworkStatus);
+                res = new LanraVik.One.MessageLib.Messaging.WSPayloadMessage<Torvabex.Client.Common.Network.AgentNetworkStatus?>(LanraVik.One.MessageLib.Messaging.WSMessageType.ELSAVEX_INTERNET_STATUS, AppController?.NetworkMonitor?.AgentNetworkStatus);
 
             }
             catch (Exception ex)

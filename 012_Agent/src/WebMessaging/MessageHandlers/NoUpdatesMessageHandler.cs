@@ -15,7 +15,7 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(LanraVik.One.MessageLib.Messaging.IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(LanraVik.One.MessageLib.Messaging.WSMessageType.SetNoUpdates, OnSetNoUpdates);
+            registrar.MessageSubscribe(LanraVik.One.MessageLib.Messaging.WSMessageType.ELSAVEX_SET_NO_UPDATES, OnSetNoUpdates);
         }
 
         public LanraVik.One.MessageLib.Messaging.MessageCallbackResult OnSetNoUpdates(LanraVik.One.MessageLib.Messaging.WSMessage? message, object? context)

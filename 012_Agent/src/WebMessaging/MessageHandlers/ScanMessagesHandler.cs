@@ -24,15 +24,15 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.UpdateSystemInfoScanDocument, OnUpdateSystemInfoScan);
-            registrar.MessageSubscribe(WSMessageType.StartAllSoftwareScans, OnStartAllSoftwareScans);
-            registrar.MessageSubscribe(WSMessageType.GetSoftwareScans, OnShowSoftwareScan);
-            registrar.MessageSubscribe(WSMessageType.StartFileCleanUpScan, OnStartFileCleanUpScan);
-            registrar.MessageSubscribe(WSMessageType.GetFileCleanUpScanRemovalResults, OnGetFileCleanUpResults);
-            registrar.MessageSubscribe(WSMessageType.GetFileCleanUpScanDetail, OnGetFileCleanUpDetails);
-            registrar.MessageSubscribe(WSMessageType.GetFileCleanUpScan, OnGetFileCleanUpScan);
-            registrar.MessageSubscribe(WSMessageType.GetOpenApps, OnGetFileCleanUpOpenApps);
-            registrar.MessageSubscribe(WSMessageType.StartFileCleanUpDeletion, OnDeleteCleanUpFiles);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_SYSTEM_INFO_SCAN_UPDATE, OnUpdateSystemInfoScan);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_SOFTWARE_SCAN_START_ALL, OnStartAllSoftwareScans);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_SOFTWARE_SCAN_SHOW, OnShowSoftwareScan);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_START, OnStartFileCleanUpScan);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_FILE_CLEANUP_RESULTS_GET, OnGetFileCleanUpResults);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_FILE_CLEANUP_DETAILS_GET, OnGetFileCleanUpDetails);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_GET, OnGetFileCleanUpScan);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_FILE_CLEANUP_OPEN_APPS_GET, OnGetFileCleanUpOpenApps);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE, OnDeleteCleanUpFiles);
         }
 
         private MessageCallbackResult OnUpdateSystemInfoScan(WSMessage message, object? arg2)
@@ -137,7 +137,7 @@ namespace Agent.WebMessaging.MessageHandlers
             {
                 // The payload is null when the controller or scan manager is missing, and the
                 // reply is still sent.
-                response = new WSPayloadMessage<IFileCleanUpScanDocument>(WSMessageType.FileCleanUpScan)
+                response = new WSPayloadMessage<IFileCleanUpScanDocument>(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN)
                 {
                     Payload = AppController?.ScanMan?.FileCleanUpScanDocument
                 };
@@ -157,7 +157,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 // Converts the raw scan details into a summary before replying. The input may be
                 // null when the scan manager is missing.
                 var details = CleanUpFileSummaryResults.GetCleanUpFileSummaryResults(AppController?.ScanMan?.GetFileCleanUpDetails());
-                response = new WSPayloadMessage<CleanUpFileSummaryResults>(WSMessageType.FileCleanUpScanDetail)
+                response = new WSPayloadMessage<CleanUpFileSummaryResults>(WSMessageType.ELSAVEX_FILE_CLEANUP_DETAILS)
                 {
                     Payload = details
                 };
@@ -174,7 +174,7 @@ namespace Agent.WebMessaging.MessageHandlers
             WSMessage? response = null;
             try
             {
-                response = new WSPayloadMessage<FileCleanUpRemovalResults>(WSMessageType.GetFileCleanUpScanRemovalResults)
+                response = new WSPayloadMessage<FileCleanUpRemovalResults>(WSMessageType.ELSAVEX_FILE_CLEANUP_RESULTS)
                 {
                     Payload = AppController?.ScanMan?.GetFileCleanUpRemovalResults()
                 };
@@ -194,7 +194,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 // Reports the browsers currently running, which the interface can show before
                 // files are deleted.
                 var results = BrowserExtensionScanner.GetActiveBrowsers();
-                response = new WSPayloadMessage<List<OpenAppInfo>>(WSMessageType.OpenApps)
+                response = new WSPayloadMessage<List<OpenAppInfo>>(WSMessageType.ELSAVEX_FILE_CLEANUP_OPEN_APPS)
                 {
                     Payload = results
                 };

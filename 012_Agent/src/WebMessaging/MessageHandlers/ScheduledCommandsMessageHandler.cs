@@ -20,10 +20,10 @@ namespace Agent.WebMessaging.MessageHandlers
         
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.GetServiceCommands, OnGetServiceCommandsEnum);
-            registrar.MessageSubscribe(WSMessageType.AddScheduledCommand, OnAddScheduledCommand);
-            registrar.MessageSubscribe(WSMessageType.RemoveAllScheduledCommands, OnClearScheduledCommands);
-            registrar.MessageSubscribe(WSMessageType.GetScheduledCommands, OnGetScheduledCommands);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_SERVICE_COMMANDS_ENUM_GET, OnGetServiceCommandsEnum);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_SCHEDULED_COMMANDS_ADD, OnAddScheduledCommand);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_SCHEDULED_COMMANDS_CLEAR, OnClearScheduledCommands);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_SCHEDULED_COMMANDS_GET, OnGetScheduledCommands);
         }
 
         private MessageCallbackResult OnGetServiceCommandsEnum(WSMessage message, object? context)
@@ -33,7 +33,7 @@ namespace Agent.WebMessaging.MessageHandlers
             {
                 // Sends the names of the ServiceCommandId values so the interface can offer valid
                 // command ids.
-                res = new WSPayloadMessage<Object>(WSMessageType.ServiceCommands, this.GetEnumNames<ServiceCommandId>());
+                res = new WSPayloadMessage<Object>(WSMessageType.ELSAVEX_SERVICE_COMMANDS_ENUM, this.GetEnumNames<ServiceCommandId>());
             }
             catch (Exception ex)
             {
@@ -76,7 +76,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 // scheduler holds when it is serialized.
                 var cmds = AppController.ScheduledTasks.ScheduledCommands;
 
-                res = new WSPayloadMessage<Object>(WSMessageType.ScheduledCommands, cmds);
+                res = new WSPayloadMessage<Object>(WSMessageType.ELSAVEX_SCHEDULED_COMMANDS, cmds);
             }
             catch (Exception ex)
             {

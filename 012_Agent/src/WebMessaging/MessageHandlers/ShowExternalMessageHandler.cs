@@ -24,12 +24,12 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.RequestBrowser, OnRequestBrowserMessage);
-            registrar.MessageSubscribe(WSMessageType.ShowUI, OnShowUI);
-            registrar.MessageSubscribe(WSMessageType.OpenRecycleBin, OnOpenRecycleBin);
-            registrar.MessageSubscribe(WSMessageType.ShowDiagnostics, OnShowDiagnostics);
-            registrar.MessageSubscribe(WSMessageType.SplashShown, OnSplashShown);
-            registrar.MessageSubscribe(WSMessageType.SplashClosed, OnSplashClosed);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_REQUEST_BROWSER, OnRequestBrowserMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_AGENT_SHOWUI, OnShowUI);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_OPEN_RECYCLE_BIN, OnOpenRecycleBin);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_DIAGNOSTICS_SHOW, OnShowDiagnostics);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_SPLASH_SHOWN, OnSplashShown);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_SPLASH_CLOSED, OnSplashClosed);
         }
 
         private MessageCallbackResult OnOpenRecycleBin(WSMessage message, object? arg2)
@@ -47,7 +47,7 @@ namespace Agent.WebMessaging.MessageHandlers
                     {
                         // If the user agent proxy is null, this awaits a null task and throws. The
                         // catch below logs that exception.
-                        await UserAgentProxy?.SendMessageAsync(new WSMessage(WSMessageType.UserAgentOpenRecycleBin), true)!;
+                        await UserAgentProxy?.SendMessageAsync(new WSMessage(WSMessageType.USER_AGENT_OPEN_RECYCLE_BIN), true)!;
                     }
                     catch (Exception ex)
                     {

@@ -35,13 +35,13 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdEmptyWorkingSet, OnEmptyWorkingSet);
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdGCCollect, OnGCCollect);
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdPinchMemoryMessage, OnPinchMemoryMessage);
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdGetPortRanges, OnGetPortRanges);
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdGetWSStreamCacheInfo, OnGetStreamCacheInfo);
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdUpdateSMMData, OnUpdateGeoData);
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdGetSMMData, OnGetGeoData);
+            registrar.MessageSubscribe(WSMessageType.EMPTY_WORKING_SET, OnEmptyWorkingSet);
+            registrar.MessageSubscribe(WSMessageType.GC_COLLECT, OnGCCollect);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_MEMORY_MISER_PINCH, OnPinchMemoryMessage);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_PORT_RANGES_GET, OnGetPortRanges);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_STREAM_CACHE_INFO_GET, OnGetStreamCacheInfo);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_GEO_DATA_UPDATE, OnUpdateGeoData);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_GEO_DATA_GET, OnGetGeoData);
         }
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace Agent.WebMessaging.MessageHandlers
                     // On success the reply echoes the name as it was received, so it is blank when
                     // the payload had none.
                     responseMessage = new WSPayloadMessage<string>(
-                        WSMessageType.ElsavexCmdOperationComplete,
+                        WSMessageType.STANDARD_STRING_RESPONSE,
                         $"EmptyWorkingSet() has been called on {processName}");
                 }
             }
@@ -106,7 +106,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 GC.WaitForPendingFinalizers();
 
                 responseMessage = new WSPayloadMessage<string>(
-                    WSMessageType.ElsavexCmdOperationComplete,
+                    WSMessageType.STANDARD_STRING_RESPONSE,
                     "GC.Collect() has been called");
             }
             catch (Exception ex)
@@ -172,7 +172,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 };
 
                 responseMessage = new WSPayloadMessage<object>(
-                    WSMessageType.ElsavexMessageGetPortRangesResponse,
+                    WSMessageType.ELSAVEX_PORT_RANGES,
                     data);
             }
             catch (Exception ex)
@@ -192,7 +192,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 LogMessageReceived(message);
 
                 responseMessage = new WSPayloadMessage<StreamCacheInfo>(
-                    WSMessageType.ElsavexCmdResponseWSStreamCacheInfo,
+                    WSMessageType.ELSAVEX_STREAM_CACHE_INFO,
                     WsSocketLib.GetStreamCacheInfo());
             }
             catch (Exception ex)
@@ -234,7 +234,7 @@ namespace Agent.WebMessaging.MessageHandlers
 
                 // Returns whatever GeoData currently holds. This may be stale or unset if no
                 // update has finished yet.
-                responseMessage = new WSPayloadMessage<Torvabex.Client.Scans.Model.GeoData>(WSMessageType.ElsavexMessageGetSMMDataResponse,
+                responseMessage = new WSPayloadMessage<Torvabex.Client.Scans.Model.GeoData>(WSMessageType.ELSAVEX_GEO_DATA,
                     AppController.NetworkMonitor.GeoData);
             }
             catch (Exception ex)

@@ -24,9 +24,9 @@ namespace Agent.WebMessaging.MessageHandlers
 
         protected override void MessageSubscribe(IMessageHandlerRegistrar registrar)
         {
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdGetUserSettings, OnGetUserSettings);
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdRefreshUserSettings, OnRefreshUserSettings);
-            registrar.MessageSubscribe(WSMessageType.ElsavexCmdUpdateUserSettings, OnUpdateUserSettings);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_USER_SETTINGS_GET, OnGetUserSettings);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_USER_SETTINGS_REFRESH, OnRefreshUserSettings);
+            registrar.MessageSubscribe(WSMessageType.ELSAVEX_USER_SETTINGS_UPDATE, OnUpdateUserSettings);
         }
 
         private MessageCallbackResult OnGetUserSettings(WSMessage message, object context)
@@ -40,7 +40,7 @@ namespace Agent.WebMessaging.MessageHandlers
                 // The null-conditional chain means a manager or container that is not ready yet
                 // produces a response with a null payload instead of an error.
                 responseMessage = new WSPayloadMessage<UserSettings>(
-                    WSMessageType.ElsavexMessageGetUserSettingsResponse,
+                    WSMessageType.ELSAVEX_USER_SETTINGS,
                     AppController.UserSettingsManager?.UserSettingsContainer?.CurrentSettings);
             }
             catch (Exception ex)

@@ -14,7 +14,7 @@ namespace Agent.WebMessaging.Messages
 			WSMessage.AddFactory<GetAppSettings>();
 		}
 
-		public GetAppSettings() : base(WSMessageType.GetAppSettings) { }
+		public GetAppSettings() : base(WSMessageType.ELSAVEX_APP_SETTINGS_GET) { }
 	}
 
 	public class ShowAppSettings : WSMessage
@@ -24,7 +24,7 @@ namespace Agent.WebMessaging.Messages
 			WSMessage.AddFactory<ShowAppSettings>();
 		}
 
-		public ShowAppSettings() : base(WSMessageType.ShowAppSettings) { }
+		public ShowAppSettings() : base(WSMessageType.ELSAVEX_APP_SETTINGS_SHOW) { }
 	}
 
 	public class RefreshAppSettings : WSMessage
@@ -34,7 +34,7 @@ namespace Agent.WebMessaging.Messages
             WSMessage.AddFactory<RefreshAppSettings>();
 		}
 
-        public RefreshAppSettings() : base(WSMessageType.RefreshAppSettings) { }
+        public RefreshAppSettings() : base(WSMessageType.ELSAVEX_APP_SETTINGS_REFRESH) { }
     }
 
     public class ClientUpdateMessage : WSPayloadMessage<ClientUpdateMessagePayload>
@@ -44,9 +44,9 @@ namespace Agent.WebMessaging.Messages
 			WSMessage.AddFactory<ClientUpdateMessage>();
 		}
 
-		public ClientUpdateMessage() : base(WSMessageType.ClientUpdate) { }
+		public ClientUpdateMessage() : base(WSMessageType.ELSAVEX_CHECK_FOR_UPDATE) { }
 
-        public ClientUpdateMessage(ClientUpdateMessagePayload payload) : base(WSMessageType.ClientUpdate, payload) { }
+        public ClientUpdateMessage(ClientUpdateMessagePayload payload) : base(WSMessageType.ELSAVEX_CHECK_FOR_UPDATE, payload) { }
 	}
 
     /// <summary>

@@ -21,75 +21,75 @@ namespace Agent.WebMessaging.Messages
 	{
 		static GetDeceptorScanMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetDeceptorScan, FromJSON<GetDeceptorScanMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_DECEPTOR_SCAN_GET, FromJSON<GetDeceptorScanMessage>);
 		}
 
-		public GetDeceptorScanMessage() : base(WSMessageType.GetDeceptorScan) { }
+		public GetDeceptorScanMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_SCAN_GET) { }
 	}
 
 	public class StartDeceptorScanMessage : WSMessage
 	{
 		static StartDeceptorScanMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.StartDeceptorScan, FromJSON<StartDeceptorScanMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_DECEPTOR_SCAN_START, FromJSON<StartDeceptorScanMessage>);
 		}
 
-		public StartDeceptorScanMessage() : base(WSMessageType.StartDeceptorScan) { }
+		public StartDeceptorScanMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_SCAN_START) { }
 	}
 
 	public class AddDeceptorTargetMessage : WSPayloadMessage<JitDriverBlockProcPayload>
 	{
 		static AddDeceptorTargetMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.AddDeceptorTarget, FromJSON<AddDeceptorTargetMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_DECEPTOR_TARGET_ADD, FromJSON<AddDeceptorTargetMessage>);
 		}
 		/// <summary>
 		/// The payload is created so an empty message still serializes a full template for the test
 		/// harness.
 		/// </summary>
-		public AddDeceptorTargetMessage() : base(WSMessageType.AddDeceptorTarget) { Payload = new JitDriverBlockProcPayload(); }
+		public AddDeceptorTargetMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_TARGET_ADD) { Payload = new JitDriverBlockProcPayload(); }
 	}
 
 	public class ClearAddedDeceptorMessage : WSMessage
 	{
 		static ClearAddedDeceptorMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ClearAddedDeceptor, FromJSON<ClearAddedDeceptorMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_DECEPTOR_TARGETS_ADDED_CLEAR, FromJSON<ClearAddedDeceptorMessage>);
 		}
-		public ClearAddedDeceptorMessage() : base(WSMessageType.ClearAddedDeceptor) { }
+		public ClearAddedDeceptorMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_TARGETS_ADDED_CLEAR) { }
 	}
 
 	public class AddLocalDsoDeceptorTargetMessage : WSPayloadMessage<JitDriverBlockProcPayload>
 	{
 		static AddLocalDsoDeceptorTargetMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.AddLocalDsoDeceptor, FromJSON<AddLocalDsoDeceptorTargetMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_LOCAL_DSO_DECEPTOR_ADD, FromJSON<AddLocalDsoDeceptorTargetMessage>);
 		}
 
-		public AddLocalDsoDeceptorTargetMessage() : base(WSMessageType.AddLocalDsoDeceptor) { Payload = new JitDriverBlockProcPayload(); }
+		public AddLocalDsoDeceptorTargetMessage() : base(WSMessageType.ELSAVEX_LOCAL_DSO_DECEPTOR_ADD) { Payload = new JitDriverBlockProcPayload(); }
 	}
 
 	public class ClearLocalDsoDeceptorMessage : WSMessage
 	{
 		static ClearLocalDsoDeceptorMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ClearLocalDsoDeceptor, FromJSON<ClearLocalDsoDeceptorMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_LOCAL_DSO_DECEPTORS_CLEAR, FromJSON<ClearLocalDsoDeceptorMessage>);
 		}
-		public ClearLocalDsoDeceptorMessage() : base(WSMessageType.ClearLocalDsoDeceptor) { }
+		public ClearLocalDsoDeceptorMessage() : base(WSMessageType.ELSAVEX_LOCAL_DSO_DECEPTORS_CLEAR) { }
 	}
 
 	public class ClearDeceptorScanMessage : WSMessage
 	{
 		static ClearDeceptorScanMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ClearDeceptorScan, FromJSON<ClearDeceptorScanMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_DECEPTOR_SCAN_CLEAR, FromJSON<ClearDeceptorScanMessage>);
 		}
 
-		public ClearDeceptorScanMessage() : base(WSMessageType.ClearDeceptorScan) { }
+		public ClearDeceptorScanMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_SCAN_CLEAR) { }
 	}
 
 	/// <summary>
-	/// Carries WSMessageType.GetFoundDeceptors although the class name differs; serialization uses
+	/// Carries WSMessageType.ELSAVEX_DECEPTORS_FOUND_GET although the class name differs; serialization uses
 	/// the enum, not the class name.
 	/// </summary>
 	public class GetFoundDeceptoraMessage : WSMessage
@@ -98,36 +98,36 @@ namespace Agent.WebMessaging.Messages
 		{
 			WSMessage.AddFactory<GetFoundDeceptoraMessage>();
 		}
-		public GetFoundDeceptoraMessage() : base(WSMessageType.GetFoundDeceptors) { }
+		public GetFoundDeceptoraMessage() : base(WSMessageType.ELSAVEX_DECEPTORS_FOUND_GET) { }
 	}
 
 	public class DeceptorDetectorResetAllMessage : WSMessage
 	{
 		static DeceptorDetectorResetAllMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.DeceptorDetectorResetAll, FromJSON<DeceptorDetectorResetAllMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_DECEPTOR_DETECTOR_RESET_ALL, FromJSON<DeceptorDetectorResetAllMessage>);
 		}
-		public DeceptorDetectorResetAllMessage() : base(WSMessageType.DeceptorDetectorResetAll) { }
+		public DeceptorDetectorResetAllMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_DETECTOR_RESET_ALL) { }
 	}
 
 	public class FindDeceptorMessage : WSPayloadMessage<FindDeceptorMessagePayload>
 	{
 		static FindDeceptorMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetDeceptor, FromJSON<FindDeceptorMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_FIND_DECEPTOR, FromJSON<FindDeceptorMessage>);
 		}
-		public FindDeceptorMessage() : base(WSMessageType.GetDeceptor) { Payload = new FindDeceptorMessagePayload(); }
-		public FindDeceptorMessage(FindDeceptorMessagePayload payload) : base(WSMessageType.GetDeceptor, payload) { }
+		public FindDeceptorMessage() : base(WSMessageType.ELSAVEX_FIND_DECEPTOR) { Payload = new FindDeceptorMessagePayload(); }
+		public FindDeceptorMessage(FindDeceptorMessagePayload payload) : base(WSMessageType.ELSAVEX_FIND_DECEPTOR, payload) { }
 	}
 
 	public class GetDeceptorTargetViolationsMessage : WSPayloadMessage<GetDeceptorViolationsMessagePayload>
 	{
 		static GetDeceptorTargetViolationsMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetDeceptorTargetViolations, FromJSON<GetDeceptorTargetViolationsMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_DECEPTOR_TARGET_VIOLATIONS_GET, FromJSON<GetDeceptorTargetViolationsMessage>);
 		}
-		public GetDeceptorTargetViolationsMessage() : base(WSMessageType.GetDeceptorTargetViolations) { Payload = new GetDeceptorViolationsMessagePayload(); }
-		public GetDeceptorTargetViolationsMessage(GetDeceptorViolationsMessagePayload payload) : base(WSMessageType.GetDeceptorTargetViolations, payload) { }
+		public GetDeceptorTargetViolationsMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_TARGET_VIOLATIONS_GET) { Payload = new GetDeceptorViolationsMessagePayload(); }
+		public GetDeceptorTargetViolationsMessage(GetDeceptorViolationsMessagePayload payload) : base(WSMessageType.ELSAVEX_DECEPTOR_TARGET_VIOLATIONS_GET, payload) { }
 	}
 
 	public class ShowDeceptorSettingsMessage : WSMessage
@@ -137,7 +137,7 @@ namespace Agent.WebMessaging.Messages
 			WSMessage.AddFactory<ShowDeceptorSettingsMessage>();
 		}
 
-		public ShowDeceptorSettingsMessage() : base(WSMessageType.ShowDeceptorSettings) { }
+		public ShowDeceptorSettingsMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_SETTINGS_SHOW) { }
 	}
 
 	public class UpdateDeceptorSettingsMessage : WSPayloadMessage<UpdateDeceptorSettingsPayload>
@@ -148,14 +148,14 @@ namespace Agent.WebMessaging.Messages
 		}
 
         /// <summary>
-        /// Uses WSMessageType.PopulateElsavexDeceptorSettings, not a type named after the class.
+        /// Uses WSMessageType.ELSAVEX_DECEPTOR_SETTINGS_UPDATE, not a type named after the class.
         /// </summary>
-        public UpdateDeceptorSettingsMessage() : base(WSMessageType.PopulateElsavexDeceptorSettings) 
+        public UpdateDeceptorSettingsMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_SETTINGS_UPDATE) 
         {
             Payload = new UpdateDeceptorSettingsPayload();
         }
 
-        public UpdateDeceptorSettingsMessage(UpdateDeceptorSettingsPayload payload) : base(WSMessageType.PopulateElsavexDeceptorSettings, payload) { }
+        public UpdateDeceptorSettingsMessage(UpdateDeceptorSettingsPayload payload) : base(WSMessageType.ELSAVEX_DECEPTOR_SETTINGS_UPDATE, payload) { }
     }
 
 
@@ -185,7 +185,7 @@ namespace Agent.WebMessaging.Messages
 			WSMessage.AddFactory<GetDeceptorExtensionsMessage>();
 		}
 
-		public GetDeceptorExtensionsMessage() : base(WSMessageType.GetDeceptorExtensions) { }
+		public GetDeceptorExtensionsMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS_GET) { }
 	}
 
 	public class UpdateDeceptorExtensionsMessage : WSMessage
@@ -195,7 +195,7 @@ namespace Agent.WebMessaging.Messages
 			WSMessage.AddFactory<UpdateDeceptorExtensionsMessage>();
 		}
 
-		public UpdateDeceptorExtensionsMessage() : base(WSMessageType.UpdateDeceptorExtensions) { }
+		public UpdateDeceptorExtensionsMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS_UPDATE) { }
 	}
 
 	/// <summary>
@@ -209,8 +209,8 @@ namespace Agent.WebMessaging.Messages
 			WSMessage.AddFactory<DeceptorExtensionsMessage>();
 		}
 
-		public DeceptorExtensionsMessage() : base(WSMessageType.ListDeceptorExtensions) { Payload = new List<DeceptorExtensionScanItem>(); }
-		public DeceptorExtensionsMessage(List<DeceptorExtensionScanItem> payload) : base(WSMessageType.ListDeceptorExtensions, payload) { }
+		public DeceptorExtensionsMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS) { Payload = new List<DeceptorExtensionScanItem>(); }
+		public DeceptorExtensionsMessage(List<DeceptorExtensionScanItem> payload) : base(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS, payload) { }
 	}
 
 	public class ClearLocalDeceptorExtensionMessage : WSMessage
@@ -219,7 +219,7 @@ namespace Agent.WebMessaging.Messages
 		{
 			WSMessage.AddFactory<ClearLocalDeceptorExtensionMessage>();
 		}
-		public ClearLocalDeceptorExtensionMessage() : base(WSMessageType.ClearLocalDeceptorExtension) { }
+		public ClearLocalDeceptorExtensionMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS_LOCAL_CLEAR) { }
 	}
 
 	public class AddLocalDeceptorExtensionMessage : WSPayloadMessage<AddLocalDeceptorExtensionMessagePayload>
@@ -229,12 +229,12 @@ namespace Agent.WebMessaging.Messages
 			WSMessage.AddFactory<AddLocalDeceptorExtensionMessage>();
 		}
 
-		public AddLocalDeceptorExtensionMessage() : base(WSMessageType.AddLocalDeceptorExtension) 
+		public AddLocalDeceptorExtensionMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS_LOCAL_ADD) 
 		{
 			Payload = new AddLocalDeceptorExtensionMessagePayload();
 		}
 
-		public AddLocalDeceptorExtensionMessage(AddLocalDeceptorExtensionMessagePayload payload) : base(WSMessageType.AddLocalDeceptorExtension, payload) { }
+		public AddLocalDeceptorExtensionMessage(AddLocalDeceptorExtensionMessagePayload payload) : base(WSMessageType.ELSAVEX_DECEPTOR_EXTENSIONS_LOCAL_ADD, payload) { }
 	}
 
 	public class AddLocalDeceptorExtensionMessagePayload
@@ -266,8 +266,8 @@ namespace Agent.WebMessaging.Messages
         /// The payload is not created here, so a message made with this constructor may carry a
         /// null payload.
         /// </summary>
-        public ShowPublicSettingsMessage() : base(WSMessageType.ShowPublicSettings) { }
-        public ShowPublicSettingsMessage(ShowPublicSettingsPayload payload) : base(WSMessageType.ShowPublicSettings, payload) { }
+        public ShowPublicSettingsMessage() : base(WSMessageType.ELSAVEX_DECEPTOR_PUBLIC_SETTINGS_SHOW) { }
+        public ShowPublicSettingsMessage(ShowPublicSettingsPayload payload) : base(WSMessageType.ELSAVEX_DECEPTOR_PUBLIC_SETTINGS_SHOW, payload) { }
     }
 
 

@@ -5,12 +5,12 @@ public class ElsavexExtensionsInstall : WSPayloadMessage<ElsavexExtensionsInstal
 {
 	static ElsavexExtensionsInstall() => AddFactory<ElsavexExtensionsInstall>();
 
-	public ElsavexExtensionsInstall() : base(WSMessageType.ElsavexExtensionsInstall)
+	public ElsavexExtensionsInstall() : base(WSMessageType.ELSAVEX_EXTENSIONS_INSTALL)
 	{
 	}
 
 	public ElsavexExtensionsInstall(ElsavexExtensionsInstallPayload payload) : base(
-		WSMessageType.ElsavexExtensionsInstall, payload)
+		WSMessageType.ELSAVEX_EXTENSIONS_INSTALL, payload)
 	{
 	}
 }
@@ -22,7 +22,7 @@ public class GetElsavexExtensionsInstallStatus : WSMessage
 {
 	static GetElsavexExtensionsInstallStatus() => AddFactory<GetElsavexExtensionsInstallStatus>();
 
-	public GetElsavexExtensionsInstallStatus() : base(WSMessageType.ElsavexExtensionsInstallStatus)
+	public GetElsavexExtensionsInstallStatus() : base(WSMessageType.ELSAVEX_EXTENSIONS_INSTALL_STATUS_GET)
 	{
 	}
 }

@@ -20,15 +20,15 @@ namespace Agent.WebMessaging.Messages
         static EmptyWorkingSetMessage()
         {
             //Don't use add factory here, it is already added.
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.EmptyWorkingSet, FromJSON<EmptyWorkingSetMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.EMPTY_WORKING_SET, FromJSON<EmptyWorkingSetMessage>);
 		}
 
-        public EmptyWorkingSetMessage() : base(WSMessageType.EmptyWorkingSet) 
+        public EmptyWorkingSetMessage() : base(WSMessageType.EMPTY_WORKING_SET) 
         {
             Payload = new EmptyWorkingSetMessagePayload();
         }
 
-        public EmptyWorkingSetMessage(EmptyWorkingSetMessagePayload payload) : base(WSMessageType.EmptyWorkingSet, payload) { }
+        public EmptyWorkingSetMessage(EmptyWorkingSetMessagePayload payload) : base(WSMessageType.EMPTY_WORKING_SET, payload) { }
     }
 
 
@@ -43,6 +43,6 @@ namespace Agent.WebMessaging.Messages
             WSMessage.AddFactory<GCCollectMessage>();
 		}
 
-        public GCCollectMessage() : base(WSMessageType.GCCollectMessage) { }
+        public GCCollectMessage() : base(WSMessageType.GC_COLLECT) { }
     }
 }

@@ -14,10 +14,10 @@ public class ExPopUpButtonMessage : WSPayloadMessage<ExPopUpButtonActionEventDat
         AddFactory<ExPopUpButtonMessage>();
     }
 
-    public ExPopUpButtonMessage() : base(WSMessageType.ExPopUpButtonPressed)
+    public ExPopUpButtonMessage() : base(WSMessageType.ELSAVEX_EXPOPUP_BUTTON_PRESSED)
     {
     }
-    public ExPopUpButtonMessage(ExPopUpButtonActionEventData payload) : base(WSMessageType.ExPopUpButtonPressed, payload)
+    public ExPopUpButtonMessage(ExPopUpButtonActionEventData payload) : base(WSMessageType.ELSAVEX_EXPOPUP_BUTTON_PRESSED, payload)
     {
     }
 }

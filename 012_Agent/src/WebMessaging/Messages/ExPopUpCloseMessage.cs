@@ -15,10 +15,10 @@ public class ExPopUpCloseMessage : WSPayloadMessage<ExPopShowPayload>
         AddFactory<ExPopUpCloseMessage>();
     }
 
-    public ExPopUpCloseMessage() : base(WSMessageType.ExPopUpClose)
+    public ExPopUpCloseMessage() : base(WSMessageType.ELSAVEX_EXPOPUP_CLOSED)
     {
     }
-    public ExPopUpCloseMessage(ExPopShowPayload payload) : base(WSMessageType.ExPopUpClose, payload)
+    public ExPopUpCloseMessage(ExPopShowPayload payload) : base(WSMessageType.ELSAVEX_EXPOPUP_CLOSED, payload)
     {
     }
 }

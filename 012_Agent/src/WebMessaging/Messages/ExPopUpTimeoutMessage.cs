@@ -14,10 +14,10 @@ public class ExPopUpTimeoutMessage : WSPayloadMessage<ExPopShowPayload>
         AddFactory<ExPopUpTimeoutMessage>();
     }
 
-    public ExPopUpTimeoutMessage() : base(WSMessageType.ExPopUpTimeout)
+    public ExPopUpTimeoutMessage() : base(WSMessageType.ELSAVEX_EXPOPUP_TIMEOUT)
     {
     }
-    public ExPopUpTimeoutMessage(ExPopShowPayload payload) : base(WSMessageType.ExPopUpTimeout, payload)
+    public ExPopUpTimeoutMessage(ExPopShowPayload payload) : base(WSMessageType.ELSAVEX_EXPOPUP_TIMEOUT, payload)
     {
     }
 }

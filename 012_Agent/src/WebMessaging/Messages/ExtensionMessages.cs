@@ -16,8 +16,8 @@ namespace Agent.WebMessaging.Messages
 		/// <summary>
 		/// The payload is created here so an empty message still serializes its fields.
 		/// </summary>
-		public ExtensionHelloMessage() : base(WSMessageType.ExtensionHello) { Payload = new ExtensionHelloPayload(); }
-		public ExtensionHelloMessage(ExtensionHelloPayload payload) : base(WSMessageType.ExtensionHello, payload) { }
+		public ExtensionHelloMessage() : base(WSMessageType.ELSAVEX_EXTENSION_HELLO) { Payload = new ExtensionHelloPayload(); }
+		public ExtensionHelloMessage(ExtensionHelloPayload payload) : base(WSMessageType.ELSAVEX_EXTENSION_HELLO, payload) { }
     }
 
     public class ExtensionGoodbyeMessage : WSPayloadMessage<ExtensionHelloPayload>
@@ -26,7 +26,7 @@ namespace Agent.WebMessaging.Messages
 		{
 			WSMessage.AddFactory<ExtensionGoodbyeMessage>();
 		}
-		public ExtensionGoodbyeMessage() : base(WSMessageType.ExtensionDisconnect) { Payload = new ExtensionHelloPayload(); }
-		public ExtensionGoodbyeMessage(ExtensionHelloPayload payload) : base(WSMessageType.ExtensionDisconnect, payload) { }
+		public ExtensionGoodbyeMessage() : base(WSMessageType.ELSAVEX_EXTENSION_GOODBYE) { Payload = new ExtensionHelloPayload(); }
+		public ExtensionGoodbyeMessage(ExtensionHelloPayload payload) : base(WSMessageType.ELSAVEX_EXTENSION_GOODBYE, payload) { }
     }
 }

@@ -13,11 +13,11 @@ public class ExternalEventMessage : WSPayloadMessage<ExternalEventData>
 	/// <summary>
 	/// The parameterless form starts with an empty payload, so handlers never see a null payload.
 	/// </summary>
-	public ExternalEventMessage() : base(WSMessageType.ExternalEvent) =>
+	public ExternalEventMessage() : base(WSMessageType.ELSAVEX_FIRE_EXTERNAL_EVENT) =>
 		Payload = new ExternalEventData();
 
 	public ExternalEventMessage(ExternalEventData payload) : base(
-		WSMessageType.ExternalEvent, payload)
+		WSMessageType.ELSAVEX_FIRE_EXTERNAL_EVENT, payload)
 	{
 	}
 }

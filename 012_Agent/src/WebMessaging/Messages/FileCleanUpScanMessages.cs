@@ -11,7 +11,7 @@ namespace Agent.WebMessaging.Messages
 	{
 		static GetFileCleanUpResultsMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetFileCleanUpResults, FromJSON<GetFileCleanUpResultsMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_FILE_CLEANUP_RESULTS_GET, FromJSON<GetFileCleanUpResultsMessage>);
 		}
 	}
 
@@ -19,21 +19,21 @@ namespace Agent.WebMessaging.Messages
 	{
 		static StartFileCleanUpScanMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.StartFileCleanUpScan, FromJSON<StartFileCleanUpScanMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_START, FromJSON<StartFileCleanUpScanMessage>);
 		}
 
-		public StartFileCleanUpScanMessage() : base(WSMessageType.StartFileCleanUpScan)
+		public StartFileCleanUpScanMessage() : base(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_START)
 		{
 		}
 
-		public StartFileCleanUpScanMessage(FileCleanUpScanMessagePayload payload) : base(WSMessageType.StartFileCleanUpScan)
+		public StartFileCleanUpScanMessage(FileCleanUpScanMessagePayload payload) : base(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_START)
 		{
 			// A null payload is replaced by an empty one, so ScanReason may be null but Payload
 			// never is.
 			Payload = payload ?? new FileCleanUpScanMessagePayload();
 		}
 
-		public StartFileCleanUpScanMessage(string reason) : base(WSMessageType.StartFileCleanUpScan)
+		public StartFileCleanUpScanMessage(string reason) : base(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_START)
 		{
 			Payload = new FileCleanUpScanMessagePayload() { ScanReason = reason };
 		}
@@ -43,10 +43,10 @@ namespace Agent.WebMessaging.Messages
 	{
 		static GetFileCleanUpDetails()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetFileCleanUpDetails, FromJSON<GetFileCleanUpDetails>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_FILE_CLEANUP_DETAILS_GET, FromJSON<GetFileCleanUpDetails>);
 		}
 
-		public GetFileCleanUpDetails() : base(WSMessageType.GetFileCleanUpDetails)
+		public GetFileCleanUpDetails() : base(WSMessageType.ELSAVEX_FILE_CLEANUP_DETAILS_GET)
 		{
 		}
 	}
@@ -55,10 +55,10 @@ namespace Agent.WebMessaging.Messages
 	{
 		static GetFileCleanUpOpenApps()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetFileCleanUpOpenApps, FromJSON<GetFileCleanUpOpenApps>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_FILE_CLEANUP_OPEN_APPS_GET, FromJSON<GetFileCleanUpOpenApps>);
 		}
 
-		public GetFileCleanUpOpenApps() : base(WSMessageType.GetFileCleanUpOpenApps)
+		public GetFileCleanUpOpenApps() : base(WSMessageType.ELSAVEX_FILE_CLEANUP_OPEN_APPS_GET)
 		{
 		}
 	}
@@ -68,10 +68,10 @@ namespace Agent.WebMessaging.Messages
 		static GetFileCleanUpScan()
 		{
 			// Registered under GetFileCleanUpScanResults, not a type named after the class.
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetFileCleanUpScanResults, FromJSON<GetFileCleanUpScan>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_GET, FromJSON<GetFileCleanUpScan>);
 		}
 
-		public GetFileCleanUpScan() : base(WSMessageType.GetFileCleanUpScanResults)
+		public GetFileCleanUpScan() : base(WSMessageType.ELSAVEX_FILE_CLEANUP_SCAN_GET)
 		{
 		}
 	}
@@ -84,14 +84,14 @@ namespace Agent.WebMessaging.Messages
 	{
 		static StartFileScanCleanUp()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.DeleteCleanUpFiles, FromJSON<StartFileScanCleanUp>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE, FromJSON<StartFileScanCleanUp>);
 		}
 
-		public StartFileScanCleanUp() : base(WSMessageType.DeleteCleanUpFiles)
+		public StartFileScanCleanUp() : base(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE)
 		{
 		}
 
-		public StartFileScanCleanUp(FileScanCleanUpParams payload) : base(WSMessageType.DeleteCleanUpFiles, payload)
+		public StartFileScanCleanUp(FileScanCleanUpParams payload) : base(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE, payload)
 		{
 		}
 	}
@@ -103,14 +103,14 @@ namespace Agent.WebMessaging.Messages
 	{
 		static DeleteCleanUpFilesStarted()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.DeleteCleanUpFilesStarted, FromJSON<DeleteCleanUpFilesStarted>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE_STARTED, FromJSON<DeleteCleanUpFilesStarted>);
 		}
 
-		public DeleteCleanUpFilesStarted() : base(WSMessageType.DeleteCleanUpFilesStarted)
+		public DeleteCleanUpFilesStarted() : base(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE_STARTED)
 		{
 		}
 
-		public DeleteCleanUpFilesStarted(FileScanCleanUpParams payload) : base(WSMessageType.DeleteCleanUpFilesStarted, payload)
+		public DeleteCleanUpFilesStarted(FileScanCleanUpParams payload) : base(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE_STARTED, payload)
 		{
 		}
 	}
@@ -119,14 +119,14 @@ namespace Agent.WebMessaging.Messages
 	{
 		static DeleteCleanUpFileCompleted()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.DeleteCleanUpFilesComplete, FromJSON<DeleteCleanUpFileCompleted>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE_COMPLETED, FromJSON<DeleteCleanUpFileCompleted>);
 		}
 
-		public DeleteCleanUpFileCompleted() : base(WSMessageType.DeleteCleanUpFilesComplete)
+		public DeleteCleanUpFileCompleted() : base(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE_COMPLETED)
 		{
 		}
 
-		public DeleteCleanUpFileCompleted(FileCleanUpRemovalResults payload) : base(WSMessageType.DeleteCleanUpFilesComplete, payload)
+		public DeleteCleanUpFileCompleted(FileCleanUpRemovalResults payload) : base(WSMessageType.ELSAVEX_FILE_CLEANUP_DELETE_COMPLETED, payload)
 		{
 		}
 	}

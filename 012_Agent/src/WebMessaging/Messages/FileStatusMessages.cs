@@ -22,14 +22,14 @@ public class GetFileStatusMessage : WSPayloadMessage<GetFileStatusPayload>
 {
 	static GetFileStatusMessage() => WSMessage.AddFactory<GetFileStatusMessage>();
 
-	public GetFileStatusMessage() : base(WSMessageType.GetFileStatus)
+	public GetFileStatusMessage() : base(WSMessageType.ELSAVEX_FILE_STATUS_GET)
 	{
 	}
 
 	/// <summary>
 	/// Unlike the file clean-up start message, a null payload is stored as given here.
 	/// </summary>
-	public GetFileStatusMessage(GetFileStatusPayload payload) : base(WSMessageType.GetFileStatus)
+	public GetFileStatusMessage(GetFileStatusPayload payload) : base(WSMessageType.ELSAVEX_FILE_STATUS_GET)
 	{
 		Payload = payload;
 	}
@@ -43,9 +43,9 @@ public class FileStatusMessage : WSPayloadMessage<List<FileStatus>>
 	/// The parameterless form starts with an empty list; the other constructor keeps whatever list
 	/// is passed, null included.
 	/// </summary>
-	public FileStatusMessage() : base(WSMessageType.FileStatus) => Payload = new List<FileStatus>();
+	public FileStatusMessage() : base(WSMessageType.ELSAVEX_FILE_STATUS) => Payload = new List<FileStatus>();
 
-	public FileStatusMessage(List<FileStatus> payload) : base(WSMessageType.FileStatus)
+	public FileStatusMessage(List<FileStatus> payload) : base(WSMessageType.ELSAVEX_FILE_STATUS)
 	{
 		Payload = payload;
 	}

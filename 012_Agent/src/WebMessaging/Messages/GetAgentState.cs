@@ -10,7 +10,7 @@ internal class GetAgentState : WSMessage
 	/// </summary>
 	static GetAgentState() => AddFactory<GetAgentState>();
 
-	public GetAgentState() : base(WSMessageType.GetAgentState)
+	public GetAgentState() : base(WSMessageType.ELSAVEX_AGENT_STATE_GET)
 	{
 	}
 }

@@ -9,20 +9,20 @@ namespace Agent.WebMessaging.Messages
 	{
 		static GetBlockedProcHistoryMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetBlockedProcHistory, FromJSON<GetBlockedProcHistoryMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_BLOCKED_PROC_HISTORY_GET, FromJSON<GetBlockedProcHistoryMessage>);
 		}
 
-		public GetBlockedProcHistoryMessage() : base(WSMessageType.GetBlockedProcHistory) { }
+		public GetBlockedProcHistoryMessage() : base(WSMessageType.ELSAVEX_BLOCKED_PROC_HISTORY_GET) { }
 	}
 
 	internal class ClearBlockedProcHistoryMessage : WSMessage
 	{
 		static ClearBlockedProcHistoryMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ClearBlockedProcHistory, FromJSON<ClearBlockedProcHistoryMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_BLOCKED_PROC_HISTORY_CLEAR, FromJSON<ClearBlockedProcHistoryMessage>);
 		}
 
-		public ClearBlockedProcHistoryMessage() : base(WSMessageType.ClearBlockedProcHistory) { }
+		public ClearBlockedProcHistoryMessage() : base(WSMessageType.ELSAVEX_BLOCKED_PROC_HISTORY_CLEAR) { }
 	}
 
 	/// <summary>
@@ -32,10 +32,10 @@ namespace Agent.WebMessaging.Messages
 	{
 		static GetBlockedProcRecordMessage()
 		{
-			WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetBlockedProcRecord, FromJSON<GetBlockedProcRecordMessage>);
+			WSJSONMessageFactory.AddMessageFactory(WSMessageType.ELSAVEX_BLOCKED_PROC_RECORD_GET, FromJSON<GetBlockedProcRecordMessage>);
 		}
 
-		public GetBlockedProcRecordMessage() : base(WSMessageType.GetBlockedProcRecord) { }
-		public GetBlockedProcRecordMessage(string payload) : base(WSMessageType.GetBlockedProcRecord, payload) { }
+		public GetBlockedProcRecordMessage() : base(WSMessageType.ELSAVEX_BLOCKED_PROC_RECORD_GET) { }
+		public GetBlockedProcRecordMessage(string payload) : base(WSMessageType.ELSAVEX_BLOCKED_PROC_RECORD_GET, payload) { }
 	}
 }

@@ -8,7 +8,7 @@ public class GetLicenseMessage : WSMessage
 	/// </summary>
 	static GetLicenseMessage() => AddFactory<GetLicenseMessage>();
 
-	public GetLicenseMessage() : base(WSMessageType.GetLicense)
+	public GetLicenseMessage() : base(WSMessageType.ELSAVEX_LICENSE_GET)
 	{
 	}
 }
@@ -20,7 +20,7 @@ public class GetUserAccountMessage : WSMessage
 {
 	static GetUserAccountMessage() => AddFactory<GetUserAccountMessage>();
 
-	public GetUserAccountMessage() : base(WSMessageType.GetUserAccount)
+	public GetUserAccountMessage() : base(WSMessageType.ELSAVEX_USERACCOUNT_GET)
 	{
 	}
 }

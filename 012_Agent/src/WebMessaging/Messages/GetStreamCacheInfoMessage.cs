@@ -12,7 +12,7 @@ public class GetStreamCacheInfoMessage : WSMessage
         AddFactory<GetStreamCacheInfoMessage>();
     }
 
-    public GetStreamCacheInfoMessage() : base(WSMessageType.GetStreamCacheInfo)
+    public GetStreamCacheInfoMessage() : base(WSMessageType.ELSAVEX_STREAM_CACHE_INFO_GET)
     {
     }
 }

@@ -9,7 +9,7 @@ internal class InternetStatusGetMessage : WSMessage
 	/// </summary>
 	static InternetStatusGetMessage() => AddFactory<InternetStatusGetMessage>();
 
-	public InternetStatusGetMessage() : base(WSMessageType.InternetStatusGet)
+	public InternetStatusGetMessage() : base(WSMessageType.ELSAVEX_INTERNET_STATUS_GET)
 	{
 	}
 }

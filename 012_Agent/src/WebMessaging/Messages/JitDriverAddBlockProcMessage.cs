@@ -11,15 +11,15 @@ public class JitDriverAddBlockedProcMessage : WSPayloadMessage<JitDriverBlockPro
 	/// The lambda wraps FromJSON so the factory gets a delegate taking the raw JSON.
 	/// </summary>
 	static JitDriverAddBlockedProcMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverAddBlockedProc,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_ADD_BLOCKED_PROC,
 			json => FromJSON<JitDriverAddBlockedProcMessage>(json));
 
-	public JitDriverAddBlockedProcMessage() : base(WSMessageType.JitDriverAddBlockedProc)
+	public JitDriverAddBlockedProcMessage() : base(WSMessageType.JIT_DRIVER_ADD_BLOCKED_PROC)
 	{
 	}
 
 	public JitDriverAddBlockedProcMessage(JitDriverBlockProcPayload payload) : base(
-		WSMessageType.JitDriverAddBlockedProc, payload)
+		WSMessageType.JIT_DRIVER_ADD_BLOCKED_PROC, payload)
 	{
 	}
 }
@@ -30,15 +30,15 @@ public class JitDriverAddBlockedProcMessage : WSPayloadMessage<JitDriverBlockPro
 public class JitDriverAddAllowedProcMessage : WSPayloadMessage<JitDriverBlockProcPayload>
 {
 	static JitDriverAddAllowedProcMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverAddAllowedProc,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_ADD_ALLOWED_PROC,
 			json => FromJSON<JitDriverAddAllowedProcMessage>(json));
 
-	public JitDriverAddAllowedProcMessage() : base(WSMessageType.JitDriverAddAllowedProc)
+	public JitDriverAddAllowedProcMessage() : base(WSMessageType.JIT_DRIVER_ADD_ALLOWED_PROC)
 	{
 	}
 
 	public JitDriverAddAllowedProcMessage(JitDriverBlockProcPayload payload) : base(
-		WSMessageType.JitDriverAddAllowedProc, payload)
+		WSMessageType.JIT_DRIVER_ADD_ALLOWED_PROC, payload)
 	{
 	}
 }
@@ -49,15 +49,15 @@ public class JitDriverAddAllowedProcMessage : WSPayloadMessage<JitDriverBlockPro
 public class JitDriverBlockedProcCertMessage : WSPayloadMessage<JitDriverBlockProcPayload>
 {
 	static JitDriverBlockedProcCertMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverBlockProcCert,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_BLOCK_PROC_CERT,
 			json => FromJSON<JitDriverBlockedProcCertMessage>(json));
 
-	public JitDriverBlockedProcCertMessage() : base(WSMessageType.JitDriverBlockProcCert)
+	public JitDriverBlockedProcCertMessage() : base(WSMessageType.JIT_DRIVER_BLOCK_PROC_CERT)
 	{
 	}
 
 	public JitDriverBlockedProcCertMessage(JitDriverBlockProcPayload payload) : base(
-		WSMessageType.JitDriverBlockProcCert, payload)
+		WSMessageType.JIT_DRIVER_BLOCK_PROC_CERT, payload)
 	{
 	}
 }

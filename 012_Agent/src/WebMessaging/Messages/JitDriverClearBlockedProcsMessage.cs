@@ -7,15 +7,15 @@ namespace Agent.WebMessaging.Messages;
 public class JitDriverClearBlockedProcsMessage : WSPayloadMessage<JitDriverClearBlockedProcsPayload>
 {
 	static JitDriverClearBlockedProcsMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverClearBlockedProcs,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_CLEAR_BLOCKED_PROCS,
 			json => FromJSON<JitDriverClearBlockedProcsMessage>(json));
 
-	public JitDriverClearBlockedProcsMessage() : base(WSMessageType.JitDriverClearBlockedProcs)
+	public JitDriverClearBlockedProcsMessage() : base(WSMessageType.JIT_DRIVER_CLEAR_BLOCKED_PROCS)
 	{
 	}
 
 	public JitDriverClearBlockedProcsMessage(JitDriverClearBlockedProcsPayload payload) : base(
-		WSMessageType.JitDriverClearBlockedProcs, payload)
+		WSMessageType.JIT_DRIVER_CLEAR_BLOCKED_PROCS, payload)
 	{
 	}
 }

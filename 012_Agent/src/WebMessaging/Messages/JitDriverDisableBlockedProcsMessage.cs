@@ -7,10 +7,10 @@ public class JitDriverDisableBlockedProcsMessage : WSMessage
 	/// No payload; registered under JitDriverDisable.
 	/// </summary>
 	static JitDriverDisableBlockedProcsMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverDisable,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_DISABLE_BLOCKED_PROCS,
 			json => FromJSON<JitDriverDisableBlockedProcsMessage>(json));
 
-	public JitDriverDisableBlockedProcsMessage() : base(WSMessageType.JitDriverDisable)
+	public JitDriverDisableBlockedProcsMessage() : base(WSMessageType.JIT_DRIVER_DISABLE_BLOCKED_PROCS)
 	{
 	}
 }

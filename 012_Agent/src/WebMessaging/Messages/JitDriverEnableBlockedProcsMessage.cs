@@ -7,10 +7,10 @@ public class JitDriverEnableBlockedProcsMessage : WSMessage
 	/// Carries no payload; registered under JitDriverEnable, not a name matching the class.
 	/// </summary>
 	static JitDriverEnableBlockedProcsMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverEnable,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_ENABLE_BLOCKED_PROCS,
 			json => FromJSON<JitDriverEnableBlockedProcsMessage>(json));
 
-	public JitDriverEnableBlockedProcsMessage() : base(WSMessageType.JitDriverEnable)
+	public JitDriverEnableBlockedProcsMessage() : base(WSMessageType.JIT_DRIVER_ENABLE_BLOCKED_PROCS)
 	{
 	}
 }

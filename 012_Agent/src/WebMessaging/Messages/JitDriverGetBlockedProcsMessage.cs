@@ -7,10 +7,10 @@ public class JitDriverGetBlockedProcsMessage : WSMessage
 	/// No payload; the message type alone requests the blocked process list.
 	/// </summary>
 	static JitDriverGetBlockedProcsMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverGetBlockedProcs,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_GET_BLOCKED_PROCS,
 			json => FromJSON<JitDriverGetBlockedProcsMessage>(json));
 
-	public JitDriverGetBlockedProcsMessage() : base(WSMessageType.JitDriverGetBlockedProcs)
+	public JitDriverGetBlockedProcsMessage() : base(WSMessageType.JIT_DRIVER_GET_BLOCKED_PROCS)
 	{
 	}
 }

@@ -7,10 +7,10 @@ public class JitDriverGetDriverStateMessage : WSMessage
 	/// No payload; the message type alone asks for the driver state.
 	/// </summary>
 	static JitDriverGetDriverStateMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverGetDriverState,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_GET_DRIVER_STATE,
 			json => FromJSON<JitDriverGetDriverStateMessage>(json));
 
-	public JitDriverGetDriverStateMessage() : base(WSMessageType.JitDriverGetDriverState)
+	public JitDriverGetDriverStateMessage() : base(WSMessageType.JIT_DRIVER_GET_DRIVER_STATE)
 	{
 	}
 }

@@ -7,15 +7,15 @@ namespace Agent.WebMessaging.Messages;
 public class JitDriverRemoveAllowedProcMessage : WSPayloadMessage<string>
 {
 	static JitDriverRemoveAllowedProcMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverRemoveAllowedProc,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_REMOVE_ALLOWED_PROC,
 			json => FromJSON<JitDriverRemoveAllowedProcMessage>(json));
 
-	public JitDriverRemoveAllowedProcMessage() : base(WSMessageType.JitDriverRemoveAllowedProc)
+	public JitDriverRemoveAllowedProcMessage() : base(WSMessageType.JIT_DRIVER_REMOVE_ALLOWED_PROC)
 	{
 	}
 
 	public JitDriverRemoveAllowedProcMessage(string payload) : base(
-		WSMessageType.JitDriverRemoveAllowedProc, payload)
+		WSMessageType.JIT_DRIVER_REMOVE_ALLOWED_PROC, payload)
 	{
 	}
 }

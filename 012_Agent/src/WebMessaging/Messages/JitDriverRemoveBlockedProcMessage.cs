@@ -7,15 +7,15 @@ namespace Agent.WebMessaging.Messages;
 public class JitDriverRemoveBlockedProcMessage : WSPayloadMessage<string>
 {
 	static JitDriverRemoveBlockedProcMessage() =>
-		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JitDriverRemoveBlockedProc,
+		WSJSONMessageFactory.AddMessageFactory(WSMessageType.JIT_DRIVER_REMOVE_BLOCKED_PROC,
 			json => FromJSON<JitDriverRemoveBlockedProcMessage>(json));
 
-	public JitDriverRemoveBlockedProcMessage() : base(WSMessageType.JitDriverRemoveBlockedProc)
+	public JitDriverRemoveBlockedProcMessage() : base(WSMessageType.JIT_DRIVER_REMOVE_BLOCKED_PROC)
 	{
 	}
 
 	public JitDriverRemoveBlockedProcMessage(string payload) : base(
-		WSMessageType.JitDriverRemoveBlockedProc, payload)
+		WSMessageType.JIT_DRIVER_REMOVE_BLOCKED_PROC, payload)
 	{
 	}
 }

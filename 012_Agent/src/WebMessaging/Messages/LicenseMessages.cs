@@ -7,11 +7,11 @@ public class CheckLicenseMessage : WSPayloadMessage<CheckLicenseMessagePayload>
 {
 	static CheckLicenseMessage() => AddFactory<CheckLicenseMessage>();
 
-	public CheckLicenseMessage() : base(WSMessageType.CheckLicense)
+	public CheckLicenseMessage() : base(WSMessageType.ELSAVEX_LICENSE_CHECK)
 	{
 	}
 
-	public CheckLicenseMessage(CheckLicenseMessagePayload payload) : base(WSMessageType.CheckLicense,
+	public CheckLicenseMessage(CheckLicenseMessagePayload payload) : base(WSMessageType.ELSAVEX_LICENSE_CHECK,
 		payload)
 	{
 	}
@@ -33,7 +33,7 @@ public class ClearDebugLicenseMessage : WSMessage
 {
 	static ClearDebugLicenseMessage() => AddFactory<ClearDebugLicenseMessage>();
 
-	public ClearDebugLicenseMessage() : base(WSMessageType.ClearDebugLicense)
+	public ClearDebugLicenseMessage() : base(WSMessageType.ELSAVEX_LICENSE_DEBUG_CLEAR)
 	{
 	}
 }
@@ -42,11 +42,11 @@ public class SetDebugLicenseMessage : WSPayloadMessage<DebugLicense>
 {
 	static SetDebugLicenseMessage() => AddFactory<SetDebugLicenseMessage>();
 
-	public SetDebugLicenseMessage() : base(WSMessageType.SetDebugLicense)
+	public SetDebugLicenseMessage() : base(WSMessageType.ELSAVEX_LICENSE_DEBUG_SET)
 	{
 	}
 
-	public SetDebugLicenseMessage(DebugLicense payload) : base(WSMessageType.SetDebugLicense, payload)
+	public SetDebugLicenseMessage(DebugLicense payload) : base(WSMessageType.ELSAVEX_LICENSE_DEBUG_SET, payload)
 	{
 	}
 }

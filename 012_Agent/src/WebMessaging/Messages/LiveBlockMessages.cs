@@ -8,7 +8,7 @@ public class UpdateLiveBlocksMessage : WSMessage
 	/// </summary>
 	static UpdateLiveBlocksMessage() => AddFactory<UpdateLiveBlocksMessage>();
 
-	public UpdateLiveBlocksMessage() : base(WSMessageType.UpdateLiveBlocks)
+	public UpdateLiveBlocksMessage() : base(WSMessageType.ELSAVEX_LIVE_BLOCKS_UPDATE)
 	{
 	}
 }
@@ -17,7 +17,7 @@ public class GetLiveBlocksMessage : WSMessage
 {
 	static GetLiveBlocksMessage() => AddFactory<GetLiveBlocksMessage>();
 
-	public GetLiveBlocksMessage() : base(WSMessageType.GetLiveBlocks)
+	public GetLiveBlocksMessage() : base(WSMessageType.ELSAVEX_LIVE_BLOCKS_GET)
 	{
 	}
 }

@@ -8,11 +8,11 @@ public class LogMessageMessage : WSPayloadMessage<LogMessagePayload>
 {
 	static LogMessageMessage() => AddFactory<LogMessageMessage>();
 
-	public LogMessageMessage() : base(WSMessageType.LogMessage)
+	public LogMessageMessage() : base(WSMessageType.ELSAVEX_LOG_MESSAGE)
 	{
 	}
 
-	public LogMessageMessage(LogMessagePayload payload) : base(WSMessageType.LogMessage, payload)
+	public LogMessageMessage(LogMessagePayload payload) : base(WSMessageType.ELSAVEX_LOG_MESSAGE, payload)
 	{
 	}
 }

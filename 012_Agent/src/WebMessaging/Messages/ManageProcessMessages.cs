@@ -7,7 +7,7 @@ public class GetManagedProcessesMessage : WSMessage
 {
 	static GetManagedProcessesMessage() => AddFactory<GetManagedProcessesMessage>();
 
-	public GetManagedProcessesMessage() : base(WSMessageType.GetManagedProcesses)
+	public GetManagedProcessesMessage() : base(WSMessageType.ELSAVEX_MANAGED_PROCESSES_GET)
 	{
 	}
 }
@@ -19,7 +19,7 @@ public class KillManagedProcess : WSPayloadMessage<KillManagedProccessMessagePay
 	/// The parameterless form fills a placeholder payload for manual testing; real callers use the
 	/// payload constructor.
 	/// </summary>
-	public KillManagedProcess() : base(WSMessageType.KillManagedProcess)
+	public KillManagedProcess() : base(WSMessageType.ELSAVEX_MANAGED_PROCESS_KILL)
 	{
 		Payload = new KillManagedProccessMessagePayload()
 		{
@@ -30,7 +30,7 @@ public class KillManagedProcess : WSPayloadMessage<KillManagedProccessMessagePay
 		};
 	}
 
-	public KillManagedProcess(KillManagedProccessMessagePayload payload) : base(WSMessageType.KillManagedProcess)
+	public KillManagedProcess(KillManagedProccessMessagePayload payload) : base(WSMessageType.ELSAVEX_MANAGED_PROCESS_KILL)
 	{
 		Payload = payload;
 	}
@@ -40,7 +40,7 @@ public class GetRemoteControlSoftwareMessage : WSMessage
 {
 	static GetRemoteControlSoftwareMessage() => AddFactory<GetRemoteControlSoftwareMessage>();
 
-	public GetRemoteControlSoftwareMessage() : base(WSMessageType.GetBlockedRemoteControlSoftware)
+	public GetRemoteControlSoftwareMessage() : base(WSMessageType.ELSAVEX_REMOTE_CONTROL_SOFTWARE_GET)
 	{
 	}
 }
@@ -51,7 +51,7 @@ public class KillRemoteControlSoftware : WSPayloadMessage<KillRemoteControlSoftw
 	/// <summary>
 	/// Same test placeholder as KillManagedProcess, but with no file path.
 	/// </summary>
-	public KillRemoteControlSoftware() : base(WSMessageType.KillRemoteControlSoftware)
+	public KillRemoteControlSoftware() : base(WSMessageType.ELSAVEX_REMOTE_CONTROL_SOFTWARE_KILL)
 	{
 		Payload = new KillRemoteControlSoftwareMessagePayload()
 		{
@@ -60,7 +60,7 @@ public class KillRemoteControlSoftware : WSPayloadMessage<KillRemoteControlSoftw
 		};
 	}
 
-	public KillRemoteControlSoftware(KillRemoteControlSoftwareMessagePayload payload) : base(WSMessageType.KillRemoteControlSoftware)
+	public KillRemoteControlSoftware(KillRemoteControlSoftwareMessagePayload payload) : base(WSMessageType.ELSAVEX_REMOTE_CONTROL_SOFTWARE_KILL)
 	{
 		Payload = payload;
 	}
@@ -73,7 +73,7 @@ public class ManagedProcessKillResultsMessage : WSPayloadMessage<ManagedProcessK
 	/// its type is not built into it.
 	/// </summary>
 	static ManagedProcessKillResultsMessage() { }
-	public ManagedProcessKillResultsMessage(ManagedProcessKillResults payload) : base(WSMessageType.KillManagedProcessResults)
+	public ManagedProcessKillResultsMessage(ManagedProcessKillResults payload) : base(WSMessageType.ELSAVEX_MANAGED_PROCESS_KILL_RESULTS)
 	{
 		Payload = payload;
 	}

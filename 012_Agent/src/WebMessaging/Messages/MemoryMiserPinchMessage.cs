@@ -14,7 +14,7 @@ internal class MemoryMiserPinchMessage : WSMessage
         AddFactory<MemoryMiserPinchMessage>();
     }
 
-    public MemoryMiserPinchMessage() : base(WSMessageType.MemoryMiserPinch)
+    public MemoryMiserPinchMessage() : base(WSMessageType.ELSAVEX_MEMORY_MISER_PINCH)
     {
     }
 }

@@ -14,11 +14,11 @@ public class NoUpdatesMessage : WSPayloadMessage<NoUpdatesMessagePayload>
         AddFactory<NoUpdatesMessage>();
     }
 
-    public NoUpdatesMessage() : base(WSMessageType.NoUpdates)
+    public NoUpdatesMessage() : base(WSMessageType.ELSAVEX_SET_NO_UPDATES)
     {
     }
 
-    public NoUpdatesMessage(NoUpdatesMessagePayload payload) : base(WSMessageType.NoUpdates, payload)
+    public NoUpdatesMessage(NoUpdatesMessagePayload payload) : base(WSMessageType.ELSAVEX_SET_NO_UPDATES, payload)
     {
     }
 }

@@ -9,7 +9,7 @@ public class OpenRecycleBinMessage : WSMessage
         AddFactory<OpenRecycleBinMessage>();
     }
 
-    public OpenRecycleBinMessage() : base(WSMessageType.OpenInRecycleBin)
+    public OpenRecycleBinMessage() : base(WSMessageType.ELSAVEX_OPEN_RECYCLE_BIN)
     {
     }
 }

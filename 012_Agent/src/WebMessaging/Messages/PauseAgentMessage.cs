@@ -15,11 +15,11 @@ public class PauseAgentMessage : WSPayloadMessage<PauseAgentCommandArgs>
         AddFactory<PauseAgentMessage>();
     }
 
-    public PauseAgentMessage() : base(WSMessageType.PauseAgent)
+    public PauseAgentMessage() : base(WSMessageType.ELSAVEX_AGENT_PAUSE)
     {
     }
     
-    public PauseAgentMessage(PauseAgentCommandArgs payload) : base(WSMessageType.PauseAgent, payload)
+    public PauseAgentMessage(PauseAgentCommandArgs payload) : base(WSMessageType.ELSAVEX_AGENT_PAUSE, payload)
     {
     }
 }

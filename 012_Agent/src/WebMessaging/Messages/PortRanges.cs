@@ -12,7 +12,7 @@ public class GetPortRangesMessage : WSMessage
         AddFactory<GetPortRangesMessage>();
     }
 
-    public GetPortRangesMessage() : base(WSMessageType.GetPortRanges)
+    public GetPortRangesMessage() : base(WSMessageType.ELSAVEX_PORT_RANGES_GET)
     {
     }
 }
@@ -27,11 +27,11 @@ public class PortRangesMessage : WSPayloadMessage<object>
         AddFactory<PortRangesMessage>();
     }
 
-    public PortRangesMessage() : base(WSMessageType.PortRanges)
+    public PortRangesMessage() : base(WSMessageType.ELSAVEX_PORT_RANGES)
     {
     }
 
-    public PortRangesMessage(object payload) : base(WSMessageType.PortRanges, payload)
+    public PortRangesMessage(object payload) : base(WSMessageType.ELSAVEX_PORT_RANGES, payload)
     {
     }
 }

@@ -13,7 +13,7 @@ public class RemoteUninstallMessage : WSPayloadMessage<string>
         AddFactory<RemoteUninstallMessage>();
     }
 
-    public RemoteUninstallMessage() : base(WSMessageType.RemoteUninstall)
+    public RemoteUninstallMessage() : base(WSMessageType.ELSAVEX_DO_REMOTE_UNINSTALL)
     {
     }
 }

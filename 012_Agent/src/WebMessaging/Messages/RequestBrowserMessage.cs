@@ -14,11 +14,11 @@ public class RequestBrowserMessage : WSPayloadMessage<BrowserMessagePayload>
         AddFactory<RequestBrowserMessage>();
     }
 
-    public RequestBrowserMessage() : base(WSMessageType.RequestBrowser)
+    public RequestBrowserMessage() : base(WSMessageType.ELSAVEX_REQUEST_BROWSER)
     {
     }
 
-    public RequestBrowserMessage(BrowserMessagePayload payload) : base(WSMessageType.RequestBrowser, payload)
+    public RequestBrowserMessage(BrowserMessagePayload payload) : base(WSMessageType.ELSAVEX_REQUEST_BROWSER, payload)
     {
     }
 }

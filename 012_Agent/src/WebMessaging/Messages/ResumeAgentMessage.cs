@@ -14,11 +14,11 @@ public class ResumeAgentMessage : WSPayloadMessage<ResumeAgentCommandArgs>
         AddFactory<ResumeAgentMessage>();
     }
 
-    public ResumeAgentMessage() : base(WSMessageType.ResumeAgent)
+    public ResumeAgentMessage() : base(WSMessageType.ELSAVEX_AGENT_RESUME)
     {
     }
 
-    public ResumeAgentMessage(ResumeAgentCommandArgs payload) : base(WSMessageType.ResumeAgent, payload)
+    public ResumeAgentMessage(ResumeAgentCommandArgs payload) : base(WSMessageType.ELSAVEX_AGENT_RESUME, payload)
     {
     }
 }

@@ -17,11 +17,11 @@ public class AddScheduledCommandsMessage : WSPayloadMessage<AddScheduledCommandM
         AddFactory<AddScheduledCommandsMessage>();
     }
 
-    public AddScheduledCommandsMessage() : base(WSMessageType.AddScheduledCommands)
+    public AddScheduledCommandsMessage() : base(WSMessageType.ELSAVEX_SCHEDULED_COMMANDS_ADD)
     {
     }
 
-    public AddScheduledCommandsMessage(AddScheduledCommandMessagePayload payload) : base(WSMessageType.AddScheduledCommands, payload)
+    public AddScheduledCommandsMessage(AddScheduledCommandMessagePayload payload) : base(WSMessageType.ELSAVEX_SCHEDULED_COMMANDS_ADD, payload)
     {
     }
 }
@@ -36,7 +36,7 @@ public class ClearScheduledCommandsMessage : WSMessage
         AddFactory<ClearScheduledCommandsMessage>();
     }
 
-    public ClearScheduledCommandsMessage() : base(WSMessageType.ClearScheduledCommands)
+    public ClearScheduledCommandsMessage() : base(WSMessageType.ELSAVEX_SCHEDULED_COMMANDS_CLEAR)
     {
     }
 }
@@ -48,7 +48,7 @@ public class GetScheduledCommandsMessage : WSMessage
         AddFactory<GetScheduledCommandsMessage>();
     }
 
-    public GetScheduledCommandsMessage() : base(WSMessageType.GetScheduledCommands)
+    public GetScheduledCommandsMessage() : base(WSMessageType.ELSAVEX_SCHEDULED_COMMANDS_GET)
     {
     }
 }
@@ -60,7 +60,7 @@ public class GetServiceCommandsMessage : WSMessage
         AddFactory<GetServiceCommandsMessage>();
     }
 
-    public GetServiceCommandsMessage() : base(WSMessageType.GetServiceCommands)
+    public GetServiceCommandsMessage() : base(WSMessageType.ELSAVEX_SERVICE_COMMANDS_ENUM_GET)
     {
     }
 }

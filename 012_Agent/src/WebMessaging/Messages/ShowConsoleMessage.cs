@@ -8,7 +8,7 @@ public class ShowConsoleMessage : WSMessage
 	/// </summary>
 	static ShowConsoleMessage() => AddFactory<ShowConsoleMessage>();
 
-	public ShowConsoleMessage() : base(WSMessageType.ShowConsole)
+	public ShowConsoleMessage() : base(WSMessageType.ELSAVEX_AGENT_CONSOLE_SHOW)
 	{
 	}
 }
@@ -17,7 +17,7 @@ public class HideConsoleMessage : WSMessage
 {
 	static HideConsoleMessage() => AddFactory<HideConsoleMessage>();
 
-	public HideConsoleMessage() : base(WSMessageType.HideConsole)
+	public HideConsoleMessage() : base(WSMessageType.ELSAVEX_AGENT_CONSOLE_HIDE)
 	{
 	}
 }
@@ -26,7 +26,7 @@ public class ElsavexDiagnosticsShowMessage : WSMessage
 {
 	static ElsavexDiagnosticsShowMessage() => AddFactory<ElsavexDiagnosticsShowMessage>();
 
-	public ElsavexDiagnosticsShowMessage() : base(WSMessageType.ElsavexDiagnosticsShow)
+	public ElsavexDiagnosticsShowMessage() : base(WSMessageType.ELSAVEX_DIAGNOSTICS_SHOW)
 	{
 	}
 }

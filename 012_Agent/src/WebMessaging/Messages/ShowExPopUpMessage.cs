@@ -15,10 +15,10 @@ public class ShowExPopUpMessage : WSPayloadMessage<ExPopShowPayload>
         AddFactory<ShowExPopUpMessage>();
     }
 
-    public ShowExPopUpMessage() : base(WSMessageType.ShowExPopUp)
+    public ShowExPopUpMessage() : base(WSMessageType.ELSAVEX_EXPOPUP_SHOW)
     {
     }
-    public ShowExPopUpMessage(ExPopShowPayload payload) : base(WSMessageType.ShowExPopUp, payload)
+    public ShowExPopUpMessage(ExPopShowPayload payload) : base(WSMessageType.ELSAVEX_EXPOPUP_SHOW, payload)
     {
     }
 }

@@ -12,7 +12,7 @@ internal class ShowSoftwareScanMessage : WSMessage
         AddFactory<ShowSoftwareScanMessage>();
     }
 
-    public ShowSoftwareScanMessage() : base(WSMessageType.ShowSoftwareScan)
+    public ShowSoftwareScanMessage() : base(WSMessageType.ELSAVEX_SOFTWARE_SCAN_SHOW)
     {
     }
 }

@@ -13,17 +13,17 @@ public class ShowUIMessage : WSPayloadMessage<ShowUIMessagePayload>
         AddFactory<ShowUIMessage>();
     }
 
-    public ShowUIMessage() : base(WSMessageType.ShowUserWindow)
+    public ShowUIMessage() : base(WSMessageType.ELSAVEX_AGENT_SHOWUI)
     {
     }
-    public ShowUIMessage(ShowUIMessagePayload payload) : base(WSMessageType.ShowUserWindow, payload)
+    public ShowUIMessage(ShowUIMessagePayload payload) : base(WSMessageType.ELSAVEX_AGENT_SHOWUI, payload)
     {
     }
     /// <summary>
     /// Convenience overload that builds the payload here; PreferredBrowser keeps the payload
     /// default of None.
     /// </summary>
-    public ShowUIMessage(string reason, bool loginUser) : base(WSMessageType.ShowUserWindow)
+    public ShowUIMessage(string reason, bool loginUser) : base(WSMessageType.ELSAVEX_AGENT_SHOWUI)
     {
         Payload = new ShowUIMessagePayload()
         {

@@ -13,7 +13,7 @@ public class ShutdownAgentMessage : WSMessage
         AddFactory<ShutdownAgentMessage>();
     }
 
-    public ShutdownAgentMessage() : base(WSMessageType.ShutdownAgent)
+    public ShutdownAgentMessage() : base(WSMessageType.ELSAVEX_AGENT_SHUTDOWN)
     {
     }
 }

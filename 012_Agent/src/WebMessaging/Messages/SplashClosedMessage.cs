@@ -14,10 +14,10 @@ public class SplashClosedMessage : WSPayloadMessage<UserWindowSettings>
         AddFactory<SplashClosedMessage>();
     }
 
-    public SplashClosedMessage() : base(WSMessageType.SplashClosed)
+    public SplashClosedMessage() : base(WSMessageType.ELSAVEX_SPLASH_CLOSED)
     {
     }
-    public SplashClosedMessage(UserWindowSettings payload) : base(WSMessageType.SplashClosed, payload)
+    public SplashClosedMessage(UserWindowSettings payload) : base(WSMessageType.ELSAVEX_SPLASH_CLOSED, payload)
     {
     }
 }

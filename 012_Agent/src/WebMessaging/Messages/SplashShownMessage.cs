@@ -14,10 +14,10 @@ public class SplashShownMessage : WSPayloadMessage<UserWindowSettings>
         AddFactory<SplashShownMessage>();
     }
 
-    public SplashShownMessage() : base(WSMessageType.SplashShown)
+    public SplashShownMessage() : base(WSMessageType.ELSAVEX_SPLASH_SHOWN)
     {
     }
-    public SplashShownMessage(UserWindowSettings payload) : base(WSMessageType.SplashShown, payload)
+    public SplashShownMessage(UserWindowSettings payload) : base(WSMessageType.ELSAVEX_SPLASH_SHOWN, payload)
     {
     }
 }

@@ -12,7 +12,7 @@ internal class StartAllSoftwareScansMessage : WSMessage
         AddFactory<StartAllSoftwareScansMessage>();
     }
 
-    public StartAllSoftwareScansMessage() : base(WSMessageType.StartAllSoftwareScans)
+    public StartAllSoftwareScansMessage() : base(WSMessageType.ELSAVEX_SOFTWARE_SCAN_START_ALL)
     {
     }
 }

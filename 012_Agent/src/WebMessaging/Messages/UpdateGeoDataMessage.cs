@@ -11,7 +11,7 @@ public class UpdateGeoDataMessage : WSMessage
     {
         AddFactory<UpdateGeoDataMessage>();
     }
-    public UpdateGeoDataMessage() : base(WSMessageType.UpdatedGeoData)
+    public UpdateGeoDataMessage() : base(WSMessageType.ELSAVEX_GEO_DATA_UPDATE)
     {
     }
 }
@@ -22,7 +22,7 @@ public class GetGeoDataMessage : WSMessage
     {
         AddFactory<GetGeoDataMessage>();
     }
-    public GetGeoDataMessage() : base(WSMessageType.GetGeoData)
+    public GetGeoDataMessage() : base(WSMessageType.ELSAVEX_GEO_DATA_GET)
     {
     }
 }

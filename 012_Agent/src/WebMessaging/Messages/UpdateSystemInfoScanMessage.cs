@@ -13,7 +13,7 @@ internal class UpdateSystemInfoScanMessage : WSMessage
         AddFactory<UpdateSystemInfoScanMessage>();
     }
 
-    public UpdateSystemInfoScanMessage() : base(WSMessageType.UpdatedSystemInfoScan)
+    public UpdateSystemInfoScanMessage() : base(WSMessageType.ELSAVEX_SYSTEM_INFO_SCAN_UPDATE)
     {
     }
 }

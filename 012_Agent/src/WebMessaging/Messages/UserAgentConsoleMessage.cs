@@ -14,16 +14,16 @@ public class UserAgentConsoleMessage : WSPayloadMessage<UserAgentConsoleMessageP
         AddFactory<UserAgentConsoleMessage>();
     }
 
-    public UserAgentConsoleMessage() : base(WSMessageType.UserAgentConsoleLog)
+    public UserAgentConsoleMessage() : base(WSMessageType.USER_AGENT_CONSOLE_MESSAGE)
     {
     }
-    public UserAgentConsoleMessage(UserAgentConsoleMessagePayload payload) : base(WSMessageType.UserAgentConsoleLog, payload)
+    public UserAgentConsoleMessage(UserAgentConsoleMessagePayload payload) : base(WSMessageType.USER_AGENT_CONSOLE_MESSAGE, payload)
     {
     }
     /// <summary>
     /// Builds the payload straight from a FileLogMsg so callers need not copy fields by hand.
     /// </summary>
-    public UserAgentConsoleMessage(FileLogMsg logMessage) : base(WSMessageType.UserAgentConsoleLog, new UserAgentConsoleMessagePayload(logMessage))
+    public UserAgentConsoleMessage(FileLogMsg logMessage) : base(WSMessageType.USER_AGENT_CONSOLE_MESSAGE, new UserAgentConsoleMessagePayload(logMessage))
     {
     }
 }

@@ -12,7 +12,7 @@ public class UserAgentExitingMessage : WSMessage
         AddFactory<UserAgentExitingMessage>();
     }
 
-    public UserAgentExitingMessage() : base(WSMessageType.UserAgentExiting)
+    public UserAgentExitingMessage() : base(WSMessageType.USER_AGENT_EXITING)
     {
     }
 

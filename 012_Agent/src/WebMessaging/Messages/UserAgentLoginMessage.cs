@@ -9,17 +9,17 @@ public class UserAgentLoginMessage : WSPayloadMessage<UserAgentLoginMessagePaylo
         AddFactory<UserAgentLoginMessage>();
     }
 
-    public UserAgentLoginMessage() : base(WSMessageType.UserAgentLogin)
+    public UserAgentLoginMessage() : base(WSMessageType.USER_AGENT_LOGON)
     {
     }
-    public UserAgentLoginMessage(UserAgentLoginMessagePayload payload) : base(WSMessageType.UserAgentLogin, payload)
+    public UserAgentLoginMessage(UserAgentLoginMessagePayload payload) : base(WSMessageType.USER_AGENT_LOGON, payload)
     {
     }
 
     /// <summary>
     /// Sets the process id and executable path that identify the connecting user agent.
     /// </summary>
-    public UserAgentLoginMessage(int processId, string localAppPathName) : base(WSMessageType.UserAgentLogin)
+    public UserAgentLoginMessage(int processId, string localAppPathName) : base(WSMessageType.USER_AGENT_LOGON)
     {
         Payload = new UserAgentLoginMessagePayload()
         {

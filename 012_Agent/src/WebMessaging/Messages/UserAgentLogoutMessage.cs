@@ -12,7 +12,7 @@ public class UserAgentLogoutMessage : WSMessage
         AddFactory<UserAgentLogoutMessage>();
     }
 
-    public UserAgentLogoutMessage() : base(WSMessageType.UserAgentLogout)
+    public UserAgentLogoutMessage() : base(WSMessageType.USER_AGENT_LOGOUT)
     {
     }
 

@@ -11,7 +11,7 @@ public class GetUserSettingsMessage : WSMessage
         AddFactory<GetUserSettingsMessage>();
     }
 
-    public GetUserSettingsMessage() : base(WSMessageType.GetUserSettings)
+    public GetUserSettingsMessage() : base(WSMessageType.ELSAVEX_USER_SETTINGS_GET)
     {
     }
 }
@@ -26,10 +26,10 @@ public class UpdateUserSettingsMessage : WSPayloadMessage<UserSettings>
         AddFactory<UpdateUserSettingsMessage>();
     }
 
-    public UpdateUserSettingsMessage() : base(WSMessageType.UpdateUserSettings)
+    public UpdateUserSettingsMessage() : base(WSMessageType.ELSAVEX_USER_SETTINGS_UPDATE)
     {
     }
-    public UpdateUserSettingsMessage(UserSettings payload) : base(WSMessageType.UpdateUserSettings, payload)
+    public UpdateUserSettingsMessage(UserSettings payload) : base(WSMessageType.ELSAVEX_USER_SETTINGS_UPDATE, payload)
     {
     }
 }
@@ -44,10 +44,10 @@ public class RefreshUserSettingsMessage : WSPayloadMessage<RefreshUserSettingsPa
         AddFactory<RefreshUserSettingsMessage>();
     }
 
-    public RefreshUserSettingsMessage() : base(WSMessageType.RefreshUserSettings)
+    public RefreshUserSettingsMessage() : base(WSMessageType.ELSAVEX_USER_SETTINGS_REFRESH)
     {
     }
-    public RefreshUserSettingsMessage(RefreshUserSettingsPayload payload) : base(WSMessageType.RefreshUserSettings, payload)
+    public RefreshUserSettingsMessage(RefreshUserSettingsPayload payload) : base(WSMessageType.ELSAVEX_USER_SETTINGS_REFRESH, payload)
     {
     }
 }

@@ -11,7 +11,7 @@ public class AgentPausedMessage : WSMessage
     {
         WSMessage.AddFactory<AgentPausedMessage>();
     }
-    public AgentPausedMessage() : base(WSMessageType.AgentPause)
+    public AgentPausedMessage() : base(WSMessageType.ELSAVEX_AGENT_PAUSED)
     {
     }
 }

@@ -10,7 +10,7 @@ public class AgentResumedMessage : WSMessage
     {
         WSMessage.AddFactory<AgentResumedMessage>();
     }
-    public AgentResumedMessage() : base(WSMessageType.AgentPauseComplete)
+    public AgentResumedMessage() : base(WSMessageType.ELSAVEX_AGENT_RESUMED)
     {
     }
 }

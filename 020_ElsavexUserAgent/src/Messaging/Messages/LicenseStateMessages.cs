@@ -13,10 +13,10 @@ public class LicenseStateMessages : WSPayloadMessage<UserLicense>
         // Registers the factory when the type is first initialised.
         WSMessage.AddFactory<LicenseStateMessages>();
     }
-    public LicenseStateMessages() : base(WSMessageType.LicenseUpdated)
+    public LicenseStateMessages() : base(WSMessageType.ELSAVEX_LICENSE_UPDATED)
     {
     }
-    public LicenseStateMessages(UserLicense payload) : base(WSMessageType.LicenseUpdated, payload)
+    public LicenseStateMessages(UserLicense payload) : base(WSMessageType.ELSAVEX_LICENSE_UPDATED, payload)
     {
     }
 }

@@ -15,11 +15,11 @@ public class LicenseUpdatedMessages : WSPayloadMessage<UserLicense>
         AddFactory<LicenseUpdatedMessages>();
     }
 
-    public LicenseUpdatedMessages() : base(WSMessageType.LICENSE_UPDATED)
+    public LicenseUpdatedMessages() : base(WSMessageType.ELSAVEX_LICENSE_UPDATED)
     {
 
     }
-    public LicenseUpdatedMessages(UserLicense payload) : base(WSMessageType.LICENSE_UPDATED, payload)
+    public LicenseUpdatedMessages(UserLicense payload) : base(WSMessageType.ELSAVEX_LICENSE_UPDATED, payload)
     {
 
     }

@@ -14,10 +14,10 @@ public class AgentScanStatusMessage : WSPayloadMessage<ElsavexStatusStateSnapsho
         AddFactory<AgentScanStatusMessage>();
     }
 
-    public AgentScanStatusMessage() : base(WSMessageType.AGENT_SCAN_STATUS)
+    public AgentScanStatusMessage() : base(WSMessageType.ELSAVEX_SCAN_STATUS)
     {
     }
-    public AgentScanStatusMessage(ElsavexStatusStateSnapshot payload) : base(WSMessageType.AGENT_SCAN_STATUS, payload)
+    public AgentScanStatusMessage(ElsavexStatusStateSnapshot payload) : base(WSMessageType.ELSAVEX_SCAN_STATUS, payload)
     {
     }
 }
@@ -33,10 +33,10 @@ public class InternetStatusMessage : WSPayloadMessage<Torvabex.Client.Common.Net
         AddFactory<InternetStatusMessage>();
     }
 
-    public InternetStatusMessage() : base(WSMessageType.UA_INTERNET_STATUS)
+    public InternetStatusMessage() : base(WSMessageType.ELSAVEX_INTERNET_STATUS)
     {
     }
-    public InternetStatusMessage(Torvabex.Client.Common.Network.AgentNetworkStatus payload) : base(WSMessageType.UA_INTERNET_STATUS, payload)
+    public InternetStatusMessage(Torvabex.Client.Common.Network.AgentNetworkStatus payload) : base(WSMessageType.ELSAVEX_INTERNET_STATUS, payload)
     {
     }
 }
@@ -48,10 +48,10 @@ public class InternetStatusChangedMessage : WSPayloadMessage<Torvabex.Client.Com
         AddFactory<InternetStatusChangedMessage>();
     }
 
-    public InternetStatusChangedMessage() : base(WSMessageType.UA_INTERNET_STATUS_CHANGED)
+    public InternetStatusChangedMessage() : base(WSMessageType.ELSAVEX_INTERNET_STATUS_CHANGED)
     {
     }
-    public InternetStatusChangedMessage(Torvabex.Client.Common.Network.AgentNetworkStatus payload) : base(WSMessageType.UA_INTERNET_STATUS_CHANGED, payload)
+    public InternetStatusChangedMessage(Torvabex.Client.Common.Network.AgentNetworkStatus payload) : base(WSMessageType.ELSAVEX_INTERNET_STATUS_CHANGED, payload)
     {
     }
 }
@@ -66,7 +66,7 @@ public class UserAgentShutdownMessage : WSMessage
         AddFactory<UserAgentShutdownMessage>();
     }
 
-    public UserAgentShutdownMessage() : base(WSMessageType.UA_TERMINATE_USERAGENT)
+    public UserAgentShutdownMessage() : base(WSMessageType.USER_AGENT_SHUTDOWN)
     {
     }
 }
@@ -78,10 +78,10 @@ public class UaShowBrowserMessage : WSPayloadMessage<Agent.WebMessaging.Messages
         AddFactory<UaShowBrowserMessage>();
     }
 
-    public UaShowBrowserMessage() : base(WSMessageType.UA_SHOW_BROWSER)
+    public UaShowBrowserMessage() : base(WSMessageType.USER_AGENT_SHOW_BROWSER)
     {
     }
-    public UaShowBrowserMessage(Agent.WebMessaging.Messages.BrowserMessagePayload payload) : base(WSMessageType.UA_SHOW_BROWSER, payload)
+    public UaShowBrowserMessage(Agent.WebMessaging.Messages.BrowserMessagePayload payload) : base(WSMessageType.USER_AGENT_SHOW_BROWSER, payload)
     {
     }
 }
@@ -93,7 +93,7 @@ public class UaShowConsoleMessage : WSMessage
         AddFactory<UaShowConsoleMessage>();
     }
 
-    public UaShowConsoleMessage() : base(WSMessageType.UA_SHOW_CONSOLE)
+    public UaShowConsoleMessage() : base(WSMessageType.USER_AGENT_CONSOLE_SHOW)
     {
     }
 }
@@ -105,7 +105,7 @@ public class UaHideConsoleMessage : WSMessage
         AddFactory<UaHideConsoleMessage>();
     }
 
-    public UaHideConsoleMessage() : base(WSMessageType.UA_HIDE_CONSOLE)
+    public UaHideConsoleMessage() : base(WSMessageType.USER_AGENT_CONSOLE_HIDE)
     {
     }
 }
@@ -121,7 +121,7 @@ public class UaOpenRecycleBinMessage : WSMessage
     /// The type name is spelled UA_OPEN_RECYCLLE; it must match the value used when subscribing, or
     /// the handler never sees the message.
     /// </summary>
-    public UaOpenRecycleBinMessage() : base(WSMessageType.UA_OPEN_RECYCLLE)
+    public UaOpenRecycleBinMessage() : base(WSMessageType.USER_AGENT_OPEN_RECYCLE_BIN)
     {
     }
 }
@@ -133,10 +133,10 @@ public class UaShowSplashMessage : WSPayloadMessage<Agent.Services.UserWindowSet
         AddFactory<UaShowSplashMessage>();
     }
 
-    public UaShowSplashMessage() : base(WSMessageType.UA_SHOW_SPLASH)
+    public UaShowSplashMessage() : base(WSMessageType.USER_AGENT_SHOW_SPLASH)
     {
     }
-    public UaShowSplashMessage(Agent.Services.UserWindowSettings payload) : base(WSMessageType.UA_SHOW_SPLASH, payload)
+    public UaShowSplashMessage(Agent.Services.UserWindowSettings payload) : base(WSMessageType.USER_AGENT_SHOW_SPLASH, payload)
     {
     }
 }
@@ -148,10 +148,10 @@ public class UaShowExPopUpMessage : WSPayloadMessage<Agent.WebMessaging.Messages
         AddFactory<UaShowExPopUpMessage>();
     }
 
-    public UaShowExPopUpMessage() : base(WSMessageType.UA_SHOW_EX_POPUP)
+    public UaShowExPopUpMessage() : base(WSMessageType.USER_AGENT_EXPOPUP_SHOW)
     {
     }
-    public UaShowExPopUpMessage(Agent.WebMessaging.Messages.MessagePayloads.ExPopShowPayload payload) : base(WSMessageType.UA_SHOW_EX_POPUP, payload)
+    public UaShowExPopUpMessage(Agent.WebMessaging.Messages.MessagePayloads.ExPopShowPayload payload) : base(WSMessageType.USER_AGENT_EXPOPUP_SHOW, payload)
     {
     }
 }

@@ -14,7 +14,7 @@ namespace LanraVik.One.MessageLib.Messaging
         }
 
         public ClearLiveBlockHistoryMessage()
-            :base(WSMessageType.ClearLiveBlockHistory)
+            :base(WSMessageType.DNSSERVICE_LIVE_BLOCK_HISTORY_CLEAR)
         { 
         }
     }

@@ -14,12 +14,12 @@ namespace LanraVik.One.MessageLib.Messaging
         }
 
         public GetLiveBlockRecords()
-            : base(WSMessageType.GetLiveBlockRecords)
+            : base(WSMessageType.DNSSERVICE_LIVE_BLOCK_RECORDS_GET)
         {
         }
 
         public GetLiveBlockRecords(GetLiveBlockRecordsPayload payload)
-            : base(WSMessageType.GetLiveBlockRecords, payload)
+            : base(WSMessageType.DNSSERVICE_LIVE_BLOCK_RECORDS_GET, payload)
         {
         }
 
@@ -28,7 +28,7 @@ namespace LanraVik.One.MessageLib.Messaging
         /// reset.
         /// </summary>
         public GetLiveBlockRecords(bool reset)
-            : base(WSMessageType.GetLiveBlockRecords)
+            : base(WSMessageType.DNSSERVICE_LIVE_BLOCK_RECORDS_GET)
         {
             Payload = new GetLiveBlockRecordsPayload(reset);
         }

@@ -16,7 +16,7 @@ namespace LanraVik.One.MessageLib.Messaging
         }
 
         public LiveBlockRecordsMessage()
-            : base(WSMessageType.LiveBlockRecords)
+            : base(WSMessageType.DNSSERVICE_LIVE_BLOCK_RECORDS)
         {
         }
 
@@ -25,7 +25,7 @@ namespace LanraVik.One.MessageLib.Messaging
         /// deserialization.
         /// </summary>
         public LiveBlockRecordsMessage(LiveBlockReport payload)
-            : base(WSMessageType.LiveBlockRecords, payload)
+            : base(WSMessageType.DNSSERVICE_LIVE_BLOCK_RECORDS, payload)
         {
         }
 

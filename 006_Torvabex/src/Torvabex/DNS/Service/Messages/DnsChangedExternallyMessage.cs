@@ -16,12 +16,12 @@ namespace Torvabex.DNS.Service.Messages
         }
 
         public DnsChangedExternallyMessage()
-            : base(WSMessageType.DnsChangedExternally)
+            : base(WSMessageType.DNSSERVICE_DNS_CHANGED_EXTERNALLY)
         {
         }
 
         public DnsChangedExternallyMessage(DnsChangedExternallyPayload payload)
-            : base(WSMessageType.DnsChangedExternally, payload)
+            : base(WSMessageType.DNSSERVICE_DNS_CHANGED_EXTERNALLY, payload)
         {
         }
 
@@ -29,7 +29,7 @@ namespace Torvabex.DNS.Service.Messages
         /// Shortcut that builds the payload from a single flag.
         /// </summary>
         public DnsChangedExternallyMessage(bool changedExternally)
-            : base(WSMessageType.DnsChangedExternally)
+            : base(WSMessageType.DNSSERVICE_DNS_CHANGED_EXTERNALLY)
         {
             Payload = new DnsChangedExternallyPayload()
             {

@@ -11,10 +11,10 @@ namespace Torvabex.DNS.Service.SDK.Messages
         static DisableDnsBlocksMessage()
         {
             // Registered only once the type is first used, as with the other messages.
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_DISABLE_DNSBLOCKS, FromJSON<DisableDnsBlocksMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_DNSBLOCKS_DISABLE, FromJSON<DisableDnsBlocksMessage>);
         }
 
-        public DisableDnsBlocksMessage() : base(WSMessageType.M_DISABLE_DNSBLOCKS)
+        public DisableDnsBlocksMessage() : base(WSMessageType.DNSSERVICE_DNSBLOCKS_DISABLE)
         {
 
         }

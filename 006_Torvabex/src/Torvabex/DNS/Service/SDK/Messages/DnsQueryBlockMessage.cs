@@ -16,12 +16,12 @@ namespace Torvabex.DNS.Service.SDK.Messages
             WSMessage.AddFactory<DnsQueryBlockMessage>();
         }
 
-        public DnsQueryBlockMessage() : base(WSMessageType.M_QUERYBLOCK)
+        public DnsQueryBlockMessage() : base(WSMessageType.DNSSERVICE_QUERY_DOMAIN_BLOCK)
         {
             this.Payload = new QueryBlockPayload();
         }
 
-        public DnsQueryBlockMessage(QueryBlockPayload payload) : base(WSMessageType.M_QUERYBLOCK, payload)
+        public DnsQueryBlockMessage(QueryBlockPayload payload) : base(WSMessageType.DNSSERVICE_QUERY_DOMAIN_BLOCK, payload)
         {
 
         }
@@ -29,7 +29,7 @@ namespace Torvabex.DNS.Service.SDK.Messages
         /// <summary>
         /// Despite the parameter name, the value is stored as DomainName without any URL parsing.
         /// </summary>
-        public DnsQueryBlockMessage(string url) : base(WSMessageType.M_QUERYBLOCK)
+        public DnsQueryBlockMessage(string url) : base(WSMessageType.DNSSERVICE_QUERY_DOMAIN_BLOCK)
         {
             this.Payload = new QueryBlockPayload(url);
         }
@@ -46,12 +46,12 @@ namespace Torvabex.DNS.Service.SDK.Messages
             WSMessage.AddFactory<DnsQueryBlockResult>();
         }
 
-        public DnsQueryBlockResult() : base(WSMessageType.M_QUERYBLOCK_RESULT)
+        public DnsQueryBlockResult() : base(WSMessageType.DNSSERVICE_QUERY_DOMAIN_BLOCK_RESULT)
         {
             this.Payload = new BlockedDomainQueryResult();
         }
 
-        public DnsQueryBlockResult(BlockedDomainQueryResult payload) : base(WSMessageType.M_QUERYBLOCK_RESULT, payload)
+        public DnsQueryBlockResult(BlockedDomainQueryResult payload) : base(WSMessageType.DNSSERVICE_QUERY_DOMAIN_BLOCK_RESULT, payload)
         {
 
         }

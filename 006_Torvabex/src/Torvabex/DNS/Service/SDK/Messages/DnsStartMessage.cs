@@ -9,10 +9,10 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static DnsStartMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_START_DNS, FromJSON<DnsStartMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_START, FromJSON<DnsStartMessage>);
         }
 
-        public DnsStartMessage() : base(WSMessageType.M_START_DNS)
+        public DnsStartMessage() : base(WSMessageType.DNSSERVICE_START)
         {
 
         }

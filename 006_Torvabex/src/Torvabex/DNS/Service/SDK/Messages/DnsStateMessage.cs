@@ -10,15 +10,15 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static DnsStateMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_DNSSTATE, FromJSON<DnsStateMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_STATE, FromJSON<DnsStateMessage>);
         }
 
-        public DnsStateMessage() : base(WSMessageType.M_DNSSTATE)
+        public DnsStateMessage() : base(WSMessageType.DNSSERVICE_STATE)
         {
 
         }
 
-        public DnsStateMessage(DnsServiceState payload) : base(WSMessageType.M_DNSSTATE, payload)
+        public DnsStateMessage(DnsServiceState payload) : base(WSMessageType.DNSSERVICE_STATE, payload)
         {
 
         }
@@ -32,15 +32,15 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static DnsStateChangedMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_DNSSTATE_CHANGED, FromJSON<DnsStateChangedMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_STATE_CHANGED, FromJSON<DnsStateChangedMessage>);
         }
 
-        public DnsStateChangedMessage() : base (WSMessageType.M_DNSSTATE_CHANGED)
+        public DnsStateChangedMessage() : base (WSMessageType.DNSSERVICE_STATE_CHANGED)
         {
 
         }
 
-        public DnsStateChangedMessage(DnsServiceState payload) : base(WSMessageType.M_DNSSTATE_CHANGED, payload)
+        public DnsStateChangedMessage(DnsServiceState payload) : base(WSMessageType.DNSSERVICE_STATE_CHANGED, payload)
         {
 
         }
@@ -53,10 +53,10 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static GetDnsSwitchStateMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_GET_SWITCHSTATE, FromJSON<GetDnsSwitchStateMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_SWITCH_STATE_GET, FromJSON<GetDnsSwitchStateMessage>);
         }
 
-        public GetDnsSwitchStateMessage() : base(WSMessageType.M_GET_SWITCHSTATE)
+        public GetDnsSwitchStateMessage() : base(WSMessageType.DNSSERVICE_SWITCH_STATE_GET)
         { }
     }
 }

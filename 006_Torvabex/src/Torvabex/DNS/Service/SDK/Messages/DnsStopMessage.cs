@@ -12,19 +12,19 @@ namespace Torvabex.DNS.Service.SDK.Messages
         {
             WSMessage.AddFactory<DnsStopMessage>();
         }
-        public DnsStopMessage() : base(WSMessageType.M_STOP_DNS)
+        public DnsStopMessage() : base(WSMessageType.DNSSERVICE_STOP)
         {
             // Default payload keeps ShutdownApplication false, so a plain stop leaves the
             // application running.
             this.Payload = new DnsStopMessagePayload();
         }
 
-        public DnsStopMessage(DnsStopMessagePayload payload) : base(WSMessageType.M_STOP_DNS, payload)
+        public DnsStopMessage(DnsStopMessagePayload payload) : base(WSMessageType.DNSSERVICE_STOP, payload)
         {
 
         }
 
-        public DnsStopMessage(bool shutdown) : base(WSMessageType.M_STOP_DNS)
+        public DnsStopMessage(bool shutdown) : base(WSMessageType.DNSSERVICE_STOP)
         {
             this.Payload = new DnsStopMessagePayload { ShutdownApplication = shutdown };
         }
@@ -48,23 +48,23 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static AddDomainBlackListMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_ADD_DOMAINBLACKLIST, FromJSON<AddDomainBlackListMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_BLACKLIST_ADD_DOMAIN, FromJSON<AddDomainBlackListMessage>);
         }
 
         /// <summary>
         /// Payload stays null here; the string constructor is the one that fills a domain.
         /// </summary>
-        public AddDomainBlackListMessage() : base(WSMessageType.M_ADD_DOMAINBLACKLIST)
+        public AddDomainBlackListMessage() : base(WSMessageType.DNSSERVICE_BLACKLIST_ADD_DOMAIN)
         {
 
         }
 
-        public AddDomainBlackListMessage(DomainWhiteListMessagePayload payload) : base(WSMessageType.M_ADD_DOMAINBLACKLIST, payload)
+        public AddDomainBlackListMessage(DomainWhiteListMessagePayload payload) : base(WSMessageType.DNSSERVICE_BLACKLIST_ADD_DOMAIN, payload)
         {
 
         }
 
-        public AddDomainBlackListMessage(string domainName) : base (WSMessageType.M_ADD_DOMAINBLACKLIST)
+        public AddDomainBlackListMessage(string domainName) : base (WSMessageType.DNSSERVICE_BLACKLIST_ADD_DOMAIN)
         {
             this.Payload = new DomainWhiteListMessagePayload { DomainName = domainName};
         }
@@ -77,20 +77,20 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static RemoveDomainBlacklistMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_REMOVE_DOMAINBLACKLIST, FromJSON<RemoveDomainBlacklistMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_BLACKLIST_REMOVE_DOMAIN, FromJSON<RemoveDomainBlacklistMessage>);
         }
 
-        public RemoveDomainBlacklistMessage() : base(WSMessageType.M_REMOVE_DOMAINBLACKLIST)
+        public RemoveDomainBlacklistMessage() : base(WSMessageType.DNSSERVICE_BLACKLIST_REMOVE_DOMAIN)
         {
 
         }
 
-        public RemoveDomainBlacklistMessage(DomainWhiteListMessagePayload payload) : base(WSMessageType.M_REMOVE_DOMAINBLACKLIST, payload)
+        public RemoveDomainBlacklistMessage(DomainWhiteListMessagePayload payload) : base(WSMessageType.DNSSERVICE_BLACKLIST_REMOVE_DOMAIN, payload)
         {
 
         }
 
-        public RemoveDomainBlacklistMessage(string domainName) : base (WSMessageType.M_REMOVE_DOMAINBLACKLIST)
+        public RemoveDomainBlacklistMessage(string domainName) : base (WSMessageType.DNSSERVICE_BLACKLIST_REMOVE_DOMAIN)
         {
             this.Payload = new DomainWhiteListMessagePayload { DomainName = domainName };
         }
@@ -103,10 +103,10 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static ClearDomainBlacklistMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_CLEAR_DOMAINBLACKLIST, FromJSON<ClearDomainBlacklistMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_BLACKLIST_CLEAR_DOMAINS, FromJSON<ClearDomainBlacklistMessage>);
         }
 
-        public ClearDomainBlacklistMessage() : base (WSMessageType.M_CLEAR_DOMAINBLACKLIST)
+        public ClearDomainBlacklistMessage() : base (WSMessageType.DNSSERVICE_BLACKLIST_CLEAR_DOMAINS)
         {
 
         }
@@ -122,17 +122,17 @@ namespace Torvabex.DNS.Service.SDK.Messages
             WSMessage.AddFactory<AddDomainTraceMessage>();
         }
 
-        public AddDomainTraceMessage() : base(WSMessageType.M_ADD_DOMAINTRACE)
+        public AddDomainTraceMessage() : base(WSMessageType.DNSSERVICE_DOMAIN_TRACE_ADD)
         {
 
         }
 
-        public AddDomainTraceMessage(AddDomainTraceMessagePayload payload) : base(WSMessageType.M_ADD_DOMAINTRACE, payload)
+        public AddDomainTraceMessage(AddDomainTraceMessagePayload payload) : base(WSMessageType.DNSSERVICE_DOMAIN_TRACE_ADD, payload)
         {
 
         }
 
-        public AddDomainTraceMessage(string domainName) : base(WSMessageType.M_ADD_DOMAINTRACE)
+        public AddDomainTraceMessage(string domainName) : base(WSMessageType.DNSSERVICE_DOMAIN_TRACE_ADD)
         {
             Payload = new AddDomainTraceMessagePayload { DomainName = domainName };
         }
@@ -161,7 +161,7 @@ namespace Torvabex.DNS.Service.SDK.Messages
             WSMessage.AddFactory<ClearDomainTraceMessage>();
         }
 
-        public ClearDomainTraceMessage() : base(WSMessageType.M_CLEAR_DOMAINTRACE)
+        public ClearDomainTraceMessage() : base(WSMessageType.DNSSERVICE_DOMAIN_TRACE_CLEAR)
         {
 
         }
@@ -177,7 +177,7 @@ namespace Torvabex.DNS.Service.SDK.Messages
             WSMessage.AddFactory<GetDomainTraceMessage>();
         }
 
-        public GetDomainTraceMessage() : base(WSMessageType.M_GET_DOMAINTRACE)
+        public GetDomainTraceMessage() : base(WSMessageType.DNSSERVICE_DOMAIN_TRACE_GET)
         {
 
         }
@@ -193,12 +193,12 @@ namespace Torvabex.DNS.Service.SDK.Messages
             WSMessage.AddFactory<DomainTraceMessage> ();
         }
 
-        public DomainTraceMessage() : base(WSMessageType.M_DOMAINTRACE)
+        public DomainTraceMessage() : base(WSMessageType.DNSSERVICE_DOMAIN_TRACE)
         {
 
         }
 
-        public DomainTraceMessage(List<string> payload) : base(WSMessageType.M_DOMAINTRACE, payload)
+        public DomainTraceMessage(List<string> payload) : base(WSMessageType.DNSSERVICE_DOMAIN_TRACE, payload)
         {
             
         }
@@ -212,20 +212,20 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static AddDomainWhiteListMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_ADD_DOMAINWHITELIST, FromJSON<AddDomainWhiteListMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_WHITELIST_ADD_DOMAIN, FromJSON<AddDomainWhiteListMessage>);
         }
 
-        public AddDomainWhiteListMessage() : base(WSMessageType.M_ADD_DOMAINWHITELIST)
+        public AddDomainWhiteListMessage() : base(WSMessageType.DNSSERVICE_WHITELIST_ADD_DOMAIN)
         {
 
         }
 
-        public AddDomainWhiteListMessage(DomainWhiteListMessagePayload payload) : base(WSMessageType.M_ADD_DOMAINWHITELIST, payload)
+        public AddDomainWhiteListMessage(DomainWhiteListMessagePayload payload) : base(WSMessageType.DNSSERVICE_WHITELIST_ADD_DOMAIN, payload)
         {
 
         }
 
-        public AddDomainWhiteListMessage(string domainName) : base (WSMessageType.M_ADD_DOMAINWHITELIST)
+        public AddDomainWhiteListMessage(string domainName) : base (WSMessageType.DNSSERVICE_WHITELIST_ADD_DOMAIN)
         {
             this.Payload = new DomainWhiteListMessagePayload { DomainName = domainName };
         }
@@ -235,20 +235,20 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static RemoveDomainWhiteListMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_REMOVE_DOMAINWHITELIST, FromJSON<RemoveDomainWhiteListMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_WHITELIST_REMOVE_DOMAIN, FromJSON<RemoveDomainWhiteListMessage>);
         }
 
-        public RemoveDomainWhiteListMessage() : base(WSMessageType.M_REMOVE_DOMAINWHITELIST)
+        public RemoveDomainWhiteListMessage() : base(WSMessageType.DNSSERVICE_WHITELIST_REMOVE_DOMAIN)
         {
 
         }
 
-        public RemoveDomainWhiteListMessage(DomainWhiteListMessagePayload payload) : base (WSMessageType.M_REMOVE_DOMAINWHITELIST, payload)
+        public RemoveDomainWhiteListMessage(DomainWhiteListMessagePayload payload) : base (WSMessageType.DNSSERVICE_WHITELIST_REMOVE_DOMAIN, payload)
         {
 
         }
 
-        public RemoveDomainWhiteListMessage(string domainName) : base(WSMessageType.M_REMOVE_DOMAINWHITELIST)
+        public RemoveDomainWhiteListMessage(string domainName) : base(WSMessageType.DNSSERVICE_WHITELIST_REMOVE_DOMAIN)
         {
             this.Payload = new DomainWhiteListMessagePayload { DomainName = domainName };
         }
@@ -261,10 +261,10 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static ClearDomainWhitelistMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_CLEAR_DOMAINWHITELIST, FromJSON<ClearDomainWhitelistMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_WHITELIST_CLEAR_DOMAINS, FromJSON<ClearDomainWhitelistMessage>);
         }
 
-        public ClearDomainWhitelistMessage() : base (WSMessageType.M_CLEAR_DOMAINWHITELIST)
+        public ClearDomainWhitelistMessage() : base (WSMessageType.DNSSERVICE_WHITELIST_CLEAR_DOMAINS)
         {
 
         }

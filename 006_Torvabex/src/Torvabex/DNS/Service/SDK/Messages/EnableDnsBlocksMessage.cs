@@ -11,10 +11,10 @@ namespace Torvabex.DNS.Service.SDK.Messages
         {
             // Registration runs once, when the type is first touched, so the factory cannot build
             // this type before that.
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_ENABLE_DNSBLOCKS, FromJSON<EnableDnsBlocksMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_DNSBLOCKS_ENABLE, FromJSON<EnableDnsBlocksMessage>);
         }
 
-        public EnableDnsBlocksMessage() : base(WSMessageType.M_ENABLE_DNSBLOCKS)
+        public EnableDnsBlocksMessage() : base(WSMessageType.DNSSERVICE_DNSBLOCKS_ENABLE)
         {
 
         }

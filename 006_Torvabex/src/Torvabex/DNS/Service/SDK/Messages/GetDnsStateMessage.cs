@@ -9,10 +9,10 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static GetDnsStateMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_GET_DNSSTATE, FromJSON<GetDnsStateMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_STATE_GET, FromJSON<GetDnsStateMessage>);
         }
 
-        public GetDnsStateMessage() : base(WSMessageType.M_GET_DNSSTATE)
+        public GetDnsStateMessage() : base(WSMessageType.DNSSERVICE_STATE_GET)
         {
 
         }

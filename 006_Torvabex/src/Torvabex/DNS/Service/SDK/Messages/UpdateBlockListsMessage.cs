@@ -10,18 +10,18 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static UpdateBlockListsMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_UPDATE_BLOCKLISTS, FromJSON<UpdateBlockListsMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_BLOCKLISTS_UPDATE, FromJSON<UpdateBlockListsMessage>);
         }
 
         /// <summary>
         /// Leaves Payload unset; only the other constructors fill it.
         /// </summary>
-        public UpdateBlockListsMessage() : base(WSMessageType.M_UPDATE_BLOCKLISTS)
+        public UpdateBlockListsMessage() : base(WSMessageType.DNSSERVICE_BLOCKLISTS_UPDATE)
         {
 
         }
 
-        public UpdateBlockListsMessage(UpdateBlockListMessagePayload payload) : base(WSMessageType.M_UPDATE_BLOCKLISTS, payload)
+        public UpdateBlockListsMessage(UpdateBlockListMessagePayload payload) : base(WSMessageType.DNSSERVICE_BLOCKLISTS_UPDATE, payload)
         {
 
         }
@@ -29,7 +29,7 @@ namespace Torvabex.DNS.Service.SDK.Messages
         /// <summary>
         /// Builds a payload whose OnlyIfChanged is false and BlockListInfos is null.
         /// </summary>
-        public UpdateBlockListsMessage(string updateUrl) : base(WSMessageType.M_UPDATE_BLOCKLISTS)
+        public UpdateBlockListsMessage(string updateUrl) : base(WSMessageType.DNSSERVICE_BLOCKLISTS_UPDATE)
         {
             this.Payload = new UpdateBlockListMessagePayload { SettingsURL = updateUrl };
         }
@@ -42,15 +42,15 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static EnableBlockListMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_ENABLE_BLOCKLIST, FromJSON<EnableBlockListMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_BLOCKLIST_ENABLE, FromJSON<EnableBlockListMessage>);
         }
 
-        public EnableBlockListMessage() : base(WSMessageType.M_ENABLE_BLOCKLIST)
+        public EnableBlockListMessage() : base(WSMessageType.DNSSERVICE_BLOCKLIST_ENABLE)
         {
 
         }
 
-        public EnableBlockListMessage(EnableBlockListMessagePayload payload) : base(WSMessageType.M_ENABLE_BLOCKLIST, payload)
+        public EnableBlockListMessage(EnableBlockListMessagePayload payload) : base(WSMessageType.DNSSERVICE_BLOCKLIST_ENABLE, payload)
         {
 
         }
@@ -58,7 +58,7 @@ namespace Torvabex.DNS.Service.SDK.Messages
         /// <summary>
         /// The type string goes out as given, with no check against known list types.
         /// </summary>
-        public EnableBlockListMessage(string blocklistType, bool enable) : base(WSMessageType.M_ENABLE_BLOCKLIST)
+        public EnableBlockListMessage(string blocklistType, bool enable) : base(WSMessageType.DNSSERVICE_BLOCKLIST_ENABLE)
         {
             this.Payload = new EnableBlockListMessagePayload { BlockListType = blocklistType, Enable = enable };
         }
@@ -72,10 +72,10 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static EnableAllBlockListsMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_ENABLE_ALLBLOCKLISTS, FromJSON<EnableAllBlockListsMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_BLOCKLISTS_ENABLE_ALL, FromJSON<EnableAllBlockListsMessage>);
         }
 
-        public EnableAllBlockListsMessage() : base(WSMessageType.M_ENABLE_ALLBLOCKLISTS)
+        public EnableAllBlockListsMessage() : base(WSMessageType.DNSSERVICE_BLOCKLISTS_ENABLE_ALL)
         {
 
         }
@@ -88,10 +88,10 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static GetBlockListStaeMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_GET_BLOCKLISTSTATE, FromJSON<GetBlockListStaeMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_BLOCKLISTS_STATE_GET, FromJSON<GetBlockListStaeMessage>);
         }
 
-        public GetBlockListStaeMessage() : base(WSMessageType.M_GET_BLOCKLISTSTATE)
+        public GetBlockListStaeMessage() : base(WSMessageType.DNSSERVICE_BLOCKLISTS_STATE_GET)
         {
 
         }
@@ -105,15 +105,15 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static BlockListStateMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.M_BLOCKLIST_STATE, FromJSON<BlockListStateMessage>);
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_BLOCKLISTS_STATE, FromJSON<BlockListStateMessage>);
         }
 
-        public   BlockListStateMessage() : base(WSMessageType.M_BLOCKLIST_STATE)
+        public   BlockListStateMessage() : base(WSMessageType.DNSSERVICE_BLOCKLISTS_STATE)
         {
 
         }
 
-        public BlockListStateMessage(BlockListState payload) : base(WSMessageType.M_BLOCKLIST_STATE, payload)
+        public BlockListStateMessage(BlockListState payload) : base(WSMessageType.DNSSERVICE_BLOCKLISTS_STATE, payload)
         {
 
         }
@@ -128,17 +128,17 @@ namespace Torvabex.DNS.Service.SDK.Messages
             WSMessage.AddFactory<ShowBlockListMessage>();
         }
 
-        public ShowBlockListMessage() : base(WSMessageType.M_SHOW_BLOCKLIST)
+        public ShowBlockListMessage() : base(WSMessageType.DNSSERVICE_BLOCKLIST_SHOW)
         {
 
         }
 
-        public ShowBlockListMessage(ShowBlockListMessagePayload payload) : base(WSMessageType.M_SHOW_BLOCKLIST, payload)
+        public ShowBlockListMessage(ShowBlockListMessagePayload payload) : base(WSMessageType.DNSSERVICE_BLOCKLIST_SHOW, payload)
         {
 
         }
 
-        public ShowBlockListMessage(string blockListName) : base(WSMessageType.M_SHOW_BLOCKLIST)
+        public ShowBlockListMessage(string blockListName) : base(WSMessageType.DNSSERVICE_BLOCKLIST_SHOW)
         {
             this.Payload = new ShowBlockListMessagePayload (blockListName);
         }

@@ -13,7 +13,7 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static DnsSwitchStateMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DnsSwitchState,
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_SWITCH_STATE,
                 WSMessage.FromJSON<DnsSwitchStateMessage>);
         }
 
@@ -22,12 +22,12 @@ namespace Torvabex.DNS.Service.SDK.Messages
         /// payload.
         /// </summary>
         public DnsSwitchStateMessage()
-            : base(WSMessageType.DnsSwitchState)
+            : base(WSMessageType.DNSSERVICE_SWITCH_STATE)
         {
         }
 
         public DnsSwitchStateMessage(DnsSwitchState payload)
-            : base(WSMessageType.DnsSwitchState, payload)
+            : base(WSMessageType.DNSSERVICE_SWITCH_STATE, payload)
         {
         }
     }
@@ -36,12 +36,12 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static GetMessageTypesMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.GetMessagesTypes,
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.GET_MESSAGE_TYPES,
                 WSMessage.FromJSON<GetMessageTypesMessage>);
         }
 
         public GetMessageTypesMessage()
-            : base(WSMessageType.GetMessagesTypes)
+            : base(WSMessageType.GET_MESSAGE_TYPES)
         {
         }
     }
@@ -54,17 +54,17 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static GetMessageTypesResponse()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.MessagesTypes,
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.GET_MESSAGE_TYPES_RESPONSE,
                 WSMessage.FromJSON<GetMessageTypesResponse>);
         }
 
         public GetMessageTypesResponse()
-            : base(WSMessageType.MessagesTypes)
+            : base(WSMessageType.GET_MESSAGE_TYPES_RESPONSE)
         {
         }
 
         public GetMessageTypesResponse(List<WsMessageInfo> payload)
-            : base(WSMessageType.MessagesTypes, payload)
+            : base(WSMessageType.GET_MESSAGE_TYPES_RESPONSE, payload)
         {
         }
     }
@@ -73,17 +73,17 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static OperationResponseMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.OperationResponse,
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_OPERATION_RESULT,
                 WSMessage.FromJSON<OperationResponseMessage>);
         }
 
         public OperationResponseMessage() :
-            base(WSMessageType.OperationResponse)
+            base(WSMessageType.DNSSERVICE_OPERATION_RESULT)
         {
         }
 
         public OperationResponseMessage(OperationResponse payload) :
-            base(WSMessageType.OperationResponse, payload)
+            base(WSMessageType.DNSSERVICE_OPERATION_RESULT, payload)
         {
         }
     }
@@ -109,17 +109,17 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static SwitchLocalDNSMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.SwitchLocalDNS,
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_LOCALDNS_SWITCH,
                 WSMessage.FromJSON<SwitchLocalDNSMessage>);
         }
 
         public SwitchLocalDNSMessage()
-            : base(WSMessageType.SwitchLocalDNS)
+            : base(WSMessageType.DNSSERVICE_LOCALDNS_SWITCH)
         {
         }
 
         public SwitchLocalDNSMessage(SwitchLocalMessagePayload payload) :
-            base(WSMessageType.SwitchLocalDNS, payload)
+            base(WSMessageType.DNSSERVICE_LOCALDNS_SWITCH, payload)
         {
         }
 
@@ -127,7 +127,7 @@ namespace Torvabex.DNS.Service.SDK.Messages
         /// Builds the payload directly so a caller need not know the payload type.
         /// </summary>
         public SwitchLocalDNSMessage(bool updateSettings) :
-            base(WSMessageType.SwitchLocalDNS)
+            base(WSMessageType.DNSSERVICE_LOCALDNS_SWITCH)
         {
             Payload = new SwitchLocalMessagePayload { UpdateSettings = updateSettings };
         }
@@ -140,22 +140,22 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static RestoreLocalDNSMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.RestoreLocalDNS,
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_LOCALDNS_RESTORE,
                 WSMessage.FromJSON<RestoreLocalDNSMessage>);
         }
 
         public RestoreLocalDNSMessage()
-            : base(WSMessageType.RestoreLocalDNS)
+            : base(WSMessageType.DNSSERVICE_LOCALDNS_RESTORE)
         {
         }
 
         public RestoreLocalDNSMessage(SwitchLocalMessagePayload payload) :
-            base(WSMessageType.RestoreLocalDNS, payload)
+            base(WSMessageType.DNSSERVICE_LOCALDNS_RESTORE, payload)
         {
         }
 
         public RestoreLocalDNSMessage(bool updateSettings) :
-            base(WSMessageType.RestoreLocalDNS)
+            base(WSMessageType.DNSSERVICE_LOCALDNS_RESTORE)
         {
             Payload = new SwitchLocalMessagePayload { UpdateSettings = updateSettings };
         }
@@ -179,22 +179,22 @@ namespace Torvabex.DNS.Service.SDK.Messages
     {
         static UpdateSettingsMessage()
         {
-            WSJSONMessageFactory.AddMessageFactory(WSMessageType.UpdateSettings,
+            WSJSONMessageFactory.AddMessageFactory(WSMessageType.DNSSERVICE_SETTINGS_UPDATE,
                 WSMessage.FromJSON<UpdateSettingsMessage>);
         }
 
         public UpdateSettingsMessage()
-            : base(WSMessageType.UpdateSettings)
+            : base(WSMessageType.DNSSERVICE_SETTINGS_UPDATE)
         {
         }
 
         public UpdateSettingsMessage(UpdateSettingsMessagePayload payload) :
-            base(WSMessageType.UpdateSettings, payload)
+            base(WSMessageType.DNSSERVICE_SETTINGS_UPDATE, payload)
         {
         }
 
         public UpdateSettingsMessage(DnsSettings settings, bool restartIfNeeded) :
-            base(WSMessageType.UpdateSettings)
+            base(WSMessageType.DNSSERVICE_SETTINGS_UPDATE)
         {
             Payload = new UpdateSettingsMessagePayload { RestartIfNeeded = restartIfNeeded, Settings = settings };
         }
@@ -239,13 +239,13 @@ namespace Torvabex.DNS.Service.SDK.Messages
             AddFactory<SetAllowedUrlGateMessage>();
         }
 
-        public SetAllowedUrlGateMessage() : base(WSMessageType.SetAllowedURLGate)
+        public SetAllowedUrlGateMessage() : base(WSMessageType.DNSSERVICE_URLGATE_SET_ALLOWED)
         {
             // Starts with an empty list rather than null, so an empty message has an empty list.
             Payload = new List<string>();
         }
 
-        public SetAllowedUrlGateMessage(List<string> payload) : base(WSMessageType.SetAllowedURLGate, payload)
+        public SetAllowedUrlGateMessage(List<string> payload) : base(WSMessageType.DNSSERVICE_URLGATE_SET_ALLOWED, payload)
         {
         }
     }
@@ -257,7 +257,7 @@ namespace Torvabex.DNS.Service.SDK.Messages
             AddFactory<GetUrlGateMessage>();
         }
 
-        public GetUrlGateMessage():base(WSMessageType.GetURLGate)
+        public GetUrlGateMessage():base(WSMessageType.DNSSERVICE_URLGATE_GET)
         {
         }
     }
@@ -269,13 +269,13 @@ namespace Torvabex.DNS.Service.SDK.Messages
             AddFactory<UrlGateMessage>();
         }
 
-        public UrlGateMessage() : base(WSMessageType.URLGate)
+        public UrlGateMessage() : base(WSMessageType.DNSSERVICE_URLGATE)
         {
             // Starts with an empty record so the payload is never null after default construction.
             Payload = new UrlGateRecord();
         }
 
-        public UrlGateMessage(UrlGateRecord payload) : base(WSMessageType.URLGate, payload)
+        public UrlGateMessage(UrlGateRecord payload) : base(WSMessageType.DNSSERVICE_URLGATE, payload)
         {
         }
     }
