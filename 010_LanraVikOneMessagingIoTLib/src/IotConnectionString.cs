@@ -13,7 +13,7 @@ namespace LanraVik.One.Messaging.IoTLib
 
         /// <summary>
         /// Returns the text between tagName and the next ';', or empty when the string is null or
-        /// empty, the tag is absent or no ';' follows it. For "HostName=h;Key=k" with tag
+        /// empty, or the tag is absent; the last entry ends at the string's end. For "HostName=h;Key=k" with tag
         /// "HostName=", the value starts at 9 and ends at 10, giving "h".
         /// </summary>
         public static string FindTag(string tagName, string connectionString)
@@ -35,8 +35,6 @@ namespace LanraVik.One.Messaging.IoTLib
                     // Get position of next ';'
                     int endPos = (connectionString + ";").IndexOf(';', startPos);
 
-                    // A tag that is the last entry and has no trailing ';' yields empty, not its
-                    // value.
                     if (endPos > -1)
                     {
                         return connectionString.Substring(startPos, endPos - startPos);

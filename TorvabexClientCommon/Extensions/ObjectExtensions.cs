@@ -21,7 +21,9 @@ namespace Torvabex.Client.Common.Extensions
                 return default;
             }
 
-            return (T)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(obj, obj.GetType(), CopySettings), obj.GetType(), CopySettings);
+            // A sequence typed as a collection interface (e.g. a LINQ Where result) comes back as a List of the same items.
+            Type type = typeof(T).IsInterface && typeof(System.Collections.IEnumerable).IsAssignableFrom(typeof(T)) ? typeof(T) : obj.GetType();
+            return (T)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(obj, obj.GetType(), CopySettings), type, CopySettings);
         }
 
         public static string ToJson(this object obj)

@@ -16,7 +16,7 @@ namespace Torvabex.Client.Scans.Deceptors
     /// A class that holds and retrieves deceptor related data stored locally and sent throuhg GetDeceptorSettings() from
     /// the server.
     /// </summary>
-    public class DeceptorData
+    public partial class DeceptorData
     {
         private object _lock = new object();
         private Dictionary<string, List<DsoDeceptor>> _mapDeceptorsByCert = new();
@@ -49,6 +49,7 @@ namespace Torvabex.Client.Scans.Deceptors
                 {
                     UnMapDeceptor(d);
                 });
+                _localDeceptors.Clear();
 
                 if (localDeceptors != null)
                 {

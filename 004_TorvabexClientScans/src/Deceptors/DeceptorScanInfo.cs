@@ -223,7 +223,7 @@ namespace Torvabex.Client.Scans.Deceptors
         /// <summary>
         /// Default Constructor
         /// </summary>
-        public DeceptorScanInfo() : base (ScanReason.Undefined, DateTime.Now, DateTime.Now)
+        public DeceptorScanInfo() : base (Helpers.ScanReason.Undefined, DateTime.Now, DateTime.Now)
         {
             // -1 means not yet counted and sets it apart from a real count of zero.
             FoundDeceptors = -1;

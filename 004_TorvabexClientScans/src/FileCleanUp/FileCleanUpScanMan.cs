@@ -61,10 +61,11 @@ namespace Torvabex.Client.Scans.FileCleanUp
 
         public FileCleanUpScanDocument DoCleanUpScan(FCUScanParams @params, string userAgentInstall)
         {
+            bool acquired = false;
             try
             {
                 // Returns null when another scan or deletion holds the barrier.
-                if (_scanBarrier.Acquire() == false)
+                if ((acquired = _scanBarrier.Acquire()) == false)
                 {
                     return null;
                 }
@@ -101,7 +102,7 @@ namespace Torvabex.Client.Scans.FileCleanUp
             }
             finally
             {
-                _scanBarrier.Release();
+                if (acquired) _scanBarrier.Release();
             }
         }
 
@@ -137,6 +138,7 @@ namespace Torvabex.Client.Scans.FileCleanUp
 
 		public FileCleanUpRemovalResults DeleteCleanUpFiles(FileScanCleanUpParams @params)
 		{
+			bool acquired = false;
 			try
 			{
 				// Apps are closed before the barrier is taken, so this happens even if the
@@ -146,7 +148,7 @@ namespace Torvabex.Client.Scans.FileCleanUp
 					FileCleanUpHelper.CloseOpenApps(@params.AppsToClose);
 				}
 
-				if (_scanBarrier.Acquire() == false)
+				if ((acquired = _scanBarrier.Acquire()) == false)
 				{
 					throw new InvalidOperationException("FileCleanUpScanMan::DeleteCleanU pFiles() - Cannot delete clean up files. A scan is already in progress.");
 				}
@@ -188,7 +190,7 @@ namespace Torvabex.Client.Scans.FileCleanUp
 			}
 			finally
 			{
-				_scanBarrier.Release();
+				if (acquired) _scanBarrier.Release();
 			}
 		}
 	}

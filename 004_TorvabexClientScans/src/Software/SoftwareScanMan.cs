@@ -224,7 +224,7 @@ namespace Torvabex.Client.Scans.Software
 				}
 			});
 
-			var exes = SoftwareScanUtility.GetInstalledExecutablesFromDirectories(locations, excludeOsDirs: false, cancelToken);
+			var exes = SoftwareScanUtility.GetInstalledExecutablesFromDirectories(locations, excludeBlacklistedDirectories: false, cancelToken);
             // Cancellation is only checked after the scan returns, so any partial results are
             // thrown away and the previous quick results are kept.
             var wasCancelled = cancelToken?.IsCancellationRequested ?? false;
@@ -264,7 +264,7 @@ namespace Torvabex.Client.Scans.Software
 
             SoftwareScanStarted(SoftwareScanTypes.SoftwareFullScan);
 
-            var exes = SoftwareScanUtility.ScanSystemDrive(ignoreLocations, excludeOsDirs: true, cancelToken);
+            var exes = SoftwareScanUtility.ScanSystemDrive(ignoreLocations, excludeBlacklistedDirectories: true, cancelToken);
             var wasCancelled = cancelToken?.IsCancellationRequested ?? false;
 
             if (!wasCancelled)
@@ -297,7 +297,7 @@ namespace Torvabex.Client.Scans.Software
 
             // Covers every drive except the system drive. Cancelling it keeps the previous
             // extended results, just as the other scans do.
-            var exes = SoftwareScanUtility.ScanNonSystemDrives(excludeOsDirs: true, cancelToken);
+            var exes = SoftwareScanUtility.ScanNonSystemDrives(excludeBlacklistedDirectories: true, cancelToken);
             var wasCancelled = cancelToken?.IsCancellationRequested ?? false;
 
             if (!wasCancelled)

@@ -282,7 +282,7 @@ namespace Torvabex.Client.Scans.FileCleanUp.Directories
                 .ClearPolicies();
             // Policies are rebuilt from the drives present now, so a drive that was removed since
             // the last scan drops out of this category.
-            foreach (DriveInfo drive in DriveInfo.GetDrives())
+            foreach (System.IO.DriveInfo drive in System.IO.DriveInfo.GetDrives())
             {
                 if (drive.DriveType == DriveType.Fixed)
                 {

@@ -46,6 +46,11 @@ namespace Torvabex.Client.Scans.Model.Deceptors
 
         public string AppEsteemSource { get; internal set; }
 
+        /// <summary>
+        /// Creation time (UTC) of the exe as read by the software scan; DateTime.MinValue when unknown.
+        /// </summary>
+        public DateTime FileCreationDateTime => LocalExe?.FileInfo?.DateCreated ?? DateTime.MinValue;
+
 		#endregion
 
 
