@@ -82,16 +82,16 @@ namespace Elsavex.NativeMessaging.SDK
 
         private void SendMessage(WSMessage message)
         {
-            WebSocketLib.WebSocketStream stream = null;
+            WebSocketStream stream = null;
             try
             {
                 stream = WsSocketLib.GetStream(0);
                 message.ToStream(stream);
-                _socket.SendDataAsync(stream.GetBuffer(), OpCode.TEXT, (int)stream.Length,
+                _socket.SendDataAsync(stream.GetBuffer(), OpCode.Textframe, (int)stream.Length,
                     () =>
                     {
                         WsSocketLib.ReturnStream(stream);
-                        _observer?.BytesSent(this, OpCode.TEXT, (int)stream.Length);
+                        _observer?.BytesSent(this, OpCode.Textframe, (int)stream.Length);
                     },
                     (ex) =>
                     {

@@ -15,8 +15,8 @@ namespace LanraVik.One.MessageLib.Contexts
     {
         public virtual Task<bool> SendMessageAsync(WSMessage message)
         {
-            // This task is created but never started, so awaiting it does not complete.
-            return new Task<bool>(() => { return false; } );
+            // The task is started here, so awaiting it completes with false.
+            return Task.Run(() => { return false; } );
         }
     }
 

@@ -14,7 +14,12 @@ namespace LanraVik.One.MessageLib.Messaging
             Continue,
             Close,
             ContinueThenClose,
-            StopProcessing
+            StopProcessing,
+            Handled
+        }
+
+        public MessageCallbackResult()
+        {
         }
 
         public MessageCallbackResult( MessageResultType resultType )

@@ -119,4 +119,12 @@ public enum WSErrorType {
   /// A critical service is not available or not ready
   /// </summary>
   SERVICE_NOT_READY = 21,
+
+  GenericErrorResponse = 22,
+
+  NonExistentError = 23,
+
+  ServiceIntegrity = 24,
+
+  Unknown = 25,
 }

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using WebSocketLib;
+using LanraVik.One.Messaging.WebSocketLib;
 using System;
 using System.IO;
 using System.Reflection;

@@ -27,11 +27,16 @@ namespace LanraVik.One.MessageLib.Messaging
     }
 
     /// <summary>
-    /// Has no factory registration, so CreateObject returns null for incoming TOKEN_RESPONSE JSON
-    /// unless it is registered elsewhere.
+    /// Registers itself with the factory in its static constructor so incoming TOKEN_RESPONSE JSON
+    /// can be rebuilt.
     /// </summary>
     public class WSTokenResponseMessage : WSPayloadMessage<TokenResponseMessagePayload>
     {
+        static WSTokenResponseMessage()
+        {
+            AddFactory<WSTokenResponseMessage>();
+        }
+
         public WSTokenResponseMessage() : base( WSMessageType.TOKEN_RESPONSE)
         {
         }

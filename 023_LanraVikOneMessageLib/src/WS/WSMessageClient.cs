@@ -131,10 +131,10 @@ namespace LanraVik.One.MessageLib.WS
                 message.ToStream(stream);
                 // The pooled buffer can be longer than the written data, so the stream length is
                 // passed as the count and GetBuffer's spare bytes are not sent.
-                SendDataAsync(stream.GetBuffer(), OpCode.Text, (int)stream.Length,
+                SendDataAsync(stream.GetBuffer(), OpCode.Textframe, (int)stream.Length,
                     () =>
                     {
-                        _messageObserver?.BytesSent(new WSClientConnectionContext(this), OpCode.Text, (int)stream.Length);
+                        _messageObserver?.BytesSent(new WSClientConnectionContext(this), OpCode.Textframe, (int)stream.Length);
                         WsSocketLib.ReturnStream(stream);
                     }, 
                     (ex) => WsSocketLib.ReturnStream(stream));

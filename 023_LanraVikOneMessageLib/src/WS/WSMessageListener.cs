@@ -302,7 +302,7 @@ namespace LanraVik.One.MessageLib.WS
                     stream = WsSocketLib.GetStream();
                     message.ToStream(stream);
 
-                    return await SendDataAsync(context.Socket, stream.GetBuffer(), OpCode.Text, (int)stream.Length);
+                    return await SendDataAsync(context.Socket, stream.GetBuffer(), OpCode.Textframe, (int)stream.Length);
                 }
             }
             catch(Exception ex)
@@ -333,7 +333,7 @@ namespace LanraVik.One.MessageLib.WS
                     AESEncryption.EncryptStringToStream(data, EncryptionParams, stream);
                     // Encrypted payloads always go out as binary frames, whatever the plain frame
                     // type was.
-                    await connection.SendAsync(stream.GetBuffer(), (int)(stream.Length), OpCode.Binary);
+                    await connection.SendAsync(stream.GetBuffer(), (int)(stream.Length), OpCode.BinaryFrame);
                 }
                 else
                 {
@@ -371,7 +371,7 @@ namespace LanraVik.One.MessageLib.WS
                 {
                     stream = WsSocketLib.GetStream(size);
                     AESEncryption.EncryptBytesToStream(buffer, size, EncryptionParams, stream);
-                    await connection.SendAsync(stream.GetBuffer(), (int)(stream.Length), OpCode.Binary);
+                    await connection.SendAsync(stream.GetBuffer(), (int)(stream.Length), OpCode.BinaryFrame);
                 }
                 else
                 {
@@ -414,7 +414,7 @@ namespace LanraVik.One.MessageLib.WS
                 {
                     try
                     {
-                        await SendDataAsync(connection.Socket, buffer, OpCode.Binary);
+                        await SendDataAsync(connection.Socket, buffer, OpCode.BinaryFrame);
                     }
                     catch(Exception ex)
                     {

@@ -1,0 +1,208 @@
+using System.Net;
+using System.Net.Sockets;
+using LanraVik.One.MessageLib.Contexts;
+using LanraVik.One.MessageLib.Messaging;
+using LanraVik.One.MessageLib.WS;
+using LanraVik.One.Messaging.WebSocketLib;
+using Torvabex.Client.Common;
+using Torvabex.Client.Common.Encryption;
+using Torvabex.Client.Common.Logging;
+using Xunit;
+
+namespace Security.Tests.Messaging
+{
+    /// <summary>
+    /// The message listener (023) on 025's WebSocket server and the message client, over loopback.
+    /// </summary>
+    public class MessageListenerTests
+    {
+        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+        private static readonly IClientMessageLog Log = new ClientMessageLogConverter(null);
+
+        [Fact]
+        public async Task EncryptedRequestIsDispatchedToItsHandlerAndTheReplyCarriesItsToken()
+        {
+            AESKeyParams key = KeyGen.GetClientSessionKey("messaging-test", Guid.NewGuid());
+            WSMessage handled = null;
+            var registrar = new MessageHandlerRegistrar();
+            registrar.MessageSubscribe(WSMessageType.GET_ENUM_VALUES, (message, caller) =>
+            {
+                handled = message;
+                return WSMessageHandler.Continue(new EnumValuesReply { Payload = "values" });
+            });
+
+            using var host = new ListenerHost(registrar, key);
+            var observer = new TokenObserver();
+            var client = new WSMessageClient(Log, observer);
+            client.Initialize<object>(null, new MessageHandlerRegistrar());
+            await client.ConnectAsync(host.Uri, key);
+            try
+            {
+                // Two requests in a row: each frame must end where its header says, or the second is lost.
+                var first = new EnumValuesRequest { MessageToken = WSMessage.CreateTokenString() };
+                var second = new EnumValuesRequest { MessageToken = WSMessage.CreateTokenString() };
+                Task<WSMessage> firstReply = observer.Expect(first.MessageToken);
+                Task<WSMessage> secondReply = observer.Expect(second.MessageToken);
+                client.SendMessageAsync(first);
+                client.SendMessageAsync(second);
+
+                var response = Assert.IsType<EnumValuesReply>(await firstReply.WaitAsync(Timeout));
+                Assert.Equal("values", response.Payload);
+                Assert.IsType<EnumValuesReply>(await secondReply.WaitAsync(Timeout));
+                Assert.IsType<EnumValuesRequest>(handled);
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public async Task HeartbeatReachesTheClientAndADisconnectedClientIsDropped()
+        {
+            using var host = new ListenerHost(new MessageHandlerRegistrar(), null);
+            var dropped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            host.Listener.OnSocketDisconnect += (s, e) => dropped.TrySetResult();
+
+            var heartbeat = new TaskCompletionSource<WSMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var registrar = new MessageHandlerRegistrar();
+            registrar.MessageSubscribe(WSMessageType.HEARTBEAT, (message, caller) =>
+            {
+                heartbeat.TrySetResult(message);
+                return WSMessageHandler.Continue();
+            });
+            var client = new WSMessageClient(Log);
+            client.Initialize<object>(null, registrar);
+            await client.ConnectAsync(host.Uri);
+
+            Assert.IsType<WSHeartbeatMessage>(await heartbeat.Task.WaitAsync(Timeout));
+
+            client.Disconnect();
+            await dropped.Task.WaitAsync(Timeout);
+        }
+
+        [Fact]
+        public async Task MessageOfATypeWithoutFactoryGetsMessageNotFoundError()
+        {
+            using var host = new ListenerHost(new MessageHandlerRegistrar(), null);
+            var error = new TaskCompletionSource<WSMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var registrar = new MessageHandlerRegistrar();
+            registrar.MessageSubscribe(WSMessageType.WEB_SOCKET_ERROR, (message, caller) =>
+            {
+                error.TrySetResult(message);
+                return WSMessageHandler.Continue();
+            });
+            var client = new WSMessageClient(Log);
+            client.Initialize<object>(null, registrar);
+            await client.ConnectAsync(host.Uri);
+            try
+            {
+                client.SendMessageAsync(new WSMessage(WSMessageType.SOCKET_ERROR_ENUM_VALUES));
+
+                var reply = Assert.IsType<WSWebSocketErrorMessage>(await error.Task.WaitAsync(Timeout));
+                Assert.Equal(WSErrorType.MESSAGE_NOT_FOUND, reply.Payload.ErrorType);
+                Assert.Contains("SOCKET_ERROR_ENUM_VALUES", reply.Payload.OriginalMessageContent);
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public async Task BaseConnectionContextSendCompletesWithFalse()
+        {
+            Assert.False(await new ConnectionContext().SendMessageAsync(new WSHeartbeatMessage()).WaitAsync(Timeout));
+        }
+
+        [Fact]
+        public void InitAutogenousObjectsRegistersTheMessageClassFactories()
+        {
+            Autogenous.InitAutogenousObjects();
+
+            WSMessage message = WSJSONMessageFactory.CreateObject("{\"MessageType\":\"TOKEN_RESPONSE\",\"MessageToken\":\"t-1\"}");
+
+            Assert.IsType<WSTokenResponseMessage>(message);
+            Assert.Equal("t-1", message.MessageToken);
+        }
+
+        /// <summary>
+        /// A WebSocket server with one WSMessageListener on a free loopback port, wired as the hub does it.
+        /// </summary>
+        private sealed class ListenerHost : IDisposable
+        {
+            private readonly WebSocketServer _server = new WebSocketServer(Log);
+
+            public ListenerHost(IMessageHandlerRegistrar registrar, AESKeyParams key)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+
+                Uri = $"http://127.0.0.1:{port}/messaging/";
+                Listener = new WSMessageListener(Log);
+                Listener.Initialize<object>(null, registrar,
+                    new List<WSEndpoint> { new WSEndpoint { UriEndpoint = Uri, IsEncrypted = key != null } }, key);
+                _server.AddListener(Listener);
+                _server.Start();
+                Listener.Start();
+            }
+
+            public string Uri { get; }
+            public WSMessageListener Listener { get; }
+
+            public void Dispose()
+            {
+                Listener.Shutdown();
+                _server.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Matches received messages to the tokens of sent requests, as the SDK clients' observers do.
+        /// </summary>
+        private sealed class TokenObserver : IWSMessageObserver
+        {
+            private readonly Dictionary<string, TaskCompletionSource<WSMessage>> _pending = new();
+
+            public Task<WSMessage> Expect(string token)
+            {
+                var tcs = new TaskCompletionSource<WSMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+                lock (_pending) { _pending[token] = tcs; }
+                return tcs.Task;
+            }
+
+            public void PreProcessReceive(ConnectionContext context, ref WSMessage message)
+            {
+                lock (_pending)
+                {
+                    if (message.MessageToken != null && _pending.Remove(message.MessageToken, out var tcs))
+                    {
+                        tcs.TrySetResult(message);
+                    }
+                }
+            }
+
+            public void PreProcessSend(ConnectionContext context, ref WSMessage message) { }
+
+            public void BytesSent(ConnectionContext context, OpCode dataType, int byteCount) { }
+        }
+    }
+
+    /// <summary>Request bound to GET_ENUM_VALUES through the factory its static constructor registers.</summary>
+    public class EnumValuesRequest : WSMessage
+    {
+        static EnumValuesRequest() { AddFactory<EnumValuesRequest>(); }
+
+        public EnumValuesRequest() : base(WSMessageType.GET_ENUM_VALUES) { }
+    }
+
+    /// <summary>Reply bound to ENUM_VALUES.</summary>
+    public class EnumValuesReply : WSPayloadMessage<string>
+    {
+        static EnumValuesReply() { AddFactory<EnumValuesReply>(); }
+
+        public EnumValuesReply() : base(WSMessageType.ENUM_VALUES) { }
+    }
+}
