@@ -15,7 +15,7 @@ internal class Program
     {
         // One A lookup over HTTPS with one retry and 10,000 ms timeout; the answer is awaited but
         // discarded, so only failures surface.
-        await new DnsClient(new NameServerAddress("9.9.9.9").ChangeProtocol(DnsTransportProtocol.Https))
+        await new DnsClient(new NameServerAddress(args.Length > 0 ? args[0] : "9.9.9.9").ChangeProtocol(DnsTransportProtocol.Https))
         {
             PreferIPv6 = false,
             RandomizeName = false,

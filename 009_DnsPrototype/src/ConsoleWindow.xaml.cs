@@ -5,6 +5,7 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Timer = System.Timers.Timer;
 
 namespace DnsPrototype
 {

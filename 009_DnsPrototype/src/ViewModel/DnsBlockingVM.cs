@@ -33,6 +33,7 @@ namespace DnsPrototype.ViewModel
             this.ReloadBlockSourceCommand = new RelayCommand(param => { return !String.IsNullOrEmpty(BlockSourceURL); }, param => { this.OnReloadBlockSourceCommand(param); });
             this.BrowseBlockFileCommand = new RelayCommand(param => { return true; }, param => { this.OnBrowseBlockFileCommand(param); });
             this.ShowCurrentBlockSourceCommand = new RelayCommand(param => { return !String.IsNullOrEmpty(CurrentBlockSource) && CurrentBlockSource != _currentBlockSourceDefault; }, param => { this.OnShowCurrentBlockSourceCommand(param); });
+            this.EnableBlockedDomainsCommand = new RelayCommand(param => { return true; }, param => { this.EnableBlockedDomains(Convert.ToBoolean(param)); });
             // Assigned to the field, not the property, so construction saves nothing. Restore
             // falls back to the same address when none was saved.
             this._blockSourceURL = "https://raw.githubusercontent.com/StevenBlack/hosts/master/hosts";

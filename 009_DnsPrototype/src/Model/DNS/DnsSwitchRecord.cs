@@ -1,4 +1,5 @@
 using System;
+using Torvabex.DNS.Lib.Dns;
 
 namespace DnsPrototype.Model.DNS
 {

@@ -1,4 +1,5 @@
 using Torvabex.Client.Common.Logging;
+using Torvabex.DNS.Lib.Dns;
 using Torvabex.Client.DB.Persistence;
 using Microsoft.Win32;
 using System;

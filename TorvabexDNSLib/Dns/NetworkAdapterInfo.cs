@@ -6,7 +6,7 @@ using System.Management;
 using System.Net.NetworkInformation;
 using System.Text;
 
-namespace DnsPrototype.Model.DNS
+namespace Torvabex.DNS.Lib.Dns
 {
     /// <summary>
     /// A snapshot of one adapter's DNS state, taken from WMI and the Tcpip and Tcpip6 interface
@@ -25,6 +25,8 @@ namespace DnsPrototype.Model.DNS
         public NetworkAdapterInfo(NetworkAdapterInfo info)
         {
             Description = info.Description;
+            DisplayName = info.DisplayName;
+            Enabled = info.Enabled;
             InterfaceIndex = info.InterfaceIndex;
             if(info.IPv4SearchOrder != null)
             {
@@ -43,6 +45,10 @@ namespace DnsPrototype.Model.DNS
             DnsAutoAddressIPv6 = info.DnsAutoAddressIPv6;
         }
         public string Description { get; set; }
+        /// <summary>The adapter's connection name, as Windows shows it (e.g. "Wi-Fi").</summary>
+        public string DisplayName { get; set; }
+        /// <summary>IPEnabled of the adapter configuration: TCP/IP is bound and enabled on it.</summary>
+        public bool Enabled { get; set; }
         public uint InterfaceIndex { get; set; }
         public string[] IPv4SearchOrder { get; set; }
         public string[] IPv6SearchOrder { get; set; }
@@ -87,12 +93,14 @@ namespace DnsPrototype.Model.DNS
         {
             NetworkAdapterInfo info = new NetworkAdapterInfo();
             info.Description = Win32_NetworkAdapterConfiguration["Description"] as String;
+            info.Enabled = (bool)Win32_NetworkAdapterConfiguration["IPEnabled"];
             info.InterfaceIndex = (uint)Win32_NetworkAdapterConfiguration["InterfaceIndex"];
             // Null when the adapter has no static or DHCP servers.
             info.IPv4SearchOrder = Win32_NetworkAdapterConfiguration["DNSServerSearchOrder"] as String[];
             info.DNSDomain = Win32_NetworkAdapterConfiguration["DNSDomain"] as String;
             info.DHCPEnabled = (bool)Win32_NetworkAdapterConfiguration["DHCPEnabled"];
             info.SettingID = Win32_NetworkAdapterConfiguration["SettingID"] as String;
+            info.DisplayName = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.Id == info.SettingID)?.Name;
             var ipv4 = Registry.GetValue($"HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\{info.SettingID}",
                                          "NameServer", "") as string;
             // Auto means the static NameServer value is empty or missing. DHCP-supplied servers
