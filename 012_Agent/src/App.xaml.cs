@@ -181,8 +181,8 @@ namespace Agent
         {
             base.OnStartup(e);
             _console.ConsoleWriteLine(MessageType.Info, $"App is processing {nameof(OnStartup)}()...");
-            // A shutdown launch only forwards its arguments and must not run startup logic.
-            if (CommandLineArgs.ContainsKey("shutdown")) return;
+            // A shutdown launch must not run startup logic; with no instance to forward to, it ends here.
+            if (CommandLineArgs.ContainsKey("shutdown")) { Shutdown(); return; }
             
             await CheckInternetStatus();
             CurrentAppState = AppState.Starting;

@@ -1,17 +1,13 @@
 using Torvabex.Client.Common.Logging;
 using Torvabex.Client.Common.DHQ;
-using Torvabex.Client.Common.DHQ.Communication;
 using Torvabex.Client.Common.DHQ.FileDownloader;
 using Torvabex.Client.Common.Encryption;
 using Torvabex.Client.Common.Extensions;
 using Torvabex.Client.DB.Persistence;
-using Torvabex.Client.DB.Persistence.Mongo;
 using Elsavex.Front.SDK.Model;
 using Newtonsoft.Json;
 using Agent.AppEvents;
-using Agent.Common.Tools;
 using Agent.State;
-using Elsavex.Client.Common.App;
 
 using Newtonsoft.Json.Linq;
 using Torvabex.Client.Common;
@@ -38,6 +34,7 @@ public class ClientUpdateManager : IClientUpdateManager
     private readonly    AgentStateManager               _agentStateManager;
     private readonly    ClientUpdatePackageDownloader   _downloader;
     private             ClientUpdateData                _data;
+    private             ClientUpdateData                _pendingData;
     private volatile    bool                            _lastUpdateFailed = false;
     public ClientUpdateData UpdateData => this._data;
 
@@ -209,13 +206,8 @@ public class ClientUpdateManager : IClientUpdateManager
             }
 
             this._logger.LogMessage(this, LogMessageType.Notification, "*********** ClientUpdateManager - Client update package is available.");
+            this._pendingData = settings;
             this._downloader.DownloadAsync(info);
-
-            lock (this._lock)
-            {
-                this._data = settings;
-                this.Persist(settings);
-            }
         }
         catch (Exception ex)
         {
@@ -273,6 +265,12 @@ public class ClientUpdateManager : IClientUpdateManager
             }
             else
             {
+                lock (this._lock)
+                {
+                    this._data = this._pendingData;
+                    this.Persist(this._data);
+                }
+
                 this.ClientUpdatePackageDownloadCompleted?.Invoke(this, new ClientPackageUpdateEventArgs(downloader.PackageInfo));
                 this._appEventDistributor.FireEvent<ClientPackageUpdateInfo>(this, AppEventType.ClientUpdatePackageDownloadCompleted, downloader.PackageInfo);
 

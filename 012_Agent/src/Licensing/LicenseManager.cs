@@ -86,7 +86,7 @@ namespace Agent.Licensing
             {
                 if (!IsValidRegKey(_currentLicense?.RegistrationKey))
                 {
-                    new LicensingServiceException($"LicensingService::CheckLicense() - No current license exists. Use CheckLicense(string token, Guid regKey)");
+                    throw new LicensingServiceException($"LicensingService::CheckLicense() - No current license exists. Use CheckLicense(string token, Guid regKey)");
                 }
 
                 await CheckLicense(null);                   

@@ -9,7 +9,6 @@ using Agent.Licensing;
 using Torvabex.Client.Common.Network;
 using Torvabex.DNS.Service.SDK;
 using Torvabex.DNS.Service.SDK.Messages;
-using Elsavex.Client.IoT_Windows_Driver;
 using Elsavex.Front.SDK.Model.Licensing;
 
 namespace Agent.Services
@@ -37,6 +36,7 @@ namespace Agent.Services
             _messageEnv = messageEnvironment;
             _registrar = registrar;
             _events = events;
+            _licensing = messageEnvironment.AppController.LicenseManager;
 
             // When the license changes, UpdateLicense needs to be refreshed in the DNS service.
             _events.Subscribe(AppEventType.LicenseUpdated, OnLicenseUpdated);
@@ -73,7 +73,11 @@ namespace Agent.Services
                 this._dnsClient = new DnsServiceClient<App>(this._messageEnv, this._log, this._registrar);
                 this._dnsClient.ConnectionClosed += _dnsClient_ConnectionClosed;
  
-                await this._dnsClient.Connect();
+                var result = await this._dnsClient.Connect();
+                if (result != Torvabex.DNS.Service.SDK.Model.OperationResult.Connected)
+                {
+                    throw new DnsServiceProxyException($"The DNS service did not connect: {result}");
+                }
 
                 this.LogMessage(LogMessageType.INFO, $"DnsServiceProxy - DNS Service is connected");
                 return true;
@@ -230,8 +234,6 @@ namespace Agent.Services
                     return;
                 }
 
-                // _licensing is never assigned in this class, so this check decides whether any
-                // switch or restore message is sent.
                 if (_licensing == null)
                 {
                     this.LogMessage(LogMessageType.DEBUG, $"DnsServiceProxy::OnInternetStateChanged() - There is no license available. Returning.");

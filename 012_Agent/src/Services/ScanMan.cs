@@ -4,7 +4,6 @@ using Agent.AppEvents.EventData;
 using Agent.ServiceCommands;
 using Agent.State;
 using Agent.State.Registry;
-using Agent.Web;
 using Torvabex.Client.Common.Extensions;
 using Torvabex.Client.Common.Logging;
 using Torvabex.Client.Common.Threading;
@@ -14,14 +13,9 @@ using Torvabex.Client.Scans.FileCleanUp;
 using Torvabex.Client.Scans.FileCleanUp.Directories;
 using Torvabex.Client.Scans.Helpers;
 using Torvabex.Client.Scans.Model;
-using Torvabex.Client.Scans.Model.Extensions;
 using Torvabex.Client.Scans.Model.Software;
-using Torvabex.Client.Scans.PerformanceScan;
 using Torvabex.Client.Scans.Software;
-using Torvabex.Client.Scans.Software.Extensions;
-using Torvabex.Client.Scans.SoftwarePackages;
 using Torvabex.Client.Scans.SystemScans;
-using Elsavex.Client.Common.Product.Model;
 using Newtonsoft.Json;
 using System.Management;
 using System.Runtime;
@@ -200,11 +194,12 @@ namespace Agent.Services
         /// </summary>
         public async Task StartAllSoftwareScansAsync(ScanReason reason)
         {
+            bool holdsBarrier = false;
             try
             {
-                // When a run is already in progress this returns. The finally block then releases
-                // a barrier this call never took and fires the complete event.
-                if (!_softwareScanBarrier.Acquire())
+                // When a run is already in progress this returns. The finally block then fires the
+                // complete event and leaves the running scan's barrier alone.
+                if (!(holdsBarrier = _softwareScanBarrier.Acquire()))
                 {
                     LogMessage(LogMessageType.eWarning, "ScanMan::StartAllSoftwareScansAsync() - " +
                         $"Software scans are already running. Returning.");
@@ -241,7 +236,7 @@ namespace Agent.Services
             }
             finally
             {
-                _softwareScanBarrier.Release();
+                if (holdsBarrier) _softwareScanBarrier.Release();
 
                 _events.FireEvent(this, AppEventType.AllSoftwareScansComplete);
             }
@@ -253,9 +248,10 @@ namespace Agent.Services
         /// </summary>
         public async Task StartFileCleanUpScanAsync(ScanReason reason, FCUScanParams fCUScanParams)
         { 
+            bool holdsBarrier = false;
             try
             {
-                if (!_fileCleanUpScanBarrier.Acquire())
+                if (!(holdsBarrier = _fileCleanUpScanBarrier.Acquire()))
                 {
                     LogMessage(LogMessageType.eInfo, "ScanMan::StartFileCleanUpScanAsync() - Cannot scan files. A consecutive operation is already in progress.");
 
@@ -276,7 +272,7 @@ namespace Agent.Services
 
                 if (!_threadPool!.PoolStatus()) _threadPool.Start();
 
-                _threadPool.AddTask(new ActionWorkItem("FileCleanUpScan", eActionFailureBehavior.failAll, new Action(()=> { 
+                _threadPool.AddTask(new ActionWorkItem("FileCleanUpScan", eActionFailureBehavior.FailAndAnnounce, new Action(()=> { 
                     Exception? exception = null;
                     try
                     {
@@ -305,8 +301,8 @@ namespace Agent.Services
                     Thread.Sleep(10);
                 }
 
-                // HandleFileCleanUpScan also releases the barrier, so it is released twice on this
-                // path.
+                // HandleFileCleanUpScan releases the barrier, so the finally block must not.
+                holdsBarrier = false;
                 HandleFileCleanUpScan(reason, result, startTime);
             }
             catch (OperationCanceledException)
@@ -319,9 +315,7 @@ namespace Agent.Services
             }
             finally 
             { 
-                // The barrier is also released here when Acquire failed and another operation owns
-                // it.
-                _fileCleanUpScanBarrier?.Release(); 
+                if (holdsBarrier) _fileCleanUpScanBarrier?.Release(); 
             }
         }
 
@@ -356,12 +350,13 @@ namespace Agent.Services
         public void DeleteCleanUpFiles(FileScanCleanUpParams @params)
         {
             FileCleanUpRemovalResults? removalResults = null;
+            bool holdsBarrier = false;
             try
             {
                 LogMessage(LogMessageType.eInfo, "ScanMan - Deleting clean up files...");
 
 
-                if (!_fileCleanUpScanBarrier.Acquire())
+                if (!(holdsBarrier = _fileCleanUpScanBarrier.Acquire()))
                 {
                     LogMessage(LogMessageType.eInfo, "ScanMan::DeleteCleanUpFiles() - Cannot delete clean up files. A consecutive operation is already in progress.");
                     return;
@@ -385,9 +380,7 @@ namespace Agent.Services
             }
             finally 
             { 
-                // Released even when Acquire failed, which can free a barrier that a running scan
-                // holds.
-                _fileCleanUpScanBarrier.Release();
+                if (holdsBarrier) _fileCleanUpScanBarrier.Release();
 
                 try
                 {
@@ -437,7 +430,7 @@ namespace Agent.Services
                     {
                         LocalID = _fileCleanUpScanDocument!.ScanInfo!.LocalId,
                         ScanInfo = (ScanInfo?)_fileCleanUpScanDocument!.ScanInfo,
-                        ScanType = ScanType.FileCleanUp.ToString(),
+                        ScanType = ScanType.FileCleanUpScan.ToString(),
                         SummaryData = new FileCleanUpScanSummary
                         {
                             HibernationFileSize = _fileCleanUpScanDocument!.HibernationFileSize,
@@ -526,7 +519,7 @@ namespace Agent.Services
             // WasCancelled reflects only the shared source. A source cancelled by StopAllScans
             // during this scan is already cleared from the field, but this local reference still
             // sees the cancellation.
-            SoftwareScanCompleted(reason, SoftwareScanTypes.Quick, startTime, DateTime.UtcNow, cancelToken);
+            SoftwareScanCompleted(reason, SoftwareScanTypes.SoftwareQuickScan, startTime, DateTime.UtcNow, cancelToken);
         }
 
         public async Task StartSoftwareFullScanAsync(ScanReason reason, List<string> locations)
@@ -543,7 +536,7 @@ namespace Agent.Services
 
             await _softwareScans.StartSoftwareFullScanAsync(reason, exclusions, cancelToken.Token);
 
-            SoftwareScanCompleted(reason, SoftwareScanTypes.Full, startTime, DateTime.UtcNow, cancelToken);
+            SoftwareScanCompleted(reason, SoftwareScanTypes.SoftwareFullScan, startTime, DateTime.UtcNow, cancelToken);
         }
 
         public async Task StartSoftwareExtendedScanAsync(ScanReason reason)
@@ -559,7 +552,7 @@ namespace Agent.Services
 
             await _softwareScans.StartSoftwareExtendedScanAsync(reason, cancelToken.Token);
 
-            SoftwareScanCompleted(reason, SoftwareScanTypes.Extended, startTime, DateTime.UtcNow, cancelToken);
+            SoftwareScanCompleted(reason, SoftwareScanTypes.SoftwareExtendedScan, startTime, DateTime.UtcNow, cancelToken);
         }
 
         private void SoftwarePackageScanCompleted(ScanReason reason, DateTime startTime, DateTime stopTime)
@@ -571,7 +564,7 @@ namespace Agent.Services
                 InstalledPackages = _softwareScans.InstalledSoftwarePackages,
                 ScanInfo = new SoftwareScanInfo()
                 {
-                    SoftwareScanType = SoftwareScanTypes.SoftwarePackage,
+                    SoftwareScanType = SoftwareScanTypes.SoftwarePackageScan,
                     ScanReason = $"{reason}",
                     StartTime = startTime,
                     StopTime = stopTime,
@@ -601,19 +594,19 @@ namespace Agent.Services
 
                 switch (scanType)
                 {
-                    case SoftwareScanTypes.Quick:
+                    case SoftwareScanTypes.SoftwareQuickScan:
                         resultString = cancelToken.IsCancellationRequested
                             ? "ScanMan - Software quick scan was cancelled."
                             : "ScanMan - Software quick scan completed.";
                         _events.FireEvent(this, AppEventType.SoftwareQuickScanComplete, scanInfo);
                         break;
-                    case SoftwareScanTypes.Full:
+                    case SoftwareScanTypes.SoftwareFullScan:
                         resultString = cancelToken.IsCancellationRequested
                             ? "ScanMan - Software full scan was cancelled."
                             : "ScanMan - Software full scan completed.";
                         _events.FireEvent(this, AppEventType.SoftwareFullScanComplete, scanInfo);
                         break;
-                    case SoftwareScanTypes.Extended:
+                    case SoftwareScanTypes.SoftwareExtendedScan:
                         resultString = cancelToken.IsCancellationRequested
                             ? "ScanMan - Software extended scan was cancelled."
                             : "ScanMan - Software extended scan completed.";

@@ -153,8 +153,8 @@ namespace Agent.WebMessaging
                 var buffer = Encoding.UTF8.GetBytes(json);
                 response.ContentType = "application/json";
                 response.ContentLength64 = buffer.Length;
-                response.OutputStream.Write(buffer, 0, buffer.Length);
                 response.StatusCode = (int)HttpStatusCode.OK;
+                response.OutputStream.Write(buffer, 0, buffer.Length);
             }
             catch (Exception e)
             {

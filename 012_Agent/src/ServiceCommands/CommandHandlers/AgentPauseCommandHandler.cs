@@ -1,10 +1,10 @@
 using Agent.AppEvents.Events;
 using Agent.ServiceCommands.Commands;
 using Torvabex.Client.Common;
+using Torvabex.Client.Common.Extensions;
 using Torvabex.Client.Common.Logging;
 using Torvabex.DNS.Service.SDK.Messages;
 using LanraVik.One.MessageLib.Messaging;
-using LanraVik.One.MessageLib.Messaging.Json;
 using System;
 using System.Threading.Tasks;
 
@@ -15,6 +15,8 @@ namespace Agent.ServiceCommands.CommandHandlers
     /// </summary>
     public class AgentPauseCommandHandler : ElsavexServiceCommandListener
     {
+        private CancellationTokenSource? _resumeTimer;
+
         /// <summary>
         /// The factory is added only when this static constructor runs, which must happen before
         /// the distributor is created or the handler never subscribes.
@@ -78,6 +80,8 @@ namespace Agent.ServiceCommands.CommandHandlers
         {
             try
             {
+                // A later pause replaces the auto-resume timer of an earlier one.
+                _resumeTimer?.Cancel();
                 LogMessage(LogMessageType.Info, $"AgentPauseCommandHandler - Pausing URL blocks...");
                 AppController?.BlockedUrls?.PauseBlocks();
 
@@ -108,8 +112,8 @@ namespace Agent.ServiceCommands.CommandHandlers
                     return;
                 }
 
-                // The timer is not cancelled by a manual resume or a later pause; a pending timer
-                // still resumes when its delay expires.
+                // The timer is cancelled by a later pause, not by a manual resume.
+                var resumeTimer = _resumeTimer = new CancellationTokenSource();
                 Task.Run(async () =>
                 {
                     LogMessage(LogMessageType.Info,
@@ -118,7 +122,7 @@ namespace Agent.ServiceCommands.CommandHandlers
 
                     // Task.Delay throws for spans above its maximum (about 24.8 days); the
                     // exception stays inside this task and the agent stays paused.
-                    await Task.Delay(args.PauseDuration);
+                    await Task.Delay(args.PauseDuration, resumeTimer.Token);
 
                     LogMessage(LogMessageType.Info,
                         $"AgentPauseCommandHandler - " +
