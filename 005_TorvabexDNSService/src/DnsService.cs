@@ -92,7 +92,7 @@ namespace Torvabex.DNS.Service
                 // pointed back at the local listener. The two true flags passed to CanSwitchLocal
                 // are specific to this periodic check.
                 if (_dnsSwitcher.IsSwitched &&
-                    _dnsSwitcher.CanSwitchLocal(_dnsSettings!.DoNotSwitch, true, true))
+                    _dnsSwitcher.CanSwitchLocal(_dnsSettings!.DoNotSwitch ?? new(), true, true))
                 {
                     //We can switch local and we are switched so we have to switch it back.
                     SwitchLocalDNS(false);
@@ -166,7 +166,7 @@ namespace Torvabex.DNS.Service
                 this.RestoreServiceSettings();
 
                 _dnsSwitcher = new TorvabexDnsSwitcher(_dbPersist, this);
-                _dnsSwitcher.Initialize();
+                _dnsSwitcher.Initialize(false);
 
                 // The timer is created with no due time, so it stays idle until Start arms it.
                 _dnsTimer = new System.Threading.Timer(this.DnsChangeCheckTimerCallback);
@@ -374,7 +374,7 @@ namespace Torvabex.DNS.Service
                     StopListener();
                     StopBlockReporter();
 
-                    var doNotSwitch = _dnsSettings?.DoNotSwitch;
+                    var doNotSwitch = _dnsSettings?.DoNotSwitch ?? new List<string>();
 
                     // The adapters are restored only when settings exist. A null DoNotSwitch list
                     // means settings were never loaded, and then the adapters are left as they
@@ -631,7 +631,7 @@ namespace Torvabex.DNS.Service
 
                 using (new SingleWrite(_rwl))
                 {
-                    var doNotSwitch = _dnsSettings?.DoNotSwitch;
+                    var doNotSwitch = _dnsSettings?.DoNotSwitch ?? new List<string>();
 
                     if (doNotSwitch != null)
                     {
@@ -850,7 +850,7 @@ namespace Torvabex.DNS.Service
                 if (settings?.DoNotSwitch?.Count > 0)
                 {
                     var dnsSwitcher = new TorvabexDnsSwitcher(db, null);
-                    dnsSwitcher.Initialize();
+                    dnsSwitcher.Initialize(false);
                     dnsSwitcher.GlobalSetAutoDns(false, false, settings.DoNotSwitch);
                 }
 

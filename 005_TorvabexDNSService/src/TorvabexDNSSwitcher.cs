@@ -395,7 +395,7 @@ public class TorvabexDnsSwitcher
             IsSwitched = IsSwitched,
             CanSwitch = CanSwitchLocal(noSwitch, ipEnabledOnly),
             DnsSwitchRecords = GetSwitchRecords(),
-            NetworkAdapterInfo = GetCurrentAdapterInfo(updateAdapterInfo)
+            NetworkAdapterInfo = GetCurrentAdapterInfo(ipEnabledOnly, updateAdapterInfo)
         };
     }
 

@@ -1,4 +1,3 @@
-using Torvabex.DNS.Lib.DNS;
 using LanraVik.One.MessageLib.Messaging;
 using Torvabex.DNS.Service.DNS.Blocklists;
 using Torvabex.DNS.Service.SDK.Messages;

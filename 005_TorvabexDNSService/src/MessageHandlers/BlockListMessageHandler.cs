@@ -1,4 +1,3 @@
-using LanraVik.One.MessageLib.Logging.ThreadDestination;
 using LanraVik.One.MessageLib.Messaging;
 using Torvabex.Client.Common.Encryption;
 using Torvabex.Client.Common.Extensions;

@@ -1,10 +1,8 @@
-using Torvabex.DNS.Lib.DNS;
 using LanraVik.One.MessageLib.Messaging;
 using Torvabex.DNS.Service.DNS;
 using Torvabex.DNS.Service.DNS.Blocklists;
 using Torvabex.DNS.Service.SDK.Messages;
 using Torvabex.DNS.Service.SDK.Model;
-using LanraVik.One.MessageLib.Logging;
 
 namespace Torvabex.DNS.Service.MessageHandlers
 {

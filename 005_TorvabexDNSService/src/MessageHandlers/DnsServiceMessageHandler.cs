@@ -1,9 +1,7 @@
-using LanraVik.One.MessageLib.Logging.ThreadDestination;
 using LanraVik.One.MessageLib.Messaging;
 using Torvabex.DNS.Service.DNS.Blocklists;
 using Torvabex.DNS.Service.Logging;
 using System.Runtime.CompilerServices;
-using LanraVik.One.MessageLib.Logging;
 
 namespace Torvabex.DNS.Service.MessageHandlers
 {

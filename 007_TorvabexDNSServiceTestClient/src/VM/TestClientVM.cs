@@ -144,7 +144,7 @@ namespace Torvabex.DNS.Service.TestClient.VM
 
         private void OnClearOutputCommand()
         {
-
+            _consoleWindowVM.ClearMessagesCommand.Execute(null);
         }
 
         private void OnSendCommand()

@@ -295,16 +295,11 @@ namespace Torvabex.DNS.Service.DNS.Blocklists
 
             string content = AESEncryption.DecryptStringFromBytes( File.ReadAllBytes(blockListInfo.LocalBlockSource), AESEncryption.GetTestEncryptionKey() );
 
-            // A compressed list is stored back decompressed but still encrypted.
-            // CompressedFileName is still set, though, so the next LoadBlockFile decompresses the
-            // content again.
+            // A compressed list stays compressed on disk, since CompressedFileName is still set
+            // and the next LoadBlockFile decompresses the content again.
             if (!string.IsNullOrWhiteSpace(blockListInfo.CompressedFileName))
             {
                 content = content.Decompress();
-
-                var encryptedContent = AESEncryption.EncryptStringToBytes( content, AESEncryption.GetTestEncryptionKey() );
-
-                File.WriteAllBytes(blockListInfo.LocalBlockSource, encryptedContent);
             }
 
             StringReader textReader = new StringReader(content);

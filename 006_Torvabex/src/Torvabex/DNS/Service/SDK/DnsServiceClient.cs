@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using LanraVik.One.MessageLib;
 using LanraVik.One.MessageLib.Contexts;
 using LanraVik.One.MessageLib.Messaging;
-using LanraVik.One.MessageLib.Messaging.ServiceMessages;
 using LanraVik.One.MessageLib.WS;
 using LanraVik.One.Messaging.WebSocketLib;
 
@@ -15,9 +14,7 @@ using Torvabex.DNS.Service.Messages;
 using Torvabex.DNS.Service.SDK.Model;
 
 using Torvabex.Client.Common;
-using Torvabex.Client.Common.BugReporting;
 using Torvabex.Client.Common.Encryption;
-using Torvabex.Client.Common.FileGenerator;
 using Torvabex.Client.Common.Logging;
 
 namespace Torvabex.DNS.Service.SDK

@@ -7,12 +7,9 @@ using LanraVik.One.MessageLib.WS;
 using LanraVik.One.Messaging.WebSocketLib;
 
 using Torvabex.Client.Common;
-using Torvabex.Client.Common.BugReporting;
 using Torvabex.Client.Common.Extensions;
 using Torvabex.Client.Common.Encryption;
-using Torvabex.Client.Common.FileGenerator;
 using Torvabex.Client.Common.Logging;
-using Torvabex.Client.Common.Messaging;
 
 namespace Torvabex.DNS.Service.SDK
 {

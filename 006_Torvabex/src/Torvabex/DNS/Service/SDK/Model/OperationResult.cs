@@ -24,5 +24,7 @@ namespace Torvabex.DNS.Service.SDK.Model
         OperationError,
         CompletedWithErrors,
         Completed,
+        Success,
+        UnexpectedError,
     }
 }
