@@ -8,7 +8,7 @@ namespace Torvabex.Client.Common.Helpers
 {
     /// <summary>
     /// Starts an application on the interactive desktop from a LocalSystem service, with a primary token duplicated
-    /// from the winlogon process of the active console session (so the process runs unelevated-prompt free as SYSTEM).
+    /// from the winlogon process of the active console session, so no UAC prompt is shown.
     /// </summary>
     public static class ApplicationLoader
     {

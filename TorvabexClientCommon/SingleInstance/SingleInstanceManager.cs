@@ -1,92 +1,113 @@
 using System.IO.Pipes;
 using System.Reflection;
+using Newtonsoft.Json;
 
 namespace Torvabex.Client.Common.SingleInstance
 {
-    /// <summary>Thrown when another instance of this program already runs.</summary>
-    public class InstanceAlreadyRunningException : Exception
-    {
-        public InstanceAlreadyRunningException(string name) : base($"Another instance of {name} is already running.")
-        {
-        }
-    }
-
     /// <summary>
-    /// Single-instance guard: a named mutex per program. With a callback, the instance listens on a named pipe for the
-    /// arguments that later instances forward with <see cref="SendToInstance"/>.
+    /// Single-instance guard: a machine-wide named mutex, named after the program unless a name is given. Creating a
+    /// second manager of the same name throws <see cref="InstanceAlreadyRunningException"/>. With a callback, the first
+    /// instance listens on a named pipe of the same name and passes it the arguments that later instances send with
+    /// <see cref="SendToInstance(string[])"/>.
     /// </summary>
     public class SingleInstanceManager : IDisposable
     {
-        private const int ConnectTimeoutMs = 3000;
+        private const int ConnectTimeoutMs = 5000;
         private readonly Mutex _mutex;
-        private readonly CancellationTokenSource _stop = new CancellationTokenSource();
+        private readonly string _name;
+        private readonly Action<string[]> _onArgsReceived;
+        private readonly CancellationTokenSource _cancel = new CancellationTokenSource();
+        private readonly Task _listener;
 
-        public SingleInstanceManager() : this(null)
+        public SingleInstanceManager() : this(null, DefaultName)
         {
         }
 
-        public SingleInstanceManager(Action<string[]> onArgsReceived)
+        public SingleInstanceManager(Action<string[]> onArgsReceived) : this(onArgsReceived, DefaultName)
         {
-            _mutex = new Mutex(true, $"Global\\{InstanceName}", out bool createdNew);
+        }
+
+        public SingleInstanceManager(Action<string[]> onArgsReceived, string instanceName)
+        {
+            _name = instanceName;
+            _onArgsReceived = onArgsReceived;
+            bool createdNew;
+            try
+            {
+                _mutex = new Mutex(false, $@"Global\{instanceName}", out createdNew);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // It exists, created by an instance under another account.
+                throw new InstanceAlreadyRunningException(instanceName);
+            }
+
             if (!createdNew)
             {
                 _mutex.Dispose();
-                throw new InstanceAlreadyRunningException(InstanceName);
+                throw new InstanceAlreadyRunningException(instanceName);
             }
 
             if (onArgsReceived != null)
             {
-                Task.Run(() => ListenAsync(onArgsReceived, _stop.Token));
+                _listener = Task.Run(ListenAsync);
             }
         }
 
-        private static string InstanceName => (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Name;
+        /// <summary>The entry program's name, which names the mutex and the pipe.</summary>
+        public static string DefaultName => $"{(Assembly.GetEntryAssembly()?.GetName().Name ?? "Torvabex")}.SingleInstance";
 
-        /// <summary>Forwards <paramref name="args"/> to the running instance, one argument a line.</summary>
-        public static void SendToInstance(string[] args)
+        /// <summary>Hands <paramref name="args"/> to the running instance of this program.</summary>
+        public static void SendToInstance(string[] args) => SendToInstance(args, DefaultName);
+
+        public static void SendToInstance(string[] args, string instanceName)
         {
-            using var pipe = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out);
+            using var pipe = new NamedPipeClientStream(".", instanceName, PipeDirection.Out);
             pipe.Connect(ConnectTimeoutMs);
             using var writer = new StreamWriter(pipe);
-            foreach (string arg in args)
-            {
-                writer.WriteLine(arg);
-            }
+            writer.Write(JsonConvert.SerializeObject(args ?? Array.Empty<string>()));
         }
 
-        private static async Task ListenAsync(Action<string[]> onArgsReceived, CancellationToken token)
+        public void Dispose()
         {
-            while (!token.IsCancellationRequested)
+            _cancel.Cancel();
+            try
+            {
+                _listener?.Wait(ConnectTimeoutMs);
+            }
+            catch (AggregateException)
+            {
+            }
+
+            _mutex.Dispose();
+            _cancel.Dispose();
+        }
+
+        private async Task ListenAsync()
+        {
+            while (!_cancel.IsCancellationRequested)
             {
                 try
                 {
-                    using var pipe = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                    await pipe.WaitForConnectionAsync(token);
-                    using var reader = new StreamReader(pipe);
-                    var args = new List<string>();
-                    string line;
-                    while ((line = await reader.ReadLineAsync(token)) != null)
+                    string[] args;
+                    using (var pipe = new NamedPipeServerStream(_name, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                     {
-                        args.Add(line);
+                        await pipe.WaitForConnectionAsync(_cancel.Token).ConfigureAwait(false);
+                        using var reader = new StreamReader(pipe);
+                        args = JsonConvert.DeserializeObject<string[]>(await reader.ReadToEndAsync(_cancel.Token).ConfigureAwait(false));
                     }
 
-                    onArgsReceived(args.ToArray());
+                    _onArgsReceived(args ?? Array.Empty<string>());
                 }
                 catch (OperationCanceledException)
                 {
                     return;
                 }
-                catch (IOException)
+                catch (Exception)
                 {
+                    // A broken or malformed message is dropped; the next sender gets a fresh pipe.
                 }
             }
-        }
-
-        public void Dispose()
-        {
-            _stop.Cancel();
-            _mutex.ReleaseMutex();
-            _mutex.Dispose();
         }
     }
 }

@@ -1,48 +1,18 @@
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 
 namespace Torvabex.Client.Common.Win32
 {
-    /// <summary>One process of a Toolhelp32 snapshot.</summary>
-    public class ProcSnapInfo
-    {
-        internal ProcSnapInfo(uint processId, uint parentProcessId, string exeFile)
-        {
-            ProcessID = processId;
-            ParentProcessID = parentProcessId;
-            ExeFile = exeFile;
-        }
-
-        public uint ProcessID { get; }
-        public uint ParentProcessID { get; }
-        public string ExeFile { get; }
-
-        /// <summary>The full path of the process's main module, or null when the process can't be opened.</summary>
-        public string GetMainModuleFilePathName()
-        {
-            return ProcExplorer.GetProcessImagePath(ProcessID);
-        }
-    }
-
-    /// <summary>A process and its parent chain.</summary>
-    public class ProcessTreeSnapInfo
-    {
-        public ProcSnapInfo ProcessSnapshot { get; internal set; }
-        public ProcessTreeSnapInfo ParentProcessInfo { get; internal set; }
-    }
-
-    /// <summary>Toolhelp32 snapshots, process-tree lookups and a forced kill (Win32).</summary>
+    /// <summary>Toolhelp32 process snapshots, parent chains and a forced kill.</summary>
     public static class ProcExplorer
     {
         private const uint TH32CS_SNAPPROCESS = 0x00000002;
-        private const uint TH32CS_SNAPMODULE = 0x00000008;
-        private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
         private const uint PROCESS_TERMINATE = 0x0001;
-        private const uint SYNCHRONIZE = 0x00100000;
+        private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
         private const uint STILL_ACTIVE = 259;
-        private const uint WAIT_OBJECT_0 = 0;
-        private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
+        private const uint KillExitCode = 999;
+        private const int DefaultMaxDepth = 10;
+        private static readonly IntPtr InvalidHandle = new IntPtr(-1);
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct PROCESSENTRY32
@@ -61,48 +31,51 @@ namespace Torvabex.Client.Common.Win32
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern IntPtr CreateToolhelp32Snapshot(uint dwFlags, uint th32ProcessID);
+        private static extern IntPtr CreateToolhelp32Snapshot(uint flags, uint processId);
 
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool Process32FirstW(IntPtr hSnapshot, ref PROCESSENTRY32 lppe);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool Process32First(IntPtr snapshot, ref PROCESSENTRY32 entry);
 
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool Process32NextW(IntPtr hSnapshot, ref PROCESSENTRY32 lppe);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern IntPtr OpenProcess(uint dwDesiredAccess, bool bInheritHandle, uint dwProcessId);
-
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool QueryFullProcessImageNameW(IntPtr hProcess, uint dwFlags, StringBuilder lpExeName, ref uint lpdwSize);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool Process32Next(IntPtr snapshot, ref PROCESSENTRY32 entry);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool TerminateProcess(IntPtr hProcess, uint uExitCode);
+        private static extern IntPtr OpenProcess(uint access, bool inherit, uint processId);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool QueryFullProcessImageName(IntPtr process, uint flags, StringBuilder name, ref uint size);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
+        private static extern bool TerminateProcess(IntPtr process, uint exitCode);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool GetExitCodeProcess(IntPtr hProcess, out uint lpExitCode);
+        private static extern bool GetExitCodeProcess(IntPtr process, out uint exitCode);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr hObject);
+        private static extern bool CloseHandle(IntPtr handle);
 
-        /// <summary>Every process running now.</summary>
+        /// <summary>Every running process; with <paramref name="includeModules"/> each image path is read now.</summary>
         public static List<ProcSnapInfo> GetProcSnapshot(bool includeModules)
         {
-            var result = new List<ProcSnapInfo>();
-            IntPtr snapshot = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS | (includeModules ? TH32CS_SNAPMODULE : 0), 0);
-            if (snapshot == INVALID_HANDLE_VALUE)
+            var list = new List<ProcSnapInfo>();
+            IntPtr snapshot = CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
+            if (snapshot == InvalidHandle)
             {
-                return result;
+                return list;
             }
 
             try
             {
                 var entry = new PROCESSENTRY32 { dwSize = (uint)Marshal.SizeOf<PROCESSENTRY32>() };
-                for (bool more = Process32FirstW(snapshot, ref entry); more; more = Process32NextW(snapshot, ref entry))
+                for (bool ok = Process32First(snapshot, ref entry); ok; ok = Process32Next(snapshot, ref entry))
                 {
-                    result.Add(new ProcSnapInfo(entry.th32ProcessID, entry.th32ParentProcessID, entry.szExeFile));
+                    var info = new ProcSnapInfo(entry.th32ProcessID, entry.th32ParentProcessID, entry.szExeFile);
+                    if (includeModules)
+                    {
+                        info.GetMainModuleFilePathName();
+                    }
+
+                    list.Add(info);
                 }
             }
             finally
@@ -110,31 +83,79 @@ namespace Torvabex.Client.Common.Win32
                 CloseHandle(snapshot);
             }
 
-            return result;
+            return list;
         }
 
+        /// <summary>The process and its parents from a fresh snapshot; null when the process is not running.</summary>
         public static ProcessTreeSnapInfo GetProcessTreeSnapInfo(uint processId)
         {
-            return GetProcessTreeSnapInfo(processId, GetProcSnapshot(false), 10);
+            return GetProcessTreeSnapInfo(processId, GetProcSnapshot(false), DefaultMaxDepth);
         }
 
-        /// <summary>The process and up to <paramref name="maxDepth"/> of its ancestors, from <paramref name="snapshot"/>; null when it isn't there.</summary>
+        /// <summary>The process and up to <paramref name="maxDepth"/> ancestors found in <paramref name="snapshot"/>; null when absent.</summary>
         public static ProcessTreeSnapInfo GetProcessTreeSnapInfo(uint processId, List<ProcSnapInfo> snapshot, int maxDepth)
         {
-            ProcSnapInfo proc = snapshot.FirstOrDefault(p => p.ProcessID == processId);
-            if (proc == null || maxDepth <= 0)
+            var chain = new List<ProcSnapInfo>();
+            var byId = snapshot.GroupBy(p => p.ProcessID).ToDictionary(g => g.Key, g => g.First());
+            uint id = processId;
+            while (chain.Count <= maxDepth && byId.TryGetValue(id, out ProcSnapInfo info) && !chain.Contains(info))
             {
-                return null;
+                chain.Add(info);
+                if (info.ParentProcessID == info.ProcessID)
+                {
+                    break;
+                }
+
+                id = info.ParentProcessID;
             }
 
-            return new ProcessTreeSnapInfo
+            ProcessTreeSnapInfo tree = null;
+            for (int i = chain.Count - 1; i >= 0; i--)
             {
-                ProcessSnapshot = proc,
-                ParentProcessInfo = proc.ParentProcessID == processId ? null : GetProcessTreeSnapInfo(proc.ParentProcessID, snapshot, maxDepth - 1)
-            };
+                tree = new ProcessTreeSnapInfo(chain[i], tree);
+            }
+
+            return tree;
         }
 
-        internal static string GetProcessImagePath(uint processId)
+        /// <summary>
+        /// Terminates the process (exit code 999) and polls its exit code every <paramref name="pollMs"/> up to
+        /// <paramref name="waitTimeMs"/>. Returns 999 once it ended, 259 (still active) when the wait ran out,
+        /// uint.MaxValue when no such process was running, or the Win32 error when it could not be terminated.
+        /// </summary>
+        public static uint HardKill(int processId, int waitTimeMs, int pollMs)
+        {
+            IntPtr process = OpenProcess(PROCESS_TERMINATE | PROCESS_QUERY_LIMITED_INFORMATION, false, (uint)processId);
+            if (process == IntPtr.Zero)
+            {
+                const int ERROR_INVALID_PARAMETER = 87;
+                int error = Marshal.GetLastWin32Error();
+                return error == ERROR_INVALID_PARAMETER ? uint.MaxValue : (uint)error;
+            }
+
+            try
+            {
+                if (!TerminateProcess(process, KillExitCode))
+                {
+                    return (uint)Marshal.GetLastWin32Error();
+                }
+
+                uint exitCode = STILL_ACTIVE;
+                DateTime until = DateTime.UtcNow.AddMilliseconds(waitTimeMs);
+                while (GetExitCodeProcess(process, out exitCode) && exitCode == STILL_ACTIVE && DateTime.UtcNow < until)
+                {
+                    Thread.Sleep(Math.Max(pollMs, 1));
+                }
+
+                return exitCode;
+            }
+            finally
+            {
+                CloseHandle(process);
+            }
+        }
+
+        internal static string QueryImagePath(uint processId)
         {
             IntPtr process = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, processId);
             if (process == IntPtr.Zero)
@@ -144,38 +165,9 @@ namespace Torvabex.Client.Common.Win32
 
             try
             {
-                var buffer = new StringBuilder(1024);
-                uint size = (uint)buffer.Capacity;
-                return QueryFullProcessImageNameW(process, 0, buffer, ref size) ? buffer.ToString() : null;
-            }
-            finally
-            {
-                CloseHandle(process);
-            }
-        }
-
-        /// <summary>
-        /// Terminates the process with exit code <paramref name="waitTimeMs"/> and polls every <paramref name="pollMs"/> until it has
-        /// ended or the wait is over. Returns its exit code (<see cref="STILL_ACTIVE"/> when it still runs), or uint.MaxValue when
-        /// it can't be opened, since it is then gone already.
-        /// </summary>
-        public static uint HardKill(int processId, int waitTimeMs, int pollMs)
-        {
-            IntPtr process = OpenProcess(PROCESS_TERMINATE | PROCESS_QUERY_LIMITED_INFORMATION | SYNCHRONIZE, false, (uint)processId);
-            if (process == IntPtr.Zero)
-            {
-                return uint.MaxValue;
-            }
-
-            try
-            {
-                TerminateProcess(process, (uint)waitTimeMs);
-                var watch = Stopwatch.StartNew();
-                while (WaitForSingleObject(process, (uint)pollMs) != WAIT_OBJECT_0 && watch.ElapsedMilliseconds < waitTimeMs)
-                {
-                }
-
-                return GetExitCodeProcess(process, out uint exitCode) ? exitCode : uint.MaxValue;
+                var name = new StringBuilder(1024);
+                uint size = (uint)name.Capacity;
+                return QueryFullProcessImageName(process, 0, name, ref size) ? name.ToString() : null;
             }
             finally
             {

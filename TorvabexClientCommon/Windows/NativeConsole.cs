@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace Torvabex.Client.Common.Windows
 {
-    /// <summary>Console-mode helpers (Windows console API): Quick Edit off, and the previous mode restored.</summary>
+    /// <summary>Console input-mode helpers: turn Quick Edit off (a click then cannot pause the program) and restore a mode.</summary>
     public static class NativeConsole
     {
         private const int STD_INPUT_HANDLE = -10;
@@ -10,36 +10,37 @@ namespace Torvabex.Client.Common.Windows
         private const uint ENABLE_EXTENDED_FLAGS = 0x0080;
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern IntPtr GetStdHandle(int nStdHandle);
+        private static extern IntPtr GetStdHandle(int stdHandle);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool GetConsoleMode(IntPtr hConsoleHandle, out uint lpMode);
+        private static extern bool GetConsoleMode(IntPtr console, out uint mode);
 
-        [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "SetConsoleMode")]
-        private static extern bool SetConsoleModeNative(IntPtr hConsoleHandle, uint dwMode);
+        [DllImport("kernel32.dll", EntryPoint = "SetConsoleMode", SetLastError = true)]
+        private static extern bool NativeSetConsoleMode(IntPtr console, uint mode);
 
-        /// <summary>Turns Quick Edit off, so a click cannot pause the console; the mode before comes back in <paramref name="previousMode"/>.</summary>
+        /// <summary>Clears Quick Edit on the console input; <paramref name="previousMode"/> receives the mode before.</summary>
         public static bool DisableQuickEdit(out uint previousMode)
         {
-            IntPtr handle = GetStdHandle(STD_INPUT_HANDLE);
-            if (!GetConsoleMode(handle, out previousMode))
+            IntPtr input = GetStdHandle(STD_INPUT_HANDLE);
+            if (!GetConsoleMode(input, out previousMode))
             {
                 return false;
             }
 
-            return SetConsoleModeNative(handle, (previousMode & ~ENABLE_QUICK_EDIT_MODE) | ENABLE_EXTENDED_FLAGS);
+            return NativeSetConsoleMode(input, (previousMode & ~ENABLE_QUICK_EDIT_MODE) | ENABLE_EXTENDED_FLAGS);
         }
 
-        /// <summary>Sets the input mode to <paramref name="mode"/>; the mode before comes back in <paramref name="previousMode"/>.</summary>
+        /// <summary>Sets the console input mode; <paramref name="previousMode"/> receives the mode before.</summary>
         public static bool SetConsoleMode(uint mode, ref uint previousMode)
         {
-            IntPtr handle = GetStdHandle(STD_INPUT_HANDLE);
-            if (!GetConsoleMode(handle, out previousMode))
+            IntPtr input = GetStdHandle(STD_INPUT_HANDLE);
+            if (!GetConsoleMode(input, out uint current))
             {
                 return false;
             }
 
-            return SetConsoleModeNative(handle, mode);
+            previousMode = current;
+            return NativeSetConsoleMode(input, mode);
         }
     }
 }
