@@ -3,7 +3,6 @@ using Torvabex.Client.Common.Logging;
 using LanraVik.One.Messaging.WebSocketLib;
 using LanraVik.One.MessageLib.Contexts;
 using LanraVik.One.MessageLib;
-using LanraVik.One.Messaging.Extensions;
 using LanraVik.One.MessageLib.WS;
 using LanraVik.One.MessageLib.Messaging;
 using Torvabex.Client.Common.Extensions;

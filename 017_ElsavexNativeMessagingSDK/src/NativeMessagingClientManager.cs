@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using LanraVik.One.MessageLib.Messaging;
 using Torvabex.Client.Scans.Deceptors;
+using Torvabex.Client.Scans;
 using Torvabex.Client.Common.Extensions;
 using Torvabex.Client.Common.Helpers;
 using LanraVik.One.MessageLib.WS;
@@ -78,7 +79,7 @@ namespace Elsavex.NativeMessaging.SDK
             {
                 LogMessage(LogMessageType.Information, "The NativeMessagingClientManager is stopping...");
                 Exception? ex = null;
-                if (_driverSessionManager?.Stop(ref ex) != true)
+                if (_driverSessionManager?.Stop(out ex) != true)
                 {
                     LogMessage(LogMessageType.Error, "NativeMessagingClientManager::Stop() - " +
                         "The driver session may not have shutdown correctly.", ex);
