@@ -6,7 +6,7 @@ using System.Text;
 
 namespace Torvabex.Client.DB.Persistence
 {
-    internal class Hasher
+    public class Hasher
     {
         /// <summary>
         /// Encodes the input as ASCII, so non-ASCII characters become '?' before hashing. Returns

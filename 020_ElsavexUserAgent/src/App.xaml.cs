@@ -115,7 +115,7 @@ public class App : Application, IMessageLog
 					if (new FileOpenner().OpenBrowserUsingFallbackRules(text).Code != OpenBrowserResultCode.Success)
 					{
 						LogMessage(LogMessageType.Warn, "Warning, couldn't launch browser according to default rules! Launching failsafe browser instead!");
-						UaUxController.OpenFailsafeBrowser(text, activate: true);
+						UaUxController.OpenFailsafeBrowser(text, isTopLevel: true);
 					}
 				}
 				catch
@@ -181,7 +181,6 @@ public class App : Application, IMessageLog
 	{
 		try
 		{
-			InitSentry();
 			ProductInfo = new ProductInfo
 			{
 				ProductId = 7,
@@ -197,8 +196,8 @@ public class App : Application, IMessageLog
 			GlobalLogMessage(null, LogMessageType.Info, "User Agent is starting...");
 			string[] commandLineArgs = Environment.GetCommandLineArgs();
 			CommandLineArgs = new CommandLineArgs(commandLineArgs);
-			// GetSentryEnv reads CommandLineArgs, which is still unset when InitSentry runs above,
-			// so its failure is swallowed by InitSentry.
+			// GetSentryEnv reads CommandLineArgs, so Sentry starts once it is set.
+			InitSentry();
 			InitConsole(CommandLineArgs.ContainsKey("showConsole") || IsDebug);
 			GlobalLogMessage(null, LogMessageType.Info, "Starting with raw commandline: " + string.Join(" ", commandLineArgs));
 			SetWorkingDirectory();

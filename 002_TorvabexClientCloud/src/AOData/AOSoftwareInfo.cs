@@ -59,6 +59,11 @@ namespace Torvabex.Client.Cloud.AOData
         /// The RemoteControlSoftware allows one computer to control another.
         /// </summary>
         RemoteControlSoftware = 256,
+
+        /// <summary>
+        /// Software the agent manages and watches.
+        /// </summary>
+        ManagedSoftware = 512,
     }
 
     /// <summary>

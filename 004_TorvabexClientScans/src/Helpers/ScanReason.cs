@@ -12,6 +12,7 @@ namespace Torvabex.Client.Scans.Helpers {
     LicenseChange,
     NetworkChange,
     Uninstall,
-    Update
+    Update,
+    UserRequest
   }
 }

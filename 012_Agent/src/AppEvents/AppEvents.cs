@@ -89,6 +89,7 @@ namespace Agent.AppEvents
         /// </summary>
         ScheduledCommandCompleted,
         DnsServiceStateChanged,
+        ClientUpdateAvailable,
     }
 
     /// <summary>

@@ -8,7 +8,6 @@ using Elsavex.Front.SDK.Services;
 using Elsavex.Front.SDK.Helpers;
 using Torvabex.Client.Common.Logging;
 using Torvabex.Client.DB.Persistence;
-using Torvabex.Client.Common.Persistence;
 
 namespace Agent.AppSettings
 {

@@ -1,4 +1,3 @@
-using Elsavex.Client.Common.StateProperty;
 using Elsavex.Front.SDK.Model;
 using Agent.AppEvents;
 using System;

@@ -165,7 +165,7 @@ namespace Agent.BlockedURLs
             var strippedUri = new Uri(url, UriKind.RelativeOrAbsolute);
             ret.IsNeverBlock = _neverBlock.Contains(strippedUri.Host);
             ret.BlocksArePaused = _blocksArePaused;
-            ret.IsLicensed = _userLicense?.IsFeatureLicensed(LicenseTierFeatures.alwaysOnDnsBlocklist) == true;
+            ret.IsLicensed = _userLicense?.IsFeatureLicensed(LicenseTierFeatures.UrlProtection) == true;
             // The redirect is computed last so it sees the final whitelist-adjusted reason.
             ret.Redirect = GetRedirect(ret);
             return ret;

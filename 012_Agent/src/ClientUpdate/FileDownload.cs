@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Torvabex.Client.Common.DHQ.Communication;
 using Torvabex.Client.Common.DHQ.FileDownloader;
 using Torvabex.Client.Common.Logging;
 

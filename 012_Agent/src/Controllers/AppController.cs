@@ -11,7 +11,6 @@ namespace Agent.Controllers
     using Agent.Licensing;
     using Agent.ManagedProcesses;
     using Agent.ElsavexExtensions;
-    using Agent.Network.MessageHandlers;
     using Agent.ServiceCommands;
     using Agent.ServiceCommands.Commands;
     using Agent.Services;
@@ -20,14 +19,13 @@ namespace Agent.Controllers
     using Agent.UserAgent;
     using Torvabex.Client.Common;
     using Torvabex.Client.Common.Logging;
-    using Torvabex.Client.Common.Logging.Adapters;
     using Torvabex.Client.DB.Persistence;
     using Torvabex.Client.Scans.Helpers;
     using JetBrains.Annotations;
-    using Elsavex.Front.Dto.Models;
     using Elsavex.Front.SDK;
     using Elsavex.Front.SDK.Helpers;
     using Elsavex.Front.SDK.Init;
+    using Elsavex.Front.SDK.Model.Licensing;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
@@ -35,8 +33,6 @@ namespace Agent.Controllers
     using System.Threading.Tasks;
     using Agent.AppSettings;
     using Torvabex.Client.Common.DHQ;
-    using Torvabex.Client.Common.Logging.Win32EventLogging;
-    using Elsavex.Front.SDK.DTO.Models;
     using Agent.Services;
     
     /// <summary>
@@ -354,8 +350,8 @@ namespace Agent.Controllers
 
                     //We kick off this scan on the first time the app ever runs.
                     //Since the DB might be cleared now, we need to refresh our inventory
-                    ScanMan.StartBackgroundSoftwareScans(ScanReason.Installed);
-                    ScanMan.StartFileCleanUpScan(ScanReason.Installed);
+                    ScanMan.StartBackgroundSoftwareScans(ScanReason.FirstRun);
+                    ScanMan.StartFileCleanUpScan(ScanReason.FirstRun);
                 }
 
                 // A false result is only logged, and start-up still counts as complete.
@@ -601,7 +597,7 @@ namespace Agent.Controllers
                     // next line.
                     ElsavexAgentRegState.PreviousAgentVersion = ElsavexAgentRegState.AgentVersion;
                     ElsavexAgentRegState.AgentVersion = FileVersionInfo.GetVersionInfo(ElsavexAgentRegState.AgentInstallPathName)?.FileVersion;
-                    AppEvents.FireEvent(this, AppEventType.SoftwareUpdated, new AppEvents.EventData.SoftwareUpdatedEventData
+                    AppEvents.FireEvent(this, AppEventType.AgentUpdated, new AppEvents.EventData.SoftwareUpdatedEventData
                     {
                         ChannelID = ElsavexAgentRegState.CurrentChannel,
                         UUID = ElsavexAgentRegState.UUID,
@@ -617,7 +613,7 @@ namespace Agent.Controllers
                 else if (this.CommandLine.ContainsKey("install"))
                 {
                     ElsavexAgentRegState.AgentVersion = FileVersionInfo.GetVersionInfo(ElsavexAgentRegState.AgentInstallPathName)?.FileVersion;
-                    AppEvents.FireEvent(this, AppEventType.SoftwareInstalling, new AppEvents.EventData.SoftwareInstallingEventData
+                    AppEvents.FireEvent(this, AppEventType.Installing, new AppEvents.EventData.SoftwareInstallingEventData
                     {
                         ChannelID = ElsavexAgentRegState.CurrentChannel,
                         UUID = ElsavexAgentRegState.UUID,
@@ -846,7 +842,7 @@ namespace Agent.Controllers
                 // and settings restore below is then skipped.
                 InitializeFrontClient();
 
-                AppEvents.FireEvent(this, AppEventType.SoftwareUninstalling, new AppEvents.EventData.SoftwareUninstallingEventData
+                AppEvents.FireEvent(this, AppEventType.Uninstalling, new AppEvents.EventData.SoftwareUninstallingEventData
                 {
                     ChannelID = ElsavexAgentRegState.CurrentChannel,
                     UUID = ElsavexAgentRegState.UUID,

@@ -1,10 +1,7 @@
 using Agent.AppEvents;
 using Agent.AppEvents.Events;
 using Agent.AppSettings;
-using Agent.Extensions;
-using Agent.Helpers;
 using Agent.Licensing;
-using Agent.State.Db;
 using Torvabex.Client.Common.Encryption;
 using Torvabex.Client.Common.Extensions;
 using Torvabex.Client.Common.Helpers;
@@ -31,7 +28,6 @@ using Elsavex.Front.SDK.Helpers;
 using Elsavex.Front.SDK.Model.Licensing;
 using Elsavex.NativeMessaging.SDK;
 using Agent.Services;
-using Elsavex.Client.Extensions;
 using Agent.State.Registry;
 
 namespace Agent.Controllers;
@@ -126,7 +122,7 @@ public class CommController : IWSMessageObserver
 
             LogMessage(LogMessageType.Info, "CommController - Starting the DNS Service proxy...");
             _dnsServiceProxy = new Services.DnsServiceProxy(MessageEnvironment, _messageHub.MessageRegistrar, _events, _log);
-            await _dnsServiceProxy.Connect();
+            await _dnsServiceProxy.Connect(true);
 
             StartNativeMessagingClient();
 
@@ -420,8 +416,8 @@ public class CommController : IWSMessageObserver
             _nativeMessaging = new NativeMessagingClientManager(_log, 
                 _messageHub, this, "Elsavex.NativeMessagingHost");
             // Health monitoring of the socket and the process is turned off in debug runs.
-            _nativeMessaging.Start(monitorSocketHealth: !this.IsDebug(), 
-                monitorProcesHealth: !this.IsDebug());
+            _nativeMessaging.Start(validateCert: !this.IsDebug(), 
+                currentDirectoryOnly: !this.IsDebug());
         }
         catch (Exception ex)
         {
@@ -448,8 +444,8 @@ public class CommController : IWSMessageObserver
         {
             // Both flags follow the DNS_PROTECTION license. A null license counts as unlicensed,
             // so blocking and the local switch are turned off.
-            dnsSettings.EnableBlocks = _userLicense?.IsFeatureLicensed(LicenseTierFeatures.DNS_PROTECTION) == true;
-            dnsSettings.SwitchLocal = _userLicense?.IsFeatureLicensed(LicenseTierFeatures.DNS_PROTECTION) == true;
+            dnsSettings.EnableBlocks = _userLicense?.IsFeatureLicensed(LicenseTierFeatures.DnsProtection) == true;
+            dnsSettings.SwitchLocal = _userLicense?.IsFeatureLicensed(LicenseTierFeatures.DnsProtection) == true;
             dnsSettings.NeverBlock = settings.GetAgentSetting<List<string>>("DnsNeverBlock") ?? new List<string>();
 
             // A missing map becomes empty. EnableBlocklistsByFeatureFlags then returns early and
@@ -467,7 +463,7 @@ public class CommController : IWSMessageObserver
             // Store these settings on disk.
             StoreSettings(dnsSettings, CommController.DB_DNSCOLLECTION_NAME);
 
-            SendDnsMessage(new UpdateSettingsMessage(dnsSettings));
+            SendDnsMessage(new UpdateSettingsMessage(dnsSettings, false));
         }
         else
         {
@@ -576,7 +572,7 @@ public class CommController : IWSMessageObserver
             // This has three outcomes. With a license and a cached copy, the full settings are
             // re-sent. With a license and no cached copy, only the enable and switch messages are
             // sent. Without a license, blocks are disabled and local DNS is restored.
-            if (_userLicense?.IsFeatureLicensed(LicenseTierFeatures.DNS_PROTECTION) == true)
+            if (_userLicense?.IsFeatureLicensed(LicenseTierFeatures.DnsProtection) == true)
             {
                 LogMessage(LogMessageType.Info, "CommController - DNS protection is licensed. Enabling DNS service blocks...");
 
@@ -597,7 +593,7 @@ public class CommController : IWSMessageObserver
                     // Store these settings on disk.
                     StoreSettings(cachedDnsSettings, CommController.DB_DNSCOLLECTION_NAME);
 
-                    SendDnsMessage(new UpdateSettingsMessage(cachedDnsSettings));
+                    SendDnsMessage(new UpdateSettingsMessage(cachedDnsSettings, false));
                 } else
                 {
                     SendDnsMessage(new EnableDnsBlocksMessage());
@@ -698,7 +694,7 @@ public class CommController : IWSMessageObserver
 
             Task.Run(async () =>
             {
-                await _iotConnectionManager.StartIoT();
+                await _iotConnectionManager.StartIoT(false);
             });
         }
         catch (Exception ex)

@@ -5,10 +5,8 @@ using Torvabex.Client.Common.Threading;
 using Torvabex.Client.DB.Persistence;
 
 using LanraVik.One.MessageLib;
-using Elsavex.Front.SDK.Extensions;
 using Agent.AppEvents;
 using Agent.AppSettings;
-using Agent.Common;
 using Agent.State;
 using Microsoft.Azure.Devices.Client.Exceptions;
 using LanraVik.One.Messaging.IoTLib;

@@ -17,7 +17,6 @@ using Agent.AppEvents.EventData;
 using Agent.AppEvents.Events;
 using Agent.Deceptors.BlockedProcesses;
 using Agent.Deceptors.Extensions;
-using Agent.Deceptors.Helpers;
 using Agent.Deceptors.Settings;
 using Agent.Licensing;
 using Agent.Services;
@@ -186,7 +185,7 @@ namespace Agent.Deceptors
         /// <summary>
         /// Indicates whether the user is licensed for Deceptors.
         /// </summary>
-        public bool IsLicensed => _userLicense?.IsFeatureLicensed(LicenseTierFeatures.Deceptors) ?? false;
+        public bool IsLicensed => _userLicense?.IsFeatureLicensed(LicenseTierFeatures.SoftwareProtection) ?? false;
 
         /// <summary>
         /// Gets the number of active scans.
@@ -440,10 +439,10 @@ namespace Agent.Deceptors
                         // When the full software scan lists no installed exes, the software scans
                         // are started instead. Their completion events then drive the deceptor
                         // scans.
-                        if ((_scans?.GetSoftwareScanDocument(Torvabex.Client.Scans.Software.SoftwareScanTypes.Full)?.NumberInstalledExes ?? 0) < 1)
+                        if ((_scans?.GetSoftwareScanDocument(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareFullScan)?.NumberInstalledExes ?? 0) < 1)
                         {
                             LogMessage(LogMessageType.Detail, "DeceptorDetector::CheckDeceptorScan() - No SoftwareScan is available. Starting a full scan");
-                            _scans?.StartBackgroundSoftwareScans(ScanReason.Global);
+                            _scans?.StartBackgroundSoftwareScans(ScanReason.DeceptorDetector);
                         }
                         else //the leading issue is that the driver wasn't loaded, but we could be here for other reasons.
                         {
@@ -557,10 +556,10 @@ namespace Agent.Deceptors
                         // Scan types run in order: quick, full, extended. A type with no software
                         // results is skipped without stopping the others. BlockedProcesses is
                         // updated after each one, so blocking uses partial results early.
-                        if ((scanResults = _scans.GetSoftwareScanResults(Torvabex.Client.Scans.Software.SoftwareScanTypes.Quick)) != null)
+                        if ((scanResults = _scans.GetSoftwareScanResults(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareQuickScan)) != null)
                         {
-                            FireDeceptorScanStarting(Torvabex.Client.Scans.Software.SoftwareScanTypes.Quick);
-                            var scanInfo = DeceptorScanMan.DoScan(Torvabex.Client.Scans.Software.SoftwareScanTypes.Quick, scanResults, _deceptorData);
+                            FireDeceptorScanStarting(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareQuickScan);
+                            var scanInfo = DeceptorScanMan.DoScan(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareQuickScan, scanResults, _deceptorData);
                             scanInfo.ScanReason = "Global";
                             FireDeceptorScanComplete(scanInfo);
 
@@ -571,10 +570,10 @@ namespace Agent.Deceptors
                             LogMessage(LogMessageType.Warning, "DeceptorDetector::StartGlobalDeceptorScan() - No SoftwareQuickScan is available. Skipping scan.");
                         }
 
-                        if ((scanResults = _scans.GetSoftwareScanResults(Torvabex.Client.Scans.Software.SoftwareScanTypes.Full)) != null)
+                        if ((scanResults = _scans.GetSoftwareScanResults(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareFullScan)) != null)
                         {
-                            FireDeceptorScanStarting(Torvabex.Client.Scans.Software.SoftwareScanTypes.Full);
-                            var scanInfo = DeceptorScanMan.DoScan(Torvabex.Client.Scans.Software.SoftwareScanTypes.Full, scanResults, _deceptorData);
+                            FireDeceptorScanStarting(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareFullScan);
+                            var scanInfo = DeceptorScanMan.DoScan(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareFullScan, scanResults, _deceptorData);
                             scanInfo.ScanReason = "Global";
                             FireDeceptorScanComplete(scanInfo);
 
@@ -585,10 +584,10 @@ namespace Agent.Deceptors
                             LogMessage(LogMessageType.Warning, "DeceptorDetector::StartGlobalDeceptorScan() - No SoftwareFullScan is available. Skipping scan.");
                         }
 
-                        if ((scanResults = _scans.GetSoftwareScanResults(Torvabex.Client.Scans.Software.SoftwareScanTypes.Extended)) != null)
+                        if ((scanResults = _scans.GetSoftwareScanResults(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareExtendedScan)) != null)
                         {
-                            FireDeceptorScanStarting(Torvabex.Client.Scans.Software.SoftwareScanTypes.Extended);
-                            var scanInfo = DeceptorScanMan.DoScan(Torvabex.Client.Scans.Software.SoftwareScanTypes.Extended, scanResults, _deceptorData);
+                            FireDeceptorScanStarting(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareExtendedScan);
+                            var scanInfo = DeceptorScanMan.DoScan(Torvabex.Client.Scans.Software.SoftwareScanTypes.SoftwareExtendedScan, scanResults, _deceptorData);
                             scanInfo.ScanReason = "Global";
                             FireDeceptorScanComplete(scanInfo);
 
@@ -642,7 +641,7 @@ namespace Agent.Deceptors
             var scanResults = GetDeceptorScan();
             var scanInfo = new DeceptorScanInfo
             {
-                ScanTypeName = Torvabex.Client.Scans.Deceptors.DeceptorScanMan.GetScanTypeName(SoftwareScanTypes.FullSoftware),
+                ScanTypeName = Torvabex.Client.Scans.Deceptors.DeceptorScanMan.GetScanTypeName(SoftwareScanTypes.SoftwareAllScans),
                 AppEsteemSource = _deceptorData?.AppEsteemMD5,
                 FoundDeceptors = scanResults.DeceptorTargets?.Count ?? 0,
                 NumberExtensionDeceptors = scanResults.BrowserExtensions?.Where(e => e.DeceptorInfo != null).Count() ?? 0,
@@ -1060,7 +1059,7 @@ namespace Agent.Deceptors
 
             // Blocking is enabled only when the user is both licensed and has the user setting on.
             // A missing license, missing settings or a missing value all count as false.
-            var isLicensed = _userLicense?.IsFeatureLicensed(LicenseTierFeatures.Deceptors) ?? false;
+            var isLicensed = _userLicense?.IsFeatureLicensed(LicenseTierFeatures.SoftwareProtection) ?? false;
             var isUserEnabled = _userSettingsManager?.UserSettingsContainer?.GetUserSettingValue<bool>("enabledAgentFeatures.enableDeceptorBlocks") ?? false;
 
             //if the user is licensed and has enabled Deceptor Blocks, turn on blocked processes.
@@ -1108,13 +1107,13 @@ namespace Agent.Deceptors
                         switch (eventData.EventType)
                         {
                             case AppEventType.SoftwareQuickScanComplete:
-                                scanResults = _scans?.GetSoftwareScanResults(SoftwareScanTypes.Quick);
+                                scanResults = _scans?.GetSoftwareScanResults(SoftwareScanTypes.SoftwareQuickScan);
                                 break;
                             case AppEventType.SoftwareFullScanComplete:
-                                scanResults = _scans?.GetSoftwareScanResults(SoftwareScanTypes.Full);
+                                scanResults = _scans?.GetSoftwareScanResults(SoftwareScanTypes.SoftwareFullScan);
                                 break;
                             case AppEventType.SoftwareExtendedScanComplete:
-                                scanResults = _scans?.GetSoftwareScanResults(SoftwareScanTypes.Extended);
+                                scanResults = _scans?.GetSoftwareScanResults(SoftwareScanTypes.SoftwareExtendedScan);
                                 break;
                         }
 
@@ -1180,7 +1179,7 @@ namespace Agent.Deceptors
                 // AddDeceptorTarget throws if the file is gone. The catch below logs that case and
                 // stops there.
                 AddDeceptorTarget(deceptorFileName, "LiveDeceptorFound",
-                    DeceptorTargetType.LiveProcess);
+                    DeceptorTargetType.Reconciled);
             }
             catch(Exception ex)
             {

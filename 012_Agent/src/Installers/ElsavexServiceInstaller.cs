@@ -178,7 +178,7 @@ namespace Agent.Installers
                 // Custom commands are sent only if the service was already running; if it had to
                 // be started, customCommands go in as start arguments and commandID is not sent.
                 var result = Start(serviceName, customCommands);
-                if (result.Equals(StartServiceResult.ALREADY_RUNNING_NO_ACTION_NEEDED))
+                if (result.Equals(StartServiceResult.AlreadyRunning))
                 {
                     using (var scElsavexService = new ServiceController(serviceName))
                         scElsavexService.ExecuteCommand(commandID);
@@ -210,46 +210,46 @@ namespace Agent.Installers
                 switch (sc.Status)
                 {
                     case ServiceControllerStatus.Running:
-                        result = StartServiceResult.ALREADY_RUNNING_NO_ACTION_NEEDED;
+                        result = StartServiceResult.AlreadyRunning;
                         break;
                     case ServiceControllerStatus.Stopped:
                         if (TryStartService(sc, args))
-                            result = StartServiceResult.SERVICE_STARTED;
+                            result = StartServiceResult.Started;
                         else
-                            result = StartServiceResult.ERROR_OCCURRED;
+                            result = StartServiceResult.Failed;
                         break;
                     case ServiceControllerStatus.StartPending:
                         sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                         if (sc.Status == ServiceControllerStatus.Running)
-                            result = StartServiceResult.SERVICE_STARTED;
+                            result = StartServiceResult.Started;
                         else
-                            result = StartServiceResult.ERROR_OCCURRED;
+                            result = StartServiceResult.Failed;
                         break;
                     case ServiceControllerStatus.StopPending:
                         // WaitForStatus throws System.ServiceProcess.TimeoutException after the
                         // timeout; that is caught below and rethrown wrapped.
                         sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                         if (sc.Status == ServiceControllerStatus.StopPending)
-                            result = StartServiceResult.ERROR_OCCURRED;
+                            result = StartServiceResult.Failed;
                         else
                         {
                             if (TryStartService(sc, args))
-                                result = StartServiceResult.SERVICE_STARTED;
+                                result = StartServiceResult.Started;
                             else
-                                result = StartServiceResult.ERROR_OCCURRED;
+                                result = StartServiceResult.Failed;
                         }
                         break;
                     case ServiceControllerStatus.Paused:
                         // Calling Start on a paused service does not resume it, so this branch
                         // depends on what TryStartService does with a Start failure.
                         if (TryStartService(sc, args))
-                            result = StartServiceResult.SERVICE_STARTED;
+                            result = StartServiceResult.Started;
                         else
-                            result = StartServiceResult.ERROR_OCCURRED;
+                            result = StartServiceResult.Failed;
                         break;
 
                     default:
-                        result = StartServiceResult.ERROR_OCCURRED;
+                        result = StartServiceResult.Failed;
                         break;
                 }
                 sc.Dispose();

@@ -1,6 +1,5 @@
 using Torvabex.Client.Cloud.AOData;
 using JitDriverLib;
-using JitDriverLib.Listeners;
 using System;
 
 namespace Agent.ManagedProcesses

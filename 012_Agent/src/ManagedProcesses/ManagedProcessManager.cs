@@ -141,7 +141,7 @@ namespace Agent.ManagedProcesses
         /// </summary>
         public ManagedProcessState GetManagedProcesses()
         {
-            return GetManagedProcessType(AOSoftwareTypeFlag.managed_software);
+            return GetManagedProcessType(AOSoftwareTypeFlag.ManagedSoftware);
         }
 
         /// <summary>
@@ -269,19 +269,19 @@ namespace Agent.ManagedProcesses
                 // The instance id must belong to a running remote-control instance, or be present
                 // in the exited history; otherwise a failure event is raised and a result holding
                 // only the error text is returned.
-                var proc = _runningManagedProcs?.Values?.FirstOrDefault((proc) => proc.IsSoftwareType(AOSoftwareTypeFlag.remote_control_software) && proc.InstanceId == instanceId);
+                var proc = _runningManagedProcs?.Values?.FirstOrDefault((proc) => proc.IsSoftwareType(AOSoftwareTypeFlag.RemoteControlSoftware) && proc.InstanceId == instanceId);
                 if (proc == null && _exitedManagedProcs.FirstOrDefault(proc => proc.InstanceId == instanceId) == null)
                 {
                     var error = $"{Agent.Constants.PROC_MAN_PREFIX}::{nameof(KillAllRemoteControlSoftware)}() - " +
-                        $"The instance id \'{instanceId}\' could not be found, or is not a {nameof(AOSoftwareTypeFlag.remote_control_software)} instance.";
+                        $"The instance id \'{instanceId}\' could not be found, or is not a {nameof(AOSoftwareTypeFlag.RemoteControlSoftware)} instance.";
 
                     LogMessage(LogMessageType.Error, error);
                     _events.FireEvent(this, AppEventType.RemoteControlSoftwareKillFailed, new ValueEventData<string>(error));
                     return LogKillResults(new ManagedProcessKillResults { ResultsDetail = [$"{Agent.Constants.PROC_MAN_PREFIX}::{nameof(KillAllRemoteControlSoftware)}() - " +
-                            $"The instance id \'{instanceId}\' could not be found, or is not a {nameof(AOSoftwareTypeFlag.remote_control_software)} instance."] });
+                            $"The instance id \'{instanceId}\' could not be found, or is not a {nameof(AOSoftwareTypeFlag.RemoteControlSoftware)} instance."] });
                 }
 
-                var remoteControlSoftware = GetManagedProcessType(AOSoftwareTypeFlag.remote_control_software);
+                var remoteControlSoftware = GetManagedProcessType(AOSoftwareTypeFlag.RemoteControlSoftware);
 
                 var results = new ManagedProcessKillResults
                 {
@@ -289,7 +289,7 @@ namespace Agent.ManagedProcesses
                     WasKillAllInstances = true,
                     WasKillProcessTree = killProcessTree,
                     SoftwareInfo = proc?.ManagedProcess,
-                    SoftwareType = AOSoftwareTypeFlag.remote_control_software
+                    SoftwareType = AOSoftwareTypeFlag.RemoteControlSoftware
                 };
 
                 if (blockFromRunning && string.IsNullOrEmpty(blockTag)) blockTag = Agent.Constants.PROC_MAN_PREFIX;
@@ -300,7 +300,7 @@ namespace Agent.ManagedProcesses
                 // Services are stopped before processes are killed.
                 StopAllManagedServices(remoteControlSoftware.ActiveProcesses.Where((ap) => ap.IsService()), results);
 
-                foreach (var mp in _runningManagedProcs?.Values?.ToList().FindAll((proc) => proc.IsSoftwareType(AOSoftwareTypeFlag.remote_control_software)))
+                foreach (var mp in _runningManagedProcs?.Values?.ToList().FindAll((proc) => proc.IsSoftwareType(AOSoftwareTypeFlag.RemoteControlSoftware)))
                 {
                     // Each running remote-control instance is killed by its own path and id, with
                     // killAllInstances set, so every process with that image name is targeted.
@@ -612,7 +612,7 @@ namespace Agent.ManagedProcesses
             {
                 // managed is a deferred query; it is enumerated once to build the lookup and again
                 // each time GetManagedProcessType reads _managedProcesses.
-                var managed = _aoData.Data?.SoftwareInfo?.Where((ms) => ms.IsSoftwareType(AOSoftwareTypeFlag.managed_software));
+                var managed = _aoData.Data?.SoftwareInfo?.Where((ms) => ms.IsSoftwareType(AOSoftwareTypeFlag.ManagedSoftware));
                 if (managed == null)
                 {
                     LogMessage(LogMessageType.Warning, $"{Agent.Constants.PROC_MAN_PREFIX}::{nameof(UpdateManagedProcesses)}() - AOData is null or no managed process were found.");

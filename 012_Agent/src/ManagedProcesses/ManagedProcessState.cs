@@ -1,4 +1,4 @@
-using Elsavex.Common.Json;
+using Newtonsoft.Json;
 using Torvabex.Client.Cloud.AOData;
 
 using System.Collections.Generic;

@@ -1,14 +1,10 @@
 using Agent;
 using Agent.AppEvents;
 using Agent.Controllers;
-using Agent.Controllers.Utility;
 using Agent.ServiceCommands.Commands;
 using Agent.State;
 using Torvabex.Client.Common;
 using Torvabex.Client.Common.Logging;
-using Agent.Utility;
-using LanraVik.One.MessageLib.Json;
-using LanraVik.One.MessageLib.Messaging.Json;
 using Elsavex.Front.SDK;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -16,8 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
-using IoTPublisher.Messaging;
-using IotCommon;
 using Agent.Services;
 
 namespace Agent.ServiceCommands

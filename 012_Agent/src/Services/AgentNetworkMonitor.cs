@@ -11,7 +11,6 @@ using Agent.AppSettings;
 using Agent.State;
 using Agent.AppEvents;
 using Agent.AppEvents.EventData;
-using Elsavex.Client.IoT_Windows_Driver;
 using Agent.AppEvents.Events;
 
 namespace Agent.Services

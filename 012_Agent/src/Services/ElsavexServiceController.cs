@@ -86,11 +86,11 @@ namespace Agent.Services
 
                 if (alreadyRunning)
                 {
-                    startResult = StartServiceResult.Already_Started;
+                    startResult = StartServiceResult.AlreadyRunning;
                 }
                 else if (!File.Exists(fileName))
                 {
-                    startResult = StartServiceResult.Not_Found;
+                    startResult = StartServiceResult.NotFound;
                 }
                 else if (Process.Start(fileName)?.HasExited == false)
                 {
@@ -98,7 +98,7 @@ namespace Agent.Services
                 }
                 else
                 {
-                    startResult = StartServiceResult.Unsuccessful;
+                    startResult = StartServiceResult.Failed;
                 }
 
                 LogDnsServiceResult(null, startResult, ElsavexServiceNames.DNS_SERVICE_CONSOLE_NAME, "ElsavexServiceController::StartDnsServiceConsole", log);
@@ -135,7 +135,7 @@ namespace Agent.Services
                 {
                     case ServiceControllerStatus.Running:
 
-                        result = StartServiceResult.Already_Started;
+                        result = StartServiceResult.AlreadyRunning;
                         break;
 
                     case ServiceControllerStatus.Stopped:
@@ -146,7 +146,7 @@ namespace Agent.Services
                         }
                         else
                         {
-                            result = StartServiceResult.Unsuccessful;
+                            result = StartServiceResult.Failed;
                         }
 
                         break;
@@ -163,7 +163,7 @@ namespace Agent.Services
                         }
                         else
                         {
-                            result = StartServiceResult.Unsuccessful;
+                            result = StartServiceResult.Failed;
                         }
 
                         break;
@@ -177,7 +177,7 @@ namespace Agent.Services
 
                         if (ElsavexServiceController.GetServiceStatus(serviceName) == ServiceControllerStatus.StopPending)
                         {
-                            result = StartServiceResult.Unsuccessful;
+                            result = StartServiceResult.Failed;
 
                             break;
                         }
@@ -188,7 +188,7 @@ namespace Agent.Services
                         }
                         else
                         {
-                            result = StartServiceResult.Unsuccessful;
+                            result = StartServiceResult.Failed;
                         }
 
                         break;
@@ -200,13 +200,13 @@ namespace Agent.Services
                         }
                         else
                         {
-                            result = StartServiceResult.Unsuccessful;
+                            result = StartServiceResult.Failed;
                         }
 
                         break;
 
                     default:
-                        result = StartServiceResult.Unsuccessful;
+                        result = StartServiceResult.Failed;
                         break;
                 }
 
@@ -351,7 +351,7 @@ namespace Agent.Services
                 // The command is sent only to a watchdog that was already running. When this call
                 // starts it, customCommands reach it only as start arguments and commandID is not
                 // sent.
-                if (startServiceResult.Equals(StartServiceResult.Already_Started))
+                if (startServiceResult.Equals(StartServiceResult.AlreadyRunning))
                 {
                     using (var watchdogService = new ServiceController(ElsavexServiceNames.WATCHDOG_SERVICE_NAME))
                     {
@@ -399,15 +399,15 @@ namespace Agent.Services
         {
             switch (result)
             {
-                case StartServiceResult.Unsuccessful:
+                case StartServiceResult.Failed:
                     LogMessage(log, caller, ElsavexLogMessageType.Exception, messageHeader + " - Failed to start " + serviceName + ".");
                     break;
 
-                case StartServiceResult.Not_Found:
+                case StartServiceResult.NotFound:
                     LogMessage(log, null, ElsavexLogMessageType.Warning, messageHeader + " - " + serviceName + " could not be found.");
                     break;
 
-                case StartServiceResult.Already_Started:
+                case StartServiceResult.AlreadyRunning:
                     LogMessage(log, null, ElsavexLogMessageType.MajorEvent, messageHeader + " - " + serviceName + " is already running.");
                     break;
 

@@ -8,7 +8,6 @@ using Torvabex.Client.Windowing;
 using Torvabex.Client.Common.Logging;
 using Agent.Controllers;
 using Agent.State;
-using Torvabex.Client.Common.Utility;
 
 
 

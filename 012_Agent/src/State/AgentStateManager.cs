@@ -358,7 +358,7 @@ namespace Agent.State
 
                 // The registry always receives a status, with Unknown used when no license is
                 // present.
-                ElsavexAgentRegState.LicenseStatus = $"{_userLicense?.ActivationStatus ?? ActivationStatus.Unknown}";
+                ElsavexAgentRegState.LicenseStatus = $"{_userLicense?.ActivationStatus ?? ActivationStatus.None}";
             }
             catch (Exception ex)
             {

@@ -41,7 +41,7 @@ namespace Agent.State
         /// Each read takes a fresh deep copy of the license. A null license reports Unknown and
         /// None rather than null.
         /// </summary>
-        public string LicenseStatus => $"{_info.UserLicense?.ActivationStatus ?? Elsavex.Front.SDK.Model.Licensing.ActivationStatus.Unknown}";
+        public string LicenseStatus => $"{_info.UserLicense?.ActivationStatus ?? Elsavex.Front.SDK.Model.Licensing.ActivationStatus.None}";
         public string LicenseTier => _info.UserLicense?.LicenseTier?.Name ?? String.Empty;
         public string LicenseFeatures => $"{_info.UserLicense?.LicenseTier?.FeatureFlags ?? Elsavex.Front.SDK.Model.Licensing.LicenseTierFeatures.None}";
 

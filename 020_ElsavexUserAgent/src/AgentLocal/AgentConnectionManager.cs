@@ -10,11 +10,8 @@ using Newtonsoft.Json;
 using Torvabex.Client.Common.Logging;
 
 using LanraVik.One.MessageLib.Messaging;
-using WebSocketLib.Messages;
-using LanraVik.One.MessageLib.UserAgent;
 using Agent.UserAgent;
 using Agent.WebMessaging.Messages;
-using Agent.UserAgentLib;
 
 namespace Elsavex.UserAgent.AgentLocal
 {

@@ -14,9 +14,10 @@ namespace Elsavex.UserAgent.AgentLocal
     public class AgentLocalConnection<TYPE> : IWSMessageObserver
     {
         /// <summary>
-        /// Combined with the agent id to derive the client session key used when connecting.
+        /// Combined with the agent id to derive the client session key used when connecting; the
+        /// agent derives its listener key from the same base key.
         /// </summary>
-        private const string BaseServiceApiKey = "YOUR-BASE-SERVICE-API-KEY";
+        private static string BaseServiceApiKey => Torvabex.DNS.Service.SDK.DnsServiceSDK.BaseServiceApiKey;
 
         static AgentLocalConnection()
         {

@@ -115,7 +115,7 @@ public static class WindowExtension
                         values.Add((SystemParameters.WorkArea.Width - width));
                         values.Add(0);
                         break;
-                    case WindowPosition.Top:
+                    case WindowPosition.TopCenter:
                         values.Add((SystemParameters.WorkArea.Width - width) / 2);
                         values.Add(0);
                         break;
@@ -127,15 +127,15 @@ public static class WindowExtension
                         values.Add(SystemParameters.WorkArea.Width - width);
                         values.Add(SystemParameters.WorkArea.Height - height);
                         break;
-                    case WindowPosition.Bottom:
+                    case WindowPosition.BottomCenter:
                         values.Add((SystemParameters.WorkArea.Width - width) / 2);
                         values.Add((SystemParameters.WorkArea.Height - height));
                         break;
-                    case WindowPosition.Left:
+                    case WindowPosition.LeftCenter:
                         values.Add(0);
                         values.Add((SystemParameters.WorkArea.Height - height) / 2);
                         break;
-                    case WindowPosition.Right:
+                    case WindowPosition.RightCenter:
                         values.Add((SystemParameters.WorkArea.Width - width));
                         values.Add((SystemParameters.WorkArea.Height - height) / 2);
                         break;

@@ -1,13 +1,8 @@
 using Agent.State.Registry.Snapshots;
 using Agent.WebMessaging.Messages;
-using Torvabex.Client.Common.Config;
 using Torvabex.Client.Common.Logging;
 using Torvabex.Client.Common.Network;
-using Torvabex.Utilities.Collections;
 using LanraVik.One.MessageLib.Messaging;
-using Elsavex.Client.Common.Config;
-using Elsavex.Front.SDK.Model.Filtering;
-using Elsavex.Front.WCFCommunications;
 using Elsavex.UserAgent.Messaging.Messages;
 using Elsavex.UserAgent.WebMessaging.BaseClass;
 
@@ -54,7 +49,7 @@ internal class OperationsMessageHandler : UserAgentMessageHandler
             // A null snapshot is logged and skipped, leaving the scanning state unchanged.
             if(payload == null)
             {
-                LogError($"Message payload for {message.MessageType} is null. Ignoring.");
+                LogError($"Message payload for {message.MessageType} is null. Ignoring.", null);
                 return WSMessageHandler.Continue();
             }
 

@@ -156,7 +156,7 @@ internal class UaShowExternalMessageHandler : UserAgentMessageHandler
 
             // A missing payload reads as the default bool, false, rather than giving a no-payload
             // response.
-            var payload = message.GetPayload<bool>();
+            var payload = message.GetPayload<Torvabex.DNS.Service.Messages.DnsChangedExternallyPayload>()?.ChangedExternally ?? false;
 
             UxController?.SetDnsSwitchedExternally(payload);
         }

@@ -20,7 +20,7 @@ namespace Agent.AppEvents.EventData
         /// Read through a tolerant converter that falls back to None, so a flag value it does not
         /// recognise does not break reading the record.
         /// </summary>
-        [JsonConverter(typeof(TolerantStringFlagsEnumConverter<AOSoftwareTypeFlag>), AOSoftwareTypeFlag.None)]
+        [JsonConverter(typeof(TolerantStringFlagsEnumConverter<AOSoftwareTypeFlag>), AOSoftwareTypeFlag.NotSet)]
         public AOSoftwareTypeFlag SoftwareType { get; set; }
         /// <summary>
         /// The running instance this event refers to, alongside the identifying fields above.

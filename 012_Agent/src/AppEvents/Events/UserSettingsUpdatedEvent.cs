@@ -1,4 +1,3 @@
-using ValueProp.Api.REST.Client.Model;
 
 using Elsavex.Front.SDK.Helpers;
 

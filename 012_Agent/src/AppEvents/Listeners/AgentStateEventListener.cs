@@ -5,7 +5,6 @@ using Elsavex.Front.SDK.Model;
 using Agent.AppSettings;
 using Torvabex.DNS.Service.SDK;
 using Torvabex.DNS.Service.SDK.Model;
-using Torvabex.DNS.Service.SDK.WcfTypes;
 using Newtonsoft.Json.Linq;
 using System.Collections.Concurrent;
 

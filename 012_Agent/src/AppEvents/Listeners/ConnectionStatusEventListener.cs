@@ -1,5 +1,4 @@
 using Agent.AppEvents.Events;
-using Agent.AppEvents.Events.ConnectionStatus;
 using Agent.WebMessaging.Messages;
 using Torvabex.Client.Common.Logging;
 using Torvabex.Client.Common.Network;

@@ -1,7 +1,6 @@
 using Agent.AppEvents.Events;
 using Agent.Deceptors.BlockedProcesses;
 using Agent.WebMessaging.Messages;
-using Torvabex.Client.Common.Windowing;
 using Torvabex.Client.Scans.BrowserExtensions;
 using Torvabex.Client.Scans.Deceptors;
 using LanraVik.One.MessageLib.Messaging;

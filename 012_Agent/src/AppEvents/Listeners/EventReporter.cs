@@ -5,14 +5,12 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Agent.AppEvents.Events;
 using Agent.AppEvents.Throttling;
-using Agent.ClientUpdate.Events;
 using Agent.Messaging;
 using Agent.State;
 using Agent.State.Registry;
 using Torvabex.Client.Common.Logging;
 using Elsavex.Front.SDK;
 using Elsavex.Front.SDK.Model;
-using Elsavex.Front.SDK.Model.Extensions;
 using Newtonsoft.Json.Linq;
 
 namespace Agent.AppEvents.Listeners
@@ -99,7 +97,7 @@ namespace Agent.AppEvents.Listeners
                     {
                         Channel = StateManager.MeltaTiaRegStateSnapshot.Channel,
                         InstallDateUtc = StateManager.MeltaTiaRegStateSnapshot.InstallDateUtc,
-                        IsRunning = Snapshots.MeltaTiaAgentRegStateSnapshot.RunningStates.Contains(StateManager.MeltaTiaRegStateSnapshot.ServiceState),
+                        IsRunning = Agent.State.Registry.Snapshots.MeltaTiaAgentRegStateSnapshot.RunningStates.Contains(StateManager.MeltaTiaRegStateSnapshot.ServiceState),
                         LicenseStatus = StateManager.MeltaTiaRegStateSnapshot.SvcLicenseState,
                         LicenseTier = StateManager.MeltaTiaRegStateSnapshot.SvcLicenseTier,
                         ProductID = StateManager.MeltaTiaRegStateSnapshot.ProductId,

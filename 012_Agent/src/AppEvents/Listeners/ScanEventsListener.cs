@@ -1,4 +1,3 @@
-using Agent._Core;
 using Agent.AppEvents;
 using Agent.AppEvents.EventData;
 using Torvabex.Client.Common.Logging;
@@ -6,9 +5,9 @@ using Torvabex.Client.Scans;
 using Torvabex.Client.Scans.Deceptors;
 using Torvabex.Client.Scans.FileCleanUp;
 using Torvabex.Client.Scans.Model;
+using Torvabex.Client.Scans.Model.Deceptors;
 using Torvabex.Client.Scans.SystemScans;
 using LanraVik.One.MessageLib.Messaging;
-using Elsavex.Client.Common.Messaging;
 using Elsavex.Front.SDK.Model;
 using Newtonsoft.Json.Linq;
 using System;
@@ -136,7 +135,7 @@ namespace Agent.AppEvents.Listeners
                        {
                            LocalID = $"{Guid.NewGuid()}",
                            ScanInfo = eventData,
-                           ScanType = ScanType.Deceptor.ToString(),
+                           ScanType = ScanType.DeceptorScan.ToString(),
                            SummaryData = eventData
                        };
 

@@ -4,7 +4,6 @@ using Torvabex.Client.Common.Logging;
 using LanraVik.One.MessageLib.Messaging;
 using System;
 using System.Threading.Tasks;
-using Elsavex.Client.Common.Messaging;
 
 namespace Agent.AppEvents.Listeners
 {

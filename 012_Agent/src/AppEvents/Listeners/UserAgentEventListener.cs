@@ -5,11 +5,8 @@ using Torvabex.DNS.Service.SDK;
 using Torvabex.DNS.Service.SDK.Messages;
 using Torvabex.DNS.Service.SDK.Model;
 using LanraVik.One.MessageLib.Messaging;
-using Elsavex.Client.Common.Controllers;
 using Elsavex.Front.SDK.Model;
-using Elsavex.NativeMessaging.SDK.Helpers;
 using System;
-using Elsavex.Client.Common.Messaging;
 
 namespace Agent.AppEvents.Listeners
 {
@@ -50,7 +47,7 @@ namespace Agent.AppEvents.Listeners
                 // process does not show the UI or apply the location again.
                 if (AppController?.CommandLine?.ContainsKey("showUI") == true)
                 {
-                    ServiceCommands.FireCommand(this, new ShowUICommand("startup", true));
+                    ServiceCommands.FireCommand(this, new ShowUICommand("startup", true, Browsers.Unknown));
 
                     AppController?.CommandLine.RemoveArgument("showUI");
                 }

@@ -2,7 +2,6 @@ using Agent.AppEvents.Events;
 using Torvabex.Client.Common.Logging;
 using Torvabex.DNS.Service.SDK.Messages;
 using LanraVik.One.MessageLib.Messaging;
-using Elsavex.Client.Common.Messaging;
 using Elsavex.Front.SDK.Model;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using Elsavex.Front.SDK.Helpers;
 using System.Text.Json;
 using Newtonsoft.Json.Linq;
-using Torvabex.Client.Common.Time;
 using Torvabex.Client.DB.Persistence;
 using System.Text.Json.Serialization;
 

@@ -1,5 +1,4 @@
 using Agent.AppEvents.Throttling;
-using Agent.Utility;
 using Elsavex.Front.SDK.Model;
 using System;
 using System.Collections.Concurrent;

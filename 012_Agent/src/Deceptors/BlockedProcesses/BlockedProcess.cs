@@ -11,7 +11,7 @@ public class BlockedProcess
     public string Tag { get; set; }
     public string FilePathName { get; set; }
     public byte[] Hash { get; set; }
-    public string HashString => Hash == null ? null : Torvabex.Client.Scans.Deceptors.Hashes.GetHashString(Hash);
+    public string HashString => Hash == null ? null : Torvabex.Client.Scans.Hashes.GetHashString(Hash);
     public DateTime DateBlocked { get; set; }
 
     /// <summary>
@@ -19,7 +19,7 @@ public class BlockedProcess
     /// </summary>
     public override string ToString() => $"{FilePathName} [{GetHashString()}]";
 
-    public string GetHashString() => Hash == null ? string.Empty : Torvabex.Client.Scans.Deceptors.Hashes.GetHashString(Hash);
+    public string GetHashString() => Hash == null ? string.Empty : Torvabex.Client.Scans.Hashes.GetHashString(Hash);
 
     public static BlockedProcess Create(string filePathName, string tag) 
     {
@@ -27,7 +27,7 @@ public class BlockedProcess
         {
             Tag = tag,
             FilePathName = filePathName,
-            Hash = Torvabex.Client.Scans.Deceptors.Hashes.GetProcessHashMD5(filePathName),
+            Hash = Torvabex.Client.Scans.Hashes.GetProcessHashMD5(filePathName),
             DateBlocked = DateTime.UtcNow
         };
     }

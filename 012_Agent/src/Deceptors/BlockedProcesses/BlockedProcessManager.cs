@@ -5,6 +5,7 @@ using Torvabex.Client.Common.Extensions;
 using Torvabex.Client.Common.Logging;
 using Torvabex.Client.Common.Win32;
 using Torvabex.Client.DB.Persistence;
+using Torvabex.Client.Scans;
 using Torvabex.Client.Scans.Deceptors;
 using Torvabex.Client.Scans.Model.Deceptors;
 using Torvabex.Client.Scans.Model.Software;
@@ -1060,7 +1061,7 @@ namespace Agent.Deceptors.BlockedProcesses
                 // Register the event with the dashboard
                 foreach (var ev in missedEvents)
                 {
-                    var bpr = new BlockedProcessRecord(ev, BlockedProcessType.Driver);
+                    var bpr = new BlockedProcessRecord(ev, BlockedProcessType.Driver, null);
 
                     // Illegal-access events found at startup are only broadcast. They are not
                     // written to block history and not counted as missed blocks.
@@ -1114,7 +1115,7 @@ namespace Agent.Deceptors.BlockedProcesses
                                 $" attempted to start. JitDriver event type was '{ev.eventType.ToString()}'");
                             // Driver blocks are added to history and broadcast. Illegal-access
                             // events are broadcast only.
-                            var blockedProc = new BlockedProcessRecord(ev, BlockedProcessType.Driver);
+                            var blockedProc = new BlockedProcessRecord(ev, BlockedProcessType.Driver, null);
                             AddBlockedProcHistory(blockedProc);
                             _events.FireEvent(this, AppEventType.JitDriverBlockedProcess, blockedProc);
                             break;
@@ -1123,7 +1124,7 @@ namespace Agent.Deceptors.BlockedProcesses
                             // Broadcast a dashboard event
                             LogMessage(LogMessageType.Warning, $"BlockedProcessMonitor - The process '{ev.imageFilePathName}' " + 
                                 "attempted to access the JitDriver!!!");
-                            var record = new BlockedProcessRecord(ev, BlockedProcessType.Driver);                            
+                            var record = new BlockedProcessRecord(ev, BlockedProcessType.Driver, null);                            
                             _events.FireEvent(this, AppEventType.JitDriverIllegalAccess, record);
                             break;
 
@@ -1165,7 +1166,7 @@ namespace Agent.Deceptors.BlockedProcesses
                 // Check to see if this process is a blacklisted deceptor
                 if (IsDeceptor(leafFilePath))
                 {
-                    bpr = new BlockedProcessRecord(ev, BlockedProcessType.LiveKill);                    
+                    bpr = new BlockedProcessRecord(ev, BlockedProcessType.LiveKill, null);                    
 
                     // Live deceptor found, kill it.
                     Task.Run(() => KillLiveDeceptor(bpr, true));
@@ -1278,7 +1279,7 @@ namespace Agent.Deceptors.BlockedProcesses
                         // Check to see if this process is a blacklisted deceptor
                         if (IsDeceptor(leafFilePathName))
                         {
-                            var bpr = new BlockedProcessRecord(new IntPtr(procSnapInfo.ProcessID), leafFilePathName, BlockedProcessType.LiveScanKill);
+                            var bpr = new BlockedProcessRecord(new IntPtr(procSnapInfo.ProcessID), leafFilePathName, BlockedProcessType.LiveScanKill, null);
 
                             // Live deceptor found, kill it.
                             Task.Run(() => KillLiveDeceptor(bpr, true));
@@ -1452,7 +1453,7 @@ namespace Agent.Deceptors.BlockedProcesses
                         if(target == null)
                         {
                             // Not a known deceptor file.
-                            target = new DeceptorTarget(new InstalledExe(lookupFilePathName, null), DeceptorTargetType.BlockedFile);
+                            target = new DeceptorTarget(new InstalledExe(lookupFilePathName, null), DeceptorTargetType.ReconcileBlocked);
 
                             var dsoDeceptors = new List<DsoDeceptor>();
                             // ExtendedMatch is true only when FindDeceptors returns false. If the
@@ -1472,28 +1473,28 @@ namespace Agent.Deceptors.BlockedProcesses
                         data.DeceptorInfo = target;
                         data.DeceptorInfo?.Deceptors?.ForEach(d =>
                         {
-                            d.ElbeTroViolations?.ForEach(v =>
+                            d.AppEsteemViolations?.ForEach(v =>
                             {
                                 // A violation code that is already present is not added again. A
                                 // code with no description is dropped entirely.
-                                if (!data.ElbeTroViolations.TryGetValue(v, out string? violation))
+                                if (!data.AppEsteemViolations.TryGetValue(v, out string? violation))
                                 {
-                                    string desc = _deceptorDetectorData?.GetElbeTroViolationDescription(v);
+                                    string desc = _deceptorDetectorData?.GetAppEsteemViolationDescription(v);
                                     if (!string.IsNullOrEmpty(desc))
                                     {
-                                        data.ElbeTroViolations.Add(v, desc);
+                                        data.AppEsteemViolations.Add(v, desc);
                                     }
                                 }
                             });
 
-                            d.ElbeTroNonDeceptorViolations?.ForEach(v =>
+                            d.AppEsteemNonDeceptorViolations?.ForEach(v =>
                             {
-                                if (!data.ElbeTroNonDeceptorViolations.TryGetValue(v, out string? violation))
+                                if (!data.AppEsteemNonDeceptorViolations.TryGetValue(v, out string? violation))
                                 {
-                                    string desc = _deceptorDetectorData?.GetElbeTroViolationDescription(v);
+                                    string desc = _deceptorDetectorData?.GetAppEsteemViolationDescription(v);
                                     if (!string.IsNullOrEmpty(desc))
                                     {
-                                        data.ElbeTroNonDeceptorViolations.Add(v, desc);
+                                        data.AppEsteemNonDeceptorViolations.Add(v, desc);
                                     }
                                 }
                             });

@@ -1,13 +1,10 @@
-using Agent.Utilities;
 using Torvabex.Client.Cloud;
 using Torvabex.Client.Cloud.DeceptorSettings;
+using Torvabex.Client.Scans;
 using Torvabex.Client.Scans.Deceptors;
 using Torvabex.Client.Scans.Model;
 using Torvabex.Client.Scans.Model.Deceptors;
 using JitDriverLib;
-using Elsavex.Client.Common.Deceptors.Processes.Log;
-using Elsavex.Client.Common.IPC.Model;
-using Elsavex.Client.Common.IPC.Model.Deceptors;
 using Microsoft.Win32;
 using System.IO;
 using System.Runtime.ConstrainedExecution;

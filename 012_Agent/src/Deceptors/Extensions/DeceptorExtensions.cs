@@ -123,7 +123,7 @@ public class DeceptorExtensions : MessageLogSource
                 Name = extensionID,
                 DeceptorId = Guid.NewGuid().ToString(),
                 Type ="localDeceptor",
-                DeceptorSource = DsoDeceptorSource.LocalDeceptor
+                DeceptorSource = DsoDeceptorSource.Local
             };
 
             // A repeat ID is replaced with a new deceptor carrying a new GUID.
@@ -182,7 +182,7 @@ public class DeceptorExtensions : MessageLogSource
             {
                 var deceptorExtensionScanItem = new DeceptorExtensionScanItem()
                 {
-                    BrowserExtensionType = BrowserExtensionType.MsEdge,
+                    BrowserExtensionType = BrowserExtensionType.Edge,
                     ExtensionID = browserExtension.ExtensionID,
                     ExtensionInfo = browserExtension,
                     DeceptorInfo = settings.GetExtensionDeceptorByID(browserExtension.ExtensionID),                    
@@ -206,7 +206,7 @@ public class DeceptorExtensions : MessageLogSource
             {
                 var deceptorExtensionScanItem = new DeceptorExtensionScanItem()
                 {
-                    BrowserExtensionType = BrowserExtensionType.GoogleChrome,
+                    BrowserExtensionType = BrowserExtensionType.Chrome,
                     ExtensionID = browserExtension.ExtensionID,
                     ExtensionInfo = browserExtension,
                     DeceptorInfo = settings.GetExtensionDeceptorByID(browserExtension.ExtensionID),

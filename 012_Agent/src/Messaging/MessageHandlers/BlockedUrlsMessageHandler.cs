@@ -77,7 +77,7 @@ namespace Agent.Messaging.MessageHandlers
                         // reply, while this method returns with response still null.
                         Comm.SendDnsMessage(
                             new DnsQueryBlockMessage(uri.Host),
-                            context: WSMessage.CreateTokenString(),
+                            messageToken: WSMessage.CreateTokenString(),
                             (queryResponseMessage) =>
                             {
                                 var queryResult = queryResponseMessage.GetPayload<BlockedDomainQueryResult>();
@@ -115,7 +115,7 @@ namespace Agent.Messaging.MessageHandlers
                                 // original handler call has already finished.
                                 Comm.SendToClients(response);
                             },
-                            legacyMode: true
+                            actionOverridesHandlers: true
                             );
 
                         message.MessageToken = null;

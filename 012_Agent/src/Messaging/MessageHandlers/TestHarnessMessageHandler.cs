@@ -5,7 +5,6 @@ using Agent.Messaging.MessageHandlers;
 using Agent.Messaging;
 using Torvabex.Client.Common.Extensions;
 using Agent.Deceptors;
-using Agent.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;

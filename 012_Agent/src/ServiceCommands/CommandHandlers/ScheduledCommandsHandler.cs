@@ -207,7 +207,7 @@ namespace Agent.ServiceCommands.CommandHandlers
                         // The scan date is stamped before the scan is awaited, so a scan that
                         // fails still counts as the last run.
                         ElsavexAgentRegState.LastSoftwareScanDateUtc = DateTime.UtcNow;
-                        await ScanMan.StartAllSoftwareScansAsync(ScanReason.ServiceSchedule);
+                        await ScanMan.StartAllSoftwareScansAsync(ScanReason.Scheduled);
                     }
                     catch (Exception ex)
                     {
@@ -240,7 +240,7 @@ namespace Agent.ServiceCommands.CommandHandlers
 
                         FCUScanParams scanParams = new FCUScanParams();
 
-                        var reason = ScanReason.ServiceSchedule;
+                        var reason = ScanReason.Scheduled;
 
                         //start the filecleanup scan
                         await ScanMan.StartFileCleanUpScanAsync(reason, scanParams);

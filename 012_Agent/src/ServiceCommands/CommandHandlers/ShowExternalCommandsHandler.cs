@@ -1,3 +1,4 @@
+using Agent.ServiceCommands.Commands;
 using Agent.WebMessaging.Messages;
 using Agent.WebMessaging.Messages.MessagePayloads;
 using System;

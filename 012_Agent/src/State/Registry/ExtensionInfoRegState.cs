@@ -1,6 +1,5 @@
 using System;
 using Agent.State.Registry.Snapshots;
-using Common.Windows.Db;
 using Microsoft.Win32;
 
 namespace Agent.State.Registry

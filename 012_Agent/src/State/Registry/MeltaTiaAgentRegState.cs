@@ -1,8 +1,6 @@
 using System;
 using Agent.State.Registry.Snapshots;
-using Common.Windows.Db;
 using Microsoft.Win32;
-using Elsavex.Client.Common.Services.Updates;
 using Newtonsoft.Json;
 
 

@@ -1,6 +1,4 @@
 using System;
-using Common.Windows.Db;
-using Elsavex.Client.Common.Models;
 using Microsoft.Win32;
 
 namespace Agent.State.Registry

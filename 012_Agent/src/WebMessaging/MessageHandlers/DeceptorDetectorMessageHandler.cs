@@ -164,7 +164,7 @@ namespace Agent.WebMessaging.MessageHandlers
                     return Continue(messageResponse);
                 }
 
-                var hasAddedTarget = DeceptorDetector?.AddDeceptorTarget(pathName.FilePathName, pathName.Tag, DeceptorTargetType.FindDeceptor);
+                var hasAddedTarget = DeceptorDetector?.AddDeceptorTarget(pathName.FilePathName, pathName.Tag, DeceptorTargetType.LocalAdd);
 
                 var responseText = hasAddedTarget ?? false?
                     "Deceptor has been added." : "Deceptor was not added, and may already exist in the deceptpor scan)";

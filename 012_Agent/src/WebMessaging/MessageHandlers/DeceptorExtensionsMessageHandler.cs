@@ -1,10 +1,8 @@
 using Agent.ServiceCommands.Commands;
 using Agent.WebMessaging.Messages;
 using Torvabex.Client.Cloud;
-using Agent.KnownEntities;
 using Agent.Messaging.MessageHandlers;
 using LanraVik.One.MessageLib.Messaging;
-using LanraVik.One.MessageLib.MessagingSupport.KnownEntities;
 using Torvabex.Client.DB;
 using Agent.AppEvents;
 using Agent.AppEvents.EventData;

@@ -5,15 +5,10 @@ using Agent.WebMessaging.Messages;
 using Agent.WebMessaging.Messages.MessagePayloads;
 using Torvabex.Client.Common.DHQ;
 using Torvabex.Client.Cloud;
-using Agent.KnownEntities;
 using Agent.Messaging.MessageHandlers;
-using Agent.UserAgentProcessLogic;
 using LanraVik.One.MessageLib.Messaging;
-using LanraVik.One.MessageLib.MessagingSupport.KnownEntities;
-using Elsavex.UserAgent.Support.KnownEntities;
 using System.Text.Json;
 using Torvabex.Client.DB;
-using Agent.ServerClients;
 
 namespace Agent.WebMessaging.MessageHandlers
 {
@@ -171,13 +166,13 @@ namespace Agent.WebMessaging.MessageHandlers
                 var route = $"{namedLocation}/{urlRoute}";
                 // force is always true and both branches use the same title, so only the url or
                 // named location differs.
-                UserAgentProxy?.ShowBrowser(url: route, namedLocation: null, title: "ExPop Request", force: true, locationParams?.NamedLocationParams, GetBrowserFromString(locationParams.PreferredBrowser));
+                UserAgentProxy?.ShowBrowser(url: route, namedLocation: null, launchReason: "ExPop Request", addCommonQueryStrings: true, locationParams?.NamedLocationParams, GetBrowserFromString(locationParams.PreferredBrowser));
                 
                 Logger.LogAllGood(this, $"ExPopButtonEventHandler - ShowBrowser called with url '{route}'");
             }
             else
             {
-                UserAgentProxy?.ShowBrowser(url: null, namedLocation: locationParams.NamedLocation, title: "ExPop Request", force: true, locationParams?.NamedLocationParams, GetBrowserFromString(locationParams.PreferredBrowser));
+                UserAgentProxy?.ShowBrowser(url: null, namedLocation: locationParams.NamedLocation, launchReason: "ExPop Request", addCommonQueryStrings: true, locationParams?.NamedLocationParams, GetBrowserFromString(locationParams.PreferredBrowser));
                 Logger.LogAllGood(this, $"ExPopButtonEventHandler - ShowBrowser called with NamedLocation '{locationParams.NamedLocation}'");
             }
         }

@@ -34,7 +34,7 @@ internal class ManagedProcessMessageHandler : ElsavexAgentMessageHandler
         {
             LogMessageReceived(message);
             response = new WSPayloadMessage<ManagedProcessState>(WSMessageType.ELSAVEX_REMOTE_CONTROL_SOFTWARE,
-                AppController.ManagedProcesses?.GetManagedProcessType(AOSoftwareTypeFlag.RemoteControl));
+                AppController.ManagedProcesses?.GetManagedProcessType(AOSoftwareTypeFlag.RemoteControlSoftware));
         }
         catch (Exception e)
         {

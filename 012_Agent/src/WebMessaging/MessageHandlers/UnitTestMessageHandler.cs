@@ -5,7 +5,6 @@ using System.Runtime;
 using Agent.Messaging.MessageHandlers;
 using Agent.WebMessaging.Messages;
 using Torvabex.Client.Common.Helpers;
-using LanraVik.One.MessageLib.Extensions;
 using LanraVik.One.MessageLib.Messaging;
 using LanraVik.One.Messaging.WebSocketLib;
 using Elsavex.Client.Common;

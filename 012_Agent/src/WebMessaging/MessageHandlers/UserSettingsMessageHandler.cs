@@ -1,6 +1,5 @@
 using System;
 using Agent.Messaging.MessageHandlers;
-using LanraVik.One.MessageLib.Extensions;
 using LanraVik.One.MessageLib.Messaging;
 using Elsavex.Client.Common;
 using Elsavex.Front.SDK;

@@ -1,11 +1,9 @@
 using System.Collections.Generic;
 using LanraVik.One.MessageLib.Messaging;
 using Agent.WebMessaging.Messages.MessagePayloads;
-using Agent.Client;
 using Agent.Deceptors;
 using JitDriverLib;
 using Torvabex.Client.Cloud.DeceptorSettings;
-using Torvabex.Client.Scans.AppCert;
 using Torvabex.Client.Scans.BrowserExtensions;
 using Agent.Deceptors.BlockedProcesses;
 

@@ -1,7 +1,5 @@
 using LanraVik.One.MessageLib.Messaging;
 using JitDriverLib;
-using LanraVik.Lib;
-using Agent.Client;
 using Torvabex.Client.Cloud;
 using Torvabex.Client.Cloud.DeceptorSettings;
 using Agent.Messaging;

@@ -59,7 +59,7 @@ public class DebugLicense : UserLicense
 	/// </summary>
 	public DebugLicense()
 	{
-		ActivationStatus = ActivationStatus.Active;
+		ActivationStatus = ActivationStatus.ExistingActivation;
 		LicenseExpirationUTC = DateTime.UtcNow + TimeSpan.FromDays(30);
 		IsValid = true;
 		LicenseCount = 10;

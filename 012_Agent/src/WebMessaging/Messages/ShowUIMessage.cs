@@ -1,4 +1,4 @@
-using Torvabex.Client.Common.TALRORO;
+using Torvabex.Client.Common.DHQ;
 using LanraVik.One.MessageLib.Messaging;
 
 namespace Agent.WebMessaging.Messages;

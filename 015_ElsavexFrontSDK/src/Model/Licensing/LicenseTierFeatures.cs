@@ -42,5 +42,7 @@ public enum LicenseTierFeatures
 	Blocklist_Scam = 1 << 12,
 
 	// WebsiteSafetySection and TuneUpSection combined
-	AllFeatures = ~0
+	AllFeatures = ~0,
+	HoneypotIntegration = 1 << 13,
+	DoNotSwitchDns = 1 << 14
 }
