@@ -58,7 +58,7 @@ namespace Elsavex.StartUp
                 Match match = Regex.Match(args[i], "[:=]");
                 // Splits on the first ':' or '='; "mode=ui" gives key "mode" and value "ui".
                 string key = args[i][..match.Index];
-                string value = args[i][(match.Index + 1)..];
+                string value = match.Success ? args[i][(match.Index + 1)..] : args[i];
 
                 if (string.IsNullOrEmpty(key))
                 {
@@ -91,8 +91,7 @@ namespace Elsavex.StartUp
                 // Only a running agent from this launcher's own folder counts, so another install
                 // elsewhere is ignored.
                 Process? prcAgent = Process.GetProcessesByName(AGENT).Where(proc => Path.GetDirectoryName(proc.MainModule!.FileName) == pthAgent).FirstOrDefault();
-                // Uninstall skips this branch, so it never reaches the running-agent path and is
-                // only handled when no agent runs.
+                // Uninstall skips this branch and is handled below, whether or not an agent runs.
                 if (prcAgent != null && !cla.ContainsKey("uninstall"))
                 {
                     // Guards forwarding or restarting against a running process whose executable
@@ -113,7 +112,7 @@ namespace Elsavex.StartUp
                     }
 
                 }
-                else if (prcAgent == null)
+                else
                 {
                     // Checks the raw argument count, unlike the parsed count used above.
                     if (_args!.Length == 0)
