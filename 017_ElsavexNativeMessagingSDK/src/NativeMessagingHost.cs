@@ -202,9 +202,9 @@ namespace Elsavex.NativeMessaging.SDK
             ProductInfo _productInfo = new ProductInfo 
             {
                  ProductId = 7,
-                 AppName = "Elsavex.NativeMessageHost", AppNameShort = "NativeMessageHost",
+                 AppName = "Elsavex.NativeMessagingHost", AppNameShort = "NativeMessageHost",
                  ExeName = "Elsavex.NativeMessageHost.exe", 
-                 CompanyFullName = "Examplesoft, LP", CompanyNameShort = "Examplesoft"
+                 CompanyFullName = "Torvabex, LP", CompanyNameShort = "Torvabex"
             };
             AppDirectories.InitializeAppDirectoryNames(_productInfo);
             string logFolder = AppDirectories.UserLogFolderPath + "/" + _productInfo.AppName;

@@ -148,7 +148,7 @@ namespace Elsavex.NativeMessagingHost
                 ProductInfo = new ProductInfo()
                 {
                     ProductId = 7,
-                    AppName = "Elsavex.NativeMessageHost",
+                    AppName = "Elsavex.NativeMessagingHost",
                     AppNameShort = "NativeMessageHost",
                     ExeName = "Elsavex.NativeMessageHost.exe",
                     CompanyFullName = "Torvabex, LP",
