@@ -24,6 +24,9 @@ namespace Torvabex.Client.Windowing.WPF
 
         public ObservableCollection<ConsoleMessage> Messages { get; } = new ObservableCollection<ConsoleMessage>();
 
+        /// <summary>The window's visibility, readable from any thread (the loggers read it from worker tasks).</summary>
+        public new Visibility Visibility => Dispatcher.CheckAccess() ? base.Visibility : Dispatcher.Invoke(() => base.Visibility);
+
         public void ConsoleWriteLine(LogMessageType messageLogType, string message)
         {
             if (!Dispatcher.CheckAccess())
