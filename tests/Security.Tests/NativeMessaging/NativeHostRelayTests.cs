@@ -29,16 +29,13 @@ namespace Security.Tests.NativeMessaging
             // is not there, so the test looks for it the same way before starting the host.
             int port = FirstFreePort(ElsavexPorts.NativeMessageHostMinPort, ElsavexPorts.NativeMessageHostMaxPort);
             string logPath = Path.Combine(Path.GetTempPath(), $"native-host-{Guid.NewGuid():N}.log");
-            var start = new ProcessStartInfo("dotnet")
+            string[] arguments = ["exec", typeof(NativeHostRelayProgram).Assembly.Location, NativeHostRelayProgram.Argument, logPath];
+            var start = new ProcessStartInfo("dotnet", arguments)
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 UseShellExecute = false,
             };
-            foreach (string arg in new[] { "exec", typeof(NativeHostRelayProgram).Assembly.Location, NativeHostRelayProgram.Argument, logPath })
-            {
-                start.ArgumentList.Add(arg);
-            }
 
             using Process host = Process.Start(start);
             try
@@ -66,8 +63,7 @@ namespace Security.Tests.NativeMessaging
                 await toHost.WriteAsync(request);
                 await toHost.FlushAsync();
 
-                WSMessage received = await handled.Task.WaitAsync(Timeout);
-                Assert.IsType<WSHeartbeatMessage>(received);
+                Assert.IsType<WSHeartbeatMessage>(await handled.Task.WaitAsync(Timeout));
                 JObject reply = await ReadNativeMessage(fromHost);
                 Assert.Equal("WsMessage", (string)reply["MessageType"]);
                 Assert.Equal(nameof(WSMessageType.TOKEN_RESPONSE), (string)reply["Payload"]["MessageType"]);
