@@ -374,7 +374,7 @@ namespace Torvabex.DNS.Service
                     StopListener();
                     StopBlockReporter();
 
-                    var doNotSwitch = _dnsSettings?.DoNotSwitch ?? new List<string>();
+                    var doNotSwitch = _dnsSettings?.DoNotSwitch;
 
                     // The adapters are restored only when settings exist. A null DoNotSwitch list
                     // means settings were never loaded, and then the adapters are left as they
@@ -631,7 +631,7 @@ namespace Torvabex.DNS.Service
 
                 using (new SingleWrite(_rwl))
                 {
-                    var doNotSwitch = _dnsSettings?.DoNotSwitch ?? new List<string>();
+                    var doNotSwitch = _dnsSettings?.DoNotSwitch;
 
                     if (doNotSwitch != null)
                     {

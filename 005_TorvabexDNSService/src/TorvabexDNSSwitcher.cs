@@ -342,7 +342,7 @@ public class TorvabexDnsSwitcher
                                     // Disconnected adapters need to be changed via the registry.
                                     Microsoft.Win32.Registry.SetValue($"HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Tcpip\\Parameters\\Interfaces\\{original.SettingID}", "NameServer", settings.PrimaryDNS + "," + settings.SecondaryDNS);
                                     record.IsIPv4Switched = true;
-                                    record.SwitchedDNSValuesV6 = new string[] { settings.PrimaryDNS, settings.SecondaryDNS };
+                                    record.SwitchedDNSValues = new string[] { settings.PrimaryDNS, settings.SecondaryDNS };
                                 }
                             }
                             if (settings.HasIPv6SwitchValues && ShouldSwitchIPv6(original, settings.PrimaryDNSv6, settings.SecondaryDNSv6, settings.SkipDNSDomain, settings.OnlyDHCPEnabled, noSwitch))

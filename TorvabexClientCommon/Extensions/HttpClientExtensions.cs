@@ -11,10 +11,11 @@ namespace Torvabex.Client.Common.Extensions
             return JsonConvert.DeserializeObject<T>(await GetStringWithRetries(client, url, maxTries));
         }
 
-        /// <summary>Saves the download encrypted with <paramref name="key"/>.</summary>
+        /// <summary>Saves the download encrypted with <paramref name="key"/>, creating the file's folder.</summary>
         public static async Task DownloadAndEncryptFile(this HttpClient client, string url, string targetFile, AESKeyParams key, int maxTries)
         {
             string content = await GetStringWithRetries(client, url, maxTries);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetFile))!);
             await File.WriteAllBytesAsync(targetFile, AESEncryption.EncryptStringToBytes(content, key));
         }
 

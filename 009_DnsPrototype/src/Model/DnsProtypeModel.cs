@@ -293,9 +293,9 @@ namespace DnsPrototype.Model
 
                 if (_useHttps)
                 {
-                    // In HTTPS mode the primary lookup uses this fixed address instead of
-                    // PrimaryDNS, even though the warning below names PrimaryDNS.
-                    client = new DnsClient(new NameServerAddress("149.112.112.112").ChangeProtocol(DnsTransportProtocol.Https));
+                    // In HTTPS mode the primary lookup goes to PrimaryDNS over HTTPS, as the
+                    // warning below names it.
+                    client = new DnsClient(new NameServerAddress(PrimaryDNS).ChangeProtocol(DnsTransportProtocol.Https));
                 }
                 else
                 {

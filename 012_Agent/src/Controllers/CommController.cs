@@ -463,7 +463,7 @@ public class CommController : IWSMessageObserver
             // Store these settings on disk.
             StoreSettings(dnsSettings, CommController.DB_DNSCOLLECTION_NAME);
 
-            SendDnsMessage(new UpdateSettingsMessage(dnsSettings, false));
+            SendDnsMessage(new UpdateSettingsMessage(dnsSettings, true));
         }
         else
         {

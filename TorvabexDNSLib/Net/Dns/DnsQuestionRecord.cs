@@ -30,6 +30,6 @@ namespace Torvabex.DNS.Lib.Net.Dns
 
         public DnsClass Class { get; }
 
-        internal ArDns.DnsQuestion ToQuestion() => new ArDns.DnsQuestion(DomainName.Parse(Name), (ArDns.RecordType)Type, (ArDns.RecordClass)Class);
+        internal ArDns.DnsQuestion ToQuestion() => new ArDns.DnsQuestion(Name.Length == 0 ? DomainName.Root : DomainName.Parse(Name), (ArDns.RecordType)Type, (ArDns.RecordClass)Class);
     }
 }

@@ -24,7 +24,7 @@ namespace Security.Tests.DnsService
         {
             using var folder = new DnsTestFolder();
             string hosts = Path.Combine(folder.Path, "upstream-hosts.txt");
-            File.WriteAllText(hosts, "192.0.2.20 free.example ads.example\n");
+            File.WriteAllText(hosts, "192.0.2.20 free.example ads.example\n192.0.2.21 .\n");
             var upstream = new UpstreamDnsServer(hosts);
             upstream.Start(0, 0);
 
@@ -51,6 +51,9 @@ namespace Security.Tests.DnsService
                 Assert.Equal(IPAddress.Any, await ResolveA(client, "ads.example"));
                 Assert.Equal(IPAddress.IPv6Any, ((DnsAAAARecordData)(await client.ResolveAsync("ads.example", DnsResourceRecordType.AAAA)).Answer[0].RDATA).Address);
                 Assert.Equal(IPAddress.Parse("192.0.2.20"), await ResolveA(client, "free.example"));
+                // A question for the root name reads back as "" and is forwarded like any other.
+                var root = await client.ResolveAsync(new DnsQuestionRecord("", DnsResourceRecordType.A, DnsClass.IN, false));
+                Assert.Equal(IPAddress.Parse("192.0.2.21"), ((DnsARecordData)Assert.Single(root.Answer).RDATA).Address);
                 Assert.Contains(folder.Log.Lines, line => line.Contains("Trace:") && line.Contains("ads.example") && line.Contains("blocked"));
 
                 manager.UpdateDomainWhiteList("ads.example", true);
