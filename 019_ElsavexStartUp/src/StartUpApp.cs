@@ -91,7 +91,8 @@ namespace Elsavex.StartUp
                 // Only a running agent from this launcher's own folder counts, so another install
                 // elsewhere is ignored.
                 Process? prcAgent = Process.GetProcessesByName(AGENT).Where(proc => Path.GetDirectoryName(proc.MainModule!.FileName) == pthAgent).FirstOrDefault();
-                // Uninstall skips this branch and is handled below, whether or not an agent runs.
+                // Uninstall skips this branch, so it never reaches the running-agent path and is
+                // only handled when no agent runs.
                 if (prcAgent != null && !cla.ContainsKey("uninstall"))
                 {
                     // Guards forwarding or restarting against a running process whose executable
@@ -112,7 +113,7 @@ namespace Elsavex.StartUp
                     }
 
                 }
-                else
+                else if (prcAgent == null)
                 {
                     // Checks the raw argument count, unlike the parsed count used above.
                     if (_args!.Length == 0)

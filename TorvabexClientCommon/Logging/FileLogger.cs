@@ -1,5 +1,6 @@
 using System.Text;
 using Torvabex.Client.Common.Encryption;
+using Torvabex.Client.Common.Helpers;
 
 namespace Torvabex.Client.Common.Logging
 {
@@ -36,7 +37,6 @@ namespace Torvabex.Client.Common.Logging
     /// </summary>
     public class FileLogger
     {
-        private const int KeepDays = 7;
         private readonly object _sync = new object();
         private readonly string _folder;
         private readonly string _appName;
@@ -58,19 +58,10 @@ namespace Torvabex.Client.Common.Logging
             Directory.CreateDirectory(_folder);
         }
 
-        /// <summary>Deletes the app's log files older than a week.</summary>
+        /// <summary>Deletes the app's log folder under <paramref name="logFolderPath"/> with its files.</summary>
         public static void PurgeLogFolders(string logFolderPath, string appName)
         {
-            string folder = Path.Combine(logFolderPath, appName);
-            if (!Directory.Exists(folder))
-            {
-                return;
-            }
-
-            foreach (string file in Directory.GetFiles(folder).Where(f => File.GetLastWriteTime(f) < DateTime.Now.AddDays(-KeepDays)))
-            {
-                File.Delete(file);
-            }
+            DirectoryHelper.DeleteDirectory(Path.Combine(logFolderPath, appName));
         }
 
         /// <summary>The text written at the top of each new log file.</summary>

@@ -415,7 +415,7 @@ public class CommController : IWSMessageObserver
             LogMessage(LogMessageType.Info, "CommController - Starting the native messaging client...");
             _nativeMessaging = new NativeMessagingClientManager(_log, 
                 _messageHub, this, "Elsavex.NativeMessagingHost");
-            // Health monitoring of the socket and the process is turned off in debug runs.
+            // Certificate validation and the current-directory-only check are turned off in debug runs.
             _nativeMessaging.Start(validateCert: !this.IsDebug(), 
                 currentDirectoryOnly: !this.IsDebug());
         }

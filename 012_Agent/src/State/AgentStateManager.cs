@@ -356,7 +356,7 @@ namespace Agent.State
 
                 }
 
-                // The registry always receives a status, with Unknown used when no license is
+                // The registry always receives a status, with None used when no license is
                 // present.
                 ElsavexAgentRegState.LicenseStatus = $"{_userLicense?.ActivationStatus ?? ActivationStatus.None}";
             }

@@ -38,8 +38,8 @@ namespace Agent.State
         public string MachineID => _info.MachineId;
 
         /// <summary>
-        /// Each read takes a fresh deep copy of the license. A null license reports Unknown and
-        /// None rather than null.
+        /// Each read takes a fresh deep copy of the license. A null license reports None for the
+        /// status and the features rather than null.
         /// </summary>
         public string LicenseStatus => $"{_info.UserLicense?.ActivationStatus ?? Elsavex.Front.SDK.Model.Licensing.ActivationStatus.None}";
         public string LicenseTier => _info.UserLicense?.LicenseTier?.Name ?? String.Empty;

@@ -1,14 +1,16 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Elsavex.Client.Common.Logging;
 using Torvabex.Client.Common.DHQ;
 using Torvabex.Client.Common.DHQ.FileDownloader;
+using Torvabex.Client.Common.Logging;
 using Torvabex.Client.Common.SingleInstance;
 using Xunit;
 
 namespace Security.Tests.CommonLib
 {
-    /// <summary>The common library's platform-neutral rules: single instance forwarding, URL arguments, downloads.</summary>
+    /// <summary>The common library's platform-neutral rules: single instance forwarding, URL arguments, downloads, uninstall's log clean-up.</summary>
     public class CommonLibTests
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
@@ -78,6 +80,28 @@ namespace Security.Tests.CommonLib
                 {
                     Directory.Delete(folder, true);
                 }
+            }
+        }
+
+        [Fact]
+        public void UninstallPurgeDeletesTheAppsLogFolderWithTodaysLog()
+        {
+            string logs = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            try
+            {
+                var log = new Loggregator();
+                log.Initialize(logs, "Elsavex.Watchdog", "header");
+                log.LogMessage(this, LogMessageType.Information, "running");
+                log.Stop();
+                Directory.CreateDirectory(Path.Combine(logs, "Elsavex.UserAgent"));
+
+                Loggregator.PurgeLogs(logs, "Elsavex.Watchdog");
+
+                Assert.Equal(new[] { Path.Combine(logs, "Elsavex.UserAgent") }, Directory.GetDirectories(logs));
+            }
+            finally
+            {
+                Directory.Delete(logs, true);
             }
         }
 

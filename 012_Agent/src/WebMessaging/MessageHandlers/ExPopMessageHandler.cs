@@ -164,8 +164,8 @@ namespace Agent.WebMessaging.MessageHandlers
                 namedLocation = namedLocation.TrimEnd('/');
                 var urlRoute = locationParams.UrlRoute.TrimStart('/');
                 var route = $"{namedLocation}/{urlRoute}";
-                // force is always true and both branches use the same title, so only the url or
-                // named location differs.
+                // addCommonQueryStrings is always true and both branches use the same launch
+                // reason, so only the url or named location differs.
                 UserAgentProxy?.ShowBrowser(url: route, namedLocation: null, launchReason: "ExPop Request", addCommonQueryStrings: true, locationParams?.NamedLocationParams, GetBrowserFromString(locationParams.PreferredBrowser));
                 
                 Logger.LogAllGood(this, $"ExPopButtonEventHandler - ShowBrowser called with url '{route}'");

@@ -37,7 +37,7 @@ public enum LicenseTierFeatures
 	Blocklist_Malware = 1 << 10,
 	Blocklist_Unsafe = 1 << 11,
 	/// <summary>
-	/// The highest bit in use is 12, so the features fit in an int.
+	/// The highest bit in use is 14 (DoNotSwitchDns), so the features fit in an int.
 	/// </summary>
 	Blocklist_Scam = 1 << 12,
 

@@ -118,7 +118,7 @@ public class UaOpenRecycleBinMessage : WSMessage
     }
 
     /// <summary>
-    /// The type name is spelled UA_OPEN_RECYCLLE; it must match the value used when subscribing, or
+    /// The type is USER_AGENT_OPEN_RECYCLE_BIN; it must match the value used when subscribing, or
     /// the handler never sees the message.
     /// </summary>
     public UaOpenRecycleBinMessage() : base(WSMessageType.USER_AGENT_OPEN_RECYCLE_BIN)
