@@ -51,9 +51,8 @@ namespace Security.Tests.DnsService
                 Assert.Equal(IPAddress.Any, await ResolveA(client, "ads.example"));
                 Assert.Equal(IPAddress.IPv6Any, ((DnsAAAARecordData)(await client.ResolveAsync("ads.example", DnsResourceRecordType.AAAA)).Answer[0].RDATA).Address);
                 Assert.Equal(IPAddress.Parse("192.0.2.20"), await ResolveA(client, "free.example"));
-                // A question for the root name reads back as "" and is forwarded like any other.
-                var root = await client.ResolveAsync(new DnsQuestionRecord("", DnsResourceRecordType.A, DnsClass.IN, false));
-                Assert.Equal(IPAddress.Parse("192.0.2.21"), ((DnsARecordData)Assert.Single(root.Answer).RDATA).Address);
+                // A question for the root name reads back as "" at the listener and is forwarded like any other.
+                Assert.Equal(IPAddress.Parse("192.0.2.21"), await ResolveA(client, "."));
                 Assert.Contains(folder.Log.Lines, line => line.Contains("Trace:") && line.Contains("ads.example") && line.Contains("blocked"));
 
                 manager.UpdateDomainWhiteList("ads.example", true);
