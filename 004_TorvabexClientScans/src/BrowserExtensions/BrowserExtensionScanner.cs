@@ -213,12 +213,11 @@ namespace Torvabex.Client.Scans.BrowserExtensions {
     public static List<BrowserExtensionInfo> GetEdgeForcedInstalls() {
       var extensions = new List<BrowserExtensionInfo>();
       try {
-        // The base key follows the OS bitness, and on 64-bit the path goes through Wow6432Node
-        // explicitly.
+        // The base key follows the OS bitness; the policy key is not redirected.
         var rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
         var fi =
             Environment.Is64BitOperatingSystem
-              ? "Software\\Wow6432Node\\Policies\\Microsoft\\Edge\\ExtensionInstallForcelist"
+              ? "Software\\Policies\\Microsoft\\Edge\\ExtensionInstallForcelist"
               : "Software\\Policies\\Microsoft\\Edge\\ExtensionInstallForcelist";
         var rkItems = rk.OpenSubKey(fi, true);
         if (rkItems is null) {
@@ -261,7 +260,7 @@ namespace Torvabex.Client.Scans.BrowserExtensions {
         var rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
         var fi =
             Environment.Is64BitOperatingSystem
-              ? "Software\\Wow6432Node\\Policies\\Google\\Chrome\\ExtensionInstallForcelist"
+              ? "Software\\Policies\\Google\\Chrome\\ExtensionInstallForcelist"
               : "Software\\Policies\\Google\\Chrome\\ExtensionInstallForcelist";
         var rkItems = rk.OpenSubKey(fi, true);
         if (rkItems is null) {
