@@ -86,6 +86,7 @@ namespace Torvabex.Client.Scans.Deceptors {
 
       var doneEarly = false;
       var results = new DeceptorScanResults(scanType, DateTime.UtcNow);
+      var openAppFound = 0;
       try {
         Interlocked.Increment(ref _numActiveScans);
         foreach (var exe in scan.InstalledExes) {
@@ -123,11 +124,11 @@ namespace Torvabex.Client.Scans.Deceptors {
 
         // open apps - browser extensions, etc.
         try {
-          // Open-app hits are added to results after they are saved, so they count toward
+          // Open-app hits are counted after results are saved, so they count toward
           // FoundDeceptors but are not stored with this scan.
           data.FindOpenAppDeceptors(out var specificApp, out var beDeceptors);
           beDeceptors.ForEach(target => {
-            results.Deceptors.Add(target);
+            openAppFound++;
             ScanTargetFound(this, target);
           });
 
@@ -145,7 +146,7 @@ namespace Torvabex.Client.Scans.Deceptors {
                                             $"'", ex3);
         }
 
-        scanInfo.FoundDeceptors = results.Deceptors.Count;
+        scanInfo.FoundDeceptors = results.Deceptors.Count + openAppFound;
         scanInfo.StopTime = DateTime.UtcNow;
         scanInfo.Duration = scanInfo.StopTime - scanInfo.StartTime;
         scanInfo.AppEsteemSource = data.AppEsteemMD5;
