@@ -16,8 +16,8 @@ public class Hibernation {
 
 
 	/// <summary>
-	/// Returns true only when enabling; the disable path always ends in false, even after the file
-	/// is removed.
+	/// Returns true on success; the disable path returns false only when the file cannot be
+	/// removed.
 	/// </summary>
 	public static bool SetHibernation( bool enable, int retries = 3 )
 	{
@@ -48,14 +48,14 @@ public class Hibernation {
 						File.Delete( hibernFile );
 					}
 
-					return false;
+					return true;
 				} catch ( IOException ) {
 					// The file may still be locked shortly after powercfg returns, so wait a
 					// second and retry.
 					Thread.Sleep( 1000 );
 				}
 				if ( !File.Exists( hibernFile ) ) {
-					break;
+					return true;
 				}
 			}
 			while ( --retries > 0 );
