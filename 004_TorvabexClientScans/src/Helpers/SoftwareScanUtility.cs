@@ -302,10 +302,15 @@ namespace Torvabex.Client.Scans.Helpers
 										break;
 									}
 
-									// AllDirectories stops at the first folder it cannot read. The
-									// catch below then drops the remaining subfolders of this
-									// item.
-									files = Directory.EnumerateFiles(sub, "*.exe", SearchOption.AllDirectories).ToList();
+									// Folders that cannot be read are skipped and the recursive
+									// search carries on with the rest.
+									files = Directory.EnumerateFiles(sub, "*.exe", new EnumerationOptions
+									{
+										RecurseSubdirectories = true,
+										IgnoreInaccessible = true,
+										MatchType = MatchType.Win32,
+										AttributesToSkip = 0
+									}).ToList();
 									if (files.Count > 0)
 									{
 										list.AddRange(files);
