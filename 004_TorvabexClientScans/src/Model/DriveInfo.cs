@@ -67,7 +67,7 @@ namespace Torvabex.Client.Scans.Model
                         {
                             DriveType = sysDriveInfo.DriveType.ToString(),
                             Name = "#error - drive status not ready",
-                            VolumeLabel = sysDriveInfo.VolumeLabel
+                            VolumeLabel = sysDriveInfo.Name
                         };
                         drives.Add(info);
                     }
