@@ -177,18 +177,18 @@ namespace Torvabex.Client.Scans.Model
         {
             try
             {
-                // A worker exits once _running is 0. Any exception from an action also ends that
-                // worker for good, and the pool does not replace it.
+                // A worker exits once _running is 0. An exception from an action is caught so the
+                // worker keeps serving the queue.
                 while( _running == 1 )
                 {
                     // Wait for a task to become available
-                    while( _taskQueue.Count == 0 )
+                    lock( _lockObject )
                     {
-                        if( _running == 0 )
-                            return;
-
-                        lock( _lockObject )
+                        while( _taskQueue.Count == 0 )
                         {
+                            if( _running == 0 )
+                                return;
+
                             Monitor.Wait( _lockObject );
                         }
                     }
@@ -199,7 +199,13 @@ namespace Torvabex.Client.Scans.Model
                     // then just goes around again.
                     if( _taskQueue.TryDequeue( out currentAction ) )
                     {
-                        currentAction.ActionItem();
+                        try
+                        {
+                            currentAction.ActionItem();
+                        }
+                        catch( Exception ex )
+                        {
+                        }
                     }
                 }
             }
