@@ -588,13 +588,18 @@ namespace Torvabex.Client.Scans.Software
                 this.MapInstalledExesByFilePathName.Remove(exeFilePathNameKey);
 
                 List<InstalledExe> list;
-                // MapInstalledExes is keyed by name, but this lookup uses the path key, so it only
-                // matches when a name equals a full path.
-                if (this.MapInstalledExes.TryGetValue(exeFilePathNameKey, out list))
+                // MapInstalledExes is keyed by lower-case name.
+                var exeNameKey = found.Name.ToLower();
+                if (this.MapInstalledExes.TryGetValue(exeNameKey, out list))
                 {
-                    if (list.Find(e => e.FilePathName == found.FilePathName) != null)
+                    var entry = list.Find(e => e.FilePathName == found.FilePathName);
+                    if (entry != null)
                     {
-                        this.MapInstalledExes.Remove(exeFilePathNameKey);
+                        list.Remove(entry);
+                        if (list.Count == 0)
+                        {
+                            this.MapInstalledExes.Remove(exeNameKey);
+                        }
                     }
                 }
             }
