@@ -491,11 +491,9 @@ namespace DnsPrototype.Model
 
             foreach (var line in lines)
             {
-                // Any line that contains '#', even a trailing comment, is skipped in full.
-                if (line.Contains("#"))
-                    continue;
-
-                var split = line.Split(' ');
+                // A '#' starts a comment, which is dropped with the rest of the line.
+                var hashIndex = line.IndexOf('#');
+                var split = (hashIndex >= 0 ? line.Substring(0, hashIndex) : line).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var split2 in split)
                 {

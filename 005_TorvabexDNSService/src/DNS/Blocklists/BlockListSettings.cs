@@ -92,9 +92,10 @@ namespace Torvabex.DNS.Service.DNS.Blocklists
                 // found.
                 CleanUpBlockListFiles();
 
-                // The blocked-domain map is not cleared here, so hosts from lists that were
-                // dropped keep matching.
+                // The blocked-domain map is cleared here too, so hosts from lists that were
+                // dropped stop matching.
                 _blockListBlockSources.Clear();
+                _blockList.Clear();
 
                 foreach (var list in blockLists)
                 {
@@ -212,7 +213,7 @@ namespace Torvabex.DNS.Service.DNS.Blocklists
 
                 if (sourceUri.IsFile )
 				{
-                    if (!File.Exists(source))
+                    if (!File.Exists(sourceUri.LocalPath))
                     {
                         var err = $"DnsBlocklistManager - The file '{source}' does not exist";
 
@@ -222,7 +223,7 @@ namespace Torvabex.DNS.Service.DNS.Blocklists
                     }
                     else
                     {
-                        info.LocalBlockSource = source;
+                        info.LocalBlockSource = sourceUri.LocalPath;
 
                         LoadBlockFile(info); // Load the block file directly
 
@@ -306,11 +307,14 @@ namespace Torvabex.DNS.Service.DNS.Blocklists
             string line = null;
             while ((line = textReader.ReadLine()) != null)
             {
-                // ignore lines with hashtag # and empty lines:
-                if (line.Contains("#") || string.IsNullOrWhiteSpace(line))
+                // ignore comments after a hashtag # and empty lines:
+                var hashIndex = line.IndexOf('#');
+                if (hashIndex >= 0)
+                    line = line.Substring(0, hashIndex);
+                if (string.IsNullOrWhiteSpace(line))
                     continue;
 
-                var cols = line.Split(' ');
+                var cols = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (var host in cols)
                 {
