@@ -844,10 +844,10 @@ namespace Torvabex.DNS.Service
                 var db = new DBPersist(DBPersist.GetDefaultDBFilePathName("dnsPersist.db"));
                 var settings = db.FindMaxJSONRecordType<DnsSettings>(DB_SETTINGS_COLLECTION);
 
-                // The adapters are restored only when the saved DoNotSwitch list has entries. This
+                // The adapters are restored only when saved settings with a DoNotSwitch list exist. This
                 // must happen before the database is deleted, because the switcher is built on
                 // that database.
-                if (settings?.DoNotSwitch?.Count > 0)
+                if (settings?.DoNotSwitch != null)
                 {
                     var dnsSwitcher = new TorvabexDnsSwitcher(db, null);
                     dnsSwitcher.Initialize(false);
