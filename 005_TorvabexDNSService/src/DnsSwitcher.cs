@@ -471,7 +471,7 @@ namespace Torvabex.DNS.Service
                                         // Restore only if every address we wrote is still in the
                                         // adapter's current list. If anything else changed the
                                         // servers since the switch, the adapter is left as it is.
-                                        if (!info.IPv4SearchOrder.Any(ip => addr == ip))
+                                        if (!(info.IPv4SearchOrder?.Any(ip => addr == ip) ?? false))
                                         {
                                             _logger?.LogMessage(this, LogMessageType.Information, $"DnsSwitcher::SwitchBackDNS() - The adapter '{info.Description}' IPv4 DNS has changed outside of SwitchDNS operations and will not be restored.");
                                             bSuccessToChange = false;

@@ -729,10 +729,8 @@ public class TorvabexDnsSwitcher
                             {
                                 foreach (var addr in record.SwitchedDNSValues)
                                 {
-                                    // This reads the current IPv4 search order; on an adapter
-                                    // whose order is null, Any would throw and the outer catch
-                                    // would end the whole restore.
-                                    if (!info.IPv4SearchOrder.Any(ip => addr == ip))
+                                    // An adapter with no IPv4 search order counts as changed.
+                                    if (!(info.IPv4SearchOrder?.Any(ip => addr == ip) ?? false))
                                     {
                                         _logger?.LogMessage(this, Torvabex.Client.Common.Logging.LogMessageType.Info,
                                             "DnsSwitcher::SwitchBackDNS() - The adapter '" + info.Description + "' IPv4 DNS has changed outside of SwitchDNS operations and will not be restored.");
