@@ -57,12 +57,17 @@ namespace Torvabex.DNS.ServiceConsole
 
 			try
 			{
-				// Start runs on a pool thread so this thread can wait for Enter; its returned task
-				// is discarded.
-				_ = Task.Run(() =>
+				// Start runs on a pool thread so this thread can wait for Enter; a startup failure
+				// is reported by the continuation below.
+				var startTask = Task.Run(() =>
 				{
 					return dns.Start();
 				});
+				_ = startTask.ContinueWith(t =>
+				{
+					Console.WriteLine("The DNS service failed to start:");
+					Console.WriteLine(t.Exception?.ToString());
+				}, TaskContinuationOptions.OnlyOnFaulted);
 			}
 			catch (Exception ex)
 			{
