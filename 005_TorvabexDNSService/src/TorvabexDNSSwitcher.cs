@@ -324,10 +324,16 @@ public class TorvabexDnsSwitcher
                                         try
                                         {
                                             newDNS["DNSServerSearchOrder"] = new object[] { settings.PrimaryDNS, settings.SecondaryDNS };
-                                            // A failed invoke is logged and the adapter is simply
-                                            // left unswitched. IsIPv4Switched stays false and no
-                                            // record is added unless IPv6 succeeds.
-                                            mo.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                                            // A failed invoke, or a WMI return value above 1 (0 is
+                                            // success, 1 success with a reboot required), is logged
+                                            // and the adapter is simply left unswitched.
+                                            // IsIPv4Switched stays false and no record is added
+                                            // unless IPv6 succeeds.
+                                            var returnValue = mo.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                                            if (Convert.ToUInt32(returnValue) > 1)
+                                            {
+                                                throw new InvalidOperationException($"SetDNSServerSearchOrder returned {returnValue} for '{original.Description}'.");
+                                            }
                                             record.IsIPv4Switched = true;
                                             record.SwitchedDNSValues = new string[] {settings.PrimaryDNS, settings.SecondaryDNS};
                                         }
@@ -771,7 +777,8 @@ public class TorvabexDnsSwitcher
                                         {
                                             newDNS["DNSServerSearchOrder"] = record.OriginalSettings.IPv4SearchOrder;
                                         }
-                                        mo.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                                        if (record.IsIPv4Switched)
+                                            mo.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
                                     }
                                     else
                                     {
@@ -792,10 +799,9 @@ public class TorvabexDnsSwitcher
                                                 }
                                                 else
                                                 {
-                                                    // Restore values always come as two entries. When
-                                                    // the original order had fewer than two, both are
-                                                    // empty, and the write becomes a lone comma.
-                                                    Microsoft.Win32.Registry.SetValue(regKey, "NameServer", restoreValues[0] + "," + restoreValues[1]);
+                                                    // Restore values always come as two entries; empty
+                                                    // ones are left out of the written list.
+                                                    Microsoft.Win32.Registry.SetValue(regKey, "NameServer", string.Join(",", restoreValues.Where(v => !string.IsNullOrEmpty(v))));
                                                 }
 
                                             }
@@ -823,7 +829,7 @@ public class TorvabexDnsSwitcher
                                         }
                                         else
                                         {
-                                            Microsoft.Win32.Registry.SetValue(regKey, "NameServer", restoreValues[0] + "," + restoreValues[1]);
+                                            Microsoft.Win32.Registry.SetValue(regKey, "NameServer", string.Join(",", restoreValues.Where(v => !string.IsNullOrEmpty(v))));
                                         }
                                     }
                                     catch (Exception ex)
@@ -862,11 +868,11 @@ public class TorvabexDnsSwitcher
     {
         if(record.IsIPv4Switched)
         {
-            if(record.OriginalSettings.IPv4SearchOrder?.Length >= 2)
+            if(record.OriginalSettings.IPv4SearchOrder?.Length >= 1)
             {
                 // Null entries become "", so the value joined for the registry holds no null.
                 var primary = string.IsNullOrEmpty(record.OriginalSettings.IPv4SearchOrder[0]) ? "" : record.OriginalSettings.IPv4SearchOrder[0];
-                var secondary = string.IsNullOrEmpty(record.OriginalSettings.IPv4SearchOrder[1]) ? "" : record.OriginalSettings.IPv4SearchOrder[1];
+                var secondary = record.OriginalSettings.IPv4SearchOrder.Length < 2 || string.IsNullOrEmpty(record.OriginalSettings.IPv4SearchOrder[1]) ? "" : record.OriginalSettings.IPv4SearchOrder[1];
                 return new string[] { primary, secondary };
             }
         }
@@ -877,10 +883,10 @@ public class TorvabexDnsSwitcher
     {
         if (record.IsIPv6Switched)
         {
-            if (record.OriginalSettings.IPv6SearchOrder?.Length >= 2)
+            if (record.OriginalSettings.IPv6SearchOrder?.Length >= 1)
             {
                 var primary = string.IsNullOrEmpty(record.OriginalSettings.IPv6SearchOrder[0]) ? "" : record.OriginalSettings.IPv6SearchOrder[0];
-                var secondary = string.IsNullOrEmpty(record.OriginalSettings.IPv6SearchOrder[1]) ? "" : record.OriginalSettings.IPv6SearchOrder[1];
+                var secondary = record.OriginalSettings.IPv6SearchOrder.Length < 2 || string.IsNullOrEmpty(record.OriginalSettings.IPv6SearchOrder[1]) ? "" : record.OriginalSettings.IPv6SearchOrder[1];
                 return new string[] { primary, secondary };
             }
         }
@@ -902,6 +908,18 @@ public class TorvabexDnsSwitcher
                 // state, so the first record's OriginalSettings is carried over. Switching twice
                 // still restores to the settings from before the first switch.
                 record.OriginalSettings = oldRecord.OriginalSettings;
+                // A family that was switched before and already matched this time stays
+                // recorded as switched, so it is still restored.
+                if (!record.IsIPv4Switched)
+                {
+                    record.IsIPv4Switched = oldRecord.IsIPv4Switched;
+                    record.SwitchedDNSValues = oldRecord.SwitchedDNSValues;
+                }
+                if (!record.IsIPv6Switched)
+                {
+                    record.IsIPv6Switched = oldRecord.IsIPv6Switched;
+                    record.SwitchedDNSValuesV6 = oldRecord.SwitchedDNSValuesV6;
+                }
                 _dnsSwitchRecords.Remove(record.AdpaterSettingID);
             }
 

@@ -268,9 +268,13 @@ namespace DnsPrototype.Model.DNS
                                             // matters because the first entry is the primary
                                             // server.
                                             setDnsServerSearchOrder["DNSServerSearchOrder"] = new Object[] { settings.PrimaryDNS, settings.SecondaryDNS };
-                                            // The WMI return value is not checked, so a call that
-                                            // returns without throwing counts as switched.
-                                            mo.InvokeMethod("SetDNSServerSearchOrder", setDnsServerSearchOrder, null);
+                                            // The WMI return value is checked. 0 means success and
+                                            // 1 means success with a reboot required.
+                                            var returnValue = mo.InvokeMethod("SetDNSServerSearchOrder", setDnsServerSearchOrder, null);
+                                            if (Convert.ToUInt32(returnValue) > 1)
+                                            {
+                                                throw new InvalidOperationException($"SetDNSServerSearchOrder returned {returnValue} for '{info.Description}'.");
+                                            }
                                             // Flags and values are set only after the call
                                             // succeeds. A failure for one adapter is logged and
                                             // the loop continues with the others.
@@ -437,7 +441,7 @@ namespace DnsPrototype.Model.DNS
                                         // Any address this class set that is missing means the DNS
                                         // was changed by someone else, so the whole adapter is
                                         // left alone, including IPv6.
-                                        if (!info.IPv4SearchOrder.Any(ip => addr == ip))
+                                        if (!(info.IPv4SearchOrder?.Any(ip => addr == ip) ?? false))
                                         {
                                             _logger?.LogMessage(this, LogMessageType.INFO, $"DnsSwitcher::SwitchBackDNS() - The adapter '{info.Description}' IPv4 DNS has changed outside of SwitchDNS operations and will not be restored.");
                                             shouldDoChange = false;
@@ -462,6 +466,7 @@ namespace DnsPrototype.Model.DNS
 
                                 if (shouldDoChange)
                                 {
+                                    if (record.IsIPv4Switched)
                                     using (var setDnsServerSearchOrder = mo.GetMethodParameters("SetDNSServerSearchOrder"))
                                     {
                                         if (record.OriginalSettings.DnsAutoAddress)
@@ -493,11 +498,10 @@ namespace DnsPrototype.Model.DNS
                                             }
                                             else
                                             {
-                                                // Written as "p,s". If fewer than two original
-                                                // entries were stored, this gives ",", and a third
-                                                // or later original server is dropped.
+                                                // Written as "p,s". Empty entries are left out, and
+                                                // a third or later original server is dropped.
                                                 Registry.SetValue(key,
-                                                                  "NameServer", $"{restoreValues[0]},{restoreValues[1]}");
+                                                                  "NameServer", string.Join(",", restoreValues.Where(v => !string.IsNullOrEmpty(v))));
                                             }
                                         }
                                         catch(Exception ex)
@@ -532,10 +536,10 @@ namespace DnsPrototype.Model.DNS
         {
             if (record.IsIPv6Switched)
             {
-                if (record.OriginalSettings.IPv6SearchOrder?.Length >= 2)
+                if (record.OriginalSettings.IPv6SearchOrder?.Length >= 1)
                 {
                     var p = string.IsNullOrEmpty(record.OriginalSettings.IPv6SearchOrder[0]) ? "" : record.OriginalSettings.IPv6SearchOrder[0];
-                    var s = string.IsNullOrEmpty(record.OriginalSettings.IPv6SearchOrder[1]) ? "" : record.OriginalSettings.IPv6SearchOrder[1];
+                    var s = record.OriginalSettings.IPv6SearchOrder.Length < 2 || string.IsNullOrEmpty(record.OriginalSettings.IPv6SearchOrder[1]) ? "" : record.OriginalSettings.IPv6SearchOrder[1];
                     return new string[] { p, s };
                 }
             }
@@ -553,6 +557,16 @@ namespace DnsPrototype.Model.DNS
                 if (_dnsSwitchRecords.TryGetValue(record.AdpaterSettingID, out existing))
                 {
                     record.OriginalSettings = existing.OriginalSettings;
+                    if (!record.IsIPv4Switched)
+                    {
+                        record.IsIPv4Switched = existing.IsIPv4Switched;
+                        record.SwitchedDNSValues = existing.SwitchedDNSValues;
+                    }
+                    if (!record.IsIPv6Switched)
+                    {
+                        record.IsIPv6Switched = existing.IsIPv6Switched;
+                        record.SwitchedDNSValuesV6 = existing.SwitchedDNSValuesV6;
+                    }
                     _dnsSwitchRecords.Remove(record.AdpaterSettingID);
                 }
                 _dnsSwitchRecords.Add(record.AdpaterSettingID, record);
