@@ -144,16 +144,17 @@ namespace DnsPrototype.ViewModel
 		{
 			try
 			{
-				// Any exception from start or stop is swallowed, so the success line and property
-				// notifications are simply skipped on failure.
+				// An exception from start is logged and one from stop is swallowed; either way the
+				// success line and property notifications are skipped on failure.
 				_consoleWindowVM.ConsoleWriteLine(LogMessageType.Info, "Starting DNS services...");
 				_model.Start(PrimaryDNS, SecondaryDNS, SwitchLocal);
 				NotifyPropertyChanged("IsRunning");
 				NotifyPropertyChanged("DNSNotRunning");
 				_consoleWindowVM.ConsoleWriteLine(LogMessageType.Success, "DNS services started");
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				LogMessage(this, LogMessageType.Error, "Failed to start DNS services: " + ex.Message, ex);
 			}
 		}
 
