@@ -48,7 +48,10 @@ namespace Agent.AppEvents
 				// Event types with no registered handlers are skipped silently.
 				if (_handlers.TryGetValue(appEvent.EventType, out handlers))
 				{
-					foreach (Action<object, IAppEvent> handler in handlers)
+					List<Action<object, IAppEvent>> snapshot;
+					lock (handlers.SyncRoot)
+						snapshot = new List<Action<object, IAppEvent>>(handlers);
+					foreach (Action<object, IAppEvent> handler in snapshot)
 					{
 						try
 						{
@@ -63,24 +66,25 @@ namespace Agent.AppEvents
 				}
 
 				// Snapshot subscribers under the read lock before distributing events
+				FrozenSet<IAppEventSubscriber> subscribers;
 				using (new SingleRead(_rwlSubscribers))
 				{
 					// Subscribers are copied into a set, so duplicate registrations receive each
 					// event only once.
-					FrozenSet<IAppEventSubscriber> subscribers = _subscribers.ToFrozenSet();
+					subscribers = _subscribers.ToFrozenSet();
+				}
 
-					// Look for handlers for whole subscribers
-					foreach (IAppEventSubscriber subscriber in subscribers)
+				// Look for handlers for whole subscribers
+				foreach (IAppEventSubscriber subscriber in subscribers)
+				{
+					try
 					{
-						try
-						{
-							subscriber.OnAppEvent(sender, appEvent);
-						}
-						catch (Exception ex)
-						{
-							LogMessage(LogMessageType.Error, $"AppEventDistributor::FireEvent() - Exception " +
-								$"caught while distributing event {appEvent.EventType} to subscribers.", ex);
-						}
+						subscriber.OnAppEvent(sender, appEvent);
+					}
+					catch (Exception ex)
+					{
+						LogMessage(LogMessageType.Error, $"AppEventDistributor::FireEvent() - Exception " +
+							$"caught while distributing event {appEvent.EventType} to subscribers.", ex);
 					}
 				}
 			}
