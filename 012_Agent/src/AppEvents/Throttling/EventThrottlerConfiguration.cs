@@ -115,11 +115,8 @@ namespace Agent.AppEvents.Throttling
                     return before;
                 }
 
-                // Replacing the list swaps the object that AddEvent and Cleanup lock on, so a
-                // thread already waiting on the old list can run alongside one that locks the new
-                // list.
-                List<DateTime> newList = new List<DateTime>(_eventTimes.GetRange(pos, _eventTimes.Count - pos));
-                _eventTimes = newList;
+                // Removing in place keeps the object that AddEvent and Cleanup lock on.
+                _eventTimes.RemoveRange(0, pos);
                 return before - _eventTimes.Count;
             }
         }
