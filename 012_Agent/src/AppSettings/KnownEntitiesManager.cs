@@ -120,21 +120,21 @@ namespace Agent.AppSettings
 			lock (_lock)
 			{
 				string entity;
-				// The name is not lowercased here, unlike in the other lookups, so mixed-case
-				// names count as unknown and throw.
-				if (!_combinedEntities.TryGetValue(name, out entity))
+				// The name is lowercased here, as in the other lookups, and unknown
+				// names throw.
+				if (!_combinedEntities.TryGetValue(name.ToLower(), out entity))
 				{
 					throw new Exception("KnownEntityManager::EntityNeedsToken() - '" + name + "' is not a known entity.");
 				}
 			}
 
 			List<string> portalUrls = new() { "support", "updatepayment", "overview", "userportal", "licenseexceeded", "licenseexpired", "subscriptiondetail" };
-			return portalUrls.Contains(name);
+			return portalUrls.Contains(name.ToLower());
 		}
 
 		public bool IsWebUI(string url)
 		{
-			if (Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out Uri testUri))
+			if (Uri.TryCreate(url, UriKind.Absolute, out Uri testUri))
 			{
 				string hostname = ((Uri)testUri).GetLeftPart(UriPartial.Path).ToLower();
 
@@ -159,11 +159,13 @@ namespace Agent.AppSettings
 
 		public bool IsAllowedURL(string url)
 		{
-			if (Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out Uri testUri))
+			lock (_lock)
+			{
+			if (Uri.TryCreate(url, UriKind.Absolute, out Uri testUri))
 			{
 				string hostname = ((Uri)testUri).GetLeftPart(UriPartial.Path).ToLower();
 
-				// This loop runs without taking _lock.
+				// This loop runs under _lock.
 				foreach (var known in _combinedEntities)
 				{
 					if (Uri.TryCreate(known.Value, UriKind.RelativeOrAbsolute, out Uri uri))
@@ -194,6 +196,7 @@ namespace Agent.AppSettings
 						return true; 
 					}					
 				}
+			}
 			}
 
 			return false;
