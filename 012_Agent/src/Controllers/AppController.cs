@@ -306,7 +306,7 @@ namespace Agent.Controllers
                 );
 
                 // initialize user settings - this should be called after the comm controller to allow extensions to initialize first
-                InitializeUserSettings();
+                await InitializeUserSettings();
 
                 InitializeUpdates();
 
@@ -694,7 +694,7 @@ namespace Agent.Controllers
         /// <summary>
         /// Initializes the user settings.
         /// </summary>
-        private async void InitializeUserSettings()
+        private async Task InitializeUserSettings()
         {
             try
             {
