@@ -161,8 +161,8 @@ public class BlockedProcessRecord
                         break;
                     }
                     else if (DeceptorInfo.ExtendedMatch
-                        && sample.FileName.ToLower() == DeceptorInfo.LocalFileName
-                        && sample.DigitalCertThumbprint.ToLower() == DeceptorInfo.LocalThumbprint
+                        && sample.FileName?.ToLower() == DeceptorInfo.LocalFileName
+                        && sample.DigitalCertThumbprint?.ToLower() == DeceptorInfo.LocalThumbprint
                         && (sample.AvAllowList.Length > 0 || sample.AvBlockList.Length > 0)
                     )
                     {
