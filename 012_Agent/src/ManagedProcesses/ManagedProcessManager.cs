@@ -393,7 +393,7 @@ namespace Agent.ManagedProcesses
                         var service = new ServiceController(serviceName);
                         service.Stop();
                         // Waits for the service to reach Stopped before reporting it as stopped.
-                        service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(3000));
+                        service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(3000));
 
                         results.ResultsDetail?.Add($"{Agent.Constants.PROC_MAN_PREFIX}::{nameof(StopAllManagedServices)}() - The service \'{serviceName}\' has been stopped");
                         LogMessage(LogMessageType.Information, $"{Agent.Constants.PROC_MAN_PREFIX}::{nameof(StopAllManagedServices)}() - The service \'{serviceName}\' has been stopped");
