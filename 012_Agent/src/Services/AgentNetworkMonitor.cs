@@ -46,7 +46,8 @@ namespace Agent.Services
             var dnsSettings = _settingsManager.AppSettings.GetAgentSetting<Torvabex.DNS.Service.SDK.Model.DnsSettings>("dnsSettings", null);
             // Read once at construction; later changes arrive through the RemoteAppSettingsUpdated
             // subscription below, which overwrites this value.
-            _networkStatusMonitor.DoNotSwitch = dnsSettings.DoNotSwitch;
+            if (dnsSettings != null)
+                _networkStatusMonitor.DoNotSwitch = dnsSettings.DoNotSwitch;
 
             // Add the event handler for when the internet status changes.
             _networkStatusMonitor.InternetStatusChanged += _networkStatusMonitor_InternetStatusChanged;
