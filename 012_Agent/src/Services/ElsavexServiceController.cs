@@ -252,12 +252,12 @@ namespace Agent.Services
                                 result = ServiceControllerStatus.Stopped;
                                 break;
                             }
-                        case "StartPending":
+                        case "Start Pending":
                             {
                                 result = ServiceControllerStatus.StartPending;
                                 break;
                             }
-                        case "StopPending":
+                        case "Stop Pending":
                             {
                                 result = ServiceControllerStatus.StopPending;
                                 break;
