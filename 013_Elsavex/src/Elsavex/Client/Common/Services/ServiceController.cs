@@ -270,12 +270,12 @@ namespace Elsavex.Client.Common.Services
                                 retVal = ServiceControllerStatus.Stopped;
                                 break;
                             }
-                        case ("StartPending"):
+                        case ("Start Pending"):
                             {
                                 retVal = ServiceControllerStatus.StartPending;
                                 break;
                             }
-                        case ("StopPending"):
+                        case ("Stop Pending"):
                             {
                                 retVal = ServiceControllerStatus.StopPending;
                                 break;
