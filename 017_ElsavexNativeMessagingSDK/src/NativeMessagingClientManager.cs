@@ -235,7 +235,8 @@ namespace Elsavex.NativeMessaging.SDK
         {
             string? fileName = process.MainModule.FileName.ToLower();
 
-            if (CurrentDirectoryOnly && fileName.Contains(Environment.CurrentDirectory.ToLower()) == false)
+            string currentDir = Environment.CurrentDirectory.ToLower().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (CurrentDirectoryOnly && fileName.StartsWith(currentDir, StringComparison.Ordinal) == false)
             {
                 throw new UnauthorizedAccessException("NativeMessageClientManager - The process '" + fileName + "' is not in the current directory.");
             }
