@@ -233,6 +233,13 @@ internal class NativeHostMessageListener : IWebSocketListener
 
     public bool OnWebSocketConnect(WebSocketServer server, WSEndpoint endpoint, HttpListenerRequest originalRequest, WebSocketContext context)
     {
+        // Browser pages always send an Origin header; local native clients do not.
+        if (!string.IsNullOrEmpty(originalRequest?.Headers["Origin"]))
+        {
+            LogLocal("NativeMessageHostListener - Rejected a connection that carried an Origin header.");
+            return false;
+        }
+
         LogLocal("NativeMessageHostListener - A client has connected.");
         lock (_lock)
         {
