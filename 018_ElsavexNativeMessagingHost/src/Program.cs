@@ -98,7 +98,8 @@ namespace Elsavex.NativeMessagingHost
                 var commandLine = new CommandLineArgs(Environment.GetCommandLineArgs()).ToString(-1, -1);
                 var extensionIds = new List<string>();
 
-                var manifest = SdkNativeMessagingHost.GetChromeManifest(DefaultHostName);
+                var hostName = GetInstalledHostName();
+                var manifest = SdkNativeMessagingHost.GetChromeManifest(hostName);
                 if (manifest is not null)
                 {
                     if (manifest.allowed_origins?.Count > 0)
@@ -110,7 +111,7 @@ namespace Elsavex.NativeMessagingHost
                         }
                     }
                 }
-                manifest = SdkNativeMessagingHost.GetEdgeManifest(DefaultHostName);
+                manifest = SdkNativeMessagingHost.GetEdgeManifest(hostName);
 
                 if (manifest is not null)
                 {
@@ -137,6 +138,25 @@ namespace Elsavex.NativeMessagingHost
 
             LogLocal("The command line could not be validated");
             return false;
+        }
+
+        /// <summary>
+        /// Read the host name from the manifest written next to the executable at install time.
+        /// </summary>
+        private static string GetInstalledHostName()
+        {
+            try
+            {
+                var fullPath = Environment.ProcessPath;
+                var manifestPath = $@"{Path.GetDirectoryName(fullPath)}\{Path.GetFileNameWithoutExtension(fullPath)}.json";
+                var localManifest = JsonConvert.DeserializeObject<NativeMessagingManifest>(File.ReadAllText(manifestPath));
+                if (!String.IsNullOrEmpty(localManifest?.name))
+                {
+                    return localManifest.name;
+                }
+            }
+            catch { }
+            return DefaultHostName;
         }
 
         public static ProductInfo ProductInfo { get; private set; }
