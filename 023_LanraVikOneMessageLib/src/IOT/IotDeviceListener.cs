@@ -292,9 +292,8 @@ namespace LanraVik.One.MessageLib.IOT
             }
             catch (Exception e )
             {
-                // The wrapped exception is built but never thrown or raised, so send failures are
-                // silent to the caller.
-                new IotDeviceClientListenerException("IotDeviceClientListener::SendToDeviceAsync - exception caught.", e );
+                // Send failures are wrapped and thrown to the caller.
+                throw new IotDeviceClientListenerException("IotDeviceClientListener::SendToDeviceAsync - exception caught.", e );
             }
         }
     }
