@@ -45,6 +45,7 @@ namespace LanraVik.One.MessageLib.Messaging
         /// order they were subscribed.
         /// </summary>
         private Dictionary<string, List<Func<WSMessage, object, MessageCallbackResult>>> _registeredMessageCallbacks = new Dictionary<string, List<Func<WSMessage, object, MessageCallbackResult>>>();
+        private Dictionary<Func<WSMessage, object, MessageCallbackResult>, Func<WSMessage, object, MessageCallbackResult>> _wrappedCallbacks = new Dictionary<Func<WSMessage, object, MessageCallbackResult>, Func<WSMessage, object, MessageCallbackResult>>();
 
         public void MessageSubscribe( WSMessageType type, Func<WSMessage, object, MessageCallbackResult> callback)
         {
@@ -69,9 +70,9 @@ namespace LanraVik.One.MessageLib.Messaging
                     {
                         var newAttr = Activator.CreateInstance( attr.AttributeType );
                         IPreprocessMessageAttribute processor = newAttr as IPreprocessMessageAttribute;
-                        // Each matching attribute replaces newCallback, but every wrapper invokes
-                        // the original callback, so when several attributes match only the last
-                        // one found actually runs.
+                        // Each matching attribute wraps the current newCallback, so when several
+                        // attributes match every preprocessor runs before the handler.
+                        var inner = newCallback;
                         newCallback = ( message, caller ) =>
                         {
                             MessageCallbackResult result = processor.PreprocessMessage( message, caller );
@@ -83,13 +84,17 @@ namespace LanraVik.One.MessageLib.Messaging
                             }
                             else
                             {
-                                return callback.Invoke( message, caller );
+                                return inner.Invoke( message, caller );
                             }
                         };
                     }
                 }
 
                 callbacks.Add( newCallback );
+                if ( newCallback != callback )
+                {
+                    _wrappedCallbacks[newCallback] = callback;
+                }
             }
         }
 
@@ -101,8 +106,17 @@ namespace LanraVik.One.MessageLib.Messaging
                 if (_registeredMessageCallbacks.TryGetValue(type.ToString(), out callbacks))
                 {
                     // Removal is by delegate equality; a callback wrapped by a preprocess
-                    // attribute is a different delegate and will not match here.
-                    callbacks.Remove(callback);
+                    // attribute is matched through the wrapper's recorded original.
+                    int index = callbacks.FindIndex( c =>
+                    {
+                        Func<WSMessage, object, MessageCallbackResult> original;
+                        return c == callback || ( _wrappedCallbacks.TryGetValue( c, out original ) && original == callback );
+                    });
+                    if ( index >= 0 )
+                    {
+                        _wrappedCallbacks.Remove( callbacks[index] );
+                        callbacks.RemoveAt( index );
+                    }
                 }
             }
         }
