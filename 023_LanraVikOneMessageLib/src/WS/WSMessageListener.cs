@@ -636,6 +636,8 @@ namespace LanraVik.One.MessageLib.WS
                                             message);
                                     Logger.LogWarning(this, "WSMessageListener - Exception caught processing a requested message in OnJsonMessage(). " +
                                                 "ID: " + message.MessageType.ToString(), ex);
+                                    error.MessageToken = message.MessageToken;
+                                    await SendMessageAsync(connectionContext, error);
                                 }
                             }
                         }
