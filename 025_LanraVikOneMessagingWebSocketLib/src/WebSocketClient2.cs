@@ -60,7 +60,7 @@ public class WebSocketClient2
             _socket = new(_logger);
             await _socket.ConnectAsync(new WSEndpoint()
             {
-                IsEncrypted = keyParams == null,
+                IsEncrypted = keyParams != null,
                 UriEndpoint = uri
             });
 
@@ -188,20 +188,25 @@ public class WebSocketClient2
     /// </summary>
     private void SendQueueProc()
     {
+        var socket = _socket;
         WSSendData sendData = null;
         try
         {
-            while (_socket.IsConnected)
+            while (socket.IsConnected)
             {
                 try
                 {
                     sendData = _sendQueue.Take();
                     if (sendData == null)
                     {
+                        if (socket.IsConnected)
+                        {
+                            continue; // marker left by an earlier disconnect
+                        }
                         break;
                     }
 
-                    _socket.SendAsync(sendData.Data, sendData.OpCode, _maskingBytes).Wait();
+                    socket.SendAsync(sendData.Data, sendData.OpCode, _maskingBytes).Wait();
                 }
                 catch (Exception ex)
                 {
@@ -270,8 +275,8 @@ public class WebSocketClient2
 
                 if (msg.OpCode == OpCode.Ping || msg.OpCode == OpCode.Pong)
                 {
-                    // Returns without calling Disconnect, so reading stops after any ping or pong.
-                    return;
+                    // Ping and pong frames carry no data for the caller; keep reading.
+                    continue;
                 }
 
                 if (msg.OpCode == OpCode.ConnectionClose)
@@ -306,8 +311,15 @@ public class WebSocketClient2
             catch (System.Security.Cryptography.CryptographicException ex)
             {
                 OnWebSocketClientException(this, new WebSocketClientException("WebSocketClient - CryptographicException caught in ListenForClientMessages().", ex));
-                // error stays null, so the loop condition then sees the closed socket and exits.
-                await ShutdownAsync();
+                // error stays null unless shutting down fails, so the loop condition then sees the closed socket and exits.
+                try
+                {
+                    await ShutdownAsync();
+                }
+                catch (Exception shutdownEx)
+                {
+                    error = shutdownEx;
+                }
 
                 // Check exception type.
                 // This one is likely a mismatched encryption keys
@@ -355,6 +367,7 @@ public class WebSocketClient2
         if ((_socket != null) && (_socket.IsConnected))
         {
             _socket.Close();
+            _sendQueue?.Add(null); // release the consumer of the blocking collection so it can exit
             _socket = null;
         }
     }
