@@ -92,8 +92,8 @@ public class WebSocketFrame
     public static WebSocketFrame ReadFrame(Stream networkStream)
     {
         byte[] header = new byte[2];
-        // A single Read may return fewer bytes than asked, and that is treated as a failure here.
-        if (networkStream.Read(header, 0, 2) != 2)
+        // Reads until both bytes are in; fewer means the stream ended.
+        if (networkStream.ReadAtLeast(header, 2, false) != 2)
         {
             throw new Exception("WebSocketFrame::ReadFrame() - Cannot read initial header from WebSocket.");
         }
@@ -195,7 +195,7 @@ public class WebSocketFrame
         int length = (payloadLength == 126) ? 2 : 8;
         byte[] data = new byte[length];
 
-        if (networkStream.Read(data, 0, length) != length)
+        if (networkStream.ReadAtLeast(data, length, false) != length)
         {
             throw new Exception("WebSocketFrame::ReadExtendedPayloadLength() - Cannot read extended length from stream.");
         }
@@ -221,7 +221,7 @@ public class WebSocketFrame
     private static byte[] ReadMaskingKey(Stream networkStream)
     {
         byte[] mask = new byte[4];
-        if (networkStream.Read(mask, 0, 4) != 4)
+        if (networkStream.ReadAtLeast(mask, 4, false) != 4)
         {
             throw new Exception("WebSocketFrame::ReadMaskingKey() - Cannot read masking key from stream.");
         }
