@@ -112,7 +112,11 @@ namespace LanraVik.One.Messaging.WebSocketLib
 
                     // Only host and port are used to bind; the path of the URI plays no part in
                     // choosing the socket.
-                    _listeners.Add(new TcpListener(ipAddress, uri.Port));
+                    var localEndpoint = new IPEndPoint(ipAddress, uri.Port);
+                    if (!_listeners.Exists(l => l.LocalEndpoint.Equals(localEndpoint)))
+                    {
+                        _listeners.Add(new TcpListener(localEndpoint));
+                    }
                 }
                 catch(Exception ex)
                 {
@@ -212,6 +216,8 @@ namespace LanraVik.One.Messaging.WebSocketLib
             _listeners = null;
 
             CloseAll();
+
+            OnStopped(this, new EventArgs());
         }
 
         /// <summary>
@@ -310,14 +316,7 @@ namespace LanraVik.One.Messaging.WebSocketLib
                             // respond accordingly
                             if(msg.OpCode == OpCode.ConnectionClose)
                             {
-                                // On a close frame the listener is told here and again inside
-                                // CloseWebSocket, so OnWebSocketClosed can run twice for one
-                                // connection.
-                                if(context != null)
-                                {
-                                    context.Listener.OnWebSocketClosed(this, context.Endpoint, webSocket);
-                                }
-
+                                // On a close frame the listener is told inside CloseWebSocket.
                                 CloseWebSocket(webSocket);
                                 break;
                             }
