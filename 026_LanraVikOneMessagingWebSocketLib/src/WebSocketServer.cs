@@ -357,7 +357,12 @@ namespace LanraVik.One.Messaging.WebSocketLibDotNet
         {
             try
             {
-                if (this._processingThreads.TryGetValue(context, out WebSocketContextHelper webSocketContext))
+                WebSocketContextHelper webSocketContext = null;
+                lock (_lock)
+                {
+                    this._processingThreads.TryGetValue(context, out webSocketContext);
+                }
+                if (webSocketContext != null)
                 {                    
                     await webSocketContext.SocketClient?.SendStringAsync(data, OnSuccess, OnError);
                 }
@@ -380,7 +385,12 @@ namespace LanraVik.One.Messaging.WebSocketLibDotNet
         {
             try
             {
-                if (this._processingThreads.TryGetValue(context, out WebSocketContextHelper webSocketContext))
+                WebSocketContextHelper webSocketContext = null;
+                lock (_lock)
+                {
+                    this._processingThreads.TryGetValue(context, out webSocketContext);
+                }
+                if (webSocketContext != null)
                 {                
                     await webSocketContext.SocketClient?.SendDataAsync(buffer, OnSuccess, OnError);
                 }                                    
@@ -401,7 +411,7 @@ namespace LanraVik.One.Messaging.WebSocketLibDotNet
         {
             try
             {
-                if (context.WebSocket.State == WebSocketState.Open)
+                if (context.WebSocket.State == WebSocketState.Open || context.WebSocket.State == WebSocketState.CloseReceived)
                 {
                     await context.WebSocket.CloseAsync(status, "", CancellationToken.None);                    
                 }
