@@ -38,6 +38,20 @@ namespace Security.Tests.DnsService
         }
 
         [Fact]
+        public async Task HostsFileFromAFileUri_TabSeparatedAndCommentedLinesBlock()
+        {
+            using var folder = new DnsTestFolder();
+            var ads = folder.WriteBlockList("ads", false, "0.0.0.0\ttabbed.example", "0.0.0.0 commented.example # tracker");
+            ads.SourceUrl = new Uri(ads.SourceUrl).AbsoluteUri;
+            var manager = new DnsBlocklistManager(folder.Db, folder.Log, new DnsBlockReporter(folder.Db, folder.Log));
+            await manager.Initialize(new DnsSettings { EnableBlocks = true, BlockListInfos = [ads] });
+
+            Assert.Empty(manager.GetBlockListState().BlockListErrors);
+            Assert.Equal("ads", manager.QueryBlock("tabbed.example").BlockReason);
+            Assert.Equal("ads", manager.QueryBlock("commented.example").BlockReason);
+        }
+
+        [Fact]
         public async Task QueryBlock_NeverBlockWhiteListAndUrlGateBeatBlackListAndLists()
         {
             using var folder = new DnsTestFolder();

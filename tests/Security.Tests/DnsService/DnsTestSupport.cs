@@ -32,12 +32,13 @@ namespace Security.Tests.DnsService
 
         /// <summary>
         /// Writes a hosts-style list and returns its info; a compressed list is read through its
-        /// compressed name and URL, as the service does.
+        /// compressed name and URL, as the service does. An entry with columns of its own is
+        /// written as given, any other behind 0.0.0.0.
         /// </summary>
         public BlockListInfo WriteBlockList(string type, bool compressed, params string[] hosts)
         {
             string file = System.IO.Path.Combine(Path, type + ".txt");
-            string content = "# test list\n" + string.Join("\n", hosts.Select(h => "0.0.0.0 " + h));
+            string content = "# test list\n" + string.Join("\n", hosts.Select(h => h.Any(char.IsWhiteSpace) ? h : "0.0.0.0 " + h));
             if (compressed)
             {
                 content = Torvabex.Client.Common.Extensions.StringExtensions.Compress(content);

@@ -14,22 +14,28 @@ namespace Security.Tests.Iot
         private static string NewHubConnectionString() =>
             $"HostName=hub-{Guid.NewGuid():N}.azure-devices.net;SharedAccessKeyName=iothubowner;SharedAccessKey={Convert.ToBase64String(Guid.NewGuid().ToByteArray())}";
 
+        /// <summary>The agent's side: a hub listening as the device "agent-device", its handlers registered before it starts.</summary>
+        private async Task<MeltaTiaMessageHub> StartAgentHub(string connectionString, Action<MessageHandlerRegistrar> register)
+        {
+            Device agentDevice = await IotRegistry.GetRegistry(new IotConnectionString(connectionString)).AddDeviceAsync("agent-device");
+            var hub = new MeltaTiaMessageHub();
+            hub.Initialize(this, new ClientMessageLogConverter(null));
+            register(hub.MessageRegistrar);
+            hub.StartIotDeviceListener(this, connectionString, "agent-device",
+                agentDevice.Authentication.SymmetricKey.PrimaryKey, agentDevice.Authentication.SymmetricKey.SecondaryKey);
+            return hub;
+        }
+
         [Fact]
         public async Task MessageSentToTheAgentDevice_IsDispatchedToItsHandler_AndTheReplyReachesTheSender()
         {
             string connectionString = NewHubConnectionString();
-            Device agentDevice = await IotRegistry.GetRegistry(new IotConnectionString(connectionString)).AddDeviceAsync("agent-device");
-
-            var hub = new MeltaTiaMessageHub();
-            hub.Initialize(this, new ClientMessageLogConverter(null));
             WSMessage handled = null;
-            hub.MessageRegistrar.MessageSubscribe(WSMessageType.HEARTBEAT, (message, caller) =>
+            var hub = await StartAgentHub(connectionString, registrar => registrar.MessageSubscribe(WSMessageType.HEARTBEAT, (message, caller) =>
             {
                 handled = message;
                 return WSMessageHandler.Continue(new WSTokenResponseMessage(new TokenResponseMessagePayload(message.MessageType)));
-            });
-            hub.StartIotDeviceListener(this, connectionString, "agent-device",
-                agentDevice.Authentication.SymmetricKey.PrimaryKey, agentDevice.Authentication.SymmetricKey.SecondaryKey);
+            }));
 
             // The other end: a device of the same hub that sends through the service side and listens for the reply.
             var console = new IotDeviceClient();
@@ -51,6 +57,20 @@ namespace Security.Tests.Iot
             finally
             {
                 await console.StopListeningAsync();
+                await hub.StopIotListenerAsync();
+            }
+        }
+
+        [Fact]
+        public async Task SendToAMissingDevice_FailsToTheCaller()
+        {
+            var hub = await StartAgentHub(NewHubConnectionString(), registrar => { });
+            try
+            {
+                await Assert.ThrowsAsync<MeltaTiaMessageHubException>(() => hub.SendToDeviceAsync("missing-device", new WSHeartbeatMessage()));
+            }
+            finally
+            {
                 await hub.StopIotListenerAsync();
             }
         }

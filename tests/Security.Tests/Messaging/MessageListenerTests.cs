@@ -58,6 +58,44 @@ namespace Security.Tests.Messaging
         }
 
         [Fact]
+        public async Task HandlerThatThrowsIsAnsweredWithInternalErrorCarryingTheRequestToken()
+        {
+            var registrar = new MessageHandlerRegistrar();
+            registrar.MessageSubscribe(WSMessageType.GET_ENUM_VALUES, (message, caller) => throw new InvalidOperationException("handler failed"));
+
+            using var host = new ListenerHost(registrar, null);
+            var observer = new TokenObserver();
+            var client = new WSMessageClient(Log, observer);
+            client.Initialize<object>(null, new MessageHandlerRegistrar());
+            await client.ConnectAsync(host.Uri);
+            try
+            {
+                var request = new EnumValuesRequest { MessageToken = WSMessage.CreateTokenString() };
+                Task<WSMessage> reply = observer.Expect(request.MessageToken);
+                client.SendMessageAsync(request);
+
+                var error = Assert.IsType<WSWebSocketErrorMessage>(await reply.WaitAsync(Timeout));
+                Assert.Equal(WSErrorType.INTERNAL_ERROR, error.Payload.ErrorType);
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void FrameArrivingOneByteAtATimeIsReadWhole()
+        {
+            byte[] payload = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+            byte[] wire = WebSocketFrame.CreateFrame(OpCode.BinaryFrame, payload, new byte[] { 1, 2, 3, 4 }).ToBytes();
+
+            WebSocketFrame frame = WebSocketFrame.ReadFrame(new OneByteAtATimeStream(wire));
+
+            Assert.Equal(OpCode.BinaryFrame, frame.OpCode);
+            Assert.Equal(payload, frame.PayloadData);
+        }
+
+        [Fact]
         public async Task HeartbeatReachesTheClientAndADisconnectedClientIsDropped()
         {
             using var host = new ListenerHost(new MessageHandlerRegistrar(), null);
@@ -157,6 +195,14 @@ namespace Security.Tests.Messaging
                 Listener.Shutdown();
                 _server.Stop();
             }
+        }
+
+        /// <summary>A stream that hands out one byte per read, as a TCP stream may when a frame is split.</summary>
+        private sealed class OneByteAtATimeStream(byte[] data) : MemoryStream(data)
+        {
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+
+            public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 1)]);
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using Torvabex.Client.DB.Persistence;
 using Torvabex.Client.Scans.Deceptors;
 using Torvabex.Client.Scans.FileCleanUp.Directories;
 using Torvabex.Client.Scans.Helpers;
+using Torvabex.Client.Scans.Model;
 using Torvabex.Client.Scans.Model.Deceptors;
 using Torvabex.Client.Scans.Model.Software;
 using Torvabex.Client.Scans.Software;
@@ -110,6 +111,24 @@ namespace Security.Tests.Scans
 
             data.SetDeceptorSettings(new DeceptorDetectorSettings(), new List<DsoDeceptor>());
             Assert.False(data.FindDeceptors(target, new List<DsoDeceptor>()));
+        }
+
+        [Fact]
+        public void ScanThreadPoolRunsLaterTasksAfterOneThrows()
+        {
+            var pool = new ScanThreadPool("test", 1);
+            using var ran = new ManualResetEventSlim();
+            try
+            {
+                pool.AddTask(new ActionWorkItem("throws", eActionFailureBehavior.FailAndAnnounce, () => throw new InvalidOperationException()));
+                pool.AddTask(new ActionWorkItem("runs", eActionFailureBehavior.FailAndAnnounce, ran.Set));
+
+                Assert.True(ran.Wait(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                pool.ShutdownAllTaskThreads();
+            }
         }
 
         [Fact]
