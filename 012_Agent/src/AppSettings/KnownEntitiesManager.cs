@@ -136,7 +136,7 @@ namespace Agent.AppSettings
 		{
 			if (Uri.TryCreate(url, UriKind.Absolute, out Uri testUri))
 			{
-				string hostname = ((Uri)testUri).GetLeftPart(UriPartial.Path).ToLower();
+				string hostname = testUri.GetLeftPart(UriPartial.Path).ToLower();
 
 				string uiEntity = null;
 
@@ -144,7 +144,7 @@ namespace Agent.AppSettings
 				{
 					if (Uri.TryCreate(uiEntity, UriKind.RelativeOrAbsolute, out Uri uiUri))
 					{
-						string uiHostName = ((Uri)uiUri).GetLeftPart(UriPartial.Path).ToLower();
+						string uiHostName = uiUri.GetLeftPart(UriPartial.Path).ToLower();
 
 						if (hostname == uiHostName)
 						{
@@ -163,7 +163,7 @@ namespace Agent.AppSettings
 			{
 			if (Uri.TryCreate(url, UriKind.Absolute, out Uri testUri))
 			{
-				string hostname = ((Uri)testUri).GetLeftPart(UriPartial.Path).ToLower();
+				string hostname = testUri.GetLeftPart(UriPartial.Path).ToLower();
 
 				// This loop runs under _lock.
 				foreach (var known in _combinedEntities)
@@ -172,7 +172,7 @@ namespace Agent.AppSettings
 					{
 						try
 						{
-							string knownHostName = ((Uri)uri).GetLeftPart(UriPartial.Path).ToLower();
+							string knownHostName = uri.GetLeftPart(UriPartial.Path).ToLower();
 
 							if (hostname == knownHostName)
 							{
