@@ -161,42 +161,42 @@ namespace Agent.AppSettings
 		{
 			lock (_lock)
 			{
-			if (Uri.TryCreate(url, UriKind.Absolute, out Uri testUri))
-			{
-				string hostname = testUri.GetLeftPart(UriPartial.Path).ToLower();
-
-				// This loop runs under _lock.
-				foreach (var known in _combinedEntities)
+				if (Uri.TryCreate(url, UriKind.Absolute, out Uri testUri))
 				{
-					if (Uri.TryCreate(known.Value, UriKind.RelativeOrAbsolute, out Uri uri))
-					{
-						try
-						{
-							string knownHostName = uri.GetLeftPart(UriPartial.Path).ToLower();
+					string hostname = testUri.GetLeftPart(UriPartial.Path).ToLower();
 
-							if (hostname == knownHostName)
+					// This loop runs under _lock.
+					foreach (var known in _combinedEntities)
+					{
+						if (Uri.TryCreate(known.Value, UriKind.RelativeOrAbsolute, out Uri uri))
+						{
+							try
 							{
-								return true;
+								string knownHostName = uri.GetLeftPart(UriPartial.Path).ToLower();
+
+								if (hostname == knownHostName)
+								{
+									return true;
+								}
+							}
+							catch
+							{
+								// Skip invalid entries
 							}
 						}
-						catch
+					}
+
+					// also check authority part of url against known domains
+					string authority = testUri.Authority.ToLower();
+					string host = testUri.Host.ToLower();
+
+					foreach (var domain in _combinedDomains) {
+						if (MatchesDomain(host, domain) || MatchesDomain(authority, domain)) 
 						{
-							// Skip invalid entries
-						}
+							return true; 
+						}					
 					}
 				}
-
-				// also check authority part of url against known domains
-				string authority = testUri.Authority.ToLower();
-				string host = testUri.Host.ToLower();
-
-				foreach (var domain in _combinedDomains) {
-					if (MatchesDomain(host, domain) || MatchesDomain(authority, domain)) 
-					{
-						return true; 
-					}					
-				}
-			}
 			}
 
 			return false;
