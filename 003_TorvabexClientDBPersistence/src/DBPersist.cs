@@ -31,7 +31,7 @@ namespace Torvabex.Client.DB.Persistence
         void DeleteDatabase(bool reset = false);
         int PurgeExpiredJSONRecords<TYPE>(string collectionName);
         int PurgeJSONRecords<TYPE>(string collectionName, string[] ensureIndexes = null);
-        int PurgeRecords<TYPE>(string collectionName, Func<TYPE, bool> expression = null, string[] ensureIndexes = null);
+        int PurgeRecords<TYPE>(string collectionName, System.Linq.Expressions.Expression<Func<TYPE, bool>> expression = null, string[] ensureIndexes = null);
         void StoreJSONRecord<TYPE>(TYPE data, string collectionName, TimeSpan? expiration = null);
         List<JSONRecord<TYPE>> StoreJSONRecords<TYPE>(List<TYPE> list, string collectionName, TimeSpan? expiration = null);
         void StoreObject<TYPE>(TYPE data, string collectionName);
@@ -454,8 +454,9 @@ namespace Torvabex.Client.DB.Persistence
                     col.EnsureIndex("Inserted", false);
 
                 int count = col.Count();
-                // On an empty collection Max does not yield a date, so AsDateTime gives no usable
-                // maximum and the lookup finds nothing.
+                // Max throws on an empty collection, so an empty one returns null first.
+                if (count == 0)
+                    return null;
                 DateTime maxDate = col.Max("Inserted").AsDateTime;
                 return col.FindOne(Query.EQ("Inserted", maxDate));
             }
@@ -512,7 +513,7 @@ namespace Torvabex.Client.DB.Persistence
         /// <summary>
         /// Deletes the "-backup.db" sibling LiteDB leaves after recovering from an unclean
         /// shutdown; e.g. "C:\\data\\app.db" targets "C:\\data\\app-backup.db". Names not ending in
-        /// ".db" are left unchanged, so the file itself would be deleted.
+        /// ".db" are left unchanged, and then nothing is deleted.
         /// </summary>
         public static void DestroyAutoBackups(string fileName)
         {
@@ -521,7 +522,7 @@ namespace Torvabex.Client.DB.Persistence
             var original = "\\.db$";
             var replacement = "-backup.db";
             var destroyPathName = Regex.Replace(fileName, original, replacement);
-            if (File.Exists(destroyPathName))
+            if (destroyPathName != fileName && File.Exists(destroyPathName))
                 File.Delete(destroyPathName);
         }
 
@@ -562,10 +563,10 @@ namespace Torvabex.Client.DB.Persistence
         }
 
         /// <summary>
-        /// The expression is never applied: every record in the collection is deleted.
+        /// Deletes the records that match the expression; a null expression deletes every record.
         /// </summary>
         public int PurgeRecords<TYPE>(string collectionName,
-            Func<TYPE, bool> expression = null,
+            System.Linq.Expressions.Expression<Func<TYPE, bool>> expression = null,
             string[] ensureIndexes = null)
         {
             try
@@ -578,7 +579,7 @@ namespace Torvabex.Client.DB.Persistence
                     foreach (string idx in ensureIndexes)
                         col.EnsureIndex(idx);
 
-                return col.DeleteAll();
+                return (expression == null) ? col.DeleteAll() : col.DeleteMany(expression);
             }
             catch (Exception e)
             {

@@ -31,6 +31,7 @@ namespace Security.Tests.Persistence
             using (var db = new DBPersist(file))
             {
                 Assert.Null(db.FindMaxJSONRecordType<CompressedRecord>("settings"));
+                Assert.Null(db.FindMaxJSONRecordType("settings"));
 
                 db.StoreJSONRecord(new CompressedRecord(new Settings { Name = "old", Values = new List<int> { 1 } }, "settings"), "settings");
                 Thread.Sleep(20);
@@ -56,6 +57,32 @@ namespace Security.Tests.Persistence
 
             Assert.Equal(1, db.PurgeExpiredJSONRecords<Settings>("records"));
             Assert.Equal(new[] { "live" }, db.FindJSONRecordTypes<Settings>("records").Select(s => s.Name));
+        }
+
+        [Fact]
+        public void PurgeRecordsWithAFilterRemovesOnlyTheMatchingRecords()
+        {
+            using var db = new DBPersist(Path.Combine(_dir, "filter.db"));
+            db.StoreObject(new Settings { Name = "drop" }, "objects");
+            db.StoreObject(new Settings { Name = "keep" }, "objects");
+
+            Assert.Equal(1, db.PurgeRecords<Settings>("objects", s => s.Name == "drop"));
+            Assert.Equal(new[] { "keep" }, db.Find<Settings>("objects").Select(s => s.Name));
+        }
+
+        [Fact]
+        public void DatabaseWithAnotherExtensionKeepsItsRecordsAfterReopening()
+        {
+            string file = Path.Combine(_dir, "agent.dat");
+            using (var db = new DBPersist(file))
+            {
+                db.StoreJSONRecord(new Settings { Name = "kept" }, "records");
+            }
+
+            using (var db = new DBPersist(file))
+            {
+                Assert.Equal("kept", db.FindMaxJSONRecordType<Settings>("records")?.Name);
+            }
         }
     }
 }
