@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -25,15 +26,15 @@ public class WebSocketClient : IDisposable
     private string _debugName;
 
     /// <summary>
-    /// The queue is shared by all senders and by Disconnect; a null entry is the signal that stops
-    /// the sender thread.
+    /// The queue is shared by all senders and by Disconnect; a null entry wakes the sender thread,
+    /// which stops once its socket is closed.
     /// </summary>
     private BlockingCollection<WSSendData> _sendQueue = new();
     private Thread _sendThread;
     /// <summary>
-    /// The same four-byte mask is passed for every outgoing frame on every client instance.
+    /// A fresh random four-byte mask for each outgoing frame.
     /// </summary>
-    private static byte[] _maskingBytes = [0, 1, 0, 1];
+    private static byte[] _maskingBytes => RandomNumberGenerator.GetBytes(4);
     /// <summary>
     /// Throws on invalid characters instead of substituting them, and writes no byte-order mark.
     /// </summary>
@@ -226,27 +227,33 @@ public class WebSocketClient : IDisposable
 
     /// <summary>
     /// Sends one item at a time in queue order and blocks until each send finishes. Loops until the
-    /// socket drops or a null entry arrives. Per-item errors go to that item's OnError and to
-    /// OnWebSocketClientException, and the loop goes on.
+    /// socket it started with drops or a null entry arrives after that. Per-item errors go to that
+    /// item's OnError and to OnWebSocketClientException, and the loop goes on; items still queued
+    /// when it ends get OnError.
     /// </summary>
     private void SendQueueProc()
     {
+        var socket = _socket;
         WSSendData sendData = null;
         try
         {
-            while (_socket.IsConnected)
+            while (socket.IsConnected)
             {
                 try
                 {
                     sendData = _sendQueue.Take();
                     if (sendData == null)
                     {
+                        if (socket.IsConnected)
+                        {
+                            continue; // marker left by an earlier disconnect
+                        }
                         break;
                     }
 
                     // Same rule as on enqueue: -1 means the whole array.
                     var size = sendData.Size > -1 ? sendData.Size : sendData.Data.Length;
-                    _socket.SendAsync(sendData.Data, size, sendData.OpCode, _maskingBytes).Wait();
+                    socket.SendAsync(sendData.Data, size, sendData.OpCode, _maskingBytes).Wait();
                     sendData.OnSuccess?.Invoke();
                 }
                 catch (Exception ex)
@@ -258,8 +265,9 @@ public class WebSocketClient : IDisposable
                 }
             }
         }
-        catch (ThreadAbortException ex)
+        finally
         {
+            var ex = new WebSocketClientException("WebSocketClient - The connection closed before the data was sent.", null);
             // clean up any remaining items
             while (true)
             {
@@ -267,7 +275,7 @@ public class WebSocketClient : IDisposable
                 // skipped.
                 if (_sendQueue.Count == 0)
                 {
-                    return;
+                    break;
                 }
                 else
                 {
@@ -312,18 +320,17 @@ public class WebSocketClient : IDisposable
     // perpetually listen from here for things coming from the client.
     private async Task ReadClientMessages()
     {
-        while (_socket.IsConnected)
+        while (_socket?.IsConnected ?? false)
         {
             Exception error = null;
             try
             {
                 WebSocketMessage msg = _socket.ReadNextMessage();
 
-                // return, not break, so Disconnect at the end is skipped and reading stops after a
-                // ping or pong.
+                // Ping and pong frames carry no data for the caller; keep reading.
                 if (msg.OpCode == OpCode.Ping || msg.OpCode == OpCode.Pong)
                 {
-                    return;
+                    continue;
                 }
 
                 if (msg.OpCode == OpCode.ConnectionClose)
@@ -409,6 +416,7 @@ public class WebSocketClient : IDisposable
         if ((_socket != null) && (_socket.IsConnected))
         {
             _socket.Close();
+            _sendQueue?.Add(null); // release the consumer of the blocking collection so it can exit
             _socket = null;
         }
     }

@@ -84,6 +84,59 @@ namespace Security.Tests.Messaging
         }
 
         [Fact]
+        public async Task ClientConnectedAgainAfterDisconnectStillSends()
+        {
+            var registrar = new MessageHandlerRegistrar();
+            registrar.MessageSubscribe(WSMessageType.GET_ENUM_VALUES, (message, caller) => WSMessageHandler.Continue(new EnumValuesReply { Payload = "values" }));
+            using var host = new ListenerHost(registrar, null);
+            var observer = new TokenObserver();
+            var client = new WSMessageClient(Log, observer);
+            client.Initialize<object>(null, new MessageHandlerRegistrar());
+            int closed = 0;
+            var closedTwice = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.OnClosed += (s, e) => { if (Interlocked.Increment(ref closed) == 2) closedTwice.TrySetResult(); };
+
+            await client.ConnectAsync(host.Uri);
+            client.Disconnect();
+            // The reader thread disconnects a second time as it ends.
+            await closedTwice.Task.WaitAsync(Timeout);
+            await client.ConnectAsync(host.Uri);
+            try
+            {
+                var request = new EnumValuesRequest { MessageToken = WSMessage.CreateTokenString() };
+                Task<WSMessage> reply = observer.Expect(request.MessageToken);
+                client.SendMessageAsync(request);
+
+                Assert.IsType<EnumValuesReply>(await reply.WaitAsync(Timeout));
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+
+        [Fact]
+        public async Task SendsStillQueuedWhenTheConnectionClosesAreAllAnswered()
+        {
+            using var host = new ListenerHost(new MessageHandlerRegistrar(), null);
+            var client = new WSMessageClient(Log);
+            client.Initialize<object>(null, new MessageHandlerRegistrar());
+            await client.ConnectAsync(host.Uri);
+            const int count = 200;
+            int answered = 0;
+            var allAnswered = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            Action answer = () => { if (Interlocked.Increment(ref answered) == count) allAnswered.TrySetResult(); };
+
+            for (int i = 0; i < count; i++)
+            {
+                client.SendDataAsync(new byte[1024 * 1024], OpCode.BinaryFrame, -1, answer, ex => answer());
+            }
+            client.Disconnect();
+
+            await allAnswered.Task.WaitAsync(Timeout);
+        }
+
+        [Fact]
         public void FrameArrivingOneByteAtATimeIsReadWhole()
         {
             byte[] payload = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
