@@ -136,7 +136,7 @@ namespace Torvabex.Client.Scans.Model
 
         /// <summary>
         /// Runs the tasks one after another on the calling thread. The first exception stops the
-        /// loop, and the remaining tasks never run.
+        /// loop and reaches the caller, and the remaining tasks never run.
         /// </summary>
         public void RunSequentialTasks( List<ActionWorkItem> Tasks )
         {
@@ -149,6 +149,7 @@ namespace Torvabex.Client.Scans.Model
             }
             catch( Exception ex )
             {
+                throw;
             }
         }
 

@@ -132,6 +132,15 @@ namespace Security.Tests.Scans
         }
 
         [Fact]
+        public void SequentialTasksReportTheFirstFailureToTheCaller()
+        {
+            var pool = new ScanThreadPool("test", 1);
+            var tasks = new List<ActionWorkItem> { new ActionWorkItem("throws", eActionFailureBehavior.FailAndAnnounce, () => throw new InvalidOperationException()) };
+
+            Assert.Throws<InvalidOperationException>(() => pool.RunSequentialTasks(tasks));
+        }
+
+        [Fact]
         public void DirectoryCleanUpCountsOldFilesAndDeletesThem()
         {
             string cleanUpDir = Path.Combine(_dir, "cleanup");
