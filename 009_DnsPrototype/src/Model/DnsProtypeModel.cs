@@ -168,11 +168,11 @@ namespace DnsPrototype.Model
 
         public void Start(string primaryDNS, string secondaryDNS, bool switchLocal)
         {
+            //local DNS/hosts file will route all requests to localhost, so use local IP
+            if (_listener?.IsStarted ?? false) throw new Exception("DNS Service is already started");
+
             try
             {
-                //local DNS/hosts file will route all requests to localhost, so use local IP
-                if (_listener?.IsStarted ?? false) throw new Exception("DNS Service is already started");
-
                 _logger.LogMessage(this, LogMessageType.Verbose, "Starting local DNS listener...");
 
                 _listener = new DnsListener(
