@@ -192,6 +192,10 @@ public class ClientUpdateManager : IClientUpdateManager
                 IsForcedUpdate = forceUpdate
             };
 
+            // With no data from Initialize, the settings' package is taken as the installed one,
+            // as Initialize does when no installer file is found.
+            this._data ??= settings;
+
             if (forceUpdate == true || settings.InstallPackageHash.Equals(this._data.InstallPackageHash) == false)
             {
                 update = true;
