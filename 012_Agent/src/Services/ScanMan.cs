@@ -343,9 +343,9 @@ namespace Agent.Services
         }
 
         /// <summary>
-        /// Deletes the chosen clean-up files and always stores and reports a removal result. On
-        /// failure that result carries the exception. When the barrier is busy, a null result is
-        /// stored and reported instead.
+        /// Deletes the chosen clean-up files and stores and reports a removal result. On failure
+        /// that result carries the exception. When the barrier is busy, nothing is stored and a
+        /// null result is reported.
         /// </summary>
         public void DeleteCleanUpFiles(FileScanCleanUpParams @params)
         {
@@ -386,8 +386,11 @@ namespace Agent.Services
                 {
                     // Only the newest removal result is kept: older records are purged before
                     // storing.
-                    _db!.PurgeJSONRecords<FileCleanUpRemovalResults>("FileCleanUpRemovalResults");
-                    _db!.StoreJSONRecord(removalResults, "FileCleanUpRemovalResults");
+                    if (removalResults != null)
+                    {
+                        _db!.PurgeJSONRecords<FileCleanUpRemovalResults>("FileCleanUpRemovalResults");
+                        _db!.StoreJSONRecord(removalResults, "FileCleanUpRemovalResults");
+                    }
                 }
                 catch (Exception ex)
                 {
