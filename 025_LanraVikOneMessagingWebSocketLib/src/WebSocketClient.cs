@@ -244,11 +244,9 @@ public class WebSocketClient : IDisposable
                     sendData = _sendQueue.Take();
                     if (sendData == null)
                     {
-                        if (socket.IsConnected)
-                        {
-                            continue; // marker left by an earlier disconnect
-                        }
-                        break;
+                        // The loop test ends the loop once this socket is closed; a marker left
+                        // by an earlier disconnect is skipped.
+                        continue;
                     }
 
                     // Same rule as on enqueue: -1 means the whole array.
